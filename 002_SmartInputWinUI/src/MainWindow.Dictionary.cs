@@ -1,0 +1,415 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Markup;
+using SmartInput.App.Services;
+using SmartInput.Core.Dictionaries;
+using SmartInput.WinUI.Services;
+using SmartInput.WinUI.Text;
+using SmartInput.WinUI.Views;
+
+namespace SmartInput.WinUI;
+
+internal sealed partial class MainWindow
+{
+    private UIElement DictionaryPage()
+    {
+        Grid root = new() { RowSpacing = 16 };
+        for (var row = 0; row < 5; row++)
+        {
+            // Row 3 holds the header-and-list grid and takes the remaining height. All other rows
+            // size to their content.
+            root.RowDefinitions.Add(new RowDefinition { Height = row == 3 ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
+        }
+
+        SelectorBar tabs = Ui.Named(new SelectorBar(), UiText.Get(UiKey.DictionaryViews));
+        foreach (UiKey name in new[] { UiKey.PersonalDictionary, UiKey.BuiltInDictionary, UiKey.WordReviewQueue })
+        {
+            tabs.Items.Add(Ui.Localize(new SelectorBarItem { Text = UiText.Get(name) }, false));
+        }
+        // The initial tab follows the current mode. Review takes priority over built-in, and
+        // personal is the fallback.
+        tabs.SelectedItem = tabs.Items[_reviewMode ? 2 : _builtInMode ? 1 : 0];
+        tabs.SelectionChanged += (_, _) =>
+        {
+            var selectedIndex = tabs.Items.IndexOf(tabs.SelectedItem);
+            // The first two tabs only switch the data source on this page. The third tab goes
+            // through OpenReviewAsync instead.
+            if (selectedIndex is 0 or 1)
+            {
+                _builtInMode = selectedIndex == 1;
+                _refreshDictionary();
+                ShowPage(0);
+            }
+            else
+            {
+                _ = OpenReviewAsync();
+            }
+        };
+        Add(root, tabs, 0);
+
+        AutoSuggestBox search = Ui.Named(new AutoSuggestBox
+        {
+            PlaceholderText = UiText.Get(_reviewMode ? UiKey.SearchProposals : _builtInMode ? UiKey.SearchBuiltInWords : UiKey.SearchPersonalWords),
+            QueryIcon = new SymbolIcon(Symbol.Find),
+            Height = 40,
+            VerticalAlignment = VerticalAlignment.Center,
+        }, UiText.Get(UiKey.SearchDictionary));
+        int pageIndex = 0;
+        int pageCount = 1;
+        EntryLanguage? language = null;
+        ComboBox languageFilter = Ui.Choice("", [UiText.Get(UiKey.AllLanguages), UiText.Get(UiKey.LanguagePersian), UiText.Get(UiKey.LanguageEnglish)], 0, index =>
+        {
+            // The combo's first item means all languages. The indexes after it map onto
+            // EntryLanguage shifted by one, so the item order must match the enum order.
+            language = index == 0 ? null : (EntryLanguage)(index - 1);
+            showAllPage = false;
+            _refreshDictionary();
+        });
+        Ui.Named(languageFilter, UiText.Get(UiKey.FilterDictionaryLanguage));
+        ToggleSwitch automatic = Ui.Toggle(UiText.Get(UiKey.AutoAddConfirmedCorrections), Session.Settings.Dictionary.AutoAddForcedConversions, value =>
+        {
+            Session.Settings.Dictionary.AutoAddForcedConversions = value;
+            Session.PersistSettings();
+        });
+        Add(root, Ui.Pair(search, _reviewMode ? automatic : languageFilter), 1);
+
+        CommandBar commands = new CommandBar { DefaultLabelPosition = CommandBarDefaultLabelPosition.Right, HorizontalAlignment = HorizontalAlignment.Stretch, IsDynamicOverflowEnabled = true };
+        Add(root, commands, 2);
+        DictionaryCommands = commands;
+
+        ListView list = Ui.Named(new ListView
+        {
+            SelectionMode = ListViewSelectionMode.Multiple,
+            IsMultiSelectCheckBoxEnabled = true,
+            HorizontalContentAlignment = HorizontalAlignment.Stretch,
+            ItemTemplate = (DataTemplate)XamlReader.Load(RowTemplate),
+            Padding = new Thickness(0),
+            ItemContainerStyle = (Style)XamlReader.Load(ContainerStyle),
+        }, UiText.Get(_reviewMode ? UiKey.WordReviewQueue : _builtInMode ? UiKey.ViewBuiltInDictionary : UiKey.ViewPersonalDictionary));
+        DictionaryList = list;
+        Grid headers = new();
+        headers.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        headers.RowDefinitions.Add(new RowDefinition());
+        // The 48-pixel left padding lines the headers up with the list's multi-select checkbox
+        // column.
+        Grid headerRow = new() { Padding = new Thickness(48, 12, 16, 12), ColumnSpacing = 16 };
+        // These star widths split the header into 3:2:1:2 columns. They are meant to line up with
+        // the columns of the row template.
+        foreach (var width in new[] { 3, 2, 1, 2 })
+        {
+            headerRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width, GridUnitType.Star) });
+        }
+        // Review mode and the normal modes both show four columns, so the same four column
+        // definitions serve either label set.
+        UiKey[] labels = _reviewMode
+            ? [UiKey.ColumnProposedWord, UiKey.ColumnTypedAs, UiKey.WordLanguage, UiKey.ColumnAwaitingReview]
+            : [UiKey.Word, UiKey.WordLanguage, UiKey.ColumnDictionary, _builtInMode ? UiKey.ColumnCredit : UiKey.ColumnStatus];
+        for (var index = 0; index < labels.Length; index++)
+        {
+            TextBlock header = Ui.Text(labels[index], true);
+            headerRow.Children.Add(header);
+            Grid.SetColumn(header, index);
+        }
+        headers.Children.Add(headerRow);
+        headers.Children.Add(list);
+        Grid.SetRow(list, 1);
+        TextBlock empty = Ui.Text(_reviewMode ? UiKey.NoReviewItems : UiKey.NoDictionaryWords, true);
+        empty.HorizontalAlignment = HorizontalAlignment.Center;
+        empty.VerticalAlignment = VerticalAlignment.Center;
+        // The empty-state text sits in the same grid row as the list and is drawn over it. The
+        // refresh shows it only when the page has no rows.
+        headers.Children.Add(empty);
+        Grid.SetRow(empty, 1);
+        Add(root, headers, 3);
+
+        TextBlock count = Ui.Text("", true);
+        TextBlock pageNumber = Ui.Text("", true);
+        var previous = Ui.Icon(UiText.Get(UiKey.PreviousPage), Symbol.Back, () =>
+        {
+            if (pageIndex > 0)
+            {
+                pageIndex--;
+                showAllPage = false;
+                _refreshDictionary();
+            }
+            return Task.CompletedTask;
+        }, 40, true);
+        var next = Ui.Icon(UiText.Get(UiKey.NextPage), Symbol.Forward, () =>
+        {
+            if (pageIndex + 1 < pageCount)
+            {
+                pageIndex++;
+                showAllPage = false;
+                _refreshDictionary();
+            }
+            return Task.CompletedTask;
+        }, 40, true);
+        StackPanel pager = Ui.Actions(previous, pageNumber, next);
+        pager.HorizontalAlignment = HorizontalAlignment.Right;
+        Add(root, Ui.Pair(count, pager), 4);
+
+        List<DictionaryRow> rows = [];
+        int total = 0;
+        AppBarButton? edit = null;
+        AppBarButton? delete = null;
+        AppBarButton? addReview = null;
+        if (!_builtInMode)
+        {
+            if (!_reviewMode)
+            {
+                Command(UiKey.AddWords, Symbol.Add, AddWordsAsync);
+                Command(UiKey.Import, Symbol.OpenFile, ImportAsync);
+                Command(UiKey.Export, Symbol.Save, ExportAsync);
+            }
+            else
+            {
+                addReview = Command(UiKey.AcceptSelected, Symbol.Accept, () => AcceptReviewAsync(DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray()));
+                Command(UiKey.AcceptAll, Symbol.Accept, AcceptAllAsync, true);
+            }
+        }
+        if (Session.Dictionary.LastProblem is not null)
+        {
+            // The unreadable dictionary file is backed up before it is reloaded, and the list is
+            // then refreshed with the result.
+            Command(UiKey.RetryKeepingCopy, Symbol.Refresh, () => { UnreadableFileBackup.Backup(Session.Dictionary.File); Session.Dictionary.Load(); _refreshDictionary(); return Task.CompletedTask; });
+        }
+        Command(UiKey.SelectPage, Symbol.SelectAll, () => { SelectAllPage(); return Task.CompletedTask; }, true, false);
+        Command(UiKey.ClearSelection, Symbol.ClearSelection, () => { DictionaryList.SelectedItems.Clear(); return Task.CompletedTask; }, true, false);
+        Command(UiKey.DictionaryHelp, Symbol.Help, () => { Help(UiKey.PersonalDictionary, UiKey.PersonalDictionaryHelp); return Task.CompletedTask; }, true, false);
+        if (!_reviewMode && !_builtInMode)
+        {
+            edit = Command(UiKey.Edit, Symbol.Edit, () => DictionaryList.SelectedItem is not DictionaryRow selectedRow ? Task.CompletedTask : EditWordAsync(selectedRow.Source));
+        }
+        if (!_builtInMode)
+        {
+            delete = Command(_reviewMode ? UiKey.RejectSelected : UiKey.Remove, Symbol.Delete, async () =>
+            {
+                Guid[] ids = DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray();
+                // The confirmation dialog only opens when something is selected. Nothing is
+                // removed unless the primary button is chosen.
+                if (ids.Length > 0 && await ConfirmRemovalAsync(_reviewMode, ids.Length) == ContentDialogResult.Primary)
+                {
+                    if (_reviewMode)
+                    {
+                        RejectReview(ids);
+                    }
+                    else
+                    {
+                        Session.Dictionary.Remove(ids);
+                    }
+
+                    _refreshDictionary();
+                }
+            });
+        }
+        if (!_builtInMode)
+        {
+            Command(_reviewMode ? UiKey.RejectAll : UiKey.RemoveAllWords, Symbol.Delete, async () =>
+            {
+                if (await ConfirmAllAsync(_reviewMode) == ContentDialogResult.Primary)
+                {
+                    if (_reviewMode)
+                    {
+                        // An empty id array is passed when every proposal is rejected at once.
+                        Session.Review.Reject(Array.Empty<Guid>());
+                    }
+                    else
+                    {
+                        Session.Dictionary.Clear();
+                    }
+
+                    _refreshDictionary();
+                }
+            }, true);
+        }
+        list.SelectionChanged += (_, _) => UpdateCommands();
+
+        _refreshDictionary = () =>
+        {
+            // The selected ids are captured before ItemsSource is replaced, because replacing it
+            // drops the selection. Rows are matched back by Id, not by object, because new
+            // DictionaryRow objects are built on each refresh.
+            Guid[] selected = DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray();
+            IReadOnlyList<DictionaryEntry> entries = _reviewMode
+                ? Session.Review.Items.Select(item => item.WithConfirmedWord()).ToArray()
+                : _builtInMode ? Session.Builtin.Search(search.Text, language) : Session.PersonalDictionary.Search(search.Text, language);
+            total = entries.Count;
+            // Ceiling rounds a partial page up to a whole one. For example, 51 entries give 3
+            // pages and 0 entries give 0 pages.
+            pageCount = (int)Math.Ceiling(total / 25d);
+            // When a search or delete shrinks the result, the current page can lie past the end.
+            // It is clamped to the last page, or to 0 when nothing matches, so Skip never passes
+            // every entry.
+            if (pageIndex >= pageCount)
+            {
+                pageIndex = Math.Max(0, pageCount - 1);
+            }
+            // In show-all mode every entry becomes a row and paging is ignored. Otherwise the
+            // third page (index 2) shows entries 50 to 74.
+            DictionaryRow[] page = (showAllPage ? entries : entries.Skip(pageIndex * 25).Take(25)).Select(entry => new DictionaryRow(entry)).ToArray();
+            rows.Clear();
+            rows.AddRange(page);
+            DictionaryList.ItemsSource = rows;
+            // Only ids that still appear on the new page are selected again. Selections on other
+            // pages or on removed entries are lost.
+            foreach (DictionaryRow row in rows.Where(row => selected.Contains(row.Id)))
+            {
+                DictionaryList.SelectedItems.Add(row);
+            }
+            empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            total = entries.Count;
+            count.Text = UiText.Format(UiKey.ItemCount, UiText.Count(total));
+            pageNumber.Text = showAllPage
+                ? UiText.Get(UiKey.AllRows)
+                : pageCount <= 1 ? "" : $"{UiText.Count(pageIndex + 1)} / {UiText.Count(pageCount)}";
+            previous.IsEnabled = pageIndex > 0;
+            next.IsEnabled = pageIndex + 1 < pageCount;
+            UpdateCommands();
+        };
+        var timer = DispatcherQueue.CreateTimer();
+        timer.Interval = TimeSpan.FromMilliseconds(180);
+        timer.IsRepeating = false;
+        // The timer fires once, after 180 ms without typing. The search then starts again from the
+        // first page with paging turned back on.
+        timer.Tick += (_, _) => { showAllPage = false; pageIndex = 0; _refreshDictionary(); };
+        search.TextChanged += (_, arguments) =>
+        {
+            // Only user typing restarts the debounce. Changes the box reports for other reasons do
+            // not trigger a search.
+            if (arguments.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
+            {
+                // Stopping before starting resets the interval, so every keystroke pushes the
+                // search back by another 180 ms.
+                timer.Stop();
+                timer.Start();
+            }
+        };
+        // Submitting the query cancels any pending debounce and searches at once, so the refresh
+        // does not run twice.
+        search.QuerySubmitted += (_, arguments) => { timer.Stop(); showAllPage = false; pageIndex = 0; _refreshDictionary(); };
+        // The timer is stopped when the page unloads, so a pending tick does not refresh a page
+        // that is no longer shown.
+        root.Unloaded += (_, _) => timer.Stop();
+
+        _refreshDictionary();
+        // Only one notice is shown. A dictionary load problem comes first, then unsaved proposals
+        // (review mode only), then a backup problem.
+        if (Session.Dictionary.LastProblem is string problem)
+        {
+            Notice(problem, InfoBarSeverity.Error);
+        }
+        else if (_reviewMode && Session.Review.UnsavedReason is not null)
+        {
+            Notice(UiText.Get(UiKey.UnsavedProposals), InfoBarSeverity.Warning);
+        }
+        else if (UnreadableFileBackup.LastProblem is string preservation)
+        {
+            Notice(UiKey.NothingWasOverwritten, InfoBarSeverity.Warning, preservation);
+        }
+        return root;
+    }
+
+    internal async Task AddWordsAsync()
+    {
+        TextBox words = Ui.Input(UiText.Get(UiKey.Words), "");
+        words.AcceptsReturn = true;
+        words.Height = 144;
+        words.TextWrapping = TextWrapping.Wrap;
+        words.VerticalContentAlignment = VerticalAlignment.Top;
+        ComboBox lang = Ui.Choice(UiText.Get(UiKey.WordLanguage), [UiText.Get(UiKey.DetectFromLetters), UiText.Get(UiKey.LanguagePersian), UiText.Get(UiKey.LanguageEnglish)], 0, _ => { });
+        if (await Dialog(UiText.Get(UiKey.AddToPersonalDictionary), Ui.Stack(words, lang), UiText.Get(UiKey.AddWords)) is not ContentDialogResult.Primary)
+        {
+            return;
+        }
+
+        // Words may be separated by whitespace, commas or semicolons. Empty pieces are dropped and
+        // each term is trimmed.
+        var terms = words.Text.Split([' ', '\t', '\r', '\n', ',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // Index 0 means detect the language from the letters. It maps to null, and the other
+        // indexes shift down by one into EntryLanguage.
+        EntryLanguage? chosen = lang.SelectedIndex == 0 ? null : (EntryLanguage)(lang.SelectedIndex - 1);
+        DictionaryAddResult result = Session.Dictionary.AddTermsDetailed(terms, chosen);
+        // Added words are also removed from the review queue for each language they could belong
+        // to. With an explicit language, every term is removed for that language only.
+        foreach (EntryLanguage language in new[] { EntryLanguage.Persian, EntryLanguage.English })
+        {
+            if (chosen is null || chosen == language)
+            {
+                // When detecting, a term counts as Persian if it contains any character in U+0600
+                // to U+06FF. It counts as English if it contains any ASCII letter, so a mixed term
+                // is removed under both languages.
+                Session.Review.RemoveWords(terms.Where(term => chosen is not null || (language == EntryLanguage.Persian
+                    ? term.Any(character => character is >= '\u0600' and <= '\u06ff')
+                    : term.Any(character => ((character is >= 'a' and <= 'z') || (character is >= 'A' and <= 'Z'))))), language);
+            }
+        }
+
+        Notice(result.Summary(), result.RejectedCount > 0 ? InfoBarSeverity.Warning : InfoBarSeverity.Success);
+    }
+
+    private Task AcceptReviewAsync(IEnumerable<Guid> ids)
+    {
+        ReviewAcceptanceResult result = ReviewAcceptance.Accept(Session.Dictionary, Session.Review, ids);
+        // A warning is shown when the queue could not be updated, or when some items were
+        // rejected. Success is shown only when the queue was updated and nothing was rejected.
+        Notice(result.Summary(), result.QueueUpdated
+            ? result.Rejected > 0 ? InfoBarSeverity.Warning : InfoBarSeverity.Success
+            : InfoBarSeverity.Warning);
+        return Task.CompletedTask;
+    }
+
+    internal async Task EditWordAsync(DictionaryEntry entry)
+    {
+        TextBox word = Ui.Input(UiText.Get(UiKey.Word), entry.Term);
+        var languageNames = new List<string>
+        {
+            UiText.Get(UiKey.LanguagePersian),
+            UiText.Get(UiKey.LanguageEnglish),
+        };
+        // The extra choice appears only for entries that already have the Both language. Its
+        // position in the list is meant to line up with that enum value, because SelectedIndex is
+        // cast straight back to EntryLanguage.
+        if (entry.Language == EntryLanguage.Both)
+        {
+            languageNames.Add(UiText.Get(UiKey.NeutralOlderEntry));
+        }
+
+        // The selected language index is taken directly from the enum value. This assumes Persian
+        // and English come first in EntryLanguage, in that order.
+        ComboBox lang = Ui.Choice(UiText.Get(UiKey.WordLanguage), languageNames, (int)entry.Language, _ => { });
+        ComboBox category = Ui.Choice(UiText.Get(UiKey.Category), CategoryNames.Select(name => UiText.Get(name)), (int)entry.Category, _ => { });
+        CheckBox protect = Ui.Localize(new CheckBox { Content = UiText.Get(UiKey.ProtectFromAutomaticConversion), IsChecked = entry.PreventConversion }, false);
+        CheckBox enabled = Ui.Localize(new CheckBox { Content = UiText.Get(UiKey.EntryEnabled), IsChecked = entry.Enabled }, false);
+        if (await Dialog(UiText.Get(UiKey.EditPersonalWord), Ui.Stack(word, Ui.Pair(lang, category), protect, enabled), UiText.Get(UiKey.Save)) is not ContentDialogResult.Primary)
+        {
+            return;
+        }
+
+        // Update returns false when the entry no longer matches the stored one. In that case the
+        // user is told the word was changed elsewhere.
+        var updated = Session.Dictionary.Update(entry with
+        {
+            Term = word.Text.Trim(),
+            Language = (EntryLanguage)lang.SelectedIndex,
+            Category = (DictionaryCategory)category.SelectedIndex,
+            PreventConversion = protect.IsChecked.GetValueOrDefault(),
+            Enabled = enabled.IsChecked.GetValueOrDefault()
+        });
+        Notice(UiText.Get(updated ? UiKey.WordSaved : UiKey.WordWasChangedElsewhere), updated ? InfoBarSeverity.Success : InfoBarSeverity.Warning);
+    }
+
+    internal Task<ContentDialogResult> ConfirmRemovalAsync(bool review, int count) => Confirm(
+        UiText.Get(review ? UiKey.RejectSelectedTitle : UiKey.RemoveSelectedTitle),
+        UiText.Format(review ? UiKey.RejectSelectedBody : UiKey.RemoveSelectedBody, UiText.Count(count)),
+        UiText.Get(review ? UiKey.RejectSelected : UiKey.Remove));
+
+    internal Task<ContentDialogResult> ConfirmAcceptAllAsync(int count) => Confirm(
+        UiText.Get(UiKey.AcceptAllQuestion), UiText.Format(UiKey.AcceptAllBody, UiText.Count(count)), UiText.Get(UiKey.AcceptAll));
+
+    internal Task<ContentDialogResult> ConfirmAllAsync(bool review) => Confirm(
+        UiText.Get(review ? UiKey.RejectAllTitle : UiKey.RemoveAllTitle),
+        UiText.Get(review ? UiKey.RejectAllBody : UiKey.RemoveAllBody),
+        UiText.Get(review ? UiKey.RejectAll : UiKey.RemoveAll));
+}
