@@ -9,7 +9,7 @@ public sealed record DetectionResult(
     bool BlockingRuleMatched,
     bool ShouldAutoCorrect,
     bool ShouldAllowManualCorrection,
-    string BlockingReason,
+    string? BlockingReason,
     string? Route = null)
 {
     /// <summary>What the token was, as the protection rules saw it.</summary>

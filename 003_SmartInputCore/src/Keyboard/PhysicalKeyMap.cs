@@ -117,3 +117,11 @@ public readonly record struct KeyboardLayoutKey(int VirtualKey, KeyModifiers Mod
         ? $"0x{VirtualKey:X2}"
         : $"{Modifiers}+0x{VirtualKey:X2}";
 }
+
+/// <summary>None sorts before Shift, so the reverse map prefers an unshifted key.</summary>
+[Flags]
+public enum KeyModifiers
+{
+    None = 0,
+    Shift = 1
+}

@@ -29,29 +29,29 @@ public static class CapsLockBehaviorPolicy
         // In Manual and Automatic typing modes the status follows CapsLock inverted, so turning
         // CapsLock on turns the status off.
         if (typingMode is TypingMode.Manual or TypingMode.Automatic)
-            return new CapsLockDecision(Status: !capsLockEnabled, configuredCorrectionMode, OutputsEnglish: false);
+            return new CapsLockDecision(ProcessCorrection: !capsLockEnabled, configuredCorrectionMode, NormalizeEnglishLetterCase: false);
 
         // Past this point the mode is CapsLockSwitch with CapsLock on; every other mode, or
         // CapsLock off, yields no status and keeps the configured correction mode.
         if (typingMode != TypingMode.CapsLockSwitch || !capsLockEnabled)
-            return new CapsLockDecision(Status: false, configuredCorrectionMode, OutputsEnglish: false);
+            return new CapsLockDecision(ProcessCorrection: false, configuredCorrectionMode, NormalizeEnglishLetterCase: false);
 
         // Normalize sends undefined values to SwitchToEnglish, so SwitchToPersian is the only
         // behavior that reaches the default arm.
         return Normalize(behavior) switch
         {
             CapsLockBehavior.SwitchToEnglish => new CapsLockDecision(
-                Status: false,
+                ProcessCorrection: false,
                 configuredCorrectionMode,
-                OutputsEnglish: englishTypingStyle == CapsLockEnglishTypingStyle.NormalCase),
+                NormalizeEnglishLetterCase: englishTypingStyle == CapsLockEnglishTypingStyle.NormalCase),
 
             CapsLockBehavior.AutomaticCorrectionWhileOn => new CapsLockDecision(
-                Status: true, CorrectionMode.Automatic, OutputsEnglish: true),
+                ProcessCorrection: true, CorrectionMode.Automatic, NormalizeEnglishLetterCase: true),
 
             CapsLockBehavior.ManualCorrectionWhileOn => new CapsLockDecision(
-                Status: true, CorrectionMode.Manual, OutputsEnglish: true),
+                ProcessCorrection: true, CorrectionMode.Manual, NormalizeEnglishLetterCase: true),
 
-            _ => new CapsLockDecision(Status: false, configuredCorrectionMode, OutputsEnglish: false)
+            _ => new CapsLockDecision(ProcessCorrection: false, configuredCorrectionMode, NormalizeEnglishLetterCase: false)
         };
     }
 

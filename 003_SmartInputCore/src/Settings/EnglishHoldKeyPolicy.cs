@@ -26,7 +26,7 @@ public static class EnglishHoldKeyPolicy
     /// True in the two typing modes that support a hold key, with a real, defined hold key.
     /// </summary>
     public static bool IsEngaged(TypingMode typingMode, EnglishHoldKey key)
-        => typingMode is TypingMode.Smart or TypingMode.English && key != EnglishHoldKey.None && Enum.IsDefined(key);
+        => typingMode is TypingMode.Automatic or TypingMode.Manual && key != EnglishHoldKey.None && Enum.IsDefined(key);
 
     /// <summary>
     /// True when <paramref name="virtualKey"/> is the engaged non-CapsLock hold key. CapsLock is

@@ -26,7 +26,7 @@ public sealed record GeneralSettings
     /// </summary>
     public bool? RunAtWindowsStartup { get; init; }
 
-    public TypingMode TypingMode { get; init; } = TypingMode.Hold;
+    public TypingMode TypingMode { get; init; } = TypingMode.Automatic;
 
     public CapsLockBehavior CapsLockBehavior { get; init; } = CapsLockBehavior.Toggle;
 
@@ -80,7 +80,7 @@ public sealed record GeneralSettings
     /// <summary>
     /// Only used while ShiftLanguageSwitchEnabled is true.
     /// </summary>
-    public ShiftSwitchTriggerKey ShiftLanguageSwitchTriggerKey { get; init; } = ShiftSwitchTriggerKey.Shift;
+    public ShiftSwitchTriggerKey ShiftLanguageSwitchTriggerKey { get; init; } = ShiftSwitchTriggerKey.LeftShift;
 
     public bool ShiftSwitchKeepsEmbeddingOpen { get; init; } = true;
 }

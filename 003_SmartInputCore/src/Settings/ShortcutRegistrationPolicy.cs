@@ -85,18 +85,18 @@ public static class ShortcutRegistrationPolicy
         var distinct = failures.Select(failure => failure.Reason).Distinct().ToList();
         if (distinct.Count > 1) return SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseMixed;
         // Singular or plural cause text follows the failure count, e.g. one duplicate gives
-        // ShortcutsCauseDuplicate, two give ShortcutsCauseDuplicates.
+        // ShortcutCauseDuplicate, two give ShortcutsCauseDuplicate.
         return distinct[0] switch
         {
             ShortcutFailureReason.Duplicate => failures.Count == 1
-                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseDuplicate
-                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseDuplicates,
+                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutCauseDuplicate
+                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseDuplicate,
             ShortcutFailureReason.TakenByAnotherApplication => failures.Count == 1
-                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseTaken
-                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseTakenMany,
+                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutCauseTaken
+                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseTaken,
             _ => failures.Count == 1
-                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseInvalid
-                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseInvalidMany,
+                ? SmartInput.Core.Text.Localization.MessageKey.ShortcutCauseInvalid
+                : SmartInput.Core.Text.Localization.MessageKey.ShortcutsCauseInvalid,
         };
     }
 }

@@ -99,3 +99,10 @@ public static class PunctuationContextPolicy
                 or >= '\uFE70' and <= '\uFEFF'
             && char.IsLetter(value);
 }
+
+public enum PunctuationContextLanguage
+{
+    Unknown,
+    English,
+    Persian
+}

@@ -21,28 +21,6 @@ public sealed record UpdateCandidate(
 /// <summary>One channel's entry the policy refused, kept so a diagnosed outcome can carry it.</summary>
 public sealed record RefusedEntry(string Channel, string Version, EntryRefusal Reason);
 
-public enum ManifestVerdictKind
-{
-    /// <summary>A newer release whose entry passed every check, installable or page-only.</summary>
-    Available,
-
-    /// <summary>Nothing newer than what is installed.</summary>
-    UpToDate,
-
-    /// <summary>The whole document fails: expired, rolled back, unparseable, or no entry survived.</summary>
-    Refused,
-}
-
-public enum ManifestFailure
-{
-    None,
-    ManifestExpired,
-    ManifestReplayed,
-    InvalidManifest,
-    /// <summary>Every entry in the considered channels was refused.</summary>
-    NoValidRelease,
-}
-
 public sealed record ManifestVerdict(
     ManifestVerdictKind Kind,
     UpdateCandidate? Newest,

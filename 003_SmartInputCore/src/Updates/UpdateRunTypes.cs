@@ -64,6 +64,8 @@ public enum UpdateRunFailure
     NewerInstalled,
     SetupFailed,
     LaunchFailed,
+    HashFailed,
+    SignatureFailed,
 }
 
 /// <summary>What an earlier run left behind.</summary>

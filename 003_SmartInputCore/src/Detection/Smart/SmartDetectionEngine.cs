@@ -141,7 +141,7 @@ public sealed class SmartDetectionEngine : IDetectionEngine
         // Derivation and the ambiguous-input priority act only on an automatic trigger in an
         // automatic correction mode.
         var isAutomaticMode = request.IsAutomaticTrigger
-            && (request.Settings.Mode == CorrectionMode.Hybrid || request.Settings.Mode == CorrectionMode.Smart);
+            && request.Settings.Mode == CorrectionMode.Automatic;
 
         var ambiguousInputPriority = request.Settings.AmbiguousInputPriority;
         var isPreventedSource = request.IsAutomaticTrigger

@@ -1,0 +1,48 @@
+using SmartInput.Core.Settings;
+
+namespace SmartInput.Core.Detection;
+
+public interface IDetectionEngine
+{
+    TypingEngine Engine { get; }
+
+    DetectionResult Evaluate(DetectionRequest request);
+}
+
+public enum LearnedPreference
+{
+    None,
+    TemporaryEnglish,
+    PermanentEnglish
+}
+
+public enum ProtectedTokenKind
+{
+    None,
+    Url,
+    Email,
+    IpAddress,
+    FilePath,
+    Domain,
+    Version,
+    Issue,
+    Acronym,
+    Code,
+    Number
+}
+
+public enum PersianFormKind
+{
+    None,
+    CuratedShortWord,
+    BasePlusSuffix,
+    BasePlusSuffixChain
+}
+
+public enum WawAtOnceRule
+{
+    None,
+    NonWordCharacter,
+    CapitalOnNonPersianKey,
+    EnglishWordPrefix
+}
