@@ -1,0 +1,4 @@
+namespace SmartInput.Core.Tests;
+
+[CollectionDefinition("Static state", DisableParallelization = true)]
+public sealed class StaticStateCollection;
