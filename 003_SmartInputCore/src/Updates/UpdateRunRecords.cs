@@ -22,7 +22,7 @@ public static class SetupExitCodes
 
     public static SetupOutcome Classify(int exitCode)
     {
-        var code = (exitCode & 0xFFFF0000) == unchecked((int)0x80070000) ? exitCode & 0xFFFF : exitCode;
+        var code = (exitCode & unchecked((int)0xFFFF0000)) == unchecked((int)0x80070000) ? exitCode & 0xFFFF : exitCode;
         return code switch
         {
             Success => SetupOutcome.Succeeded,
