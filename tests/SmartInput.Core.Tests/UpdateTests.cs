@@ -170,7 +170,7 @@ public class UpdateTests
     [InlineData("1.4.0-test.2", true)]
     [InlineData("1.4.0-beta.Testing", true)]
     [InlineData("1.4.0-latest", false)]
-    [InlineData("1.4.0+test", false)]
+    [InlineData("1.4.0+build-test", false)]
     [InlineData(null, false)]
     public void A_test_label_is_found_only_among_pre_release_identifiers(string? text, bool expected) =>
         Assert.Equal(expected, SemanticVersion.HasTestLabel(text));
