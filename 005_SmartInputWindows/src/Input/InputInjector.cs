@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using SmartInput.Core.Diagnostics;
+using SmartInput.Windows.Hooks;
 using SmartInput.Windows.Interop;
 
 namespace SmartInput.Windows.Input;
@@ -386,7 +387,7 @@ public sealed partial class InputInjector : IInputInjector
 
     public bool FocusedEditorKeepsAsciiDigits() => PersianDigitRoute.Focused();
 
-    public EnglishOnlyApplicationMatch FocusedEnglishOnlyApplication() => EnglishOnlyApplicationRoute.Focused();
+    public EnglishOnlyApplicationMatch? FocusedEnglishOnlyApplication() => EnglishOnlyApplicationRoute.Focused();
 
     public bool HardwareKeyboardAutocorrectIsOn() => HardwareKeyboardAutocorrect.IsOn();
 
@@ -508,7 +509,7 @@ public sealed partial class InputInjector : IInputInjector
         if (!DiagnosticLog.IsEnabled) return null;
         var layout = CaptureForegroundLayout();
         var editorKey = CurrentEditorKey();
-        return TypingTargetFacts.Describe(layout.TargetWindow, layout.TopLevelWindow, editorKey, EditorCapabilityStore.For(editorKey).Summary, FocusedEditorLosesUnicodeBatches());
+        return TypingTargetFacts.Describe(layout.TargetWindow, layout.TopLevelWindow, editorKey, EditorCapabilityStore.For(editorKey).Summary, FocusedEditorLosesUnicodeBatches(), includeElement: true);
     }
 
     /// <summary>
@@ -1031,7 +1032,7 @@ public sealed partial class InputInjector : IInputInjector
             {
                 if (WaitForFocusedTextPattern(out string focusedAfterEscape))
                 {
-                    LastParagraphCaptureDiagnostic = "Editor focus restored after dismissing the accelerator menu";
+                    LastFocusRestoreDiagnostic = "Editor focus restored after dismissing the accelerator menu";
                     return true;
                 }
                 LastFocusRestoreDiagnostic = string.IsNullOrEmpty(focusedAfterEscape)
@@ -1073,7 +1074,7 @@ public sealed partial class InputInjector : IInputInjector
                 var focusedAfterRestore = AutomationElement.FocusedElement;
                 if (focusedAfterRestore is not null && focusedAfterRestore.TryGetCurrentPattern(TextPattern.Pattern, out _))
                 {
-                    LastParagraphCaptureDiagnostic = "Editor focus restored through Windows UI Automation";
+                    LastFocusRestoreDiagnostic = "Editor focus restored through Windows UI Automation";
                     return true;
                 }
             }
@@ -1251,6 +1252,30 @@ public sealed partial class InputInjector : IInputInjector
         return SendInputs(inputs);
     }
 
+    /// <summary>
+    /// Whether input this program injected has not yet passed the keyboard hook, so a key the hook
+    /// holds now would reach the editor ahead of it.
+    /// </summary>
+    public bool InjectedInputAhead => InjectedInputOrder.InputAhead;
+
+    /// <summary>
+    /// Sends the given key events again, as typed, behind the input this program already injected.
+    /// </summary>
+    /// <returns>Whether every event was sent.</returns>
+    public bool ReplayKeyEvents(IReadOnlyList<KeyboardEvent> keyEvents)
+    {
+        var inputs = new List<NativeMethods.INPUT>(keyEvents.Count);
+        foreach (var keyEvent in keyEvents)
+        {
+            inputs.Add(CreateKeyInput(
+                (ushort)keyEvent.VirtualKey,
+                (char)keyEvent.ScanCode,
+                (keyEvent.IsKeyDown ? 0 : NativeMethods.KeyeventfKeyup)
+                    | (keyEvent.IsExtended ? NativeMethods.KeyeventfExtendedkey : 0)));
+        }
+        return SendInputs(inputs);
+    }
+
     private bool SendInputs(IReadOnlyList<NativeMethods.INPUT> inputs)
     {
         var batch = inputs.ToArray();
@@ -1262,7 +1287,7 @@ public sealed partial class InputInjector : IInputInjector
         return sent == (uint)batch.Length;
     }
 
-    private static ForegroundLayoutContext CaptureForegroundLayout()
+    internal static ForegroundLayoutContext CaptureForegroundLayout()
     {
         var topLevelWindow = NativeMethods.GetForegroundWindow();
         if (topLevelWindow == nint.Zero) return default;
@@ -1330,11 +1355,19 @@ public sealed partial class InputInjector : IInputInjector
             "Replace",
             $"Layout check after the edit: the editor switched to 0x" +
             $"{(currentThread != 0 ? NativeMethods.GetKeyboardLayout(currentThread).ToInt64() : 0):X8}; restoring 0x{context.KeyboardLayout.ToInt64():X8}.");
+        RequestLayout(context, context.KeyboardLayout);
+    }
+
+    /// <summary>
+    /// Asks the focused window of <paramref name="context"/> to switch to <paramref name="keyboardLayout"/>.
+    /// </summary>
+    internal static void RequestLayout(ForegroundLayoutContext context, nint keyboardLayout)
+    {
         NativeMethods.PostMessage(
             context.TargetWindow,
             NativeMethods.WmInputlangchangerequest,
             nint.Zero,
-            context.KeyboardLayout);
+            keyboardLayout);
         // The top-level window also gets the request when focus is in a child window, since either
         // can hold the layout.
         if (context.TopLevelWindow != context.TargetWindow)
@@ -1343,7 +1376,7 @@ public sealed partial class InputInjector : IInputInjector
                 context.TopLevelWindow,
                 NativeMethods.WmInputlangchangerequest,
                 nint.Zero,
-                context.KeyboardLayout);
+                keyboardLayout);
         }
     }
 
@@ -1353,10 +1386,13 @@ public sealed partial class InputInjector : IInputInjector
     private static ushort GetLanguageId(nint keyboardLayout) => unchecked((ushort)keyboardLayout.ToInt64());
 
     /// <summary>
-    /// Records the outcome of the most recent paragraph read or focus restore.
+    /// Records the outcome of the most recent paragraph read.
     /// </summary>
     public string LastParagraphCaptureDiagnostic { get; private set; } = string.Empty;
 
+    /// <summary>
+    /// Records the outcome of the most recent focus restore.
+    /// </summary>
     public string LastFocusRestoreDiagnostic { get; private set; } = string.Empty;
 
     public string LastReplacementSource { get; private set; } = string.Empty;
@@ -2120,7 +2156,7 @@ public sealed partial class InputInjector : IInputInjector
 
     public InputInjector() { }
 
-    private readonly record struct ForegroundLayoutContext(
+    internal readonly record struct ForegroundLayoutContext(
         nint TargetWindow,
         nint TopLevelWindow,
         nint KeyboardLayout,

@@ -127,7 +127,7 @@ public sealed class ParagraphReadTrace
 		}
 	}
 
-	internal void Finish(AutomationElement element, TextPattern? textPattern, TextPatternRange? caretRange)
+	internal void Finish(AutomationElement? element, TextPattern? textPattern, TextPatternRange? caretRange)
 	{
 		// The clock is read outside the lock so the lock is never held across it.
 		var ended = nowMilliseconds();
@@ -304,8 +304,8 @@ public sealed class ParagraphReadTrace
 			fields.Add(new("sameElementFocusedAgain", Tri(element.SameElementFocusedAgain)));
 			// Every text the element presents is TWO facts: the text, and whether that very
 			// text is what the read answered with.
-			AddTextSource(fields, "name", element.Name, answerText);
-			AddTextSource(fields, "help", element.HelpText, answerText);
+			AddTextSource(fields, "name", element.Name ?? string.Empty, answerText);
+			AddTextSource(fields, "help", element.HelpText ?? string.Empty, answerText);
 			if (element.Value is null)
 			{
 				fields.Add(new("value", "no ValuePattern"));
@@ -319,16 +319,18 @@ public sealed class ParagraphReadTrace
 		fields.Add(new("documentStatus", documentStatus));
 		if (document is not null)
 		{
+			// A document observed without its text is compared as an empty one.
+			var documentText = document.DocumentText ?? string.Empty;
 			// The document text is bounded by DocumentProbeLength, so a "+" marks a clipped
 			// probe rather than a document of exactly that length.
-			var clipped = document.DocumentText.Length >= DocumentProbeLength;
-			fields.Add(new("docLen", document.DocumentText.Length.ToString(CultureInfo.InvariantCulture) + (clipped ? "+" : string.Empty)));
-			fields.Add(new("docHead", Sample(document.DocumentText)));
+			var clipped = documentText.Length >= DocumentProbeLength;
+			fields.Add(new("docLen", documentText.Length.ToString(CultureInfo.InvariantCulture) + (clipped ? "+" : string.Empty)));
+			fields.Add(new("docHead", Sample(documentText)));
 			fields.Add(new("answerVsDocument",
 				clipped ? "document longer than the probe" :
 				answerText.Length == 0 ? "empty answer" :
-				string.Equals(document.DocumentText, answerText, StringComparison.Ordinal) ? "answer is the whole document (exact)" :
-				document.DocumentText.StartsWith(answerText, StringComparison.Ordinal) ? "document starts with the answer (exact)" :
+				string.Equals(documentText, answerText, StringComparison.Ordinal) ? "answer is the whole document (exact)" :
+				documentText.StartsWith(answerText, StringComparison.Ordinal) ? "document starts with the answer (exact)" :
 				"different"));
 		}
 

@@ -157,9 +157,11 @@ public static class TechnicalTextFieldClassifier
         var literalIpAddress = host.Count(character => character == '.') == 3
             && IPAddress.TryParse(host, out var address)
             && address.AddressFamily == AddressFamily.InterNetwork;
-        // Hosts need a dot and at least four characters; "a.bc" passes, "a.b" fails; all-digit
-        // hosts pass only as literal IPv4.
+        // Hosts need a dot between two labels and at least four characters; "a.bc" passes, "a.b"
+        // and a word ending a sentence, "etc." or "sghl.", fail; all-digit hosts pass only as
+        // literal IPv4.
         return host.Contains('.')
+            && !host.StartsWith('.') && !host.EndsWith('.') && !host.Contains("..", StringComparison.Ordinal)
             && host.Length >= 4
             && host.All(character => char.IsLetterOrDigit(character)
                 || character is '-' or '.')

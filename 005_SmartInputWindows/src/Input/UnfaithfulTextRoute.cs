@@ -20,12 +20,12 @@ public static class UnfaithfulTextRoute
         foreach (var character in text)
         {
             // Arabic (U+0600-06FF), Arabic Supplement (U+0750-077F), Presentation
-            // Forms-A (U+FB50-FDFF), Presentation Forms-B (U+FE70-FEFF), and U+200C,
-            // the zero-width non-joiner used inside Arabic text.
+            // Forms-A (U+FB50-FDFF), Presentation Forms-B (U+FE70-FEFC; U+FEFF after it is
+            // the byte-order mark), and U+200C, the zero-width non-joiner used inside Arabic text.
             if (character is >= '\u0600' and <= '\u06FF'
                 || character is >= '\u0750' and <= '\u077F'
                 || character is >= '\uFB50' and <= '\uFDFF'
-                || character is >= '\uFE70' and <= '\uFEFF'
+                || character is >= '\uFE70' and <= '\uFEFC'
                 || character is '\u200C')
             {
                 // One matching character is enough to refuse the whole batch.

@@ -30,3 +30,23 @@ public sealed record InstallableKeyboardLayout(
     /// </summary>
     public string InputProfile => LanguageId + ":" + Klid;
 }
+
+/// <summary>
+/// One keyboard layout Windows lists as installed: its handle, KLID, language and the name
+/// Windows shows for it.
+/// </summary>
+public sealed record InstalledKeyboardLayout(
+    nint Handle,
+    string Klid,
+    ActiveLanguage Language,
+    string DisplayName)
+{
+    /// <summary>
+    /// Which Persian layout the KLID is: the standard one (00050429), the legacy one (00000429),
+    /// or null for any other layout.
+    /// </summary>
+    public PersianKeyboardLayout? PersianVariant =>
+        string.Equals(Klid, KeyboardLayoutInventory.PersianStandardKlid, StringComparison.OrdinalIgnoreCase) ? PersianKeyboardLayout.PersianStandard
+        : string.Equals(Klid, KeyboardLayoutInventory.PersianLegacyKlid, StringComparison.OrdinalIgnoreCase) ? PersianKeyboardLayout.Legacy
+        : null;
+}

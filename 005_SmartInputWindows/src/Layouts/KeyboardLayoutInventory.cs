@@ -18,14 +18,14 @@ public static class KeyboardLayoutInventory
 
     public static IReadOnlyList<InstallableKeyboardLayout> InstallablePersian { get; } =
     [
-        new InstallableKeyboardLayout("0429", PersianStandardKlid, MessageKey.PersianStandardLayout),
-        new InstallableKeyboardLayout("0429", PersianLegacyKlid, MessageKey.PersianLegacyLayout)
+        new InstallableKeyboardLayout("0429", PersianStandardKlid, MessageKey.LayoutPersianStandard),
+        new InstallableKeyboardLayout("0429", PersianLegacyKlid, MessageKey.LayoutPersian)
     ];
 
     public static IReadOnlyList<InstallableKeyboardLayout> InstallableEnglish { get; } =
     [
-        new InstallableKeyboardLayout("0409", EnglishUsKlid, MessageKey.EnglishUsLayout),
-        new InstallableKeyboardLayout("0409", "00020409", MessageKey.EnglishUkLayout)
+        new InstallableKeyboardLayout("0409", EnglishUsKlid, MessageKey.LayoutEnglishUs),
+        new InstallableKeyboardLayout("0409", "00020409", MessageKey.LayoutEnglishUsInternational)
     ];
 
     private static readonly TimeSpan CacheLifetime = TimeSpan.FromSeconds(5);
@@ -63,7 +63,7 @@ public static class KeyboardLayoutInventory
         // Rank 0 is a layout matching an explicit mapping setting, then Standard, then other known
         // variants, then layouts with no variant; with Automatic nothing ranks 0.
         InstalledKeyboardLayout? persian = Pick(installed, ActiveLanguage.Persian, preferredPersianKlid, (InstalledKeyboardLayout layout) => layout.PersianVariant != mappingSetting || mappingSetting == PersianKeyboardLayout.Automatic 
-            ? layout.PersianVariant != PersianKeyboardLayout.Standard 
+            ? layout.PersianVariant != PersianKeyboardLayout.PersianStandard 
                 ? layout.PersianVariant is null ? 3 : 2 
                 : 1
             : 0);
@@ -84,13 +84,13 @@ public static class KeyboardLayoutInventory
         {
             if (!NativeMethods.InstallLayoutOrTip(layout.InputProfile, 0u))
             {
-                message = MessageText.Format(MessageKey.LayoutInstallWindowsRefused, layout.DisplayName);
+                message = MessageText.Format(MessageKey.LayoutNotInstalledByWindows, layout.DisplayName);
                 return false;
             }
         }
         catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException)
         {
-            message = MessageText.Format(MessageKey.LayoutInstallFunctionUnavailable, layout.DisplayName);
+            message = MessageText.Format(MessageKey.LayoutInstallUnsupported, layout.DisplayName);
             return false;
         }
 
@@ -99,8 +99,8 @@ public static class KeyboardLayoutInventory
         // says whether the layout is active yet.
         var present = GetInstalled(refresh: true).Any((InstalledKeyboardLayout candidate) => string.Equals(candidate.Klid, layout.Klid, StringComparison.OrdinalIgnoreCase));
         message = present 
-            ? MessageText.Format(MessageKey.LayoutInstallCompleted, layout.DisplayName) 
-            : MessageText.Format(MessageKey.LayoutInstallNotActive, layout.DisplayName);
+            ? MessageText.Format(MessageKey.LayoutInstalled, layout.DisplayName) 
+            : MessageText.Format(MessageKey.LayoutAddedAfterSignIn, layout.DisplayName);
         return true;
     }
 
@@ -121,9 +121,10 @@ public static class KeyboardLayoutInventory
         int language = (int)(value & 65535);
         int halves = (int)((value >> 16) & 65535);
         // A handle's high word with top nibble 0xF is a device id, whose low 12 bits index a
-        // registry "Layout Id"; other high words become the KLID directly, e.g. 0x04090409 gives
-        // "00000409" and 0x00020409 gives "00020409".
-        return (halves & 61440) == 61440 ? layoutIdLookup(halves & 4095) ?? $"0000{language:X4}" : halves != language && halves != 0 ? $"{halves:X4}{language:X4}" : $"0000{language:X4}";
+        // registry "Layout Id"; an IME's handle (top nibble 0xE) is its KLID whole; any other high
+        // word is the language of the layout itself, e.g. 0x04090409 gives "00000409" and
+        // 0x08090409 (the United Kingdom layout under English (US)) gives "00000809".
+        return (halves & 61440) == 61440 ? layoutIdLookup(halves & 4095) ?? $"0000{language:X4}" : (halves & 61440) == 57344 ? $"{halves:X4}{language:X4}" : halves != 0 ? $"0000{halves:X4}" : $"0000{language:X4}";
     }
 
     private static InstalledKeyboardLayout? Pick(IReadOnlyList<InstalledKeyboardLayout> installed, ActiveLanguage language, string? preferredKlid, Func<InstalledKeyboardLayout, int> rank)
