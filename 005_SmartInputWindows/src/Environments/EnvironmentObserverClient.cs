@@ -180,7 +180,7 @@ public sealed class EnvironmentObserverClient :
             if (_disposed || !_sessionAvailable || focusEpochAtSchedule != _focusEpoch)
                 return;
         }
-        if (outcome.Status == ProbeOutcomeStatus.Success && outcome.Result is not null)
+        if (outcome.Status == ProbeOutcomeStatus.Succeeded && outcome.Result is not null)
             AcceptProbeResult(focusEpochAtSchedule, outcome.Result);
         else
         {
@@ -227,7 +227,7 @@ public sealed class EnvironmentObserverClient :
                     return;
             }
 
-            if (outcome.Status == ProbeOutcomeStatus.Success && outcome.Result is not null)
+            if (outcome.Status == ProbeOutcomeStatus.Succeeded && outcome.Result is not null)
                 AcceptProbeResult(epoch, outcome.Result);
             else if (outcome.Status != ProbeOutcomeStatus.Superseded)
             {
@@ -393,7 +393,7 @@ public sealed class EnvironmentObserverClient :
             if (_disposed || !_sessionAvailable || focusEpochAtSchedule != _focusEpoch || sequenceAtSchedule != _observedChangeSequence)
                 return;
         }
-        if (outcome.Status == ProbeOutcomeStatus.Success && outcome.Result is not null)
+        if (outcome.Status == ProbeOutcomeStatus.Succeeded && outcome.Result is not null)
             AcceptProbeResult(focusEpochAtSchedule, outcome.Result);
         else
         {

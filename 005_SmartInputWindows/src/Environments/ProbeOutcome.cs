@@ -43,3 +43,26 @@ public sealed record ProbeOutcome
         new() { Status = ProbeOutcomeStatus.Succeeded, Result = result };
 
 }
+
+/// <summary>
+/// How one probe request ended; only Succeeded carries a result.
+/// </summary>
+public enum ProbeOutcomeStatus
+{
+    Succeeded,
+    Superseded,
+    TimedOut,
+    Failed,
+    Unavailable
+}
+
+/// <summary>
+/// Reason codes the host gives failed outcomes. Each equals its name, because snapshot reasons
+/// and <c>TypingTargetPolicy</c> match them as text.
+/// </summary>
+public static class EnvironmentFailureKind
+{
+    public const string ObserverUnavailable = nameof(ObserverUnavailable);
+    public const string ProviderTimeout = nameof(ProviderTimeout);
+    public const string ElementGone = nameof(ElementGone);
+}

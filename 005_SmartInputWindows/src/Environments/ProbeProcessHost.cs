@@ -824,8 +824,9 @@ public sealed class ProbeProcessHost : IAsyncDisposable
         {
             // Several fatal signals for one generation, such as exit, stream close and watchdog,
             // can arrive together. Only the first one that still matches the current generation
-            // tears it down and counts a restart.
-            if (_disposed || _helperGeneration != generationAtFailure)
+            // tears it down and counts a restart; the generation number moves only when the
+            // relaunch starts, so a later one finds that generation's child already taken.
+            if (_disposed || _helperGeneration != generationAtFailure || _process is null)
             {
                 return; // already superseded or disposed
             }
@@ -1029,7 +1030,7 @@ public sealed class ProbeProcessHost : IAsyncDisposable
             {
                 _diagnosticSink?.Invoke(
                     "Probe helper stderr (sanitized): "
-                    + HelperStderrSanitizer.SanitizeToSingleLine(buffer.ToString()));
+                    + DiagnosticLog.Visible(buffer.ToString()));
             }
         }
     }
