@@ -194,7 +194,7 @@ public static class BoundedContextReader
             return new BoundedContextOutcome
             {
                 CaretRangeStatus = caretRangeStatus,
-                SelectionStatus = ObservationStatus.Success,
+                SelectionStatus = ObservationStatus.Succeeded,
                 SelectionRangeCount = rangeCount,
                 ReadSucceeded = false,
             };
@@ -238,7 +238,7 @@ public static class BoundedContextReader
             {
                 CaretRangeStatus = caretRangeStatus,
                 SelectionStatus = inner.ReadSucceeded
-                    ? ObservationStatus.Success
+                    ? ObservationStatus.Succeeded
                     : (inner.ReadFailureStatus != ObservationStatus.NotAttempted ? inner.ReadFailureStatus : ObservationStatus.Failed),
                 SelectionRangeCount = 1,
                 ReadOnlyAttribute = readOnlyAttribute,
@@ -310,7 +310,7 @@ public static class BoundedContextReader
 
         return new BoundedContextOutcome
         {
-            CaretRangeStatus = ObservationStatus.Success,
+            CaretRangeStatus = ObservationStatus.Succeeded,
             SelectionStatus = ObservationStatus.NotAttempted,
             ReadSucceeded = true,
             ReturnedUtf16Length = text.Length,

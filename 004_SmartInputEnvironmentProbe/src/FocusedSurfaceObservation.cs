@@ -5,7 +5,7 @@ namespace SmartInput.EnvironmentProbe;
 /// <summary>Raw provider observation captured from the current shell focus point.</summary>
 public sealed record FocusedSurfaceObservation(
     IdentityStrength IdentityStrength,
-    int[] RuntimeId,
+    int[]? RuntimeId,
     int ProcessId,
     int NativeWindowHandle,
     int ControlTypeId,

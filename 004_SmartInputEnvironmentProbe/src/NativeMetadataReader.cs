@@ -69,7 +69,7 @@ public static class NativeMetadataReader
         // An all-ones result is treated as the control not answering the selection message.
         if (packed == uint.MaxValue)
         {
-            return new NativeSelectionResult(ObservationStatus.NotSupported, 0, 0);
+            return new NativeSelectionResult(ObservationStatus.Unsupported, 0, 0);
         }
 
         // Start sits in the low word and end in the high word, each read as 16 bits, so offsets
@@ -82,7 +82,7 @@ public static class NativeMetadataReader
             return new NativeSelectionResult(ObservationStatus.Invalid, 0, 0);
         }
 
-        return new NativeSelectionResult(ObservationStatus.Observed, start, end);
+        return new NativeSelectionResult(ObservationStatus.Succeeded, start, end);
     }
 
     /// <summary>Compatible native selection metadata decoded from EM_GETSEL.</summary>

@@ -2,7 +2,6 @@ namespace SmartInput.EnvironmentProbe;
 
 using System.Runtime.InteropServices;
 using SmartInput.Core.Environments;
-using UIAutomationClient;
 
 /// <summary>
 /// Turns probe exceptions into the ObservationStatus vocabulary; anything unrecognised becomes
@@ -26,7 +25,7 @@ public static class ProbeFailureMapper {
         return exception switch {
             TimeoutException or OperationCanceledException => ObservationStatus.ProviderTimeout,
             UnauthorizedAccessException => ObservationStatus.AccessDenied,
-            NotSupportedException => ObservationStatus.CapabilityAbsent,
+            NotSupportedException => ObservationStatus.Unsupported,
             COMException com => MapHResult(com.HResult),
             _ => ObservationStatus.SurfaceUnresolved
         };
@@ -48,7 +47,7 @@ public static class ProbeFailureMapper {
     private static ObservationStatus MapHResult(int hresult) => hresult switch {
         UiaETimeout => ObservationStatus.ProviderTimeout,
         UiaEElementNotAvailable or RpcEDisconnected or RpcServerUnavailable => ObservationStatus.ElementGone,
-        UiaENotSupported => ObservationStatus.CapabilityAbsent,
+        UiaENotSupported => ObservationStatus.Unsupported,
         EAccessDenied => ObservationStatus.AccessDenied,
         _ => ObservationStatus.SurfaceUnresolved
     };

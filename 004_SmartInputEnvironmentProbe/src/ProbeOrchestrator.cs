@@ -68,9 +68,9 @@ public sealed class ProbeOrchestrator {
             result = ProbeCore(tokens, mode);
             return result;
         } finally {
-            // Only a Stable identity carries its key forward; any weaker strength is keyed as
+            // Only a Verified identity carries its key forward; any weaker strength is keyed as
             // empty and therefore always counted as a new surface.
-            var probeKey = result?.IdentityStrength == IdentityStrength.Stable
+            var probeKey = result?.IdentityStrength == IdentityStrength.Verified
                 ? _probeIdentityKey
                 : string.Empty;
             // An empty key never equals anything, so two consecutive unresolved probes each
@@ -125,15 +125,15 @@ public sealed class ProbeOrchestrator {
         if (mode != ObservationMode.ComputeAssessment) {
             // Metadata-only request: no context read and no subscription.
             ReleaseSurface();
-            return SnapshotBuilder.FromObservation(observation, tokens, context: null, CompositionState.Unknown, nativeSelection: null);
+            return SnapshotBuilder.FromObservation(observation, tokens, contextOutcome: null, CompositionState.Unknown, nativeSelection: null);
         }
 
         // The gate runs before the second stability check so that ineligible surfaces never
         // trigger another focus query.
-        var (kind, _) = SnapshotBuilder.Classify(observation);
+        var (kind, _, _) = SnapshotBuilder.Classify(observation);
         if (!SnapshotBuilder.IsEligibleForBoundedContext(observation, kind)) {
             ReleaseSurface();
-            return SnapshotBuilder.FromObservation(observation, tokens, context: null, CompositionState.Unknown, nativeSelection: null);
+            return SnapshotBuilder.FromObservation(observation, tokens, contextOutcome: null, CompositionState.Unknown, nativeSelection: null);
         }
 
         // Pre-read stability gate: re-check that the surface is unchanged and still not a
@@ -153,7 +153,7 @@ public sealed class ProbeOrchestrator {
             // The subscription is kept here; only the retained evidence is dropped, so content
             // from before composition cannot be carried past it.
             _tracker.Reset();
-            return SnapshotBuilder.FromObservation(observation, tokens, context: null, composition, nativeSelection: null, _subscription, DeliveryCounts());
+            return SnapshotBuilder.FromObservation(observation, tokens, contextOutcome: null, composition, nativeSelection: null, _subscription, DeliveryCounts());
         }
 
         BoundedContextOutcome? context = null;
@@ -196,22 +196,23 @@ public sealed class ProbeOrchestrator {
             ObservationStatus.AccessDenied => (AssessmentKind.Observation, "AccessDenied"),
             ObservationStatus.ElementGone => (AssessmentKind.Observation, "ElementGone"),
             ObservationStatus.ProviderTimeout => (AssessmentKind.Assessment, "ProviderTimeout"),
+            ObservationStatus.ProcessUnavailable => (AssessmentKind.Observation, "ObserverUnavailable"),
             _ => (AssessmentKind.Assessment, "SurfaceUnresolved")
         };
         return new TypingEnvironmentSnapshot {
             Tokens = tokens,
             ObservedAtUtc = DateTimeOffset.UtcNow,
             CompletedTimestampHostTicks = Stopwatch.GetTimestamp(),
-            IdentityStrength = IdentityStrength.ObservationIncomplete,
+            IdentityStrength = IdentityStrength.None,
             SurfaceKind = SurfaceKind.Unknown,
             Role = FieldRole.Unknown,
-            RoleEvidence = RoleEvidenceKind.Absent,
+            RoleEvidence = RoleEvidenceKind.None,
             Protection = ProtectionState.Unknown,
             Editability = Editability.Unknown,
             Composition = CompositionState.Unknown,
             Capabilities = CapabilityEvidenceSet.AllNotAttempted(),
             ContextHealth = ContextHealth.NotRead,
-            TextOrderEvidence = TextOrderEvidence.None,
+            TextOrderEvidence = TextOrderEvidence.Unknown,
             Assessment = new EnvironmentAssessment {
                 Kind = terminal.kind,
                 ContentReadsPermitted = false,
@@ -238,7 +239,7 @@ public sealed class ProbeOrchestrator {
         var editability = Editability.Unknown;
         if (hasValuePattern) {
             try {
-                editability = focused.ValuePatternIsReadOnly() ? Editability.ReadOnly : Editability.Writable;
+                editability = focused.ValuePatternIsReadOnly() ? Editability.ReadOnly : Editability.Editable;
             } catch (Exception) {
                 editability = Editability.Unknown;
             }
@@ -258,8 +259,8 @@ public sealed class ProbeOrchestrator {
             // protection comes from the focused element alone.
             while (node is not null && depth < _options.MaxAncestorTraversalNodes) {
                 var nodeProtection = ReadProtection(node);
-                if (nodeProtection == ProtectionState.Password) {
-                    protection = ProtectionState.Password;
+                if (nodeProtection == ProtectionState.Protected) {
+                    protection = ProtectionState.Protected;
                 }
                 else if (nodeProtection == ProtectionState.Unknown) {
                     ancestorProtectionUnknown = true;
@@ -333,7 +334,7 @@ public sealed class ProbeOrchestrator {
 
     private static ProtectionState ReadProtection(IProbeElement element) {
         try {
-            return element.IsPassword() ? ProtectionState.Password : ProtectionState.Ordinary;
+            return element.IsPassword() ? ProtectionState.Protected : ProtectionState.Ordinary;
         } catch (Exception) {
             return ProtectionState.Unknown;
         }
@@ -399,7 +400,7 @@ public sealed class ProbeOrchestrator {
             // The callback may run on another thread; counters are touched only through
             // Interlocked and read through Volatile.
             _subscription = _subscriber.Subscribe(focused, kind => {
-                if (kind == ContextChangeKind.Text) {
+                if (kind == ContextChangeKind.TextOrCaretChanged) {
                     Interlocked.Increment(ref _textEventsSinceSubscribe);
                 } else {
                     Interlocked.Increment(ref _selectionEventsSinceSubscribe);

@@ -130,14 +130,14 @@ public static class Program
                         request = await ProbeFrameCodec.ReadFrameAsync(stdin, options, CancellationToken.None)
                             .ConfigureAwait(false);
                     }
-                    catch (ProbeProtocolException ex) when (ex.FailureKind == ProbeProtocolFailureKind.ParentClosedInput)
+                    catch (ProbeProtocolException ex) when (ex.FailureKind == ProbeProtocolFailureKind.StreamClosed)
                     {
                         return 0;
                     }
 
                     switch (request.MessageKind)
                     {
-                        case ProbeMessageKind.StopRequest:
+                        case ProbeMessageKind.Stop:
                         {
                             ProbeFrame stopped = ProbeFrameCodec.EncodePayload(
                                 helperGeneration,

@@ -29,8 +29,8 @@ public static class SnapshotBuilder
 
     /// <summary>Whether a healthy bounded context should be requested for this surface.</summary>
     public static bool IsEligibleForBoundedContext(FocusedSurfaceObservation observation, FieldRoleClassification classification) =>
-        observation.IdentityStrength == IdentityStrength.Strong &&
-        observation.Protection == ProtectionState.None &&
+        observation.IdentityStrength == IdentityStrength.Verified &&
+        observation.Protection == ProtectionState.Ordinary &&
         !classification.IsMetadataOnlySurface &&
         observation.Editability == Editability.Editable;
 
@@ -38,7 +38,7 @@ public static class SnapshotBuilder
         FocusedSurfaceObservation observation,
         EnvironmentTokens tokens,
         BoundedContextOutcome? contextOutcome = null,
-        CompositionState composition = CompositionState.NotChecked,
+        CompositionState composition = CompositionState.Unknown,
         NativeMetadataReader.NativeSelectionResult? nativeSelection = null,
         ChangeSubscriptionResult? changeSubscription = null,
         ChangeDeliveryCounts? changeDelivery = null)
@@ -139,7 +139,7 @@ public static class SnapshotBuilder
             Add("ProviderContractViolation");
         }
         // Read failures are mutually exclusive, so at most one failure code is added.
-        if (outcome.ReadFailureStatus == ObservationStatus.TimedOut)
+        if (outcome.ReadFailureStatus == ObservationStatus.ProviderTimeout)
         {
             Add("ProviderTimeout");
         }
@@ -147,7 +147,7 @@ public static class SnapshotBuilder
         {
             Add("AccessDenied");
         }
-        else if (outcome.ReadFailureStatus == ObservationStatus.ObjectDestroyed)
+        else if (outcome.ReadFailureStatus == ObservationStatus.ElementGone)
         {
             Add("ElementGone");
         }
@@ -184,7 +184,7 @@ public static class SnapshotBuilder
             RangeAttributeState.Value => entry with { ReportedSupport = ReportedSupport.Reported, ObservationStatus = ObservationStatus.Succeeded, EvidenceSource = source, ReasonCode = "AttributeReported" },
             RangeAttributeState.Mixed => entry with { ReportedSupport = ReportedSupport.Reported, ObservationStatus = ObservationStatus.Succeeded, EvidenceSource = source, ReasonCode = "AttributeMixed" },
             RangeAttributeState.Unsupported => entry with { ReportedSupport = ReportedSupport.Unavailable, ObservationStatus = ObservationStatus.Unsupported, EvidenceSource = source, ReasonCode = "AttributeUnsupported" },
-            _ => entry with { ReportedSupport = ReportedSupport.NotAttempted, ObservationStatus = ObservationStatus.ProviderFailed, EvidenceSource = source, ReasonCode = "AttributeReadFailed" }
+            _ => entry with { ReportedSupport = ReportedSupport.NotAttempted, ObservationStatus = ObservationStatus.Failed, EvidenceSource = source, ReasonCode = "AttributeReadFailed" }
         };
     }
 

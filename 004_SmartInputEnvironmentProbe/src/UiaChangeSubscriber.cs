@@ -75,7 +75,7 @@ public sealed class UiaChangeSubscriber : IProbeChangeSubscriber
         {
             // TreeScope_Element limits events to this element, not its descendants.
             _automation.AddAutomationEventHandler(eventId, element, TreeScope.TreeScope_Element, null, handler);
-            return ObservationStatus.Supported;
+            return ObservationStatus.Succeeded;
         }
         catch (Exception exception)
         {

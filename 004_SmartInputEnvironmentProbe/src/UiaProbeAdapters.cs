@@ -130,7 +130,7 @@ internal sealed class UiaProbeTextRange : IProbeTextRange
         {
             RangeAttributeKind.IsReadOnly => UIA_TextAttributeIds.UIA_IsReadOnlyAttributeId,
             RangeAttributeKind.HorizontalAlignment => UIA_TextAttributeIds.UIA_HorizontalTextAlignmentAttributeId,
-            RangeAttributeKind.FlowDirection => UIA_TextAttributeIds.UIA_FlowDirectionsAttributeId,
+            RangeAttributeKind.FlowDirection => UIA_TextAttributeIds.UIA_TextFlowDirectionsAttributeId,
             _ => throw new ArgumentOutOfRangeException(nameof(kind))
         };
         var value = _range.GetAttributeValue(id);
