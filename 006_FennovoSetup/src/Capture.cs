@@ -31,31 +31,31 @@ internal static class Capture
         };
         var pages = new List<KeyValuePair<string, Action<SetupWindow>>>
         {
-            Page("install", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Language), restart: false,
-                planMore: _ => { })),
+            Page("install", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Language), permissionRefused: false,
+                begin: _ => { })),
             // Setup's OWN language differs from Fennovo's: the option has to be visible.
-            Page("install-other-app-language", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Other.Language, startup: false), restart: false,
-                planMore: _ => { })),
-            Page("install-permission", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Language), restart: true,
-                planMore: _ => { })),
-            Page("update", w => SetupPages.Start(w, With(facts, SetupMode.Update, w.Text.Language), restart: false,
-                planMore: _ => { })),
-            Page("maintenance", w => SetupPages.Start(w, With(facts, SetupMode.Maintenance, w.Text.Language), restart: false,
-                planMore: _ => { })),
-            Page("uninstall", w => SetupPages.Start(w, With(facts, SetupMode.Uninstall, w.Text.Language), restart: false,
-                planMore: _ => { })),
-            Page("newer", w => SetupPages.Start(w, With(facts, SetupMode.NewerInstalled, w.Text.Language), restart: false,
-                planMore: _ => { })),
+            Page("install-other-app-language", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Other.Language, startup: false), permissionRefused: false,
+                begin: _ => { })),
+            Page("install-permission", w => SetupPages.Start(w, With(facts, SetupMode.Install, w.Text.Language), permissionRefused: true,
+                begin: _ => { })),
+            Page("update", w => SetupPages.Start(w, With(facts, SetupMode.Update, w.Text.Language), permissionRefused: false,
+                begin: _ => { })),
+            Page("maintenance", w => SetupPages.Start(w, With(facts, SetupMode.Maintenance, w.Text.Language), permissionRefused: false,
+                begin: _ => { })),
+            Page("uninstall", w => SetupPages.Start(w, With(facts, SetupMode.Uninstall, w.Text.Language), permissionRefused: false,
+                begin: _ => { })),
+            Page("newer", w => SetupPages.Start(w, With(facts, SetupMode.NewerInstalled, w.Text.Language), permissionRefused: false,
+                begin: _ => { })),
             Page("progress", w =>
             {
-                w.ShowProgress(SetupPages.ProgressTitle(PlannedAction.Install, SetupMode.Update), SetupPages.ProgressStatus(PlannedAction.Install, SetupMode.Update), () => { }, codeTotal: false);
+                w.ShowProgress(SetupPages.ProgressTitle(PlannedAction.Install, SetupMode.Update), SetupPages.ProgressStatus(PlannedAction.Install, SetupMode.Update), () => { }, cancelling: false);
                 w.SetProgress(45);
             }),
             Page("progress-cancelling", w =>
             {
                 // Same title as the plain progress page, with the cancelling text, to show the
                 // state after cancel is pressed.
-                w.ShowProgress(SetupPages.ProgressTitle(PlannedAction.Install, SetupMode.Update), t => t.Cancelling, () => { }, codeTotal: true);
+                w.ShowProgress(SetupPages.ProgressTitle(PlannedAction.Install, SetupMode.Update), t => t.Cancelling, () => { }, cancelling: true);
                 w.SetProgress(45);
             }),
             Page("done-install", w => SetupPages.Done(w, With(facts, SetupMode.Install, w.Text.Language),
@@ -68,8 +68,8 @@ internal static class Capture
                 new Outcome { Action = PlannedAction.Uninstall, Succeeded = true, Restart = true })),
             Page("failed", w => SetupPages.Done(w, With(facts, SetupMode.Update, w.Text.Language),
                 new Outcome { Action = PlannedAction.Install, Error = "Error 1603: a sample Windows Installer message." })),
-            Page("help", w => SetupPages.Start(w, With(facts, SetupMode.Help, w.Text.Language), restart: false,
-                planMore: _ => { }))
+            Page("help", w => SetupPages.Start(w, With(facts, SetupMode.Help, w.Text.Language), permissionRefused: false,
+                begin: _ => { }))
         };
         // Four passes over every page: light and dark, each in English and Persian; the name
         // carries language, theme and page key, so every file is distinct.

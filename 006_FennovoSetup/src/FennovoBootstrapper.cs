@@ -1,8 +1,10 @@
+#nullable disable
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;
@@ -18,7 +20,7 @@ namespace Fennovo.Setup
     /// </summary>
     internal sealed class FennovoBootstrapper : BootstrapperApplication
     {
-        private const string MsiPackageId = "CoCoTypingMsi";
+        private const string MsiPackageId = SetupFlow.MsiPackageId;
         private const int ErrorCancelled = -2147023673; // ERROR_CANCELLED
         private const int ErrorInstallUserExit = -2147023294; // ERROR_INSTALL_USEREXIT
         private const int ErrorProductVersion = -2147023258; // ERROR_PRODUCT_VERSION
@@ -478,7 +480,7 @@ namespace Fennovo.Setup
         private void ShowStart(bool permissionRefused)
         {
             var facts = Facts();
-            facts.FennovoRunning = Process.GetProcessesByName("SmartInput.WinUI").Length > 0;
+            facts.FennovoRunning = Process.GetProcessesByName("SmartInput.WinUI").Any(process => process.SessionId == Process.GetCurrentProcess().SessionId);
             SetupPages.Start(_window, facts, permissionRefused, Begin);
         }
 
