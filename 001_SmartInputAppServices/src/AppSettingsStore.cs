@@ -120,7 +120,7 @@ internal sealed class AppSettingsStore
             // A file holding only the JSON literal null deserializes to null. It is turned into a
             // JsonException so it takes the set-aside path.
             AppSettings settings = JsonSerializer.Deserialize<AppSettings>(json, SerializerOptions)
-                ?? throw new JsonException(MessageText.Get(MessageKey.Status_SettingsEmptyContent));
+                ?? throw new JsonException(MessageText.Get(MessageKey.SettingsFileHoldsNoSettings));
 
             // Normalize nulls introduced by schema changes or partially-written files.
             var hotkeys = settings.Hotkeys ?? new HotkeySettings();
@@ -148,12 +148,6 @@ internal sealed class AppSettingsStore
                 correction = correction with { UndoBackspaceWindowMs = 1200 };
                 migrated = true;
             }
-            // A stored Off never survives a load; it is rewritten as AutoWithUndo every time.
-            if (correction.Mode == CorrectionMode.Off)
-            {
-                correction = correction with { Mode = CorrectionMode.AutoWithUndo };
-                migrated = true;
-            }
             if (correction.HoldLanguage == HoldLanguage.Persian)
             {
                 // The per-language hold keys are derived from the current correction values before
@@ -163,7 +157,7 @@ internal sealed class AppSettingsStore
                 {
                     EnglishHoldKey = holdKeys.English,
                     PersianHoldKey = holdKeys.Persian,
-                    HoldLanguage = HoldLanguage.Off,
+                    HoldLanguage = HoldLanguage.English,
                 };
                 migrated = true;
             }
@@ -172,9 +166,9 @@ internal sealed class AppSettingsStore
             // file passes through both steps and ends at 3.
             if (schemaVersion < 2)
             {
-                // Schema v2 introduces the ambiguous-word mode with Interactive as its
+                // Schema v2 introduces the ambiguous-word mode with Normal as its
                 // explicit default.
-                correction = correction with { AmbiguousInputPriority = AmbiguousInputPriority.Interactive };
+                correction = correction with { AmbiguousInputPriority = AmbiguousInputPriority.Normal };
                 schemaVersion = 2;
                 migrated = true;
             }
@@ -182,7 +176,7 @@ internal sealed class AppSettingsStore
             // build.
             if (!Enum.IsDefined(correction.AmbiguousInputPriority))
             {
-                correction = correction with { AmbiguousInputPriority = AmbiguousInputPriority.Interactive };
+                correction = correction with { AmbiguousInputPriority = AmbiguousInputPriority.Normal };
             }
             var lastWord = settings.LastWord ?? new LastWordSettings();
             if (schemaVersion < 3)
@@ -254,15 +248,15 @@ internal sealed class AppSettingsStore
         // Local time at one-second resolution. A second set-aside within the same second
         // overwrites the earlier snapshot.
         var snapshotName = $"settings.json.corrupt-{DateTime.Now:yyyyMMdd-HHmmss}";
-        var problem = MessageText.Format(MessageKey.Status_SettingsUnreadable, exception.Message.TrimEnd('.'));
+        var problem = MessageText.Format(MessageKey.SettingsFileUnreadable, exception.Message.TrimEnd('.'));
         try
         {
             File.Move(_settingsFilePath, Path.Combine(_settingsDirectoryPath, snapshotName), overwrite: true);
-            return MessageText.Format(MessageKey.Status_SettingsSetAside, problem, snapshotName, _settingsDirectoryPath);
+            return MessageText.Format(MessageKey.SettingsFileKeptAs, problem, snapshotName, _settingsDirectoryPath);
         }
         catch (Exception moveException) when (moveException is IOException or UnauthorizedAccessException)
         {
-            return MessageText.Format(MessageKey.Status_SettingsMoveFailed, problem);
+            return MessageText.Format(MessageKey.SettingsFileNotSetAside, problem);
         }
     }
 

@@ -47,7 +47,6 @@ internal sealed class DedicatedEditorWorker : IEditorWorkScheduler, IDisposable
             IsBackground = true,
             Name = "Fennovo editor work"
         };
-        _thread.SetApartmentState(ApartmentState.MTA);
         _thread.Start();
 
         _watchdogThread = new Thread(Watch)

@@ -39,7 +39,7 @@ internal static class DictionaryTermRules
 
         if (trimmed.Length == 0)
         {
-            reason = MessageText.Get(MessageKey.A_word_is_required);
+            reason = MessageText.Get(MessageKey.TermEmpty);
             return false;
         }
 
@@ -47,7 +47,7 @@ internal static class DictionaryTermRules
         // not count toward the limit.
         if (trimmed.Length > MaxLength)
         {
-            reason = MessageText.Format(MessageKey.That_is_too_long_To_20, MaxLength);
+            reason = MessageText.Format(MessageKey.TermTooLong, MaxLength);
             return false;
         }
 
@@ -55,20 +55,20 @@ internal static class DictionaryTermRules
         // and whitespace, get the control-character message.
         if (trimmed.Any(char.IsControl))
         {
-            reason = MessageText.Get(MessageKey.Control_characters_are_not_allowedStrongThisStro);
+            reason = MessageText.Get(MessageKey.TermHasControlCharacter);
             return false;
         }
 
         if (trimmed.Any(char.IsWhiteSpace))
         {
-            reason = MessageText.Get(MessageKey.A_dictionary_entry_is_a_single_word_not_a_phrase);
+            reason = MessageText.Get(MessageKey.TermHasSpace);
             return false;
         }
 
         if (trimmed.Contains("://", StringComparison.Ordinal)
             || trimmed.StartsWith("www.", StringComparison.OrdinalIgnoreCase))
         {
-            reason = MessageText.Get(MessageKey.A_dictionary_entry_is_a_word_not_a_link);
+            reason = MessageText.Get(MessageKey.TermIsLink);
             return false;
         }
 
@@ -86,7 +86,7 @@ internal static class DictionaryTermRules
     {
         // With plain defaults, PreventConversion is on for English entries and off for others, so
         // only a mismatch counts as metadata.
-        return entry.Category != DictionaryCategory.Other
+        return entry.Category != DictionaryCategory.General
             || !string.IsNullOrWhiteSpace(entry.Notes)
             || !string.IsNullOrWhiteSpace(entry.ApplicationProcessName)
             || entry.CaseSensitive

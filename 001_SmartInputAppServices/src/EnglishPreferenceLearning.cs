@@ -71,13 +71,13 @@ internal sealed class EnglishPreferenceLearning
         _lexicon.AddSessionEnglishPreference(keys);
 
         DictionaryAddResult? added = null;
-        if (preference == LearnedPreference.English)
+        if (preference == LearnedPreference.PermanentEnglish)
         {
             added = _dictionary.AddTermsDetailed(
                 [keys],
                 EntryLanguage.English,
                 autoLearned: true,
-                entryId: Guid.NewGuid());
+                contributionId: Guid.NewGuid());
             // Once English is learned, Persian conversions counted earlier no longer weigh toward
             // forgetting it.
             _counts.ResetPersianConversions(keys);
@@ -101,9 +101,9 @@ internal sealed class EnglishPreferenceLearning
         // Only an enabled entry that was learned automatically may be removed.
         var entry = FindAutomaticEnglishEntry(keys);
         var removed = false;
-        // Passing "automatic: true" is correct here because the lookup returns only auto-learned
+        // Passing "entryIsAutomatic: true" is correct here because the lookup returns only auto-learned
         // entries.
-        if (entry is not null && ConversionLearningPolicy.ForgetsEnglish(conversions, automatic: true, _policy))
+        if (entry is not null && ConversionLearningPolicy.ForgetsEnglish(conversions, entryIsAutomatic: true, _policy))
         {
             try
             {

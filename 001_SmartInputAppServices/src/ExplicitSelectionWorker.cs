@@ -207,7 +207,6 @@ internal sealed class ExplicitSelectionWorker : IDisposable
             Name = "Fennovo selection read"
         };
 
-        thread.SetApartmentState(ApartmentState.MTA);
         thread.Start();
 
         return slot;

@@ -89,7 +89,7 @@ internal static class ExplicitWordAddition
                 ExplicitAdditionOutcome.NothingSelected,
                 SelectedWordPlanner.SelectFirst,
                 string.Empty,
-                EntryLanguage.Unknown);
+                EntryLanguage.Both);
         }
 
         var word = selected.Trim();
@@ -106,7 +106,7 @@ internal static class ExplicitWordAddition
                 ExplicitAdditionOutcome.MoreThanOneWord,
                 SelectedWordPlanner.SelectOne,
                 word,
-                EntryLanguage.Unknown);
+                EntryLanguage.Both);
         }
 
         var language = UserDictionaryService.DetectLanguage(word);
@@ -114,11 +114,11 @@ internal static class ExplicitWordAddition
 
         // An unknown language returns before the dictionary is touched, so nothing is saved or
         // removed from review.
-        if (language == EntryLanguage.Unknown)
+        if (language == EntryLanguage.Both)
         {
             return new ExplicitAdditionResult(
                 ExplicitAdditionOutcome.LanguageUnknown,
-                MessageText.Get(MessageKey.WordHasUnknownLanguage),
+                MessageText.Get(MessageKey.WordLanguageUnknownNotAdded),
                 word,
                 language);
         }
@@ -134,7 +134,7 @@ internal static class ExplicitWordAddition
         {
             return new ExplicitAdditionResult(
                 ExplicitAdditionOutcome.NotSaved,
-                MessageText.Format(MessageKey.WordCouldNotBeAdded, exception.Message),
+                MessageText.Format(MessageKey.WordNotAddedNotSaved, exception.Message),
                 word,
                 language);
         }
@@ -154,12 +154,12 @@ internal static class ExplicitWordAddition
         // generic message.
         var message = outcome switch
         {
-            ExplicitAdditionOutcome.Added => MessageText.Format(MessageKey.WordAdded, word),
-            ExplicitAdditionOutcome.AlreadyInPersonal => MessageText.Get(MessageKey.WordAlreadyInDictionary),
+            ExplicitAdditionOutcome.Added => MessageText.Format(MessageKey.WordAddedToPersonal, word),
+            ExplicitAdditionOutcome.AlreadyInPersonal => MessageText.Get(MessageKey.WordAlreadyPersonal),
             ExplicitAdditionOutcome.AlreadyBuiltIn => MessageText.Get(MessageKey.WordAlreadyBuiltIn),
             _ => result.Rejected.Count > 0
-                ? MessageText.Format(MessageKey.WordRejected, result.Rejected[0])
-                : MessageText.Get(MessageKey.WordNotAdded)
+                ? MessageText.Format(MessageKey.WordNotAddedBecause, result.Rejected[0])
+                : MessageText.Get(MessageKey.WordRejectedNotAdded)
         };
 
         var added = new ExplicitAdditionResult(outcome, message, word, language);
@@ -239,8 +239,8 @@ internal static class ExplicitWordAddition
         DiagnosticLog.Command(
             "cmd.add-word",
             "stage", "validate",
-            "valid", language != EntryLanguage.Unknown,
-            "reason", language == EntryLanguage.Unknown
+            "valid", language != EntryLanguage.Both,
+            "reason", language == EntryLanguage.Both
                 ? "language unknown: the letters are mixed scripts, digits only or symbols"
                 : "one word",
             "language", language,

@@ -24,14 +24,14 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
         // rejected.
         if (IsModifierKey(key) || key == Key.None || key == Key.System)
         {
-            error = MessageText.Get(MessageKey.HotkeyNeedsKey);
+            error = MessageText.Get(MessageKey.GesturePressModifierAndKey);
             return false;
         }
 
         var relevant = modifiers & (ModifierKeys.Control | ModifierKeys.Alt | ModifierKeys.Shift | ModifierKeys.Windows);
         if (relevant == ModifierKeys.None)
         {
-            error = MessageText.Get(MessageKey.HotkeyNeedsModifier);
+            error = MessageText.Get(MessageKey.GestureIncludeModifier);
             return false;
         }
 
@@ -79,7 +79,7 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
         error = string.Empty;
         if (string.IsNullOrWhiteSpace(value))
         {
-            error = MessageText.Get(MessageKey.HotkeyEmpty);
+            error = MessageText.Get(MessageKey.GestureRequired);
             return false;
         }
 
@@ -99,7 +99,7 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
                     // A second non-modifier key makes the whole string invalid.
                     if (key is not null || !TryParseKey(part, out var parsedKey))
                     {
-                        error = MessageText.Format(MessageKey.HotkeyInvalid, value);
+                        error = MessageText.Format(MessageKey.GestureInvalid, value);
                         return false;
                     }
 
@@ -110,7 +110,7 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
 
         if (modifiers == 0 || key is null)
         {
-            error = MessageText.Get(MessageKey.HotkeyNeedsBoth);
+            error = MessageText.Get(MessageKey.GestureNeedsModifierAndKey);
             return false;
         }
 

@@ -44,14 +44,14 @@ internal static class LastWordConversionPlanner
         if (string.IsNullOrWhiteSpace(word))
         {
             return LastWordPlan.Refuse(word ?? string.Empty,
-                MessageText.Get(MessageKey.LastWordNoOriginal));
+                MessageText.Get(MessageKey.NoWordToConvert));
         }
 
         // Checked before the restore branch, so even a known original is refused when the word
         // holds a space or control character.
         if (word.Any(c => char.IsWhiteSpace(c) || char.IsControl(c)))
         {
-            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordComposite));
+            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordHasSpace));
         }
 
         // A known original wins over every later check, so a word with digits or mixed scripts is
@@ -66,12 +66,12 @@ internal static class LastWordConversionPlanner
         // gets the numbers reason, not a mapping.
         if (word.Any(char.IsDigit))
         {
-            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordNumbers));
+            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.WordHasDigits));
         }
 
         if (Technical.Classify(word) != ProtectedTokenKind.None)
         {
-            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordProtected));
+            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.WordIsTechnical));
         }
 
         bool hasPersian = word.Any(IsPersianLetter);
@@ -80,12 +80,12 @@ internal static class LastWordConversionPlanner
 
         if (hasPersian && hasEnglish)
         {
-            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordMixed));
+            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.WordMixesScripts));
         }
 
         if (!hasPersian && !hasEnglish)
         {
-            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordNoScript));
+            return LastWordPlan.Refuse(word, MessageText.Get(MessageKey.WordHasNoLetters));
         }
 
         // Exactly one script is present here.
@@ -103,7 +103,7 @@ internal static class LastWordConversionPlanner
         return replacement != word
             ? new LastWordPlan(true, word, replacement,
                 ManualWordDirection.ToPersian, EntryLanguage.Persian, string.Empty)
-            : LastWordPlan.Refuse(word, MessageText.Get(MessageKey.LastWordUnmapped));
+            : LastWordPlan.Refuse(word, MessageText.Get(MessageKey.WordWouldNotChange));
     }
 
     private static LastWordPlan ToLatin(string word, PersianKeyboardLayout mapping)

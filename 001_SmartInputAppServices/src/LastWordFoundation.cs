@@ -343,15 +343,15 @@ public sealed class ManualConversionReviewService
                 // service then starts empty.
                 if (file?.Candidates is not null)
                 {
-                    UnreadableFileBackup.Keep(path, MessageKey.OnboardingManualReviewNewerVersion, file.SchemaVersion);
+                    UnreadableFileBackup.Keep(path, MessageKey.UnreadableNewerFormat, file.SchemaVersion);
                 }
                 else if (file is not null)
                 {
-                    UnreadableFileBackup.Keep(path, MessageKey.OnboardingReviewFormatUnreadable);
+                    UnreadableFileBackup.Keep(path, MessageKey.UnreadableNoCandidatesList);
                 }
                 else
                 {
-                    UnreadableFileBackup.Keep(path, MessageKey.OnboardingReviewFileEmpty);
+                    UnreadableFileBackup.Keep(path, MessageKey.UnreadableEmptyFile);
                 }
                 return [];
             }
@@ -444,7 +444,7 @@ public sealed class ManualConversionReviewService
             // Other I/O failures are rewrapped with a localized message naming the file; the
             // original stays as the inner exception.
             throw new IOException(
-                MessageText.Format(MessageKey.ManualReviewSaveFailed, exception.Message, Path.GetFileName(_path)), exception);
+                MessageText.Format(MessageKey.ReviewQueueNotSaved, exception.Message, Path.GetFileName(_path)), exception);
         }
     }
 

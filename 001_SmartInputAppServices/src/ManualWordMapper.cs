@@ -26,10 +26,10 @@ internal static class ManualWordMapper
         text = string.Empty;
         // Returned only if GetPersianTargets yields no layout. An empty word succeeds on the first
         // target with empty text.
-        problem = new MessageRefusal(MessageKey.ManualMappingWhitespaceRequired);
+        problem = new MessageRefusal(MessageKey.NoPersianMapping);
         if (!KeyboardLayoutRegistry.TryGetLayout("en-us", out var english))
         {
-            problem = new MessageRefusal(MessageKey.ManualMappingEnglishLayoutUnavailable);
+            problem = new MessageRefusal(MessageKey.NoEnglishMapping);
             return false;
         }
         MessageRefusal? lastProblem = null;
@@ -48,7 +48,7 @@ internal static class ManualWordMapper
                 {
                     // ??= keeps the refusal from the first failing target, so later targets never
                     // replace it.
-                    lastProblem ??= new MessageRefusal(MessageKey.ManualMappingCharacterUnsupported, character);
+                    lastProblem ??= new MessageRefusal(MessageKey.KeyHasNoPersianLetter, character);
                     converted = false;
                     break;
                 }
@@ -75,10 +75,10 @@ internal static class ManualWordMapper
     public static bool MapToLatin(string word, SmartInput.Core.Settings.PersianKeyboardLayout mapping, out string text, [NotNullWhen(false)] out MessageRefusal? problem)
     {
         text = string.Empty;
-        problem = new MessageRefusal(MessageKey.ManualMappingWhitespaceRequiredReverse);
+        problem = new MessageRefusal(MessageKey.NoLatinMapping);
         if (!KeyboardLayoutRegistry.TryGetLayout("en-us", out var english))
         {
-            problem = new MessageRefusal(MessageKey.ManualMappingEnglishLayoutUnavailable);
+            problem = new MessageRefusal(MessageKey.NoEnglishMapping);
             return false;
         }
         MessageRefusal? lastProblem = null;
@@ -101,8 +101,8 @@ internal static class ManualWordMapper
                 if (candidates.Length != 1)
                 {
                     lastProblem ??= candidates.Length == 0
-                        ? new MessageRefusal(MessageKey.ManualMappingPersianCharacterUnsupported, character)
-                        : new MessageRefusal(MessageKey.ManualMappingPersianCharacterAmbiguous, character);
+                        ? new MessageRefusal(MessageKey.LetterNotOnPersianKeys, character)
+                        : new MessageRefusal(MessageKey.LetterAmbiguousBack, character);
                     converted = false;
                     break;
                 }

@@ -111,6 +111,49 @@ internal sealed class PersianConversionEngine : IPersianConversionEngine
             englishProseWordsInParagraph,
             false);
 
+    /// <summary>
+    /// The interface's form with the bilingual-context flag: it implements that member, so a call
+    /// through <see cref="IPersianConversionEngine"/> reports the flag. No opening bracket before
+    /// the word is known here.
+    /// </summary>
+    public bool TryConvertWithProseCount(
+        BufferedToken token,
+        KeyboardLayoutSnapshot sourceLayout,
+        PersianKeyboardLayout persianKeyboardLayout,
+        CorrectionSettings settings,
+        PersianConversionTrigger trigger,
+        int persianContextScore,
+        bool allowSingleCharacterTarget,
+        out PersianConversion? conversion,
+        out bool keptAsBilingualByContext,
+        bool allowUnknownPersianTarget = false,
+        bool previousWordIsPersian = false,
+        int persianWordsInParagraph = 0,
+        int englishWordsInParagraph = 0,
+        bool wordBeforePreviousIsPersian = false,
+        string? previousWordText = null,
+        bool allowPersianDigits = false,
+        int? englishProseWordsInParagraph = null)
+        => TryConvertWithProseCount(
+            token,
+            sourceLayout,
+            persianKeyboardLayout,
+            settings,
+            trigger,
+            persianContextScore,
+            allowSingleCharacterTarget,
+            out conversion,
+            out keptAsBilingualByContext,
+            allowUnknownPersianTarget,
+            previousWordIsPersian,
+            persianWordsInParagraph,
+            englishWordsInParagraph,
+            wordBeforePreviousIsPersian,
+            previousWordText,
+            allowPersianDigits,
+            englishProseWordsInParagraph,
+            openingBracketBeforeWord: false);
+
     public bool TryConvertWithProseCount(
         BufferedToken token,
         KeyboardLayoutSnapshot sourceLayout,
@@ -315,7 +358,7 @@ internal sealed class PersianConversionEngine : IPersianConversionEngine
                 // Punctuation is localized only right after a converted run and only until the
                 // next whitespace. A comma after a word kept in English stays as typed.
                 if (previousTokenWasConverted &&
-                    PersianPunctuation.TryLocalize(character, ref localizedPunctuation))
+                    PersianPunctuation.TryLocalize(character, out localizedPunctuation))
                 {
                     builder.Append(localizedPunctuation);
                 }

@@ -43,7 +43,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         BuildEnglishToPersianCharMap(PersianKeyboardLayout.Automatic);
 
     private static readonly IReadOnlyDictionary<char, char> StandardEnglishToPersianCharMap =
-        BuildEnglishToPersianCharMap(PersianKeyboardLayout.Standard);
+        BuildEnglishToPersianCharMap(PersianKeyboardLayout.PersianStandard);
 
     private static readonly IReadOnlyDictionary<char, char> PersianEnglishToPersianCharMap =
         BuildEnglishToPersianCharMap(PersianKeyboardLayout.Legacy);
@@ -52,7 +52,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         BuildPersianToEnglishCharMap(PersianKeyboardLayout.Automatic);
 
     private static readonly IReadOnlyDictionary<char, char> StandardPersianToEnglishCharMap =
-        BuildPersianToEnglishCharMap(PersianKeyboardLayout.Standard);
+        BuildPersianToEnglishCharMap(PersianKeyboardLayout.PersianStandard);
 
     private static readonly IReadOnlyDictionary<char, char> PersianPersianToEnglishCharMap =
         BuildPersianToEnglishCharMap(PersianKeyboardLayout.Legacy);
@@ -83,7 +83,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         }
 
         return TryGetCandidates(
-            new BufferedToken(strokes, HasDeadKey: false, IsHotstring: false, EndingKey: 0, IllegalCharacterResetDisabled: true, Buffer: string.Empty),
+            new BufferedToken(strokes, StartsSentence: false, HasLeadingSpace: false, LeadingSpaceCount: 0, StartKnown: true, PrecedingText: string.Empty),
             sourceLayout,
             persianKeyboardLayout,
             out candidates);
@@ -320,11 +320,11 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         return TryGetCandidates(
             new BufferedToken(
                 strokes,
-                HasDeadKey: false,
-                IsHotstring: false,
-                EndingKey: 0,
-                IllegalCharacterResetDisabled: true,
-                Buffer: string.Empty),
+                StartsSentence: false,
+                HasLeadingSpace: false,
+                LeadingSpaceCount: 0,
+                StartKnown: true,
+                PrecedingText: string.Empty),
             new KeyboardLayoutSnapshot(ActiveLanguage.English, IntPtr.Zero),
             persianKeyboardLayout,
             out candidates);
@@ -585,7 +585,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         PersianKeyboardLayout persianKeyboardLayout)
         => persianKeyboardLayout switch
         {
-            PersianKeyboardLayout.Standard => [PersianStandardMap],
+            PersianKeyboardLayout.PersianStandard => [PersianStandardMap],
             PersianKeyboardLayout.Legacy => [PersianLegacyMap],
             _ => PersianBaseMaps
         };
@@ -612,7 +612,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         PersianKeyboardLayout persianKeyboardLayout)
         => persianKeyboardLayout switch
         {
-            PersianKeyboardLayout.Standard => StandardEnglishToPersianCharMap,
+            PersianKeyboardLayout.PersianStandard => StandardEnglishToPersianCharMap,
             PersianKeyboardLayout.Legacy => PersianEnglishToPersianCharMap,
             _ => AutomaticEnglishToPersianCharMap
         };
@@ -621,7 +621,7 @@ internal sealed class PhysicalKeyTranslator : IPhysicalKeyTranslator
         PersianKeyboardLayout persianKeyboardLayout)
         => persianKeyboardLayout switch
         {
-            PersianKeyboardLayout.Standard => StandardPersianToEnglishCharMap,
+            PersianKeyboardLayout.PersianStandard => StandardPersianToEnglishCharMap,
             PersianKeyboardLayout.Legacy => PersianPersianToEnglishCharMap,
             _ => AutomaticPersianToEnglishCharMap
         };

@@ -37,12 +37,12 @@ public sealed record ReviewAcceptanceResult(
             // At most three reasons are listed. With five reasons, the first three are joined and
             // "..." is appended after one more separator.
             var reasons = string.Join(reasonSep, RejectedReasons.Take(3)) + (RejectedReasons.Count > 3 ? reasonSep + "..." : string.Empty);
-            summary += Join + SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.DictionaryReviewRejections, reasons);
+            summary += Join + SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ReviewKeptInQueue, reasons);
         }
         if (QueueError is not null)
         {
             summary += Join + SmartInput.Core.Text.Localization.MessageText.Format(
-                SmartInput.Core.Text.Localization.MessageKey.DictionaryReviewStillWaiting,
+                SmartInput.Core.Text.Localization.MessageKey.ReviewQueueNotUpdated,
                 SmartInput.Core.Text.Localization.InterfaceFormat.Count(StillInQueue, SmartInput.Core.Text.Localization.TextCatalog.Language),
                 QueueError);
         }
@@ -59,10 +59,10 @@ public sealed record ReviewAcceptanceResult(
 public static class ReviewAcceptance
 {
     /// <summary>
-    /// Only Mixed has its own name; every other unsupported language gets the generic label.
+    /// Only Both (language-neutral) has its own name; every other unsupported language gets the generic label.
     /// </summary>
     internal static string LanguageName(EntryLanguage language) =>
-        SmartInput.Core.Text.Localization.MessageText.Get(language == EntryLanguage.Mixed ? SmartInput.Core.Text.Localization.MessageKey.LanguageMixed : SmartInput.Core.Text.Localization.MessageKey.LanguageOther);
+        SmartInput.Core.Text.Localization.MessageText.Get(language == EntryLanguage.Both ? SmartInput.Core.Text.Localization.MessageKey.EntryLanguageNeutral : SmartInput.Core.Text.Localization.MessageKey.EntryLanguageUnknown);
 
     /// <summary>Add the candidates with the given ids and, if all goes well, remove them from the queue.</summary>
     public static ReviewAcceptanceResult Accept(
@@ -86,7 +86,7 @@ public static class ReviewAcceptance
             if (candidate.Language is not (EntryLanguage.English or EntryLanguage.Persian))
             {
                 skipped.Add(SmartInput.Core.Text.Localization.MessageText.Format(
-                    SmartInput.Core.Text.Localization.MessageKey.DictionaryBatchUnsupportedLanguage,
+                    SmartInput.Core.Text.Localization.MessageKey.ReviewLanguageNotSupported,
                     candidate.PersianWord, LanguageName(candidate.Language)));
                 continue;
             }

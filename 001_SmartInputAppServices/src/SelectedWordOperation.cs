@@ -50,9 +50,9 @@ internal sealed class SelectedWordOperation
         _journalSource = journalSource;
     }
 
-    public static string Unavailable => MessageText.Get(MessageKey.OpConversionUnavailable);
-    public static string Cancelled => MessageText.Get(MessageKey.OpCancelled);
-    public static string Busy => MessageText.Get(MessageKey.OpBusy);
+    public static string Unavailable => MessageText.Get(MessageKey.SelectedWordUnavailable);
+    public static string Cancelled => MessageText.Get(MessageKey.CancelledAfterShortcut);
+    public static string Busy => MessageText.Get(MessageKey.SelectedWordBusy);
     public bool IsAvailable => _editor.Route.Available;
 
     /// <param name="stillCurrent">Re-checks focus identity before the destructive
@@ -167,7 +167,7 @@ internal sealed class SelectedWordOperation
                 case CorrectionEditOutcome.SubmittedUnverified:
                     return Finish(
                         edit.Outcome,
-                        MessageText.Get(MessageKey.OpUnverifiedApplication),
+                        MessageText.Get(MessageKey.ConversionNotConfirmed),
                         id,
                         plan);
                 case CorrectionEditOutcome.CancelledBeforeMutation:
@@ -175,7 +175,7 @@ internal sealed class SelectedWordOperation
                 case CorrectionEditOutcome.RefusedBeforeMutation:
                     return Finish(
                         edit.Outcome,
-                        MessageText.Get(MessageKey.OpNoWordConverted),
+                        MessageText.Get(MessageKey.EditorRefusedChange),
                         id,
                         plan);
                 // Any other outcome is reported as failed or uncertain, whatever value the editor
@@ -183,7 +183,7 @@ internal sealed class SelectedWordOperation
                 default:
                     return Finish(
                         CorrectionEditOutcome.FailedOrUncertain,
-                        MessageText.Get(MessageKey.OpUncertainFallback),
+                        MessageText.Get(MessageKey.TextMayHaveChanged),
                         id,
                         plan);
             }
@@ -202,7 +202,7 @@ internal sealed class SelectedWordOperation
     /// no-text-changed message. A reason already ending in a period is not given a second one.
     /// </summary>
     internal static string Sentence(string reason)
-        => (reason.EndsWith('.') ? reason : reason + ".") + " " + MessageText.Get(MessageKey.OpNoTextChanged);
+        => (reason.EndsWith('.') ? reason : reason + ".") + " " + MessageText.Get(MessageKey.NothingWasChanged);
 
     // Every request outcome is journalled with its operation id, so a bug report shows
     // the sequence of operations on one destination rather than a bare latest state.

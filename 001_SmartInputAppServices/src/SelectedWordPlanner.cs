@@ -55,8 +55,8 @@ internal static class SelectedWordPlanner
     /// <summary>
     /// Looked up on every read rather than stored once.
     /// </summary>
-    public static string SelectFirst => MessageText.Get(MessageKey.SelectFirst);
-    public static string SelectOne => MessageText.Get(MessageKey.SelectOne);
+    public static string SelectFirst => MessageText.Get(MessageKey.SelectWordFirst);
+    public static string SelectOne => MessageText.Get(MessageKey.SelectOneWord);
 
     /// <summary>The selection judged by the word it holds: every outer space, newline and tab set aside, so a whole clipboard selection and a bare snapshot word are the same judgement.</summary>
     public static string CoreOf(string? selected) => selected?.Trim() ?? string.Empty;
@@ -69,7 +69,7 @@ internal static class SelectedWordPlanner
     {
         if (string.IsNullOrWhiteSpace(selected))
         {
-            return SelectedWordPlan.Refuse(selected ?? string.Empty, new MessageRefusal(MessageKey.SelectFirst));
+            return SelectedWordPlan.Refuse(selected ?? string.Empty, new MessageRefusal(MessageKey.SelectWordFirst));
         }
 
         // Set the outer whitespace aside rather than refusing it, so the word is judged by itself and the spaces travel back unchanged.
@@ -85,7 +85,7 @@ internal static class SelectedWordPlanner
         // or embedded markup, so it is refused rather than split.
         if (text.Any(character => char.IsWhiteSpace(character) || char.IsControl(character)))
         {
-            return SelectedWordPlan.Refuse(selected, new MessageRefusal(MessageKey.SelectOne));
+            return SelectedWordPlan.Refuse(selected, new MessageRefusal(MessageKey.SelectOneWord));
         }
 
         // Every refusal keeps the whole raw selection, spaces included, as its word, so Selected
@@ -101,27 +101,27 @@ internal static class SelectedWordPlanner
         }
 
         // Digits are refused before mapping, so they are never swapped between layouts.
-        if (text.Any(char.IsDigit)) return Refused(new MessageRefusal(MessageKey.HoverContainsDigits));
+        if (text.Any(char.IsDigit)) return Refused(new MessageRefusal(MessageKey.WordHasDigits));
         if (Technical.Classify(text) is not ProtectedTokenKind.None)
         {
-            return Refused(new MessageRefusal(MessageKey.HoverTechnical));
+            return Refused(new MessageRefusal(MessageKey.WordIsTechnical));
         }
 
         // A word with no Persian letter takes the Persian route below, including one with no Latin
         // letter either.
         bool persian = text.Any(ManualWordMapper.IsPersianLetter), latin = text.Any(ManualWordMapper.IsLatinLetter);
-        if (persian && latin) return Refused(new MessageRefusal(MessageKey.HoverMixed));
+        if (persian && latin) return Refused(new MessageRefusal(MessageKey.WordMixesScripts));
 
         if (persian)
         {
             if (!ManualWordMapper.MapToLatin(text, mapping, out string replacement, out MessageRefusal refusal)) return Refused(refusal);
             // A mapping that returns the same text would be a no-op replacement, so it is refused.
-            if (replacement == text) return Refused(new MessageRefusal(MessageKey.SelectionNotAmbiguous));
+            if (replacement == text) return Refused(new MessageRefusal(MessageKey.WordWouldNotChange));
             return new SelectedWordPlan(true, leading, text, replacement, trailing, ManualWordDirection.ToLatin, EntryLanguage.English, string.Empty);
         }
 
         if (!ManualWordMapper.MapToPersian(text, mapping, out string mapped, out MessageRefusal mappedRefusal)) return Refused(mappedRefusal);
-        if (mapped == text) return Refused(new MessageRefusal(MessageKey.SelectionNotAmbiguous));
+        if (mapped == text) return Refused(new MessageRefusal(MessageKey.WordWouldNotChange));
         return new SelectedWordPlan(true, leading, text, mapped, trailing, ManualWordDirection.ToPersian, EntryLanguage.Persian, string.Empty);
     }
 }

@@ -92,7 +92,7 @@ internal sealed class StartupRegistrationService
                 return new StartupRegistrationResult(
                     true,
                     true,
-                    MessageText.Get(MessageKey.StartupEnabled));
+                    MessageText.Get(MessageKey.StartupStartsHidden));
             }
             // A shortcut alone reports enabled, even when the Run value is missing or belongs to
             // another command.
@@ -101,7 +101,7 @@ internal sealed class StartupRegistrationService
                 return new StartupRegistrationResult(
                     true,
                     true,
-                    MessageText.Get(MessageKey.StartupLegacyShortcut));
+                    MessageText.Get(MessageKey.StartupThroughInstaller));
             }
             // A blank value counts as not registered. Any other text means a different program
             // holds this value name.
@@ -109,11 +109,11 @@ internal sealed class StartupRegistrationService
                 ? new StartupRegistrationResult(
                     false,
                     true,
-                    MessageText.Get(MessageKey.StartupNotRegistered))
+                    MessageText.Get(MessageKey.StartupOff))
                 : new StartupRegistrationResult(
                     false,
                     true,
-                    MessageText.Get(MessageKey.StartupDifferentProgram));
+                    MessageText.Get(MessageKey.StartupOlderInstallation));
         }
         catch (Exception exception) when (IsRegistrationException(exception))
         {
@@ -122,7 +122,7 @@ internal sealed class StartupRegistrationService
             return new StartupRegistrationResult(
                 false,
                 false,
-                MessageText.Get(MessageKey.StartupStatusUnavailable));
+                MessageText.Get(MessageKey.StartupStatusUnreadable));
         }
     }
 
@@ -163,8 +163,8 @@ internal sealed class StartupRegistrationService
             {
                 Succeeded = false,
                 Message = enabled
-                    ? MessageText.Get(MessageKey.StartupUnableToEnable)
-                    : MessageText.Get(MessageKey.StartupUnableToDisable),
+                    ? MessageText.Get(MessageKey.StartupEnableFailed)
+                    : MessageText.Get(MessageKey.StartupDisableNeedsPermission),
             };
         }
 
@@ -177,8 +177,8 @@ internal sealed class StartupRegistrationService
             {
                 Succeeded = false,
                 Message = enabled
-                    ? MessageText.Get(MessageKey.StartupRegistrationDidNotApply)
-                    : MessageText.Get(MessageKey.StartupRemovalDidNotApply),
+                    ? MessageText.Get(MessageKey.StartupNotAccepted)
+                    : MessageText.Get(MessageKey.StartupEntryStillActive),
             };
         }
         return status;
@@ -230,6 +230,17 @@ internal sealed class StartupRegistrationService
             return "could not be read: " + exception.GetType().Name;
         }
     }
+}
+
+/// <summary>Where the startup registration lives: the Run value and the startup-folder
+/// shortcuts. Windows keeps them (the registry and the file system); a test hands in its own.</summary>
+internal interface IStartupRegistrationBackend
+{
+    string? ReadRunCommand();
+    void WriteRunCommand(string command);
+    void DeleteRunCommand();
+    bool ShortcutExists(string path);
+    void DeleteShortcut(string path);
 }
 
 /// <summary>Reads and writes only the current user's startup values.</summary>

@@ -1,11 +1,7 @@
 using SmartInput.Core.Text.Localization;
-using SmartInput.App.Engine;
 using SmartInput.Core.Settings;
 using SmartInput.Core.Text;
-using SmartInput.Windows.Clipboard;
-using SmartInput.Windows.Integration;
 using SmartInput.Windows.Interop;
-using SmartInput.Windows.Text;
 
 namespace SmartInput.App.Services;
 
@@ -54,10 +50,10 @@ public sealed record DictionaryAddResult(
         // The added count is always listed, even at zero, so the summary is never empty. The other
         // counts appear only when above zero. For example, Added 2 and AlreadyBuiltIn 1 give two
         // parts joined by " · ".
-        var parts = new List<string> { MessageText.Format(MessageKey.SummaryAddedOne, InterfaceFormat.Count(Added, language)) };
-        if (AlreadyInPersonal > 0) parts.Add(MessageText.Format(MessageKey.SummaryAlreadyInPersonal, InterfaceFormat.Count(AlreadyInPersonal, language)));
-        if (AlreadyBuiltIn > 0) parts.Add(MessageText.Format(MessageKey.SummaryAlreadyBuiltIn, InterfaceFormat.Count(AlreadyBuiltIn, language)));
-        if (RejectedCount > 0) parts.Add(MessageText.Format(MessageKey.SummaryRejected, InterfaceFormat.Count(RejectedCount, language)));
+        var parts = new List<string> { MessageText.Format(MessageKey.DictionaryAdded, InterfaceFormat.Count(Added, language)) };
+        if (AlreadyInPersonal > 0) parts.Add(MessageText.Format(MessageKey.DictionaryAlreadyPersonal, InterfaceFormat.Count(AlreadyInPersonal, language)));
+        if (AlreadyBuiltIn > 0) parts.Add(MessageText.Format(MessageKey.DictionaryAlreadyBuiltIn, InterfaceFormat.Count(AlreadyBuiltIn, language)));
+        if (RejectedCount > 0) parts.Add(MessageText.Format(MessageKey.DictionaryRejected, InterfaceFormat.Count(RejectedCount, language)));
         return string.Join(" · ", parts);
     }
 }

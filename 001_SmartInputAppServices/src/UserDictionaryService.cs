@@ -78,7 +78,7 @@ public sealed class UserDictionaryService
             // downstream (where it'd just look like a duplicate).
             if (!Enum.IsDefined(entry.Language))
             {
-                rejected.Add(MessageText.Format(MessageKey.DictionaryBulkLanguageInvalid, normalizedTerm));
+                rejected.Add(MessageText.Format(MessageKey.TermLanguageUnknown, normalizedTerm));
                 outcomes.Add(DictionaryEntryOutcome.Rejected);
                 continue;
             }
@@ -277,7 +277,7 @@ public sealed class UserDictionaryService
             // "hello" gives English, and both "helloسلام" and "123" give Both and are rejected.
             if (entryLanguage == EntryLanguage.Both)
             {
-                rejectedBeforeAdd.Add(MessageText.Format(MessageKey.DictionaryBulkAmbiguousLanguage, normalized));
+                rejectedBeforeAdd.Add(MessageText.Format(MessageKey.TermLanguageUnclear, normalized));
                 continue;
             }
             entries.Add(new DictionaryEntry

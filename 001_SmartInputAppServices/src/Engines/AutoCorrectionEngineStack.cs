@@ -1,12 +1,9 @@
 using SmartInput.Core.Detection;
-using SmartInput.Core.Detection.Classic;
 using SmartInput.Core.Detection.Smart;
 using SmartInput.Core.Dictionaries;
 using SmartInput.Core.Settings;
 using SmartInput.Core.Text;
-using SmartInput.App.Services.Engines.Classic;
 using SmartInput.Windows.Input;
-using SmartInput.Windows.Input.Classic;
 using SmartInput.Windows.Layouts;
 
 namespace SmartInput.App.Services.Engines;
@@ -38,26 +35,8 @@ internal sealed record AutoCorrectionEngineStack(
         // Unknown TypingEngine values build the Smart stack.
         return engine switch
         {
-            TypingEngine.Classic => CreateClassic(lexicon, injector),
             _ => CreateSmart(lexicon, injector)
         };
-    }
-
-    private static AutoCorrectionEngineStack CreateClassic(LexiconStore lexicon, IInputInjector? injector)
-    {
-        // One detection instance and one translator instance are shared between the stack and its
-        // conversion engine.
-        var detection = new ClassicDetectionEngine(
-            lexicon,
-            new TechnicalPatternDetector());
-        var translator = new ClassicPhysicalKeyTranslator();
-
-        return new AutoCorrectionEngineStack(
-            TypingEngine.Classic,
-            detection,
-            translator,
-            new ClassicPersianConversionEngine(translator, detection, lexicon),
-            injector ?? new ClassicInputInjector());
     }
 
     private static AutoCorrectionEngineStack CreateSmart(LexiconStore lexicon, IInputInjector? injector)

@@ -92,7 +92,7 @@ internal sealed class ManualTypingMode
         _capitalPending = false;
 
         // English never continues a Persian word; a deletion leaves it open.
-        if (virtualKey != (int)VirtualKey.BACK)
+        if (virtualKey != WindowsVirtualKeys.VkBack)
         {
             _currentWordIsPersian = false;
         }
@@ -124,14 +124,14 @@ internal sealed class ManualTypingMode
         {
             // Space keeps the right-to-left run open, so the next Persian word needs no new
             // controls.
-            if (virtualKey is (int)VirtualKey.TAB or (int)VirtualKey.RETURN)
+            if (virtualKey is WindowsVirtualKeys.VkTab or WindowsVirtualKeys.VkReturn)
             {
                 _rightToLeftOpen = false;
             }
 
             // A space ends a word; a capital right after it refers to the word
             // just finished, which the caller then checks for Persian-ness.
-            _capitalPending = virtualKey == (int)VirtualKey.SPACE && _currentWordIsPersian;
+            _capitalPending = virtualKey == WindowsVirtualKeys.VkSpace && _currentWordIsPersian;
             if (_capitalPending)
             {
                 // Without this line the state above is trace-silent and a
@@ -148,7 +148,7 @@ internal sealed class ManualTypingMode
 
         // Backspace keeps the word's Persian state, so a corrected word still counts as Persian at
         // the next space.
-        if (virtualKey == (int)VirtualKey.BACK)
+        if (virtualKey == WindowsVirtualKeys.VkBack)
         {
             _capitalPending = false;
 
@@ -237,7 +237,7 @@ internal sealed class ManualTypingMode
         // One key is converted as a whole token: forced, with a context score of zero and
         // single-character results allowed.
         if (!engine().Conversion.TryConvert(
-            new BufferedToken([stroke]),
+            new BufferedToken([stroke], StartsSentence: false),
             sourceLayout,
             mappingLayout(),
             settings().Correction,
@@ -274,7 +274,7 @@ internal sealed class ManualTypingMode
         // All three are required: a shifted key, the setting turned on, and Persian typing mode.
         if (!stroke.ShiftDown
             || !current.Correction.DirectTypingTypesAllLayoutCharacters
-            || current.General.TypingMode != TypingMode.Persian)
+            || current.General.TypingMode != TypingMode.Manual)
         {
             return false;
         }
@@ -390,5 +390,5 @@ internal sealed class ManualTypingMode
     /// Backspace and punctuation do not end a word here.
     /// </summary>
     internal static bool EndsWord(int virtualKey) =>
-        virtualKey is (int)VirtualKey.SPACE or (int)VirtualKey.RETURN or (int)VirtualKey.TAB;
+        virtualKey is WindowsVirtualKeys.VkSpace or WindowsVirtualKeys.VkReturn or WindowsVirtualKeys.VkTab;
 }

@@ -310,7 +310,7 @@ internal sealed class ManualCorrectionCoordinator
                 if (!confirmed)
                 {
                     _notice(result is "VerifiedByTextStore" or "SubmittedUnverified"
-                        ? MessageText.Get(MessageKey.CorrectionUndoUnconfirmed)
+                        ? MessageText.Get(MessageKey.OriginalSentUnconfirmed)
                         : MessageFor(code, reason, result));
                     return;
                 }
@@ -325,12 +325,12 @@ internal sealed class ManualCorrectionCoordinator
                 {
                     var restored = _learning.Withdraw(withdrawn, undone.OperationId);
                     _notice(restored
-                        ? MessageText.Get(MessageKey.CorrectionUndoRestored)
-                        : MessageText.Get(MessageKey.CorrectionUndoNotRestored));
+                        ? MessageText.Get(MessageKey.RestoredAndWithdrawn)
+                        : MessageText.Get(MessageKey.RestoredDictionaryNotUpdated));
                 }
                 else
                 {
-                    _notice(MessageText.Get(MessageKey.CorrectionUndoNotLearned));
+                    _notice(MessageText.Get(MessageKey.RestoredOriginal));
                 }
             });
             return Reply("noted", ("op", Num(operation)));
@@ -353,8 +353,8 @@ internal sealed class ManualCorrectionCoordinator
         {
             var outcomeMessage = result switch
             {
-                "VerifiedByTextStore" or "SubmittedUnverified" => MessageText.Get(MessageKey.CorrectionUnconfirmed),
-                "FailedOrUncertain" => MessageText.Get(MessageKey.CorrectionUncertain),
+                "VerifiedByTextStore" or "SubmittedUnverified" => MessageText.Get(MessageKey.ConversionResultUnconfirmed),
+                "FailedOrUncertain" => MessageText.Get(MessageKey.TextMayHaveChanged),
                 _ when code == "plan-refused" && reason.Length > 0 && refusedPlan is not null
                     => SelectedWordOperation.Sentence(refusedPlan.RefusalIn(TextCatalog.Language)),
                 _ => MessageFor(code, reason, result),
@@ -421,28 +421,28 @@ internal sealed class ManualCorrectionCoordinator
         {
             // The client must never speak its internal vocabulary.
             "no-selection" => SelectedWordOperation.Sentence(SelectedWordPlanner.SelectFirst),
-            "no-word" => MessageText.Get(MessageKey.CorrectionNoWord),
-            "has-selection" => MessageText.Get(MessageKey.CorrectionHasSelection),
+            "no-word" => MessageText.Get(MessageKey.NoWordBeforeCaret),
+            "has-selection" => MessageText.Get(MessageKey.TextIsSelected),
             "too-long" => SelectedWordOperation.Sentence(SelectedWordPlanner.SelectOne),
-            "protected" => MessageText.Get(MessageKey.CorrectionProtected),
-            "read-only" => MessageText.Get(MessageKey.CorrectionReadOnly),
-            "composing" => MessageText.Get(MessageKey.CorrectionComposing),
-            "unsupported-field" => MessageText.Get(MessageKey.CorrectionUnsupportedField),
-            "unsupported-host" => MessageText.Get(MessageKey.CorrectionUnsupportedHost),
-            "broker-unavailable" or "broker-timeout" => MessageText.Get(MessageKey.BrokerUnreachable),
+            "protected" => MessageText.Get(MessageKey.ProtectedFieldNothingRead),
+            "read-only" => MessageText.Get(MessageKey.FieldReadOnly),
+            "composing" => MessageText.Get(MessageKey.FinishComposing),
+            "unsupported-field" => MessageText.Get(MessageKey.FieldUnsupported),
+            "unsupported-host" => MessageText.Get(MessageKey.HostUnsupported),
+            "broker-unavailable" or "broker-timeout" => MessageText.Get(MessageKey.BrokerNoAnswer),
             "cancelled" => SelectedWordOperation.Cancelled,
             "busy" => SelectedWordOperation.Busy,
-            "editor-refused" => MessageText.Get(MessageKey.CorrectionEditorRefused),
-            "nothing-to-undo" => MessageText.Get(MessageKey.CorrectionNothingToUndo),
-            "edited-since" => MessageText.Get(MessageKey.CorrectionEditedSince),
-            "other-field" => MessageText.Get(MessageKey.CorrectionOtherField),
+            "editor-refused" => MessageText.Get(MessageKey.EditorRefusedChange),
+            "nothing-to-undo" => MessageText.Get(MessageKey.NothingToUndoHere),
+            "edited-since" => MessageText.Get(MessageKey.EditedSinceCorrection),
+            "other-field" => MessageText.Get(MessageKey.OtherFieldCorrection),
             // A manual correction may carry a sanitised prose refusal from the
             // word reader or planner; show that sentence rather than nothing.
             "plan-refused" when reason.Length > 0
                 => SelectedWordOperation.Sentence(reason),
             _ => result == "CancelledBeforeMutation"
                 ? SelectedWordOperation.Cancelled
-                : MessageText.Get(MessageKey.CorrectionFailed),
+                : MessageText.Get(MessageKey.TextMayHaveChanged),
         };
     }
 

@@ -57,6 +57,11 @@ public sealed record CorrectionSettings
     public bool DirectionMarksAreWordBoundary { get; init; } = true;
     public bool PunctuationFollowsWordBeforeCaret { get; init; } = true;
     /// <summary>
+    /// A word whose keys read as one Persian word is not split into a converted word and a
+    /// trailing '[' or ']' left as a bracket with nothing opening it.
+    /// </summary>
+    public bool UnmatchedTrailingBracketNeverSplitsAWord { get; init; } = true;
+    /// <summary>
     /// Also off by default.
     /// </summary>
     public bool PeriodMarkWaitsForBoundary { get; init; }
