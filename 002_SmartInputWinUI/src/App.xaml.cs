@@ -66,6 +66,14 @@ public partial class App : Application
         return $"{date.Day} {date.ToString("MMMM", System.Globalization.CultureInfo.InvariantCulture)} {date.Year}";
     }
 
+    /// <summary>
+    /// The light artwork sits on the dark theme; every other theme gets the navy one.
+    /// </summary>
+    internal static void ApplyLogo(Image image, bool dark) =>
+        image.Source = new Microsoft.UI.Xaml.Media.Imaging.SvgImageSource(new Uri(dark
+            ? "ms-appx:///Assets/Branding/fennovo-logo-light.svg"
+            : "ms-appx:///Assets/Branding/fennovo-logo-navy.svg"));
+
     public App()
     {
         // Configured first, so a crash during InitializeComponent is already recorded with
@@ -94,7 +102,7 @@ public partial class App : Application
         // ends the process.
         if (!continuing)
         {
-            CrashRecorder.Record("xaml", exception);
+            CrashRecorder.Record("xaml", exception, terminating: true);
             return;
         }
         e.Handled = true;
@@ -115,7 +123,7 @@ public partial class App : Application
         if (IsFatal(e.Exception))
         {
             // Never leave the process corrupted merely because one message was handled. Synchronous persistence happens before the failure is converted into a fast fail.
-            CrashRecorder.Record("winforms", e.Exception);
+            CrashRecorder.Record("winforms", e.Exception, terminating: true);
             // FailFast ends the process at once, without running finally blocks or exit handlers.
             Environment.FailFast("Fennovo.WinFormsCorruptedState", e.Exception);
             return;
@@ -251,7 +259,7 @@ public partial class App : Application
                 }
                 var key = ShortcutHost.Values(_session.Settings.Hotkeys)[run.Command];
                 translating = UiText.Format(UiKey.TranslatingPressAgainToCancel, key);
-                _window.Notice(translating, InfoBarSeverity.Informational, UiText.Get(UiKey.CancelOperation), _session.CancelTranslation);
+                _window.Notice(translating, InfoBarSeverity.Informational, UiText.Get(UiKey.CancelOperation), () => _session.CancelTranslation());
                 _tray.ShowShortcutNotice(translating);
             };
             if (!_window.Shortcuts.Register(_session.Settings.Hotkeys, out var shortcutProblem))
@@ -290,9 +298,9 @@ public partial class App : Application
             _session.UpdateInstall.WindowVisible = () => _window.AppWindow.IsVisible;
             if (_session.UnexpectedPreviousSession is var unexpectedPreviousSession && unexpectedPreviousSession is not null)
             {
-                var message = UiText.Get(unexpectedPreviousSession.Value.Item1 == SessionOutcome.Terminated
-                    ? UiKey.UnexpectedExitNoticeWithRepair
-                    : UiKey.PreviousSessionEndedUnexpectedly);
+                var message = UiText.Get(unexpectedPreviousSession.Value.Item1 == SessionOutcome.EndedWithoutRecord
+                    ? UiKey.ClosedWithoutRecord
+                    : UiKey.ClosedUnexpectedly);
                 _window.Notice(message, InfoBarSeverity.Warning, UiText.Get(UiKey.OpenCrashFolder), () => OpenFolder(_session.CrashDirectory));
                 // The tray repeats the message only when the window is hidden, so a sign-in start
                 // still surfaces it.
@@ -302,7 +310,7 @@ public partial class App : Application
             }
             ShowUpdateOutcome(outcome);
             // Not awaited. The method catches its own failures.
-            if (outcome.Kind == UpdateOutcomeKind.HandOffPending)
+            if (outcome.Kind == UpdateOutcomeKind.InProgress)
                 _ = WaitForUpdateOutcomeAsync();
             // Set only after everything is wired. Window faults during startup, and every fault in
             // a seed or verification run (which never reach here), therefore count as crashes
@@ -316,7 +324,7 @@ public partial class App : Application
         }
         catch (Exception exception)
         {
-            CrashRecorder.Record("startup", exception);
+            CrashRecorder.Record("startup", exception, terminating: true);
             DiagnosticLog.Write("Session", $"Startup failed: {exception.GetType().FullName} (0x{exception.HResult:X8}){Environment.NewLine}{exception.StackTrace}");
             // Null-conditional throughout, because startup can fail before any of these exist.
             _window?.Shortcuts?.Dispose();

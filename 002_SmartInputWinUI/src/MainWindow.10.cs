@@ -5,26 +5,16 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI;
 using Windows.Graphics;
 using WinRT.Interop;
-using SmartInput.App.Input.Behavior;
-using SmartInput.App.Overlay;
 using SmartInput.App.Services;
 using SmartInput.App.Services.ApplicationFonts;
-using SmartInput.Core.Layout;
 using SmartInput.Core.Settings;
 using SmartInput.Core.Text;
 using SmartInput.Core.Text.Localization;
 using SmartInput.Windows.Input;
-using SmartInput.Windows.Overlay;
-using SmartInput.WinUI.Controls.Workspace;
-using SmartInput.WinUI.Normalization;
-using SmartInput.WinUI.ProForms;
 using SmartInput.WinUI.Services;
 using SmartInput.WinUI.Text;
 using SmartInput.WinUI.Views;
-using SmartInput.WinUI.Visuals;
 using UiText = SmartInput.WinUI.Text.UiText;
-using Views = SmartInput.WinUI.Views.Ui;
-using WinUiInk = Microsoft.UI.Colors;
 
 namespace SmartInput.WinUI;
 
@@ -47,7 +37,7 @@ private async Task DeployFontsAsync(bool restore)
     // In verification sessions this returns before any change; otherwise only the primary button
     // proceeds, and cancel or a blocked second dialog (None) stops here.
     if (Session.IsVerification || await Confirm(
-            UiText.Get(restore ? UiKey.RestoreFontsTitle : UiKey.ApplyFontsTitle),
+            UiText.Get(restore ? UiKey.RestorePreviousFontsQuestion : UiKey.ApplyFontQuestion),
             string.Join(UiText.ListSeparator, _fontChecks.Where(static item => item.Check.IsChecked == true).Select(static item => item.Data.DisplayName)),
             UiText.Get(restore ? UiKey.Restore : UiKey.Apply)) != ContentDialogResult.Primary)
         return;
@@ -66,7 +56,7 @@ private async Task DeployFontsAsync(bool restore)
     bool changed = results.Any(static x => x.State
         is ApplicationFontTargetState.Applied or ApplicationFontTargetState.Reverted);
     string text = string.Join("\n", results.Select(static x =>
-        TextCatalog.Format("{0}: {1}", [x.DisplayName, x.Status], culture: Views.Persian)));
+        TextCatalog.Format("{0}: {1}", [x.DisplayName, x.Status], isolate: Ui.Persian)));
     // When every result needs attention the text says nothing changed; for 5 results with 2
     // needing attention it reads as 3 of 5 changed.
     if (attention.Length == results.Count)

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Linq;
-using System.Windows.Media;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Windowing;
@@ -10,7 +9,6 @@ using SmartInput.Core.Settings;
 using SmartInput.Core.Updates;
 using SmartInput.WinUI.Services;
 using SmartInput.WinUI.Text;
-using SmartInput.App.Services.ApplicationFonts;
 using SmartInput.WinUI.Views;
 using Windows.Graphics;
 using UiText = SmartInput.WinUI.Text.UiText;
@@ -22,70 +20,6 @@ namespace SmartInput.WinUI;
 
 internal sealed partial class MainWindow : Window
 {
-    private UIElement FontsPage()
-    {
-        // The two named families are added even when they are not installed, so they can always be
-        // picked; Distinct ignores case so an installed copy is not listed twice.
-        var fontNames = Fonts.SystemFontFamilies.Select(x => x.Source)
-            .Concat(["Shabnam", "Shabnam FD"]).Distinct(StringComparer.OrdinalIgnoreCase).Order().ToArray();
-        var selected = Session.Settings.General.TypingFontFamily;
-        // The preview text is shown right to left in the Persian font so the chosen family can be
-        // judged on that script and its digits.
-        var preview = Ui.Text("سلام، به کوکو تایپینگ خوش آمدید. ۱۲۳۴۵۶۷۸۹۰", false);
-        preview.FontFamily = Ui.PersianFont;
-        preview.FontSize = 22;
-        preview.FlowDirection = FlowDirection.RightToLeft;
-        var apps = new StackPanel { Spacing = 8 };
-        var status = Ui.Text("");
-        var choices = new List<(ApplicationFontTargetInfo App, CheckBox Check)>();
-        var busy = false;
-        async Task Refresh(bool inspect = true)
-        {
-            // The busy flag drops overlapping refreshes, such as the Loaded handler and the
-            // refresh button firing together, so the list is not cleared while another pass is
-            // still adding to it.
-            if (busy){return;}
-            busy=true;
-            apps.Children.Clear();
-            choices.Clear();
-            var profiles = await Session.ApplicationFonts.GetProfilesAsync(inspect);
-            // With no profiles the status line is cleared, because the loop below is what normally
-            // writes it.
-            if (profiles.Count==0){apps.Children.Add(Ui.Text(UiText.Get(UiKey.NoActiveApplication)));status.Text="";}
-            foreach (var app in profiles)
-            {
-                // Inside the loop the status is overwritten on each pass, so only the last
-                // application's message stays visible.
-                status.Text=inspect ? UiText.Format(UiKey.InspectingApplication,app.DisplayName) : string.Format(app.ProfileIsLearned ? UiText.Get(UiKey.ApplicationLearnedBeforeDefault) : UiText.Get(UiKey.ApplicationNotYetLearned),app.DisplayName);
-                var check=new CheckBox{IsChecked=app.ShouldWriteOverride,IsEnabled=app.CanWriteOverride,Content=string.Join(Environment.NewLine,
-                    app.CanWriteOverride ? UiText.Format(UiKey.ApplicationDefaultFont,app.DisplayName) : UiText.Format(UiKey.ApplicationDefaultUnavailable,app.DisplayName),
-                    app.ProfileIsLearned ? UiText.Get(UiKey.SmartInputDefaultActive) : UiText.Get(UiKey.FallbackActiveUntilApplicationStarts),
-                    (app.Status==ApplicationFontStatus.Current ? UiText.Get(UiKey.AppliedNow) : app.Status.ToString())+(app.LogicalFamilies.Count==0 ? "" : UiText.Format(UiKey.FamiliesList,string.Join(", ",app.LogicalFamilies))),
-                    (app.IsBundledApplication ? UiText.Get(UiKey.BundledPack) : UiText.FormatCount(UiKey.FontFileCount,app.FontFilePaths.Count))+ApplicationFonts.FamilySummary(app.FamilyValueCount)+(app.SourceMetadataBuild is null ? "" : UiText.Format(UiKey.MetadataCheckedWindows,app.SourceMetadataBuild)))};
-                apps.Children.Add(check);choices.Add((app,check));
-            }
-            // The flag is only reset on normal completion; if GetProfilesAsync throws, busy stays
-            // true and later refreshes on this page do nothing.
-            busy=false;
-        }
-        // FindIndex gives -1 when the saved family is not in the list, so the choice then starts
-        // with nothing selected.
-        var preferredFont = Ui.Choice(UiText.Get(UiKey.TypingFont),fontNames,Array.FindIndex(fontNames,x=>x.Equals(selected,StringComparison.OrdinalIgnoreCase)),index => {
-            var family=fontNames[index];
-            preview.FontFamily=Ui.FontFamily(family);
-            Session.Save(s => s with{General=s.General with{TypingFontFamily=family}});
-        });
-        var page = Ui.Page([
-            Ui.Section(UiText.Get(UiKey.TypingFont),preferredFont,preview),
-            Ui.Section(UiText.Get(UiKey.ApplicationDefaults),HelpButton(HelpTopic.Fonts),
-                Ui.Actions(Ui.Icon(UiText.Get(UiKey.RefreshApplications),Symbol.Refresh,()=>Refresh(),40),
-                Ui.Button(UiText.Get(UiKey.SelectSupported), () => {for(var i=0;i<choices.Count;i++)if(choices[i].App.CanWriteOverride)choices[i].Check.IsChecked=true;return Task.CompletedTask;})), apps, status,
-                Ui.Actions(Ui.Button(UiText.Get(UiKey.ApplyFont),async()=>{status.Text=UiText.Get(UiKey.ApplyingFont);status.Text=string.IsNullOrWhiteSpace(Session.ExecuteFontChange(makeDefault:true,restoreSaved:false)) ? UiText.Get(UiKey.FontApplied) : UiText.Get(UiKey.FontAppliedNeedsAdministrator);await Refresh(false);},true,Symbol.Font),
-                    Ui.Button(UiText.Get(UiKey.RestorePrevious),()=>{try{status.Text=Session.RestorePreviousFonts()?UiText.Get(UiKey.PreviousFontsRestored):UiText.Get(UiKey.SomeAppsBusy);}catch(Exception ex){status.Text=ex.Message;}return Refresh(false);},false,Symbol.Undo))),
-        ]);
-        page.Loaded += async (_, _) => await Refresh();
-        return page;
-    }
     private Grid SettingsPage()
     {
         var page = new Grid { RowSpacing = 24 };
@@ -146,7 +80,7 @@ internal sealed partial class MainWindow : Window
         var general = Session.Settings.General;
         var startupStatus = Ui.Text(Session.StartupStatus().Message);
         var startup = Ui.Toggle(UiText.Get(UiKey.RunWhenWindowsStarts),Session.StartupStatus().IsEnabled,value=>{
-            Session.SetLaunchAtLogin(value);
+            Session.SetStartup(value);
             startupStatus.Text=Session.StartupStatus().Message;
         });
         var feed = Ui.Value(Session.Updates.FeedUri.AbsoluteUri);
@@ -154,12 +88,12 @@ internal sealed partial class MainWindow : Window
         var edit=Ui.Icon(UiText.Get(UiKey.EditUpdateUrl),Symbol.Edit,async()=>{
             // The input shows the saved custom URL, or an empty box when none is set, not the feed
             // currently in use.
-            try{var input=Ui.Input(UiText.Get(UiKey.FeedJson),general.UpdateFeedUrl??"");
-                if(await Dialog(UiText.Get(UiKey.CustomUpdateFeedUrl),input)!=ContentDialogResult.Primary)return;
+            try{var input=Ui.Input(UiText.Get(UiKey.UpdateManifestUrl),general.UpdateFeedUrl??"");
+                if(await Dialog(UiText.Get(UiKey.UpdateSource),input)!=ContentDialogResult.Primary)return;
                 var value=input.Text;
                 // The setting is saved before ConfigureFeed checks it, so a value that
                 // ConfigureFeed rejects is already stored when the error notice is shown.
-                Session.Save(s=>s with{General=s.General with{UpdateFeedUrl=value}});var next=Session.Updates.ConfigureFeed(value);feed.Text=next.AbsoluteUri;Notice(UiText.Get(UiKey.SavedAndRestartToUseNow),InfoBarSeverity.Success);}
+                Session.Save(s=>s with{General=s.General with{UpdateFeedUrl=value}});var next=Session.Updates.ConfigureFeed(value);feed.Text=next.AbsoluteUri;Notice(UiText.Get(UiKey.UpdateSourceSaved),InfoBarSeverity.Success);}
             catch(Exception ex){Notice(ex.Message,InfoBarSeverity.Error);}
         },40);
         return Ui.Page([
@@ -261,8 +195,8 @@ internal sealed partial class MainWindow : Window
         {
             var key = last.Outcome switch
             {
-                SmartInput.Core.Diagnostics.SessionOutcome.CleanShutdown => UiKey.LastSessionEndedNormally,
-                SmartInput.Core.Diagnostics.SessionOutcome.CrashRecovered => UiKey.LastSessionCrashed,
+                SmartInput.Core.Diagnostics.SessionOutcome.CleanExit => UiKey.LastSessionEndedNormally,
+                SmartInput.Core.Diagnostics.SessionOutcome.CrashedWithRecord => UiKey.LastSessionCrashed,
                 _ => UiKey.LastSessionEndedWithoutRecord,
             };
             var label=Ui.Text(string.Empty);Ui.SetRich(label,key,InterfaceFormat.Date(last.At.LocalDateTime,TextCatalog.Language));output.Add(label);
@@ -297,9 +231,8 @@ internal sealed partial class MainWindow : Window
         Notice(UiText.Get(UiKey.CheckingForUpdates),InfoBarSeverity.Informational);
         var result=await Session.UpdateChecks.CheckNowAsync(Session.Settings.General.IncludePreviewUpdates);
         RefreshUpdatePanel();
-        // Any other result, including a null one, goes to the else branch, where result.Message
-        // would throw on null.
-        if(result?.Status is UpdateCheckStatus.NewUpdateAvailable && result.Release is { } release)
+        // A null result shows nothing more; any other result goes to the else branch.
+        if(result?.Status is UpdateCheckStatus.UpdateAvailable && result.Release is { } release)
         {
             ShowUpdateNotice(release);
             var offer=Session.UpdateInstall.CanInstall(release);
@@ -308,7 +241,7 @@ internal sealed partial class MainWindow : Window
             if(await ShowUpdateAvailableAsync(result.Message,release.ReleasePageUri,offer)==ContentDialogResult.Primary && offer)
                 StartUpdateDownload();
         }
-        else
+        else if (result is not null)
         {
             Notice(result.Message,result.Status==UpdateCheckStatus.CheckFailed ? InfoBarSeverity.Warning : InfoBarSeverity.Informational);
         }
@@ -340,7 +273,7 @@ internal sealed partial class MainWindow : Window
         var version=outcome.Version; if(version is null)return null;
         if(outcome.Kind==UpdateOutcomeKind.Updated)
         {Notice(UiKey.UpdatedToText,InfoBarSeverity.Success,version);return UiText.Format(UiKey.UpdatedToText,version);}
-        if(outcome.Kind==UpdateOutcomeKind.RestartRequired)
+        if(outcome.Kind==UpdateOutcomeKind.UpdatedRestartPending)
         {Notice(UiKey.UpdateRestartWindowsText,InfoBarSeverity.Informational,version);return UiText.Format(UiKey.UpdateRestartWindowsText,version);}
         // Kinds other than Updated or RestartRequired show a notice only when the run did not
         // finish.

@@ -1,10 +1,7 @@
-extern alias WindowsSdk;
-global using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using WindowsSdk::Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Text;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
@@ -15,15 +12,12 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using SmartInput.App.Services.Updates;
-using SmartInput.Core.Math;
 using SmartInput.Core.Settings;
 using SmartInput.WinUI.Services;
 using SmartInput.WinUI.Text;
 using SmartInput.WinUI.Views;
 
 namespace SmartInput.WinUI;
-
-using HealthEntry = ProjectionHealthStore.Entry;
 
 internal sealed partial class MainWindow : Window
 {
@@ -100,7 +94,7 @@ internal sealed partial class MainWindow : Window
 
         switch (status.State)
         {
-            case global::SmartInput.Core.Updates.UpdateRunState.Offered:
+            case global::SmartInput.Core.Updates.UpdateRunState.Available:
                 children.Add(Ui.Rich(UiKey.UpdateAvailableCardText, false, target.Version,
                     global::SmartInput.Core.Updates.UpdateDownloadRules.Megabytes(target.Size)));
                 children.Add(Ui.Actions(UpdateButton(UiKey.UpdateNow), releasePage));
@@ -119,15 +113,15 @@ internal sealed partial class MainWindow : Window
                 break;
             case global::SmartInput.Core.Updates.UpdateRunState.Verifying:
                 children.Add(Ui.Text(UiKey.UpdateVerifyingText));
-                children.Add(Ui.Progress(UiText.Get(UiKey.UpdateVerifyingText), value: null));
+                children.Add(Ui.Progress(UiText.Get(UiKey.UpdateVerifyingText), percent: null));
                 break;
-            case global::SmartInput.Core.Updates.UpdateRunState.ReadyToInstall:
+            case global::SmartInput.Core.Updates.UpdateRunState.Ready:
                 children.Add(Ui.Rich(UiKey.UpdateReadyText, false, target.Version));
                 children.Add(Ui.Actions(UpdateButton(UiKey.InstallAndRestart)));
                 break;
             case global::SmartInput.Core.Updates.UpdateRunState.Installing:
                 children.Add(Ui.Rich(UiKey.UpdateInstallingText, false, target.Version));
-                children.Add(Ui.Progress(UiText.Format(UiKey.UpdateInstallingText, target.Version), value: null));
+                children.Add(Ui.Progress(UiText.Format(UiKey.UpdateInstallingText, target.Version), percent: null));
                 break;
             case global::SmartInput.Core.Updates.UpdateRunState.PermissionRefused:
                 children.Add(Ui.Text(UiKey.UpdatePermissionRefusedText));
@@ -137,10 +131,10 @@ internal sealed partial class MainWindow : Window
                 children.Add(Ui.Text(UiKey.UpdateCancelledText));
                 children.Add(Ui.Actions(UpdateButton(UiKey.InstallAndRestart)));
                 break;
-            case global::SmartInput.Core.Updates.UpdateRunState.RestartWindowsRequired:
+            case global::SmartInput.Core.Updates.UpdateRunState.RestartWindows:
                 children.Add(Ui.Rich(UiKey.UpdateRestartWindowsText, false, target.Version));
                 break;
-            case global::SmartInput.Core.Updates.UpdateRunState.RestartRequired:
+            case global::SmartInput.Core.Updates.UpdateRunState.RestartFennovo:
                 children.Add(Ui.Rich(UiKey.UpdateRestartFennovoText, false, target.Version));
                 children.Add(Ui.Actions(UpdateButton(UiKey.RestartFennovo)));
                 break;
@@ -156,7 +150,7 @@ internal sealed partial class MainWindow : Window
                     actions.Add(Ui.Button(UiText.Get(UiKey.OpenSetupLog), () => { OpenWithShell(log); return Task.CompletedTask; }, icon: Symbol.Document));
                 // The folder button is offered only for a security-policy block, and only when the
                 // log path yields a non-empty directory.
-                if (status.Failure == global::SmartInput.Core.Updates.UpdateRunFailure.SecurityPolicy
+                if (status.Failure == global::SmartInput.Core.Updates.UpdateRunFailure.BlockedBySecurity
                     && Path.GetDirectoryName(status.LogPath) is { Length: > 0 } folder)
                     actions.Add(Ui.Button(UiText.Get(UiKey.OpenUpdateFolder),
                         () => { OpenWithShell(folder); return Task.CompletedTask; }, icon: Symbol.OpenLocal));
@@ -177,20 +171,20 @@ internal sealed partial class MainWindow : Window
             // status changes instead.
             case global::SmartInput.Core.Updates.UpdateRunAction.Download: Session.UpdateInstall.DownloadAsync(); break;
             case global::SmartInput.Core.Updates.UpdateRunAction.Install: Session.UpdateInstall.InstallAsync(); break;
-            case global::SmartInput.Core.Updates.UpdateRunAction.Restart: RestartApp(); break;
+            case global::SmartInput.Core.Updates.UpdateRunAction.RestartFennovo: RestartApp(); break;
         }
         return Task.CompletedTask;
     }, true);
 
     private static TextBlock UpdateFailureText(global::SmartInput.Core.Updates.UpdateRunStatus status, global::SmartInput.Core.Updates.UpdateTarget target) => status.Failure switch
     {
-        global::SmartInput.Core.Updates.UpdateRunFailure.InvalidPackage => Ui.Text(UiKey.UpdateFileRejectedText),
-        global::SmartInput.Core.Updates.UpdateRunFailure.StorageFull => Ui.Rich(UiKey.UpdateNotEnoughSpaceText, false,
+        global::SmartInput.Core.Updates.UpdateRunFailure.FileRejected => Ui.Text(UiKey.UpdateFileRejectedText),
+        global::SmartInput.Core.Updates.UpdateRunFailure.NotEnoughSpace => Ui.Rich(UiKey.UpdateNotEnoughSpaceText, false,
             global::SmartInput.Core.Updates.UpdateDownloadRules.Megabytes(
                 global::SmartInput.Core.Updates.UpdateDownloadRules.RequiredFreeSpace(target.Size, status.BytesReceived))),
-        global::SmartInput.Core.Updates.UpdateRunFailure.SecurityPolicy => Ui.Text(UiKey.UpdateBlockedBySecurityText),
+        global::SmartInput.Core.Updates.UpdateRunFailure.BlockedBySecurity => Ui.Text(UiKey.UpdateBlockedBySecurityText),
         global::SmartInput.Core.Updates.UpdateRunFailure.NewerInstalled => Ui.Text(UiKey.UpdateNewerInstalledText),
-        global::SmartInput.Core.Updates.UpdateRunFailure.ExitCode => Ui.Rich(UiKey.UpdateFailedText, false, status.ExitCode ?? 0),
+        global::SmartInput.Core.Updates.UpdateRunFailure.SetupFailed => Ui.Rich(UiKey.UpdateFailedText, false, status.ExitCode ?? 0),
         global::SmartInput.Core.Updates.UpdateRunFailure.LaunchFailed => Ui.Text(UiKey.UpdateLaunchFailedText),
         _ => Ui.Text(UiKey.UpdateDownloadFailedText),
     };
@@ -217,7 +211,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>The help page and its table of contents; switching the language builds the page anew.</summary>
     private UIElement HelpPage(bool persian, HelpTopic? scrollTo = null)
     {
-        var uiLanguage = persian ? UiLanguage.FarsiLimited : UiLanguage.English;
+        var uiLanguage = persian ? UiLanguage.Persian : UiLanguage.English;
         var languages = HelpLanguageSwitch(persian);
         // Item 1 is the Persian entry (see HelpLanguageSwitch). The whole page is rebuilt and
         // replaces the current page content.
@@ -261,7 +255,7 @@ internal sealed partial class MainWindow : Window
             contents,
             HelpHeading(UiText.Get(UiKey.HelpSupport, uiLanguage), persian,
                 HelpParagraph(UiText.FormatIn(UiKey.HelpSupportText, uiLanguage, App.VersionAndBuild), persian),
-                Ui.Link(SupportSite, SupportUrl, external: true)));
+                Ui.Link(SupportSite, SupportUrl, value: true)));
         body.FlowDirection = persian ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
 
         var page = Ui.Page(languages, body);
@@ -288,8 +282,8 @@ internal sealed partial class MainWindow : Window
         // "English" read as English and "فارسی" as Persian, whatever the page language is.
         if (Ui.Persian)
         {
-            Ui.Localize(english, UiLanguage.English, bidi: false);
-            Ui.Localize(farsi, UiLanguage.FarsiLimited, bidi: false);
+            Ui.Localize(english, UiLanguage.English, strong: false);
+            Ui.Localize(farsi, UiLanguage.Persian, strong: false);
         }
         switcher.Items.Add(english);
         switcher.Items.Add(farsi);
@@ -302,7 +296,7 @@ internal sealed partial class MainWindow : Window
     /// <summary>The user's own shortcuts, each beside the command it runs, in the help page's language.</summary>
     private UIElement ShortcutSummary(bool persian)
     {
-        var uiLanguage = persian ? UiLanguage.FarsiLimited : UiLanguage.English;
+        var uiLanguage = persian ? UiLanguage.Persian : UiLanguage.English;
         // Commands are looked up in the key map built from the user's hotkey settings, so every
         // active command needs an entry there.
         var commands = ShortcutHost.Values(Session.Settings.Hotkeys);
@@ -324,10 +318,10 @@ internal sealed partial class MainWindow : Window
 
     private static StackPanel HelpTopicSection(HelpTopic topic, HelpText text, bool persian)
     {
-        var paragraphs = new List<UIElement> { HelpProse(text.Summary, persian) };
+        var paragraphs = new List<UIElement> { HelpProse(text.Body, persian) };
         // The bullet list is added only when the topic has points, so an empty list never leaves
         // blank space.
-        if (text.Points.Count > 0) paragraphs.Add(HelpPoints(text, persian));
+        if (text.Bullets.Count > 0) paragraphs.Add(HelpPoints(text, persian));
         if (topic == HelpTopic.Glossary) paragraphs.Add(GlossaryRows(persian));
 
         var section = HelpHeading(text.Title, persian, paragraphs.ToArray());
@@ -345,8 +339,8 @@ internal sealed partial class MainWindow : Window
     {
         // The page's own language always fills the first column, and the other language fills the
         // second.
-        var first = persian ? UiLanguage.FarsiLimited : UiLanguage.English;
-        var second = persian ? UiLanguage.English : UiLanguage.FarsiLimited;
+        var first = persian ? UiLanguage.Persian : UiLanguage.English;
+        var second = persian ? UiLanguage.English : UiLanguage.Persian;
         var table = new Grid { ColumnSpacing = 20, RowSpacing = 8 };
         table.ColumnDefinitions.Add(new ColumnDefinition());
         table.ColumnDefinitions.Add(new ColumnDefinition());
@@ -357,7 +351,7 @@ internal sealed partial class MainWindow : Window
         // The second header is built as Persian whatever the page language, then given its text as
         // a bold value. The Persian font is set on it in both page languages.
         var secondHeader = HelpParagraph(string.Empty, true);
-        Ui.AddValue(secondHeader, persian ? "English" : "فارسی", bold: true);
+        Ui.AddValue(secondHeader, persian ? "English" : "فارسی", persian: true);
         // The first header needs the Persian font only when it holds the Persian word.
         if (persian) firstHeader.FontFamily = Ui.PersianStrongFont;
         secondHeader.FontFamily = Ui.PersianStrongFont;
@@ -378,7 +372,7 @@ internal sealed partial class MainWindow : Window
             var firstTerm = HelpParagraph(UiText.Get(term, first), persian);
             // The second cell carries the opposite language's words but is read in the same direction as the first.
             var secondTerm = HelpParagraph(string.Empty, true);
-            Ui.AddValue(secondTerm, UiText.Get(term, second), bold: true);
+            Ui.AddValue(secondTerm, UiText.Get(term, second), persian: true);
             Grid.SetRow(firstTerm, row);
             Grid.SetRow(secondTerm, row);
             Grid.SetColumn(secondTerm, 1);

@@ -44,11 +44,11 @@ internal sealed partial class MainWindow : Window
     private static StackPanel HelpPoints(HelpText text, bool persian)
     {
         var list = new StackPanel { Spacing = 8 };
-        for (int i = 0; i < text.Points.Count; i++)
+        for (int i = 0; i < text.Bullets.Count; i++)
         {
             // Numbered lists use Persian digits in Persian text, so item 12 shows as ۱۲ followed
             // by a dot.
-            string marker = text.NumberedPoints
+            string marker = text.MatchesText
                 ? (persian ? ToPersianDigits(i + 1) : (i + 1).ToString()) + "."
                 : "•";
             var row = new Grid { ColumnSpacing = 10 };
@@ -58,7 +58,7 @@ internal sealed partial class MainWindow : Window
             row.ColumnDefinitions.Add(new());
             var markBlock = HelpParagraph(marker, persian);
             markBlock.VerticalAlignment = VerticalAlignment.Top;
-            var body = HelpProse(text.Points[i], persian);
+            var body = HelpProse(text.Bullets[i], persian);
             row.Children.Add(markBlock);
             row.Children.Add(body);
             Grid.SetColumn(body, 1);
@@ -85,7 +85,7 @@ internal sealed partial class MainWindow : Window
         {
             // Spans go through AddValue, which sets their own language and direction, so embedded
             // English values stay readable inside Persian prose.
-            if (part.IsSpan)
+            if (part.Ltr)
             {
                 Ui.AddValue(block, part.Text, persian);
                 continue;
@@ -136,7 +136,20 @@ internal sealed partial class MainWindow : Window
     internal Button HelpButton(HelpTopic topic)
     {
         var entry = HelpContent.Get(topic);
-        return Ui.Icon(UiText.Format(UiKey.HelpButtonName, HelpContent.Plain(entry.In(SmartInput.Core.Text.Localization.TextCatalog.Language).Title)), Symbol.Help, () => ShowHelpTopicAsync(topic), size: 28, persianImageMirroring: Ui.Persian);
+        return Ui.Icon(UiText.Format(UiKey.HelpButtonName, HelpContent.Plain(entry.In(SmartInput.Core.Text.Localization.TextCatalog.Language).Title)), Symbol.Help, () => ShowHelpTopicAsync(topic), size: 28, mirror: Ui.Persian);
+    }
+
+    /// <summary>
+    /// One topic's section in the given language, without its title: the dialog's language switch
+    /// above it already names the topic.
+    /// </summary>
+    private static UIElement HelpTopicPanel(HelpEntry entry, bool persian)
+    {
+        StackPanel section = HelpTopicSection(entry.Topic, entry.In(persian ? UiLanguage.Persian : UiLanguage.English), persian);
+        section.Children.RemoveAt(0);
+        section.Margin = new Thickness(0);
+        section.FlowDirection = persian ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+        return section;
     }
 
     internal async Task ShowHelpTopicAsync(HelpTopic topic, bool? persian = null)
@@ -188,9 +201,9 @@ internal sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             FlowDirection = FlowDirection.LeftToRight
         };
-        // Loaded uses the window's RequestedTheme, while later changes follow the image's own
-        // ActualTheme.
-        logo.Loaded += (_, _) => App.ApplyLogo(logo, RequestedTheme == ElementTheme.Dark);
+        // The image's own ActualTheme is read on load and on every theme change, because it is not
+        // final until the element is in the tree.
+        logo.Loaded += (_, _) => App.ApplyLogo(logo, logo.ActualTheme == ElementTheme.Dark);
         logo.ActualThemeChanged += (sender, _) => App.ApplyLogo((Image)sender, sender.ActualTheme == ElementTheme.Dark);
         var brand = Ui.Localize(new TextBlock
         {
@@ -209,8 +222,8 @@ internal sealed partial class MainWindow : Window
             Ui.Section(UiText.Get(UiKey.AboutSupportTitle), Ui.Text(UiKey.AboutSupportText), Ui.Link(UiText.Get(UiKey.AboutSupportLink), DonationUrl)),
             Ui.Section("Contoso", Ui.Link(SupportSite, SupportUrl, true), Ui.Link(PublisherSite, PublisherUrl, true), Ui.Link(DeveloperSite, DeveloperUrl, true), Ui.Text(UiKey.AboutCopyright, true)),
             Ui.Section(UiText.Get(UiKey.License), Ui.Text(UiKey.LicenseSummary), Ui.Actions(
-                Ui.Button(UiText.Get(UiKey.ReadLicense), () => ShowDocumentAsync(UiText.Get(UiKey.GnuLicenseTitle), "LICENSE.txt")),
-                Ui.Button(UiText.Get(UiKey.ThirdPartyNotices), () => ShowDocumentAsync(UiText.Get(UiKey.ThirdPartyNoticesTitle), "THIRD_PARTY_NOTICES.md"))))
+                Ui.Button(UiText.Get(UiKey.ReadLicense), () => ShowDocumentAsync(UiText.Get(UiKey.License), "LICENSE.txt")),
+                Ui.Button(UiText.Get(UiKey.ThirdPartyNotices), () => ShowDocumentAsync(UiText.Get(UiKey.ThirdPartyNotices), "THIRD_PARTY_NOTICES.md"))))
         );
     }
 
@@ -262,7 +275,7 @@ internal sealed partial class MainWindow : Window
             otherChoice.PlaceholderText = UiText.Get(UiKey.NotInUse);
         // If the saved mode is in neither list, the first primary mode's detail is shown so the
         // page always has a description under the choice.
-        var description = primaryIndex >= 0 ? PrimaryModes[primaryIndex].Detail : other >= 0 ? OtherModes[other].Detail : PrimaryModes[0].Detail;
+        var description = primaryIndex >= 0 ? PrimaryModes[primaryIndex].Description : other >= 0 ? OtherModes[other].Description : PrimaryModes[0].Description;
         var options = new List<UIElement>
         {
             Ui.Section(UiText.Get(UiKey.TypingMode), HelpButton(HelpTopic.TypingModes), primaryChoice, Ui.Text(description, true), Ui.Text(UiKey.OnlyOneModeActive, true),
@@ -272,7 +285,7 @@ internal sealed partial class MainWindow : Window
         // follow for every mode.
         switch (current)
         {
-            case TypingMode.Correction or TypingMode.Both:
+            case TypingMode.Automatic or TypingMode.Both:
                 options.Add(CorrectionModeCard(settings, current));
                 break;
             case TypingMode.CapsLockSwitch:

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using SmartInput.App;
 using SmartInput.Core.Settings;
 using SmartInput.Windows.Layouts;
 using SmartInput.WinUI.Services;
@@ -38,9 +37,9 @@ internal sealed partial class MainWindow : Window
                     UiText.Get(UiKey.DetectInstalledLayout),
                     UiText.Get(UiKey.PersianStandardLayout),
                     UiText.Get(UiKey.WindowsPersianLayout)
-                ], (int)general.PersianKeyboardLayout, value => Session.Save(current => current with
+                ], Array.IndexOf(LayoutChoices, general.PersianKeyboardLayout), value => Session.Save(current => current with
                 {
-                    General = current.General with { PersianKeyboardLayout = (PersianKeyboardLayout)value }
+                    General = current.General with { PersianKeyboardLayout = LayoutChoices[value] }
                 })),
             Ui.Text(MappingSentence(mapping), true)
         };
@@ -74,11 +73,15 @@ internal sealed partial class MainWindow : Window
         return Section(UiText.Get(UiKey.Keyboard), HelpButton(HelpTopic.KeyboardLayout), content.ToArray());
     }
 
+    /// <summary>The values of the layout choice, in the order of its labels.</summary>
+    private static readonly PersianKeyboardLayout[] LayoutChoices =
+        [PersianKeyboardLayout.Automatic, PersianKeyboardLayout.PersianStandard, PersianKeyboardLayout.Legacy];
+
     // The sentence under the layout choice: which Persian layout typed keys are read as.
     private static UiKey MappingSentence(PersianKeyboardLayout mapping) => mapping switch
     {
         PersianKeyboardLayout.PersianStandard => UiKey.KeysTypeAsPersianStandard,
-        PersianKeyboardLayout.WindowsPersian => UiKey.KeysTypeAsWindowsPersian,
+        PersianKeyboardLayout.Legacy => UiKey.KeysTypeAsWindowsPersian,
         _ => UiKey.KeysTypeAsEitherLayout,
     };
 
@@ -157,17 +160,17 @@ internal sealed partial class MainWindow : Window
         var selected = Math.Max(0, Array.IndexOf(PriorityValues, settings.Correction.AmbiguousInputPriority));
         // The note follows the selected option and is rewritten in the callback, so both places
         // must use the same index into PriorityOptions_.
-        var note = Rich(PriorityOptions_[selected].Note, true, PersianCommaChord);
+        var note = Rich(PriorityOptions_[selected].Description, true, PersianCommaChord);
         note.TextWrapping = TextWrapping.Wrap;
         var choice = Named<ComboBox>(
-            Choice(string.Empty, PriorityOptions_.Select(option => UiText.Get(option.Label)), selected, index =>
+            Choice(string.Empty, PriorityOptions_.Select(option => UiText.Get(option.Title)), selected, index =>
             {
                 var priority = PriorityValues[index];
                 Session.Save(current => current with
                 {
                     Correction = current.Correction with { AmbiguousInputPriority = priority }
                 });
-                SetRich(note, PriorityOptions_[index].Note, PersianCommaChord);
+                SetRich(note, PriorityOptions_[index].Description, PersianCommaChord);
             }), UiText.Get(UiKey.PriorityForAmbiguousInput));
         var group = Ui.Text(UiKey.PriorityScope);
         return [Group(UiText.Get(UiKey.PriorityForAmbiguousInput), null, choice, note, group)];
@@ -178,17 +181,17 @@ internal sealed partial class MainWindow : Window
         // The same fallback to the first option applies here when the saved value is not in
         // WordFormValues.
         var selected = Math.Max(0, Array.IndexOf(WordFormValues, settings.Correction.WordFormRecognition));
-        var note = Ui.Text(WordFormOptions_[selected].Note);
+        var note = Ui.Text(WordFormOptions_[selected].Description);
         note.TextWrapping = TextWrapping.Wrap;
         var choice = Named<ComboBox>(
-            Choice(string.Empty, WordFormOptions_.Select(option => UiText.Get(option.Label)), selected, index =>
+            Choice(string.Empty, WordFormOptions_.Select(option => UiText.Get(option.Title)), selected, index =>
             {
                 var wordForms = WordFormValues[index];
                 Session.Save(current => current with
                 {
                     Correction = current.Correction with { WordFormRecognition = wordForms }
                 });
-                note.Text = UiText.Get(WordFormOptions_[index].Note);
+                note.Text = UiText.Get(WordFormOptions_[index].Description);
             }), UiText.Get(UiKey.WordFormsChoice));
         ToolTipService.SetToolTip(choice, Tip(UiText.Get(UiKey.WordFormsTip)));
         return [Group(UiText.Get(UiKey.WordForms), HelpButton(HelpTopic.AutomaticCorrection), choice, note)];
@@ -199,7 +202,7 @@ internal sealed partial class MainWindow : Window
         // Direct Typing gets its own layout with a single English hold key. The Persian choice
         // exists only in the other mode.
         var bindings = HoldKeyBindings.From(settings.Correction);
-        if (mode == TypingMode.DirectTyping)
+        if (mode == TypingMode.Manual)
         {
             return DirectTypingHoldOptions(settings, bindings);
         }
@@ -213,7 +216,7 @@ internal sealed partial class MainWindow : Window
         var capital = CapitalizeEnglishToggle(settings);
         // Capitalizing English after Persian needs an English hold key, so the toggle is greyed
         // out while it is Off.
-        capital.IsEnabled = english != EnglishHoldKey.Off;
+        capital.IsEnabled = english != EnglishHoldKey.None;
         var heldBoundary = HeldBoundaryToggle(settings);
         // Ending the lock at a held boundary applies only to modifier keys, not to Off or Caps
         // Lock.
@@ -229,8 +232,8 @@ internal sealed partial class MainWindow : Window
             ShowHoldNote(persianNote, HoldNote(persian, HoldLanguage.Persian), persian);
             // Caps Lock chosen for Persian gets the warning colour; everything else is muted. The
             // colour is recomputed at every place that can change the Persian note.
-            persianNote.Foreground = persian == EnglishHoldKey.EnglishCapsLock ? HelpStyle.Warning : HelpStyle.Muted;
-            capital.IsEnabled = english != EnglishHoldKey.Off;
+            persianNote.Foreground = persian == EnglishHoldKey.CapsLock ? HelpStyle.Warning : HelpStyle.Muted;
+            capital.IsEnabled = english != EnglishHoldKey.None;
             heldBoundary.IsEnabled = EndsLockAtHeldBoundary(english);
         }), UiText.Get(UiKey.HoldKeyForEnglish));
 
@@ -239,14 +242,14 @@ internal sealed partial class MainWindow : Window
             persian = (EnglishHoldKey)index;
             SaveHoldKeys(english, persian);
             ShowHoldNote(persianNote, HoldNote(persian, HoldLanguage.Persian), persian);
-            persianNote.Foreground = persian == EnglishHoldKey.EnglishCapsLock ? HelpStyle.Warning : HelpStyle.Muted;
+            persianNote.Foreground = persian == EnglishHoldKey.CapsLock ? HelpStyle.Warning : HelpStyle.Muted;
         }), UiText.Get(UiKey.HoldKeyForPersian));
 
         // The notes start empty and are filled here once, so the page opens showing the saved
         // choices.
         ShowHoldNote(englishNote, HoldNote(english, HoldLanguage.English), english);
         ShowHoldNote(persianNote, HoldNote(persian, HoldLanguage.Persian), persian);
-        persianNote.Foreground = persian == EnglishHoldKey.EnglishCapsLock ? HelpStyle.Warning : HelpStyle.Muted;
+        persianNote.Foreground = persian == EnglishHoldKey.CapsLock ? HelpStyle.Warning : HelpStyle.Muted;
 
         var rule = Ui.Text(UiKey.AutomaticCapsLockRule);
         rule.TextWrapping = TextWrapping.Wrap;
@@ -290,7 +293,7 @@ internal sealed partial class MainWindow : Window
     /// modifiers qualify.
     /// </summary>
     private static bool EndsLockAtHeldBoundary(EnglishHoldKey english) =>
-        english is not (EnglishHoldKey.Off or EnglishHoldKey.EnglishCapsLock);
+        english is not (EnglishHoldKey.None or EnglishHoldKey.CapsLock);
 
     private ToggleSwitch CapitalizeEnglishToggle(AppSettings settings) => Ui.Toggle(UiText.Get(UiKey.CapitalizeEnglishAfterPersian), settings.Correction.CapitalizeEnglishAfterPersian, value => Session.Save(current => current with
     {
@@ -321,30 +324,32 @@ internal sealed partial class MainWindow : Window
         {
             // The setting is applied before the controls change, so the note and warning describe
             // what has already taken effect.
-            await ApplyCapsLockSettings(english: EnglishHoldKey.EnglishCapsLock);
-            keyChoice!.SelectedIndex = (int)EnglishHoldKey.EnglishCapsLock;
-            ShowHoldNote(note, DirectHoldNote(EnglishHoldKey.EnglishCapsLock), EnglishHoldKey.EnglishCapsLock);
-            ShowHoldNotice(warning, DirectHoldNote(EnglishHoldKey.EnglishCapsLock));
+            await ApplyCapsLockSettings(english: EnglishHoldKey.CapsLock);
+            keyChoice!.SelectedIndex = (int)EnglishHoldKey.CapsLock;
+            ShowHoldNote(note, DirectHoldNote(EnglishHoldKey.CapsLock), EnglishHoldKey.CapsLock);
+            ShowHoldNotice(warning, DirectHoldNote(EnglishHoldKey.CapsLock));
             // Once Caps Lock is the English key, the offer has nothing left to do and is hidden.
             useEnglish!.Visibility = Visibility.Collapsed;
         }, false, null, false);
         ToolTipService.SetToolTip(useEnglish, Tip(UiText.Get(UiKey.UseItForEnglishTip)));
+        // The offer is the warning's own action, shown while the warning is.
+        warning.ActionButton = (Button)useEnglish;
 
         var capital = CapitalizeEnglishToggle(settings);
-        capital.IsEnabled = english != EnglishHoldKey.Off;
+        capital.IsEnabled = english != EnglishHoldKey.None;
         var heldBoundary = HeldBoundaryToggle(settings);
         heldBoundary.IsEnabled = EndsLockAtHeldBoundary(english);
 
-        keyChoice = Named<ComboBox>(Choice(UiText.Get(UiKey.HoldKeyForEnglish), EnglishHoldKeyLabels(), (int)english, async index =>
+        keyChoice = Named<ComboBox>(Choice(UiText.Get(UiKey.HoldKeyForEnglish), EnglishHoldKeyLabels(), (int)english, index =>
         {
+            // The apply throws a refused key before anything changes, so the choice snaps back and
+            // the note, warning and toggles never move ahead of the setting they describe.
+            ApplyCapsLockSettings(english: (EnglishHoldKey)index);
             english = (EnglishHoldKey)index;
-            // Awaiting the apply keeps the note, warning and toggles from moving ahead of the
-            // setting they describe.
-            await ApplyCapsLockSettings(english: english);
 
             ShowHoldNote(note, DirectHoldNote(english), english);
             ShowHoldNotice(warning, DirectHoldNote(english));
-            capital.IsEnabled = english != EnglishHoldKey.Off;
+            capital.IsEnabled = english != EnglishHoldKey.None;
             heldBoundary.IsEnabled = EndsLockAtHeldBoundary(english);
         }), UiText.Get(UiKey.HoldKeyForTypingEnglish));
 
@@ -367,8 +372,8 @@ internal sealed partial class MainWindow : Window
     // the key is held for.
     private static UiKey HoldNote(EnglishHoldKey key, HoldLanguage language) => key switch
     {
-        EnglishHoldKey.Off => UiKey.HoldNoteOff,
-        EnglishHoldKey.EnglishCapsLock => language == HoldLanguage.Persian
+        EnglishHoldKey.None => UiKey.HoldNoteOff,
+        EnglishHoldKey.CapsLock => language == HoldLanguage.Persian
             ? UiKey.HoldNoteCapsLockPersian : UiKey.HoldNoteCapsLockEnglish,
         _ => language == HoldLanguage.Persian ? UiKey.HoldNoteKeyPersian : UiKey.HoldNoteKeyEnglish
     };
@@ -376,17 +381,49 @@ internal sealed partial class MainWindow : Window
     // Direct Typing has only the English hold key, so its sentences name no language.
     private static UiKey DirectHoldNote(EnglishHoldKey key) => key switch
     {
-        EnglishHoldKey.Off => UiKey.DirectHoldNoteNone,
-        EnglishHoldKey.EnglishCapsLock => UiKey.DirectHoldNoteCapsLock,
+        EnglishHoldKey.None => UiKey.DirectHoldNoteNone,
+        EnglishHoldKey.CapsLock => UiKey.DirectHoldNoteCapsLock,
         _ => UiKey.DirectHoldNoteKey
     };
+
+    /// <summary>
+    /// The key chosen becomes the key for English. A key for Persian that is the same key moves
+    /// over, since this mode types Persian without it; any other clash refuses the choice with
+    /// <see cref="UiKey.HoldKeysConflict"/> before anything is stored.
+    /// </summary>
+    private Task ApplyCapsLockSettings(EnglishHoldKey english)
+    {
+        var persian = HoldKeyBindings.From(Session.Settings.Correction).Persian;
+        if (persian == english)
+            persian = EnglishHoldKey.None;
+        else if (HoldKeyBindings.Conflict(english, persian))
+            throw new InvalidOperationException(UiText.Get(UiKey.HoldKeysConflict));
+        SaveHoldKeys(english, persian);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Direct Typing warns only while it has no key for English: with no hold key at all, or with
+    /// only the key for Persian, which does nothing in this mode.
+    /// </summary>
+    private void ShowHoldNotice(InfoBar warning, UiKey sentence)
+    {
+        if (sentence != UiKey.DirectHoldNoteNone)
+        {
+            warning.IsOpen = false;
+            return;
+        }
+        var persian = HoldKeyBindings.From(Session.Settings.Correction).Persian;
+        warning.Message = UiText.Get(persian == EnglishHoldKey.None ? UiKey.NoHoldKeyWarning : UiKey.HoldKeyTypesPersianWarning);
+        warning.IsOpen = true;
+    }
 
     private static void ShowHoldNote(Microsoft.UI.Xaml.Controls.TextBlock note, UiKey sentence,
         EnglishHoldKey key)
     {
         // Off and Caps Lock sentences need no key name. A modifier key fills in its label and adds
         // the extra modifier note after it.
-        if (key is EnglishHoldKey.Off or EnglishHoldKey.EnglishCapsLock)
+        if (key is EnglishHoldKey.None or EnglishHoldKey.CapsLock)
         {
             SetRich(note, sentence);
             return;

@@ -12,20 +12,20 @@ internal sealed partial class MainWindow
 {
     private UIElement CorrectionModeCard(AppSettings settings, TypingMode mode)
     {
-        var direct = mode == TypingMode.DirectTyping;
-        var title = UiText.Get(direct ? UiKey.DirectTypingMode : UiKey.FixInputStartMode);
-        var help = HelpButton(direct ? HelpTopic.DirectTyping : HelpTopic.FixAfterTyping);
+        var direct = mode == TypingMode.Manual;
+        var title = UiText.Get(direct ? UiKey.ModePersianTypingDirect : UiKey.ModeAutomaticCorrection);
+        var help = HelpButton(direct ? HelpTopic.ManualTyping : HelpTopic.AutomaticCorrection);
         var elements = new List<UIElement>
         {
-            Ui.Text(direct ? UiKey.DirectTypingExplanation : UiKey.FixInputStartExplanation, true),
+            Ui.Text(direct ? UiKey.DirectTypingCardText : UiKey.AutomaticCorrectionCardText, true),
         };
         elements.AddRange(HoldKeyOptions(settings, mode));
         // Priority, word-form, layout-change and digit options apply only to fixing after typing;
         // direct typing gets an empty range here.
-        elements.AddRange(mode == TypingMode.AfterTyping ? PriorityOptions(settings) : []);
-        elements.AddRange(mode == TypingMode.AfterTyping ? WordFormOptions(settings) : []);
+        elements.AddRange(mode == TypingMode.Automatic ? PriorityOptions(settings) : []);
+        elements.AddRange(mode == TypingMode.Automatic ? WordFormOptions(settings) : []);
         elements.Add(Ui.Group(UiText.Get(UiKey.Spelling), null, Ui.Toggle(UiText.Get(UiKey.CorrectPersianTypos), settings.Correction.CorrectPersianTypos, value => Session.Save(s => s with { Correction = s.Correction with { CorrectPersianTypos = value } }))));
-        elements.AddRange(mode == TypingMode.AfterTyping ?
+        elements.AddRange(mode == TypingMode.Automatic ?
         [
             LayoutChangeGroup(settings),
             PersianDigitsGroup(settings),
@@ -78,19 +78,19 @@ internal sealed partial class MainWindow
         var actions = new List<(string Label, CapsLockBehavior? Behavior)>
         {
             (UiText.Get(UiKey.CapsLockSwitchLanguage), null),
-            (UiText.Get(typesDirectly ? UiKey.CapsLockDirectToggles : UiKey.CapsLockManualToggles), CapsLockBehavior.Direct),
+            (UiText.Get(typesDirectly ? UiKey.CapsLockDirectWhileOn : UiKey.CapsLockManualWhileOn), CapsLockBehavior.ManualCorrectionWhileOn),
         };
         // Inserted at index 1 so the legacy choice sits between the language switch and Direct,
         // keeping the language switch at index 0 as the fallback selection.
-        if (stored == CapsLockBehavior.Automatic)
-            actions.Insert(1, (UiText.Get(UiKey.CapsLockAutomaticWhileOnLegacy), CapsLockBehavior.Automatic));
+        if (stored == CapsLockBehavior.AutomaticCorrectionWhileOn)
+            actions.Insert(1, (UiText.Get(UiKey.CapsLockAutomaticWhileOnLegacy), CapsLockBehavior.AutomaticCorrectionWhileOn));
         return actions;
     }
 
     private static UiKey CapsLockActionDescription(CapsLockBehavior behavior, bool typesDirectly) => behavior switch
     {
-        CapsLockBehavior.Automatic => UiKey.CapsLockAutomaticDescription,
-        CapsLockBehavior.Direct => typesDirectly ? UiKey.CapsLockDirectDescription : UiKey.CapsLockManualDescription,
+        CapsLockBehavior.AutomaticCorrectionWhileOn => UiKey.CapsLockAutomaticDescription,
+        CapsLockBehavior.ManualCorrectionWhileOn => typesDirectly ? UiKey.CapsLockDirectDescription : UiKey.CapsLockManualDescription,
         _ => UiKey.CapsLockSwitchDescription,
     };
 
@@ -105,22 +105,22 @@ internal sealed partial class MainWindow
 
         var languages = Ui.Choice(UiText.Get(UiKey.WindowsLanguageWhileCapsLockOn),
             [UiText.Get(UiKey.LanguageEnglish), UiText.Get(UiKey.LanguagePersian)],
-            behavior == CapsLockBehavior.PersianSwitchWhileCapsLockOn ? 1 : 0,
+            behavior == CapsLockBehavior.SwitchToPersian ? 1 : 0,
             index => Session.Save(s => s with
             {
                 General = s.General with
                 {
-                    CapsLockBehavior = index == 1 ? CapsLockBehavior.PersianSwitchWhileCapsLockOn : CapsLockBehavior.EnglishSwitchWhileCapsLockOn,
+                    CapsLockBehavior = index == 1 ? CapsLockBehavior.SwitchToPersian : CapsLockBehavior.SwitchToEnglish,
                 },
             }));
 
         var letters = Ui.Choice(UiText.Get(UiKey.EnglishLetterCase), [UiText.Get(UiKey.NormalLetterCase), UiText.Get(UiKey.CapitalLetters)],
-            settings.General.CapsLockEnglishTypingStyle != CapsLockEnglishTypingStyle.Normal ? 1 : 0,
+            settings.General.CapsLockEnglishTypingStyle != CapsLockEnglishTypingStyle.NormalCase ? 1 : 0,
             index => Session.Save(s => s with
             {
                 General = s.General with
                 {
-                    CapsLockEnglishTypingStyle = index == 0 ? CapsLockEnglishTypingStyle.Normal : CapsLockEnglishTypingStyle.Uppercase,
+                    CapsLockEnglishTypingStyle = index == 0 ? CapsLockEnglishTypingStyle.NormalCase : CapsLockEnglishTypingStyle.RawAscii,
                 },
             }));
 
@@ -138,7 +138,7 @@ internal sealed partial class MainWindow
                 // The language-switch entry carries a null behaviour; choosing it stores English
                 // as the switch language, and the user can then pick Persian in the language
                 // choice.
-                var general = s.General with { CapsLockBehavior = chosen ?? CapsLockBehavior.EnglishSwitchWhileCapsLockOn };
+                var general = s.General with { CapsLockBehavior = chosen ?? CapsLockBehavior.SwitchToEnglish };
                 // Leaving the Direct choice for language switching also clears
                 // CapsLockManualTypesDirectly, so a later return to Direct starts in the manual
                 // form.
@@ -155,13 +155,13 @@ internal sealed partial class MainWindow
         if (CapsLockBehaviorPolicy.IsLanguageSwitch(behavior))
         {
             mode.Add(Ui.Group(UiText.Get(UiKey.LanguageGroup), null,
-                behavior == CapsLockBehavior.EnglishSwitchWhileCapsLockOn
+                behavior == CapsLockBehavior.SwitchToEnglish
                     ? Ui.Pair(languages, letters)
                     : languages));
             mode.Add(Ui.Group(UiText.Get(UiKey.TextDirectionAndAmounts), HelpButton(HelpTopic.TextDirection),
                 Ui.Text(UiKey.CapsLockSwitchNoDirection, true)));
         }
-        else if (behavior == CapsLockBehavior.Direct && settings.Correction.CapsLockManualTypesDirectly)
+        else if (behavior == CapsLockBehavior.ManualCorrectionWhileOn && settings.Correction.CapsLockManualTypesDirectly)
         {
             mode.Add(TextDirectionGroup(settings, amounts: false, noAmountsNote: UiKey.DirectTypingAmountNote));
         }
@@ -253,7 +253,7 @@ internal sealed partial class MainWindow
         List<UIElement> pickerItems =
         [
             Ui.Text(UiKey.ConvertSelectedWordExplanation, true),
-            Ui.Text(textServiceInstalled ? UiKey.ConvertSelectedWordTsfNote : UiKey.ConvertSelectedWordNote, true),
+            Ui.Text(textServiceInstalled ? UiKey.TextServiceWorks : UiKey.TextServiceNotInstalled, true),
             recordChanges,
             Ui.Text(UiKey.WhenOffNoWordAdded, true),
         ];
@@ -286,7 +286,7 @@ internal sealed partial class MainWindow
     {
         var field = ShortcutHost.Commands[command];
         var labels = ShortcutHost.Values(Session.Settings.Hotkeys);
-        if (await ShortcutRecorderAsync.ShowAsync(this, Session.ChromeTheme, UiText.Get(field), labels[command]) is not { } value)
+        if (await ShortcutRecorderAsync.ShowAsync(this, Root.ActualTheme, UiText.Get(field), labels[command]) is not { } value)
             return;
         try
         {
@@ -308,10 +308,10 @@ internal sealed partial class MainWindow
         }
         catch (InvalidOperationException exception)
         {
-            // On a rejected shortcut the in-memory hotkeys are replaced with
+            // On a rejected shortcut the hotkeys are saved through
             // ShortcutHost.RestoreDefaultHotkeys, and the live shortcuts are re-applied from that
             // result before the warning is shown.
-            Session.Settings = Session.Settings with { Hotkeys = ShortcutHost.RestoreDefaultHotkeys(Session.Settings.Hotkeys) };
+            Session.Save(s => s with { Hotkeys = ShortcutHost.RestoreDefaultHotkeys(s.Hotkeys) });
             Shortcuts?.Apply(Session.Settings.Hotkeys);
             await ShortcutHost.ShowShortcutWarningAsync(this, exception.Message);
         }

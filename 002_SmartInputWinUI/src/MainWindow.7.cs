@@ -17,7 +17,7 @@ namespace SmartInput.WinUI;
 internal sealed partial class MainWindow : Window
 {
     private static readonly UiKey[] CategoryNames =
-    [UiKey.CategoryGeneral, UiKey.CategoryTechnical, UiKey.CategoryName, UiKey.CategoryAcronym, UiKey.CategoryCommand, UiKey.CategoryCurrency];
+    [UiKey.CategoryGeneral, UiKey.CategoryTechnical, UiKey.CategoryCurrency];
 
     /// <summary>
     /// These tab ids and SettingsTabNames are matched by position, so both arrays must keep the
@@ -27,8 +27,8 @@ internal sealed partial class MainWindow : Window
     private static readonly UiKey[] SettingsTabNames = [UiKey.TabGeneral, UiKey.TabTyping, UiKey.TabTranslation, UiKey.TabFonts, UiKey.TabShortcuts];
     private static readonly (TypingMode Mode, UiKey Title, UiKey Description)[] PrimaryModes =
     [
-        (TypingMode.AutomaticCorrection, UiKey.ModeAutomaticCorrection, UiKey.ModeAutomaticCorrectionDescription),
-        (TypingMode.PersianTypingDirect, UiKey.ModePersianTypingDirect, UiKey.ModePersianTypingDirectDescription)
+        (TypingMode.Automatic, UiKey.ModeAutomaticCorrection, UiKey.ModeAutomaticCorrectionDescription),
+        (TypingMode.Manual, UiKey.ModePersianTypingDirect, UiKey.ModePersianTypingDirectDescription)
     ];
     private static readonly (TypingMode Mode, UiKey Title, UiKey Description)[] OtherModes =
     [
@@ -37,25 +37,25 @@ internal sealed partial class MainWindow : Window
     ];
     private static readonly (EnglishOnlyPlaceGroup Group, UiKey Title)[] ApplicationGroups =
     [
-        (EnglishOnlyPlaceGroup.TerminalsCodeEditors, UiKey.EnglishOnlyTerminals),
-        (EnglishOnlyPlaceGroup.Launchers, UiKey.EnglishOnlyLaunchers),
-        (EnglishOnlyPlaceGroup.DatabaseTools, UiKey.EnglishOnlyDatabaseTools),
-        (EnglishOnlyPlaceGroup.RemoteDesktops, UiKey.EnglishOnlyRemoteDesktops),
-        (EnglishOnlyPlaceGroup.PasswordManagers, UiKey.EnglishOnlyPasswordManagers)
+        (EnglishOnlyPlaceGroup.Terminal, UiKey.EnglishOnlyTerminals),
+        (EnglishOnlyPlaceGroup.Launcher, UiKey.EnglishOnlyLaunchers),
+        (EnglishOnlyPlaceGroup.DatabaseTool, UiKey.EnglishOnlyDatabaseTools),
+        (EnglishOnlyPlaceGroup.RemoteDesktop, UiKey.EnglishOnlyRemoteDesktops),
+        (EnglishOnlyPlaceGroup.PasswordManager, UiKey.EnglishOnlyPasswordManagers)
     ];
     /// <summary>
-    /// PriorityValues and PriorityOptions are paired by index, and the same holds for
-    /// WordFormValues and WordFormOptions. An entry added to one array needs a matching entry at
+    /// PriorityValues and PriorityOptions_ are paired by index, and the same holds for
+    /// WordFormValues and WordFormOptions_. An entry added to one array needs a matching entry at
     /// the same place in the other.
     /// </summary>
     private static readonly AmbiguousInputPriority[] PriorityValues =
     [
-        AmbiguousInputPriority.PersianWhenCommon,
-        AmbiguousInputPriority.ContextualBoth,
+        AmbiguousInputPriority.Normal,
+        AmbiguousInputPriority.Contextual,
         AmbiguousInputPriority.Persian,
         AmbiguousInputPriority.English
     ];
-    private static readonly (UiKey Title, UiKey Description)[] PriorityOptions =
+    private static readonly (UiKey Title, UiKey Description)[] PriorityOptions_ =
     [
         (UiKey.PriorityNormal, UiKey.PriorityNormalDescription),
         (UiKey.PriorityContextual, UiKey.PriorityContextualDescription),
@@ -65,10 +65,10 @@ internal sealed partial class MainWindow : Window
     private static readonly WordFormRecognition[] WordFormValues =
     [
         WordFormRecognition.Full,
-        WordFormRecognition.EncliticsOnly,
+        WordFormRecognition.Essential,
         WordFormRecognition.Off
     ];
-    private static readonly (UiKey Title, UiKey Description)[] WordFormOptions =
+    private static readonly (UiKey Title, UiKey Description)[] WordFormOptions_ =
     [
         (UiKey.WordFormsFull, UiKey.WordFormsFullDescription),
         (UiKey.WordFormsEnclitics, UiKey.WordFormsEncliticsDescription),
@@ -93,7 +93,7 @@ internal sealed partial class MainWindow : Window
         ComboBox targetLanguage = Ui.Choice(
             UiText.Get(UiKey.TargetLanguage),
             targets.Select(x => x.DisplayName),
-            targets.ToList().FindIndex(x => x.JsonCode == settings.TargetLanguage),
+            targets.ToList().FindIndex(x => x.Code == settings.TargetLanguage),
             index => _ = SaveTranslationTargetAsync(index));
         ToolTipService.SetToolTip(targetLanguage, Ui.Tip(UiText.Get(UiKey.TranslationTargetTip)));
 
@@ -129,7 +129,7 @@ internal sealed partial class MainWindow : Window
         TextBox region = Ui.Input(UiText.Get(UiKey.ResourceRegion), Session.Settings.Translation.AzureRegion);
         // The status text is set once when the page is built; SaveCloudAsync, TestCloudAsync and
         // RemoveCloudAsync each receive this InfoBar to update it.
-        InfoBar status = Ui.Localize(new InfoBar { IsOpen = true, IsClosable = false, Severity = InfoBarSeverity.Informational, Message = UiText.Get(Session.Translation.HasCloudCredential() ? UiKey.CredentialSaved : UiKey.NotSetYet) }, message: false);
+        InfoBar status = Ui.Localize(new InfoBar { IsOpen = true, IsClosable = false, Severity = InfoBarSeverity.Informational, Message = UiText.Get(Session.Translation.HasCloudCredential() ? UiKey.KeyStoredSecurely : UiKey.NoApiKeySaved) }, strong: false);
         Microsoft.UI.Xaml.Controls.Button save = Ui.Button(UiText.Get(UiKey.SaveConnection), () => SaveCloudAsync(key, region, status), true, Microsoft.UI.Xaml.Controls.Symbol.Save);
         Microsoft.UI.Xaml.Controls.Button test = Ui.Button(UiText.Get(UiKey.TestConnection), () => TestCloudAsync(key, region, status));
         Microsoft.UI.Xaml.Controls.Button remove = Ui.Button(UiText.Get(UiKey.RemoveSavedKey), () => RemoveCloudAsync(status));
@@ -151,13 +151,13 @@ internal sealed partial class MainWindow : Window
     private UIElement LocalTranslationPage()
     {
         // Left closed, with no severity or message, until a model check or download fills it in.
-        InfoBar status = Ui.Localize(new InfoBar { IsClosable = false }, message: false);
+        InfoBar status = Ui.Localize(new InfoBar { IsClosable = false }, strong: false);
         // Hidden until a download starts; the range is a percentage from 0 to 100.
         ProgressBar progress = new() { Minimum = 0, Maximum = 100, Visibility = Visibility.Collapsed };
         ComboBox model = Ui.Choice(
             UiText.Get(UiKey.OnDeviceModel),
             TranslationModelCatalog.Models.Select(x => x.ToString()),
-            TranslationModelCatalog.Models.ToList().FindIndex(x => x.Id == Session.Settings.Translation.ModelId),
+            TranslationModelCatalog.Models.ToList().FindIndex(x => x.Alias == Session.Settings.Translation.ModelAlias),
             index => _ = CacheModelSelectionAsync(index));
         // The download reads the current selection from the model box, and it reports through the
         // same status bar and progress bar that the Check Model button uses.

@@ -34,24 +34,21 @@ internal sealed partial class MainWindow
         tabs.SelectionChanged += (_, _) =>
         {
             var selectedIndex = tabs.Items.IndexOf(tabs.SelectedItem);
-            // The first two tabs only switch the data source on this page. The third tab goes
-            // through OpenReviewAsync instead.
+            // Each tab rebuilds the page, because its columns and commands depend on the view.
             if (selectedIndex is 0 or 1)
             {
-                _builtInMode = selectedIndex == 1;
-                _refreshDictionary();
-                ShowPage(0);
+                ShowDictionary(selectedIndex == 1);
             }
             else
             {
-                _ = OpenReviewAsync();
+                ShowReview(true);
             }
         };
         Add(root, tabs, 0);
 
         AutoSuggestBox search = Ui.Named(new AutoSuggestBox
         {
-            PlaceholderText = UiText.Get(_reviewMode ? UiKey.SearchProposals : _builtInMode ? UiKey.SearchBuiltInWords : UiKey.SearchPersonalWords),
+            PlaceholderText = UiText.Get(_reviewMode ? UiKey.SearchWordReviewQueue : _builtInMode ? UiKey.SearchBuiltInDictionary : UiKey.SearchPersonalDictionary),
             QueryIcon = new SymbolIcon(Symbol.Find),
             Height = 40,
             VerticalAlignment = VerticalAlignment.Center,
@@ -64,20 +61,34 @@ internal sealed partial class MainWindow
             // The combo's first item means all languages. The indexes after it map onto
             // EntryLanguage shifted by one, so the item order must match the enum order.
             language = index == 0 ? null : (EntryLanguage)(index - 1);
-            showAllPage = false;
             _refreshDictionary();
         });
         Ui.Named(languageFilter, UiText.Get(UiKey.FilterDictionaryLanguage));
-        ToggleSwitch automatic = Ui.Toggle(UiText.Get(UiKey.AutoAddConfirmedCorrections), Session.Settings.Dictionary.AutoAddForcedConversions, value =>
-        {
-            Session.Settings.Dictionary.AutoAddForcedConversions = value;
-            Session.PersistSettings();
-        });
+        ToggleSwitch automatic = Ui.Toggle(UiText.Get(UiKey.AutoAddConfirmedCorrections), Session.Settings.Dictionary.AutoAddForcedConversions, ChangeAutoAdd);
         Add(root, Ui.Pair(search, _reviewMode ? automatic : languageFilter), 1);
 
         CommandBar commands = new CommandBar { DefaultLabelPosition = CommandBarDefaultLabelPosition.Right, HorizontalAlignment = HorizontalAlignment.Stretch, IsDynamicOverflowEnabled = true };
         Add(root, commands, 2);
         DictionaryCommands = commands;
+
+        // The button is disabled while its action runs, so a second click cannot start it twice;
+        // a failure becomes a notice, and the rows are refreshed afterwards unless told not to.
+        AppBarButton Command(UiKey key, Symbol icon, Func<Task> action, bool secondary = false, bool refresh = true)
+        {
+            var text = UiText.Get(key);
+            // Symbol.Help is drawn as a glyph from its code point so it can be mirrored in the
+            // Persian (right-to-left) layout; other symbols use SymbolIcon as is.
+            IconElement image = icon != Symbol.Help
+                ? new SymbolIcon(icon)
+                : new FontIcon { Glyph = char.ConvertFromUtf32((int)icon), MirroredWhenRightToLeft = Ui.Persian };
+            var button = Ui.Localize(Ui.Named(new AppBarButton { Label = text, Icon = image }, text), false);
+            button.Click += async (_, _) => await RunExclusiveAsync(button, action, refresh);
+            if (secondary)
+                commands.SecondaryCommands.Add(button);
+            else
+                commands.PrimaryCommands.Add(button);
+            return button;
+        }
 
         ListView list = Ui.Named(new ListView
         {
@@ -87,7 +98,7 @@ internal sealed partial class MainWindow
             ItemTemplate = (DataTemplate)XamlReader.Load(RowTemplate),
             Padding = new Thickness(0),
             ItemContainerStyle = (Style)XamlReader.Load(ContainerStyle),
-        }, UiText.Get(_reviewMode ? UiKey.WordReviewQueue : _builtInMode ? UiKey.ViewBuiltInDictionary : UiKey.ViewPersonalDictionary));
+        }, UiText.Get(_reviewMode ? UiKey.WordReviewQueue : _builtInMode ? UiKey.BuiltInDictionaryWords : UiKey.PersonalDictionaryWords));
         DictionaryList = list;
         Grid headers = new();
         headers.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -105,7 +116,7 @@ internal sealed partial class MainWindow
         // definitions serve either label set.
         UiKey[] labels = _reviewMode
             ? [UiKey.ColumnProposedWord, UiKey.ColumnTypedAs, UiKey.WordLanguage, UiKey.ColumnAwaitingReview]
-            : [UiKey.Word, UiKey.WordLanguage, UiKey.ColumnDictionary, _builtInMode ? UiKey.ColumnCredit : UiKey.ColumnStatus];
+            : [UiKey.Word, UiKey.WordLanguage, UiKey.ColumnDictionary, UiKey.ColumnStatus];
         for (var index = 0; index < labels.Length; index++)
         {
             TextBlock header = Ui.Text(labels[index], true);
@@ -115,7 +126,7 @@ internal sealed partial class MainWindow
         headers.Children.Add(headerRow);
         headers.Children.Add(list);
         Grid.SetRow(list, 1);
-        TextBlock empty = Ui.Text(_reviewMode ? UiKey.NoReviewItems : UiKey.NoDictionaryWords, true);
+        TextBlock empty = Ui.Text(_reviewMode ? UiKey.NoWordsAwaitingReview : UiKey.NoMatchingWords, true);
         empty.HorizontalAlignment = HorizontalAlignment.Center;
         empty.VerticalAlignment = VerticalAlignment.Center;
         // The empty-state text sits in the same grid row as the list and is drawn over it. The
@@ -131,7 +142,6 @@ internal sealed partial class MainWindow
             if (pageIndex > 0)
             {
                 pageIndex--;
-                showAllPage = false;
                 _refreshDictionary();
             }
             return Task.CompletedTask;
@@ -141,7 +151,6 @@ internal sealed partial class MainWindow
             if (pageIndex + 1 < pageCount)
             {
                 pageIndex++;
-                showAllPage = false;
                 _refreshDictionary();
             }
             return Task.CompletedTask;
@@ -160,69 +169,54 @@ internal sealed partial class MainWindow
             if (!_reviewMode)
             {
                 Command(UiKey.AddWords, Symbol.Add, AddWordsAsync);
-                Command(UiKey.Import, Symbol.OpenFile, ImportAsync);
-                Command(UiKey.Export, Symbol.Save, ExportAsync);
+                Command(UiKey.Import, Symbol.OpenFile, ImportDictionaryAsync);
+                Command(UiKey.Export, Symbol.Save, ExportVisibleAsync);
             }
             else
             {
-                addReview = Command(UiKey.AcceptSelected, Symbol.Accept, () => AcceptReviewAsync(DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray()));
-                Command(UiKey.AcceptAll, Symbol.Accept, AcceptAllAsync, true);
+                addReview = Command(UiKey.AcceptSelected, Symbol.Accept, () => AcceptReviewAsync(SelectedEntries().Where(row => row.Id.HasValue).Select(row => row.Id!.Value).ToArray()));
+                Command(UiKey.AcceptAll, Symbol.Accept, ConfirmAcceptAllAsync, true);
             }
         }
-        if (Session.Dictionary.LastProblem is not null)
+        // Built-in entries are read-only, so they never report a write block; the other views
+        // report the block of the store they write to.
+        string? BlockedReason() => _builtInMode ? null : _reviewMode ? Session.Review.WriteBlockedReason : Session.Dictionary.WriteBlockedReason;
+        if (BlockedReason() is not null)
         {
-            // The unreadable dictionary file is backed up before it is reloaded, and the list is
-            // then refreshed with the result.
-            Command(UiKey.RetryKeepingCopy, Symbol.Refresh, () => { UnreadableFileBackup.Backup(Session.Dictionary.File); Session.Dictionary.Load(); _refreshDictionary(); return Task.CompletedTask; });
-        }
-        Command(UiKey.SelectPage, Symbol.SelectAll, () => { SelectAllPage(); return Task.CompletedTask; }, true, false);
-        Command(UiKey.ClearSelection, Symbol.ClearSelection, () => { DictionaryList.SelectedItems.Clear(); return Task.CompletedTask; }, true, false);
-        Command(UiKey.DictionaryHelp, Symbol.Help, () => { Help(UiKey.PersonalDictionary, UiKey.PersonalDictionaryHelp); return Task.CompletedTask; }, true, false);
-        if (!_reviewMode && !_builtInMode)
-        {
-            edit = Command(UiKey.Edit, Symbol.Edit, () => DictionaryList.SelectedItem is not DictionaryRow selectedRow ? Task.CompletedTask : EditWordAsync(selectedRow.Source));
-        }
-        if (!_builtInMode)
-        {
-            delete = Command(_reviewMode ? UiKey.RejectSelected : UiKey.Remove, Symbol.Delete, async () =>
+            // The unreadable file is kept aside, so the store can be written again.
+            Command(UiKey.RetryKeepingCopy, Symbol.Refresh, () =>
             {
-                Guid[] ids = DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray();
-                // The confirmation dialog only opens when something is selected. Nothing is
-                // removed unless the primary button is chosen.
-                if (ids.Length > 0 && await ConfirmRemovalAsync(_reviewMode, ids.Length) == ContentDialogResult.Primary)
-                {
-                    if (_reviewMode)
-                    {
-                        RejectReview(ids);
-                    }
-                    else
-                    {
-                        Session.Dictionary.Remove(ids);
-                    }
-
-                    _refreshDictionary();
-                }
+                var kept = _reviewMode ? Session.Review.TryRetryPreservation() : Session.Dictionary.TryRetryPreservation();
+                Notice(kept ? UiText.Get(UiKey.CopyKept) : BlockedReason() ?? "", kept ? InfoBarSeverity.Success : InfoBarSeverity.Error);
+                return Task.CompletedTask;
             });
         }
+        Command(UiKey.SelectPage, Symbol.SelectAll, () => { list.SelectAll(); return Task.CompletedTask; }, true, false);
+        Command(UiKey.ClearSelection, Symbol.ClearSelection, () => { list.SelectedItems.Clear(); return Task.CompletedTask; }, true, false);
+        Command(UiKey.DictionaryHelp, Symbol.Help, () => ShowHelpTopicAsync(HelpTopic.Dictionary), true, false);
+        if (!_reviewMode && !_builtInMode)
+        {
+            edit = Command(UiKey.Edit, Symbol.Edit, EditSelectedWordAsync);
+        }
         if (!_builtInMode)
         {
-            Command(_reviewMode ? UiKey.RejectAll : UiKey.RemoveAllWords, Symbol.Delete, async () =>
-            {
-                if (await ConfirmAllAsync(_reviewMode) == ContentDialogResult.Primary)
-                {
-                    if (_reviewMode)
-                    {
-                        // An empty id array is passed when every proposal is rejected at once.
-                        Session.Review.Reject(Array.Empty<Guid>());
-                    }
-                    else
-                    {
-                        Session.Dictionary.Clear();
-                    }
-
-                    _refreshDictionary();
-                }
-            }, true);
+            delete = Command(_reviewMode ? UiKey.Reject : UiKey.Remove, Symbol.Delete, ConfirmSelectionRemovalAsync);
+        }
+        if (!_builtInMode)
+        {
+            Command(_reviewMode ? UiKey.RejectAll : UiKey.DeleteAllPersonalWords, Symbol.Delete, ConfirmClearAsync, true);
+        }
+        // Rows without an Id cannot be edited or deleted; editing needs exactly one selected row
+        // with an Id.
+        void UpdateCommands()
+        {
+            var selected = SelectedEntries();
+            if (edit != null) edit.IsEnabled = selected.Length == 1 && selected[0].Id.HasValue;
+            if (delete != null) delete.IsEnabled = selected.Any(row => row.Id.HasValue);
+            if (addReview != null) addReview.IsEnabled = selected.Length != 0;
+            count.Text = selected.Length == 0
+                ? UiText.Format(UiKey.WordCount, UiText.Count(total))
+                : UiText.Format(UiKey.SelectedOnPage, UiText.Count(selected.Length), UiText.Count(total));
         }
         list.SelectionChanged += (_, _) => UpdateCommands();
 
@@ -231,24 +225,46 @@ internal sealed partial class MainWindow
             // The selected ids are captured before ItemsSource is replaced, because replacing it
             // drops the selection. Rows are matched back by Id, not by object, because new
             // DictionaryRow objects are built on each refresh.
-            Guid[] selected = DictionaryList.SelectedItems.OfType<DictionaryRow>().Select(row => row.Id).ToArray();
-            IReadOnlyList<DictionaryEntry> entries = _reviewMode
-                ? Session.Review.Items.Select(item => item.WithConfirmedWord()).ToArray()
-                : _builtInMode ? Session.Builtin.Search(search.Text, language) : Session.PersonalDictionary.Search(search.Text, language);
-            total = entries.Count;
-            // Ceiling rounds a partial page up to a whole one. For example, 51 entries give 3
-            // pages and 0 entries give 0 pages.
-            pageCount = (int)Math.Ceiling(total / 25d);
-            // When a search or delete shrinks the result, the current page can lie past the end.
-            // It is clamped to the last page, or to 0 when nothing matches, so Skip never passes
-            // every entry.
-            if (pageIndex >= pageCount)
+            Guid?[] selected = SelectedEntries().Select(row => row.Id).ToArray();
+            DictionaryRow[] page;
+            if (_reviewMode)
             {
-                pageIndex = Math.Max(0, pageCount - 1);
+                IReadOnlyList<ManualConversionCandidate> candidates = Session.Review.GetAll(search.Text);
+                total = candidates.Count;
+                // Ceiling rounds a partial page up to a whole one. For example, 51 entries give 3
+                // pages and 0 entries give 0 pages.
+                pageCount = (int)Math.Ceiling(total / 25d);
+                // When a search or delete shrinks the result, the current page can lie past the
+                // end. It is clamped to the last page, or to 0 when nothing matches, so Skip never
+                // passes every entry.
+                if (pageIndex >= pageCount)
+                {
+                    pageIndex = Math.Max(0, pageCount - 1);
+                }
+                // The third page (index 2) shows entries 50 to 74.
+                page = candidates.Skip(pageIndex * 25).Take(25)
+                    .Select(x => new DictionaryRow(x.Id, x.PersianWord, x.TypedText, LanguageName(x.Language),
+                        x.Language == EntryLanguage.Persian, UiText.Format(UiKey.ReviewUses, UiText.Count(x.UseCount), UiText.Date(x.LastSeenUtc))))
+                    .ToArray();
             }
-            // In show-all mode every entry becomes a row and paging is ignored. Otherwise the
-            // third page (index 2) shows entries 50 to 74.
-            DictionaryRow[] page = (showAllPage ? entries : entries.Skip(pageIndex * 25).Take(25)).Select(entry => new DictionaryRow(entry)).ToArray();
+            else
+            {
+                // The catalog pages itself and hands back the page index it settled on.
+                DictionaryCatalogPage catalog = Session.Dictionary.QueryCatalog(search.Text, language, pageIndex, 25,
+                    _builtInMode ? DictionaryEntrySource.BuiltIn : DictionaryEntrySource.Personal);
+                total = catalog.TotalCount;
+                pageCount = catalog.PageCount;
+                pageIndex = catalog.PageIndex;
+                page = catalog.Items
+                    .Select(x => new DictionaryRow(x.UserEntryId, x.Term, LanguageName(x.Language),
+                        UiText.Get(x.IsBuiltIn ? UiKey.SourceBuiltIn : UiKey.SourcePersonal),
+                        x.Language == EntryLanguage.Persian,
+                        x.IsBuiltIn
+                            ? UiText.Get(UiKey.StatusReadOnly)
+                            : UiText.Get(x.AutoLearned ? UiKey.StatusAddedAutomatically : UiKey.StatusAccepted) + " · " +
+                              UiText.Get(!x.Enabled ? UiKey.StatusDisabled : x.PreventConversion ? UiKey.StatusProtected : UiKey.StatusAllowed)))
+                    .ToArray();
+            }
             rows.Clear();
             rows.AddRange(page);
             DictionaryList.ItemsSource = rows;
@@ -259,11 +275,7 @@ internal sealed partial class MainWindow
                 DictionaryList.SelectedItems.Add(row);
             }
             empty.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            total = entries.Count;
-            count.Text = UiText.Format(UiKey.ItemCount, UiText.Count(total));
-            pageNumber.Text = showAllPage
-                ? UiText.Get(UiKey.AllRows)
-                : pageCount <= 1 ? "" : $"{UiText.Count(pageIndex + 1)} / {UiText.Count(pageCount)}";
+            pageNumber.Text = pageCount <= 1 ? "" : $"{UiText.Count(pageIndex + 1)} / {UiText.Count(pageCount)}";
             previous.IsEnabled = pageIndex > 0;
             next.IsEnabled = pageIndex + 1 < pageCount;
             UpdateCommands();
@@ -273,7 +285,7 @@ internal sealed partial class MainWindow
         timer.IsRepeating = false;
         // The timer fires once, after 180 ms without typing. The search then starts again from the
         // first page with paging turned back on.
-        timer.Tick += (_, _) => { showAllPage = false; pageIndex = 0; _refreshDictionary(); };
+        timer.Tick += (_, _) => { pageIndex = 0; _refreshDictionary(); };
         search.TextChanged += (_, arguments) =>
         {
             // Only user typing restarts the debounce. Changes the box reports for other reasons do
@@ -288,7 +300,7 @@ internal sealed partial class MainWindow
         };
         // Submitting the query cancels any pending debounce and searches at once, so the refresh
         // does not run twice.
-        search.QuerySubmitted += (_, arguments) => { timer.Stop(); showAllPage = false; pageIndex = 0; _refreshDictionary(); };
+        search.QuerySubmitted += (_, arguments) => { timer.Stop(); pageIndex = 0; _refreshDictionary(); };
         // The timer is stopped when the page unloads, so a pending tick does not refresh a page
         // that is no longer shown.
         root.Unloaded += (_, _) => timer.Stop();
@@ -296,7 +308,7 @@ internal sealed partial class MainWindow
         _refreshDictionary();
         // Only one notice is shown. A dictionary load problem comes first, then unsaved proposals
         // (review mode only), then a backup problem.
-        if (Session.Dictionary.LastProblem is string problem)
+        if (BlockedReason() is string problem)
         {
             Notice(problem, InfoBarSeverity.Error);
         }
@@ -309,6 +321,12 @@ internal sealed partial class MainWindow
             Notice(UiKey.NothingWasOverwritten, InfoBarSeverity.Warning, preservation);
         }
         return root;
+    }
+
+    private static void Add(Grid grid, FrameworkElement element, int row)
+    {
+        grid.Children.Add(element);
+        Grid.SetRow(element, row);
     }
 
     internal async Task AddWordsAsync()
@@ -387,8 +405,8 @@ internal sealed partial class MainWindow
             return;
         }
 
-        // Update returns false when the entry no longer matches the stored one. In that case the
-        // user is told the word was changed elsewhere.
+        // Update returns false when the edited word is empty, not a single word, or already in
+        // that language's dictionary, and the user is told so.
         var updated = Session.Dictionary.Update(entry with
         {
             Term = word.Text.Trim(),
@@ -397,19 +415,19 @@ internal sealed partial class MainWindow
             PreventConversion = protect.IsChecked.GetValueOrDefault(),
             Enabled = enabled.IsChecked.GetValueOrDefault()
         });
-        Notice(UiText.Get(updated ? UiKey.WordSaved : UiKey.WordWasChangedElsewhere), updated ? InfoBarSeverity.Success : InfoBarSeverity.Warning);
+        Notice(UiText.Get(updated ? UiKey.WordSaved : UiKey.WordNotSaved), updated ? InfoBarSeverity.Success : InfoBarSeverity.Warning);
     }
 
     internal Task<ContentDialogResult> ConfirmRemovalAsync(bool review, int count) => Confirm(
-        UiText.Get(review ? UiKey.RejectSelectedTitle : UiKey.RemoveSelectedTitle),
-        UiText.Format(review ? UiKey.RejectSelectedBody : UiKey.RemoveSelectedBody, UiText.Count(count)),
-        UiText.Get(review ? UiKey.RejectSelected : UiKey.Remove));
+        UiText.Get(review ? UiKey.RejectProposedWordsQuestion : UiKey.DeletePersonalWordsQuestion),
+        UiText.Format(review ? UiKey.RejectProposedWordsBody : UiKey.DeletePersonalWordsBody, UiText.Count(count)),
+        UiText.Get(review ? UiKey.Reject : UiKey.Remove));
 
     internal Task<ContentDialogResult> ConfirmAcceptAllAsync(int count) => Confirm(
         UiText.Get(UiKey.AcceptAllQuestion), UiText.Format(UiKey.AcceptAllBody, UiText.Count(count)), UiText.Get(UiKey.AcceptAll));
 
     internal Task<ContentDialogResult> ConfirmAllAsync(bool review) => Confirm(
-        UiText.Get(review ? UiKey.RejectAllTitle : UiKey.RemoveAllTitle),
-        UiText.Get(review ? UiKey.RejectAllBody : UiKey.RemoveAllBody),
-        UiText.Get(review ? UiKey.RejectAll : UiKey.RemoveAll));
+        UiText.Get(review ? UiKey.RejectAllQuestion : UiKey.DeleteAllPersonalWordsQuestion),
+        UiText.Get(review ? UiKey.RejectAllBody : UiKey.DeleteAllBody),
+        UiText.Get(review ? UiKey.RejectAll : UiKey.DeleteAll));
 }

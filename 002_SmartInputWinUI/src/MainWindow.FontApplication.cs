@@ -63,7 +63,7 @@ internal partial class MainWindow
                                 InfoBarSeverity.Warning);
                         return Task.CompletedTask;
                     },
-                    symbol: Symbol.View);
+                    icon: Symbol.View);
                 Ui.Named(
                     action,
                     TextCatalog.Format(

@@ -55,6 +55,34 @@ internal partial class MainWindow
         else Session.Dictionary.Clear();
     }
 
+    /// <summary>
+    /// Imports a personal dictionary file (.json, .csv or .txt) chosen in a picker, and reports
+    /// what was added, what was already there and what was rejected.
+    /// </summary>
+    private async Task ImportDictionaryAsync()
+    {
+        var picker = new global::Windows.Storage.Pickers.FileOpenPicker();
+        foreach (var extension in new[] { ".json", ".csv", ".txt" }) picker.FileTypeFilter.Add(extension);
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
+        var file = await picker.PickSingleFileAsync();
+        // A cancelled picker returns null and imports nothing.
+        if (file is null) return;
+        var result = new DictionaryImportService().Import(file.Path, Session.Dictionary);
+        // Duplicates include entries already built in, so those are subtracted to report plain
+        // duplicates separately. Any invalid entry turns the notice into a warning.
+        Notice(UiText.Format(UiKey.ImportSummary, UiText.Count(result.AddedCount), UiText.Count(result.DuplicateCount - result.AlreadyBuiltInCount), UiText.Count(result.AlreadyBuiltInCount), UiText.Count(result.InvalidCount)), result.InvalidCount > 0 ? InfoBarSeverity.Warning : InfoBarSeverity.Success);
+    }
+
+    /// <summary>The rows selected on the dictionary page; none when no page is shown.</summary>
+    private DictionaryRow[] SelectedEntries() =>
+        DictionaryList?.SelectedItems.OfType<DictionaryRow>().ToArray() ?? [];
+
+    /// <summary>Shows the word review queue anew after an action that may have changed it.</summary>
+    private void RefreshQueue()
+    {
+        if (_reviewMode) _refreshDictionary?.Invoke();
+    }
+
     private async Task ExportVisibleAsync()
     {
         // The set can contain null when selected rows have no Id.
@@ -70,7 +98,7 @@ internal partial class MainWindow
             Notice(UiText.Get(UiKey.NoPersonalWordsToExport));
             return;
         }
-        var picker = new Windows.Storage.Pickers.FileSavePicker
+        var picker = new global::Windows.Storage.Pickers.FileSavePicker
         {
             SuggestedFileName = "Fennovo-personal-dictionary"
         };

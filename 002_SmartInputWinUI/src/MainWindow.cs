@@ -4,11 +4,9 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Markup;
 using SmartInput.Core.Updates;
 using SmartInput.Core.Settings;
-using SmartInput.Core.History;
 using SmartInput.Core.Text.Localization;
 using SmartInput.WinUI.Services;
 using SmartInput.WinUI.Text;
-using SmartInput.WinUI.Tray;
 using Input = Microsoft.UI.Xaml.Input;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
@@ -92,7 +90,7 @@ internal sealed partial class MainWindow : Window
         // Unsubscribe from the session, which outlives the window, so its events stop reaching a
         // closed window. Current is cleared last, after Exiting has run.
         Closed += (_, _) => { Session.Changed -= SessionChanged; Session.PauseToggled -= PauseToggled; Session.UpdateInstall.StatusChanged -= UpdateStatusChanged; Exiting?.Invoke(); Current = null; };
-        _endSession = new EndSessionHandler(WindowNative.GetWindowHandle(this), _ => ExitApp());
+        _endSession = new EndSessionHandler(WindowNative.GetWindowHandle(this), endedBy => { Session.NoteSessionEnd(endedBy); ExitApp(); });
     }
     internal void ApplyLanguage(UiLanguage language)
     {
@@ -185,12 +183,12 @@ private void BuildShell()
         var enabled = Session.Settings.General.Enabled; var expanded = _navigation.IsPaneOpen;
         // In the expanded pane the button shows an icon and a label; in the collapsed pane, the
         // icon alone. Pause is shown while enabled and Play while paused.
-        _power.Content = expanded ? Views.Ui.Actions(new UIElement[] { new SymbolIcon(enabled ? Symbol.Pause : Symbol.Play), Views.Ui.Text(enabled ? Text.UiKey.Pause : Text.UiKey.Resume) }) : new SymbolIcon(enabled ? Symbol.Pause : Symbol.Play);
+        _power.Content = expanded ? Views.Ui.Actions(new UIElement[] { new SymbolIcon(enabled ? Symbol.Pause : Symbol.Play), Views.Ui.Text(enabled ? Text.UiKey.PowerActive : Text.UiKey.PowerPaused) }) : new SymbolIcon(enabled ? Symbol.Pause : Symbol.Play);
         // Padding and margin shrink in the collapsed pane so the icon fits the narrow strip.
         _power.Padding = new Thickness(expanded ? 20 : 8, 8, expanded ? 20 : 8, 8);
         _power.Margin = new Thickness(expanded ? 12 : 4, 8, expanded ? 12 : 4, 20);
         Views.Ui.Named(_power, UiText.Get(enabled ? Text.UiKey.PauseTypingAssistant : Text.UiKey.ResumeTypingAssistant));
-        ToolTipService.SetToolTip(_power, Views.Ui.Tip(UiText.Get(enabled ? Text.UiKey.DisableTypingAssistant : Text.UiKey.EnableTypingAssistant)));
+        ToolTipService.SetToolTip(_power, Views.Ui.Tip(UiText.Get(enabled ? Text.UiKey.PowerActiveTip : Text.UiKey.PowerPausedTip)));
     }
     internal InfoBar NoticeBar => _notice;
     internal void Notice(string message, InfoBarSeverity severity = InfoBarSeverity.Informational, string? actionLabel = null, Action? action = null)
@@ -221,22 +219,23 @@ private void BuildShell()
     internal async Task<ContentDialogResult> Dialog(string title, UIElement content, string? primary = null, string? close = null)
     {
         // Only one dialog may be open at a time. A second request returns None at once and shows
-        // nothing.
+        // nothing. Shortcuts are suspended while it is open and resumed in finally.
         if (_dialogOpen) return ContentDialogResult.None;
         _dialogOpen = true;
+        Shortcuts?.Suspend(true);
         try
         {
             // The page is disabled while the dialog is up. Focus is moved on so it does not stay
             // on a control that is now disabled.
-            if (_page.Content is UIElement active) { active.IsEnabled = false; Input.FocusManager.TryMoveFocus(Input.FocusNavigationDirection.Next, new Input.FindNextElementOptions { SearchRoot = Root }); }
-            // With no close text given, the close button reads Cancel. Primary stays the default
-            // button even when primary is null.
-            var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = content, PrimaryButtonText = primary, CloseButtonText = close ?? UiText.Get(Text.UiKey.Cancel), DefaultButton = ContentDialogButton.Primary };
-            ActiveDialog = dialog;
+            if (_page.Content is Control active) { active.IsEnabled = false; Input.FocusManager.TryMoveFocus(Input.FocusNavigationDirection.Next, new Input.FindNextElementOptions { SearchRoot = Root }); }
+            // With no close text given, the close button reads Cancel; without a primary button,
+            // Close is the default. The dialog follows the window's theme and reading direction.
+            var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = content, PrimaryButtonText = primary ?? "", CloseButtonText = close ?? UiText.Get(Text.UiKey.Cancel), DefaultButton = primary is null ? ContentDialogButton.Close : ContentDialogButton.Primary, RequestedTheme = Root.ActualTheme, FlowDirection = Root.FlowDirection };
+            ActiveDialog = Views.Ui.Localize(dialog);
             var result = await dialog.ShowAsync();
             return result;
         }
-        finally { if (_page.Content is UIElement active) active.IsEnabled = true; ActiveDialog = null; _dialogOpen = false; }
+        finally { if (_page.Content is Control active) active.IsEnabled = true; ActiveDialog = null; _dialogOpen = false; Shortcuts?.Suspend(false); }
     }
     private Task<ContentDialogResult> Confirm(string title, string body, string action) => Dialog(title, Views.Ui.Text(body), action);
     /// <summary>

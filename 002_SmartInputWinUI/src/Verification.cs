@@ -35,8 +35,8 @@ internal static class Verification
     /// <summary>Shortcut failures shaped like the ones registration returns, to compare with the delivered text.</summary>
     private static readonly ShortcutFailure[] FixtureShortcutFailures =
     [
-        new(ShortcutHost.Labels[1], "Ctrl+Alt+Z", ShortcutFailureReason.Conflict),
-        new(ShortcutHost.Labels[4], "Ctrl+Alt+T", ShortcutFailureReason.Conflict),
+        new(ShortcutHost.Labels[1], "Ctrl+Alt+Z", ShortcutFailureReason.TakenByAnotherApplication),
+        new(ShortcutHost.Labels[4], "Ctrl+Alt+T", ShortcutFailureReason.TakenByAnotherApplication),
     ];
 
     /// <summary>
@@ -82,21 +82,21 @@ internal static class Verification
 
                 window.Session.Save(s => s with
                 {
-                    General = s.General with { TypingMode = TypingMode.Direct },
-                    Correction = s.Correction with { Mode = CorrectionMode.Off },
+                    General = s.General with { TypingMode = TypingMode.Manual },
+                    Correction = s.Correction with { Mode = CorrectionMode.Manual },
                 });
                 window.ShowSettings(1);
                 await SaveAsync(window, output, $"{width}-settings-typing-direct", results);
                 RequireNoEngineChoice(window, $"{width}-settings-typing-direct", results);
 
-                window.Session.Save(s => s with { General = s.General with { TypingMode = TypingMode.CapsLock, CapsLockBehavior = CapsLockBehavior.SwitchLanguage } });
+                window.Session.Save(s => s with { General = s.General with { TypingMode = TypingMode.CapsLockSwitch, CapsLockBehavior = CapsLockBehavior.SwitchToEnglish } });
                 window.ShowSettings(1);
                 await SaveAsync(window, output, $"{width}-settings-typing-capslock", results);
                 RequireNoEngineChoice(window, $"{width}-settings-typing-capslock", results);
                 // The typing defaults are restored so the later pages are drawn in automatic mode.
                 window.Session.Save(s => s with
                 {
-                    General = s.General with { TypingMode = TypingMode.Automatic, CapsLockBehavior = CapsLockBehavior.Normal },
+                    General = s.General with { TypingMode = TypingMode.Automatic, CapsLockBehavior = CapsLockBehavior.Toggle },
                     Correction = s.Correction with { Mode = CorrectionMode.Automatic },
                 });
 
@@ -512,9 +512,9 @@ internal static class Verification
         foreach (var (name, mode, correction) in new (string, TypingMode, CorrectionMode)[]
         {
             ("settings-typing", TypingMode.Automatic, CorrectionMode.Automatic),
-            ("settings-typing-direct", TypingMode.Direct, CorrectionMode.Off),
-            ("settings-typing-capslock", TypingMode.CapsLock, CorrectionMode.Automatic),
-            ("settings-typing-shift", TypingMode.Shift, CorrectionMode.Automatic),
+            ("settings-typing-direct", TypingMode.Manual, CorrectionMode.Manual),
+            ("settings-typing-capslock", TypingMode.CapsLockSwitch, CorrectionMode.Automatic),
+            ("settings-typing-shift", TypingMode.ShiftSwitch, CorrectionMode.Automatic),
         })
         {
             // ShiftLanguageSwitchEnabled and CapsLockBehavior are set to match the mode, so each
@@ -524,8 +524,8 @@ internal static class Verification
                 General = s.General with
                 {
                     TypingMode = mode,
-                    ShiftLanguageSwitchEnabled = mode == TypingMode.Shift,
-                    CapsLockBehavior = mode == TypingMode.CapsLock ? CapsLockBehavior.SwitchLanguage : CapsLockBehavior.Normal,
+                    ShiftLanguageSwitchEnabled = mode == TypingMode.ShiftSwitch,
+                    CapsLockBehavior = mode == TypingMode.CapsLockSwitch ? CapsLockBehavior.SwitchToEnglish : CapsLockBehavior.Toggle,
                 },
                 Correction = s.Correction with { Mode = correction },
             });
@@ -541,8 +541,8 @@ internal static class Verification
         var persianHoldKey = window.Session.Settings.Correction.PersianHoldKey;
         window.Session.Save(s => s with
         {
-            General = s.General with { TypingMode = TypingMode.Automatic, ShiftLanguageSwitchEnabled = false, CapsLockBehavior = CapsLockBehavior.Normal },
-            Correction = s.Correction with { Mode = CorrectionMode.Automatic, EnglishHoldKey = EnglishHoldKey.LeftShift, PersianHoldKey = EnglishHoldKey.RightControl },
+            General = s.General with { TypingMode = TypingMode.Automatic, ShiftLanguageSwitchEnabled = false, CapsLockBehavior = CapsLockBehavior.Toggle },
+            Correction = s.Correction with { Mode = CorrectionMode.Automatic, EnglishHoldKey = EnglishHoldKey.LeftShift, PersianHoldKey = EnglishHoldKey.RightCtrl },
             Translation = s.Translation with { Provider = "local" },
         });
         window.ShowSettings(1);
@@ -1305,9 +1305,9 @@ internal static class Verification
             var stored = window.Session.Settings;
             foreach (var (name, mode, correction) in new (string, TypingMode, CorrectionMode)[]
             {
-                ("typing-direct", TypingMode.Direct, CorrectionMode.Off),
-                ("typing-capslock", TypingMode.CapsLock, CorrectionMode.Automatic),
-                ("typing-shift", TypingMode.Shift, CorrectionMode.Automatic),
+                ("typing-direct", TypingMode.Manual, CorrectionMode.Manual),
+                ("typing-capslock", TypingMode.CapsLockSwitch, CorrectionMode.Automatic),
+                ("typing-shift", TypingMode.ShiftSwitch, CorrectionMode.Automatic),
             })
             {
                 window.Session.Save(s => s with
@@ -1315,8 +1315,8 @@ internal static class Verification
                     General = s.General with
                     {
                         TypingMode = mode,
-                        ShiftLanguageSwitchEnabled = mode == TypingMode.Shift,
-                        CapsLockBehavior = mode == TypingMode.CapsLock ? CapsLockBehavior.SwitchLanguage : CapsLockBehavior.Normal,
+                        ShiftLanguageSwitchEnabled = mode == TypingMode.ShiftSwitch,
+                        CapsLockBehavior = mode == TypingMode.CapsLockSwitch ? CapsLockBehavior.SwitchToEnglish : CapsLockBehavior.Toggle,
                     },
                     Correction = s.Correction with { Mode = correction },
                 });
@@ -1329,7 +1329,7 @@ internal static class Verification
             window.Session.Save(s => s with
             {
                 General = stored.General,
-                Correction = stored.Correction with { EnglishHoldKey = EnglishHoldKey.LeftShift, PersianHoldKey = EnglishHoldKey.RightControl },
+                Correction = stored.Correction with { EnglishHoldKey = EnglishHoldKey.LeftShift, PersianHoldKey = EnglishHoldKey.RightCtrl },
             });
             window.ShowSettings(1);
             await SaveGuidePageAsync(window, output, "02-settings-typing-holdkeys", results, true);

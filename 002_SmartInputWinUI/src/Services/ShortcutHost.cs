@@ -65,6 +65,33 @@ internal sealed class ShortcutHost : NativeWindow, IDisposable
         PauseResume = values[8],
     };
 
+    /// <summary>
+    /// Puts <paramref name="value"/> in the slot of <paramref name="command"/>. A gesture that
+    /// another listed command already uses, compared ignoring case, is refused with
+    /// <see cref="InvalidOperationException"/> and leaves <paramref name="hotkeys"/> unchanged.
+    /// </summary>
+    public static void Apply(ref HotkeySettings hotkeys, int command, string value)
+    {
+        var values = Values(hotkeys);
+        values[command] = value;
+        var active = ActiveCommands.Select(index => values[index]).ToArray();
+        if (active.Distinct(StringComparer.OrdinalIgnoreCase).Count() != active.Length)
+            throw new InvalidOperationException(UiText.Get(UiKey.ShortcutInUse));
+        hotkeys = SettingsFrom(values);
+    }
+
+    /// <summary>Keeps every gesture that parses; one that does not gets its default back.</summary>
+    public static HotkeySettings RestoreDefaultHotkeys(HotkeySettings hotkeys)
+    {
+        var defaults = Values(new HotkeySettings());
+        return SettingsFrom(Values(hotkeys)
+            .Select((value, index) => HotkeyGesture.TryParse(value, out _, out _) ? value : defaults[index]).ToArray());
+    }
+
+    /// <summary>Says why a shortcut was refused, in a dialog over the window.</summary>
+    public static Task ShowShortcutWarningAsync(MainWindow owner, string message) =>
+        owner.Dialog(UiText.Get(UiKey.KeyboardShortcuts), Views.Ui.Text(message), null, UiText.Get(UiKey.Close));
+
     private readonly GlobalHotkeyRegistrar _registrar;
     private readonly TypingSession _session;
     private readonly Action<string> _notice;
@@ -145,6 +172,12 @@ internal sealed class ShortcutHost : NativeWindow, IDisposable
             if (_disposed || _suspended || _registeredSignature == Signature(_session.Settings.Hotkeys)) return;
             if (!Register(_session.Settings.Hotkeys, out var registrationError)) _notice(registrationError);
         });
+    }
+
+    /// <summary>Registers the given shortcuts; a failure is shown as a notice.</summary>
+    public void Apply(HotkeySettings settings)
+    {
+        if (!Register(settings, out var registrationError)) _notice(registrationError);
     }
 
     public void Suspend(bool value)

@@ -86,7 +86,7 @@ internal sealed partial class TypingSession : IDisposable
 
     public (SessionOutcome, SessionMarker)? UnexpectedPreviousSession { get; private set; }
 
-    public (SessionOutcome, DateTimeOffset)? LastSessionOutcome { get; private set; }
+    public (SessionOutcome Outcome, DateTimeOffset At)? LastSessionOutcome { get; private set; }
 
     private void ConfigureCrashRecording(string verificationDirectory)
     {
@@ -172,6 +172,18 @@ internal sealed partial class TypingSession : IDisposable
         {
             // Writes Noticed so the same unexpected ending is not offered again on the next start.
             SessionMarkerStore.Save(CrashDirectory, previous.Item2 with { Noticed = true });
+        }
+    }
+
+    /// <summary>Notes in this run's marker who ended the session through Windows.</summary>
+    internal void NoteSessionEnd(string endedBy)
+    {
+        lock (_markerGate)
+        {
+            if (_marker == null)
+                return;
+            _marker = _marker with { EndedBy = endedBy };
+            SessionMarkerStore.Save(CrashDirectory, _marker);
         }
     }
 

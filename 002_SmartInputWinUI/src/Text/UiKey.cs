@@ -80,7 +80,6 @@ internal enum UiKey
     LastSessionEndedNormally,
     LastSessionCrashed,
     LastSessionEndedWithoutRecord,
-    LastSessionEndedWithWindows,
     HandledFaultsThisSession,
     ClosedUnexpectedly,
     ClosedWithoutRecord,
@@ -94,16 +93,8 @@ internal enum UiKey
     HelpShortcutsNote,
     HelpSupport,
     HelpSupportText,
-    HelpFullGuide,
-    HelpFullGuideText,
-    OpenPersianGuide,
-    SavePersianGuide,
-    OpenEnglishGuide,
-    SaveEnglishGuide,
-    GuideFileType,
-    GuideSaved,
     /// <summary>
-    /// With NavSettings at 0, CommandToggleLastWord is 89 and CommandPauseResume is 97. A key added
+    /// With NavSettings at 0, CommandToggleLastWord is 80 and CommandPauseResume is 88. A key added
     /// anywhere above this block shifts both numbers.
     /// </summary>
     CommandToggleLastWord,
@@ -482,13 +473,10 @@ internal enum UiKey
     OpenSetupLog,
     OpenUpdateFolder,
     UpdatedToText,
-    UpdateDidNotFinishText,
-    UpdatesFromStore,
-    NotInStoreEdition,
     /// <summary>
-    /// As the last member this is 468, so there are 469 keys, numbered 0 to 468. Keys added after
+    /// As the last member this is 456, so there are 457 keys, numbered 0 to 456. Keys added after
     /// it leave every existing value unchanged. A cast from an int outside that range yields a
     /// UiKey with no named member, and its ToString returns just the digits.
     /// </summary>
-    TextServiceNotInStoreEdition,
+    UpdateDidNotFinishText,
 }

@@ -28,4 +28,7 @@ public sealed record SessionMarker(
     /// empty list gives 0.
     /// </summary>
     public int FaultCount => Faults.Sum(fault => fault.Count);
+
+    /// <summary>Who ended the session through Windows ("installer", "logoff" or "shutdown"); null otherwise.</summary>
+    public string? EndedBy { get; init; }
 }

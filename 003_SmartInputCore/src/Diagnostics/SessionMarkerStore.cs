@@ -171,6 +171,8 @@ public static class SessionMarkerStore
             // Omitted while null; Parse reads a missing key back as null.
             if (marker.Outcome is not null)
                 writer.WriteString("outcome", marker.Outcome);
+            if (marker.EndedBy is not null)
+                writer.WriteString("endedBy", marker.EndedBy);
             CrashRecordWriter.WriteFaults(writer, marker.Faults);
             writer.WriteEndObject();
         }
@@ -225,7 +227,10 @@ public static class SessionMarkerStore
                 root.GetProperty("clean").GetBoolean(),
                 root.TryGetProperty("noticed", out var noticed) && noticed.GetBoolean(),
                 root.TryGetProperty("outcome", out var outcome) ? outcome.GetString() : null,
-                faults);
+                faults)
+            {
+                EndedBy = root.TryGetProperty("endedBy", out var endedBy) ? endedBy.GetString() : null,
+            };
         }
         catch (Exception exception) when (
             exception is JsonException or KeyNotFoundException or InvalidOperationException or FormatException)
