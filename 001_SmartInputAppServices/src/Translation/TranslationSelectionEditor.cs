@@ -40,20 +40,20 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
     // --- messages (short; the diagnostic lines carry the detail) ------------------------------
 
-    internal static string NoSelectionMessage => MessageText.Get(MessageKey.TranslationNoSelection);
-    internal static string ProtectedMessage => MessageText.Get(MessageKey.TranslationProtected);
-    internal static string CancelledMessage => MessageText.Get(MessageKey.TranslationCancelled);
+    internal static string NoSelectionMessage => MessageText.Get(MessageKey.TranslationSelectText);
+    internal static string ProtectedMessage => MessageText.Get(MessageKey.TranslationProtectedField);
+    internal static string CancelledMessage => MessageText.Get(MessageKey.TranslationCancelledNothingChanged);
     internal static string SelectionChangedMessage => MessageText.Get(MessageKey.TranslationSelectionChanged);
-    internal static string UnreadableSelectionMessage => MessageText.Get(MessageKey.TranslationUnreadableSelection);
-    internal static string UnsupportedEditorMessage => MessageText.Get(MessageKey.TranslationUnsupportedEditor);
-    internal static string MultiLineMessage => MessageText.Get(MessageKey.TranslationMultiLine);
+    internal static string UnreadableSelectionMessage => MessageText.Get(MessageKey.TranslationSelectionUnreadable);
+    internal static string UnsupportedEditorMessage => MessageText.Get(MessageKey.TranslationEditorUnsupported);
+    internal static string MultiLineMessage => MessageText.Get(MessageKey.TranslationMultiLineUnsupported);
     internal static string BusyMessage => MessageText.Get(MessageKey.TranslationBusy);
     internal static string ReadTimedOutMessage => MessageText.Get(MessageKey.TranslationReadTimedOut);
     internal static string ReadFailedMessage => MessageText.Get(MessageKey.TranslationReadFailed);
     internal static string WriteTimedOutMessage => MessageText.Get(MessageKey.TranslationWriteTimedOut);
     internal static string WriteFailedMessage => MessageText.Get(MessageKey.TranslationWriteFailed);
     internal static string UnconfirmedMessage => MessageText.Get(MessageKey.TranslationUnconfirmed);
-    internal static string UnconfirmedRestoreMessage => MessageText.Get(MessageKey.TranslationUnconfirmedRestore);
+    internal static string UnconfirmedRestoreMessage => MessageText.Get(MessageKey.TranslationRestoreUnconfirmed);
     internal static string ClipboardUnavailableMessage => MessageText.Get(MessageKey.TranslationClipboardUnavailable);
     internal static string UndoMovedMessage => MessageText.Get(MessageKey.TranslationUndoMoved);
     internal static string UndoContradictedMessage => MessageText.Get(MessageKey.TranslationUndoContradicted);
@@ -375,7 +375,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
         // A capture that named no control, or a focus now on another control, comes back as
         // Refused, which lets Write fall through to route B or C.
         if (selection.FocusedControl == 0 || editor.FocusedControl() != selection.FocusedControl)
-            return TranslationWrite.Refuse(MessageText.Get(MessageKey.TranslationFocusMoved));
+            return TranslationWrite.Refuse(MessageText.Get(MessageKey.TranslationFocusChanged));
 
         // The captured text goes along so the control can refuse a value that changed since the
         // read. The start offset returned here is what undo later restores from.
