@@ -1,6 +1,5 @@
 using SmartInput.Core.Text.Localization;
 using System.Net.Http.Json;
-using TextTranslationResult = SmartInput.Core.Text.Translation.TranslationResult;
 
 namespace SmartInput.App.Services.Translation;
 
@@ -21,7 +20,7 @@ internal static class AzureTranslationConfiguration
         if (region.Length > 64 || region.Any(character =>
                 character is not (>= 'a' and <= 'z') and not (>= '0' and <= '9')))
         {
-            error = MessageText.Format(MessageKey.TranslationRegionInvalid, "global", "australiaeast");
+            error = MessageText.Format(MessageKey.AzureRegionInvalid, "global", "australiaeast");
             return false;
         }
 

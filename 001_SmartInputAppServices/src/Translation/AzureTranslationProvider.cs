@@ -30,10 +30,10 @@ internal sealed class AzureTranslationProvider(
     internal static readonly TimeSpan RetryBudget = TimeSpan.FromSeconds(20);
 
     internal static string RateLimitedMessage =>
-        MessageText.Get(MessageKey.CloudRateLimited);
+        MessageText.Get(MessageKey.AzureQuotaReached);
 
     internal static string UnavailableMessage =>
-        MessageText.Get(MessageKey.CloudServiceUnavailable);
+        MessageText.Get(MessageKey.AzureTemporarilyUnavailable);
     private static readonly Uri Endpoint = new("https://api.cognitive.microsofttranslator.com/");
 
     /// <summary>
@@ -49,10 +49,10 @@ internal sealed class AzureTranslationProvider(
             HasCloudCredential()
                 ? new TranslationModelStatus(
                     TranslationModelState.Ready,
-                    MessageText.Get(MessageKey.CloudTranslationReady))
+                    MessageText.Get(MessageKey.AzureConfigured))
                 : new TranslationModelStatus(
                     TranslationModelState.ConfigurationRequired,
-                    MessageText.Get(MessageKey.CloudKeyMissingForTranslation)));
+                    MessageText.Get(MessageKey.AzureAddKey)));
     }
 
     public Task<TranslationModelStatus> DownloadModelAsync(
@@ -115,7 +115,7 @@ internal sealed class AzureTranslationProvider(
                 throw new TranslationProviderException(
                     delay > remaining
                         ? MessageText.Format(
-                            MessageKey.CloudRetryExceedsBudget,
+                            MessageKey.AzureTryAgainIn,
                             message,
                             (int)Math.Ceiling(delay.TotalSeconds))
                         : message);
@@ -159,10 +159,10 @@ internal sealed class AzureTranslationProvider(
         statusCode switch
         {
             HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden =>
-                MessageText.Get(MessageKey.CloudCredentialRejected),
+                MessageText.Get(MessageKey.AzureRejectedKey),
             HttpStatusCode.TooManyRequests => RateLimitedMessage,
             HttpStatusCode.ServiceUnavailable => UnavailableMessage,
-            _ => MessageText.Format(MessageKey.CloudFailed, (int)statusCode)
+            _ => MessageText.Format(MessageKey.AzureHttpStatus, (int)statusCode)
         };
 
     public bool HasCloudCredential()
@@ -184,7 +184,7 @@ internal sealed class AzureTranslationProvider(
         if (!HasCloudCredential())
             return new TranslationModelStatus(
                 TranslationModelState.ConfigurationRequired,
-                MessageText.Get(MessageKey.CloudKeyMissingForTest));
+                MessageText.Get(MessageKey.AzureSaveKeyFirst));
 
         try
         {
@@ -195,7 +195,7 @@ internal sealed class AzureTranslationProvider(
                 cancellationToken);
             return new TranslationModelStatus(
                 TranslationModelState.Ready,
-                MessageText.Get(MessageKey.CloudConnectionSucceeded));
+                MessageText.Get(MessageKey.AzureConnectionVerified));
         }
         catch (OperationCanceledException)
         {
@@ -208,7 +208,7 @@ internal sealed class AzureTranslationProvider(
         {
             return new TranslationModelStatus(
                 TranslationModelState.Failed,
-                MessageText.Get(MessageKey.CloudConnectionFailedNetwork));
+                MessageText.Get(MessageKey.AzureUnreachable));
         }
         catch (InvalidOperationException exception)
         {
@@ -218,7 +218,7 @@ internal sealed class AzureTranslationProvider(
         {
             return new TranslationModelStatus(
                 TranslationModelState.Failed,
-                MessageText.Get(MessageKey.CloudConnectionFailedGeneric));
+                MessageText.Get(MessageKey.AzureNotVerified));
         }
     }
 

@@ -15,11 +15,11 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
     ITranslationClipboard? clipboard = null) : ITranslationFeature
 {
     internal static string TookTooLongMessage => MessageText.Get(MessageKey.TranslationTookTooLong);
-    internal static string CancelledByClientMessage => MessageText.Get(MessageKey.TranslationCancelledByClient);
-    internal static string NoConfirmedTranslationMessage => MessageText.Get(MessageKey.TranslationNoConfirmed);
-    internal static string RestoredMessage => MessageText.Get(MessageKey.Restored);
-    internal static string ClipboardEmptyMessage => MessageText.Get(MessageKey.ClipboardNoText);
-    internal static string ClipboardWriteFailedMessage => MessageText.Get(MessageKey.ClipboardWritePreserved);
+    internal static string CancelledByClientMessage => MessageText.Get(MessageKey.TranslationCancelledNothingChanged);
+    internal static string NoConfirmedTranslationMessage => MessageText.Get(MessageKey.TranslationNoConfirmedToUndo);
+    internal static string RestoredMessage => MessageText.Get(MessageKey.TranslationRestored);
+    internal static string ClipboardEmptyMessage => MessageText.Get(MessageKey.TranslationClipboardEmpty);
+    internal static string ClipboardWriteFailedMessage => MessageText.Get(MessageKey.TranslationClipboardWriteFailed);
     /// <summary>The confirmation stays valid for the same window used by other safe text correction actions.</summary>
     private static readonly TimeSpan UndoWindow = TimeSpan.FromSeconds(15);
 
@@ -67,7 +67,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
     public async Task<TranslationModelStatus> TestCloudConnectionAsync(CancellationToken cancellationToken = default)
     {
         if (!await _operationGate.WaitAsync(0, cancellationToken))
-            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationModelBusy));
+            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationBusy));
         try { return await _provider.TestCloudConnectionAsync(GetSettings(), cancellationToken); }
         finally { _operationGate.Release(); }
     }
@@ -75,7 +75,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
     public async Task<TranslationModelStatus> CheckModelAsync(CancellationToken cancellationToken = default)
     {
         if (!await _operationGate.WaitAsync(0, cancellationToken))
-            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationModelBusy));
+            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationBusy));
         try { return await _provider.CheckModelAsync(GetSettings(), cancellationToken); }
         finally { _operationGate.Release(); }
     }
@@ -83,7 +83,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
     public async Task<TranslationModelStatus> SetupModelAsync(IProgress<float>? progress = null, CancellationToken cancellationToken = default)
     {
         if (!await _operationGate.WaitAsync(0, cancellationToken))
-            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationModelBusy));
+            return new(TranslationModelState.Unknown, MessageText.Get(MessageKey.TranslationBusy));
         try { return await _provider.DownloadModelAsync(GetSettings(), progress, cancellationToken); }
         finally { _operationGate.Release(); }
     }
@@ -146,7 +146,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         }
         catch (OperationCanceledException exception)
         {
-            return (new(TranslationActionState.Failed, MessageText.Get(MessageKey.TranslationCancelled)), exception);
+            return (new(TranslationActionState.Failed, MessageText.Get(MessageKey.TranslationCancelledNothingChanged)), exception);
         }
         catch (TranslationProviderException exception)
         {
@@ -157,7 +157,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         catch (HttpRequestException exception)
         {
             // A normalized cloud exception must never expose endpoint, credential, or language payload text.
-            return (new(TranslationActionState.Failed, MessageText.Get(MessageKey.TranslationCloudFailure)), exception);
+            return (new(TranslationActionState.Failed, MessageText.Get(MessageKey.CloudTranslationUnavailable)), exception);
         }
         catch (Exception exception)
         {
@@ -170,7 +170,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         var settings = GetSettings();
         attempt.Provider = settings.Provider;
         if (!settings.Enabled)
-            return new TranslationActionResult(TranslationActionState.Disabled, MessageText.Get(MessageKey.TranslationDisabled));
+            return new TranslationActionResult(TranslationActionState.Disabled, MessageText.Get(MessageKey.TranslationOff));
 
         var capture = await _selectionEditor.CaptureAsync(marker, settings.AllowClipboardFallback, cancellationToken);
         if (!capture.IsCaptured)
@@ -185,7 +185,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         if (source.Length > 4000)
         {
             return new TranslationActionResult(TranslationActionState.InvalidOutput,
-                MessageText.Format(MessageKey.TranslationSelectionTooLarge,
+                MessageText.Format(MessageKey.TranslationSelectionTooLong,
                     InterfaceFormat.Count(4000,
                         TextCatalog.Language)));
         }
@@ -220,7 +220,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
                     SelectionStart = write.SelectionStart
                 };
                 // The translated text can legitimately end with punctuation; never infer success from that suffix.
-                return new(TranslationActionState.Succeeded, MessageText.Format(MessageKey.TranslationReplaced, targetLanguage.DisplayName));
+                return new(TranslationActionState.Succeeded, MessageText.Format(MessageKey.TranslationDone, targetLanguage.DisplayName));
             // A refused write leaves any earlier undo record untouched. Timed-out and unconfirmed
             // outcomes clear it, because the text under it may no longer match what that record
             // captured.
@@ -240,7 +240,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         var settings = GetSettings();
         attempt.Provider = settings.Provider;
         if (!settings.Enabled)
-            return new(TranslationActionState.Disabled, MessageText.Get(MessageKey.TranslationDisabled));
+            return new(TranslationActionState.Disabled, MessageText.Get(MessageKey.TranslationOff));
 
         // The clipboard is read on a pool thread. The token only stops the read from starting and
         // cannot interrupt a read already in progress.
@@ -259,7 +259,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         var source = TranslationTextContract.PrepareSource(clipboardText!);
         attempt.SourceLength = source.Length;
         if (source.Length > 4000)
-            return new(TranslationActionState.InvalidOutput, MessageText.Format(MessageKey.ClipboardTranslationTooLarge, InterfaceFormat.Count(4000, TextCatalog.Language)));
+            return new(TranslationActionState.InvalidOutput, MessageText.Format(MessageKey.TranslationClipboardTooLong, InterfaceFormat.Count(4000, TextCatalog.Language)));
         var targetLanguage = ResolveTarget(settings, source, attempt);
 
         var translation = await TranslateAsync(source, targetLanguage, settings, cancellationToken);
@@ -272,7 +272,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         var wrote = await Task.Run(() => _clipboard.TrySetText(translation.Text!), CancellationToken.None);
         attempt.WriteOutcome = wrote ? "Placed" : "Refused";
         return wrote
-            ? new(TranslationActionState.Succeeded, MessageText.Format(MessageKey.TranslationClipboardCopied, targetLanguage.DisplayName))
+            ? new(TranslationActionState.Succeeded, MessageText.Format(MessageKey.TranslationCopiedToClipboard, targetLanguage.DisplayName))
             : new(TranslationActionState.Failed, ClipboardWriteFailedMessage);
     }
 
@@ -305,15 +305,15 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
             // other provider asks for a model instead.
             return (null, new TranslationActionResult(TranslationActionState.ModelNotReady,
                 settings.Provider == "azure"
-                    ? MessageText.Get(MessageKey.TranslationAzureCredentialRequired)
-                    : MessageText.Get(MessageKey.TranslationModelRequired)));
+                    ? MessageText.Get(MessageKey.TranslationAddAzureKey)
+                    : MessageText.Get(MessageKey.TranslationSetUpLocalModel)));
         }
 
         // A null result from validation means the provider output was rejected. The target text is
         // never touched in that case.
         var validated = TranslationTextContract.ValidateAndNormalize(source, translated);
         return validated is null
-            ? (null, new TranslationActionResult(TranslationActionState.InvalidOutput, MessageText.Get(MessageKey.TranslationInvalidOutput)))
+            ? (null, new TranslationActionResult(TranslationActionState.InvalidOutput, MessageText.Get(MessageKey.TranslationUnsafeFormat)))
             : (validated, null);
     }
 
@@ -326,7 +326,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
     {
         var settings = GetSettings();
         if (!settings.UndoWithUndoShortcut)
-            return new(TranslationActionState.NothingToUndo, MessageText.Get(MessageKey.TranslationUndoDisabled));
+            return new(TranslationActionState.NothingToUndo, MessageText.Get(MessageKey.TranslationUndoOff));
         var translation = _lastTranslation;
         // Expiry is checked before the gate is taken. A record older than UndoWindow is dropped,
         // so a record created 16 s ago can no longer be undone and reports expired rather than
@@ -335,7 +335,7 @@ internal sealed class TranslationFeature(ITranslationProvider provider,
         {
             _lastTranslation = null;
             return new(TranslationActionState.NothingToUndo,
-                translation is null ? NoConfirmedTranslationMessage : MessageText.Get(MessageKey.TranslationUndoExpired));
+                translation is null ? NoConfirmedTranslationMessage : MessageText.Get(MessageKey.TranslationNothingRecentToUndo));
         }
         if (!await _operationGate.WaitAsync(0, cancellationToken))
             return new(TranslationActionState.Busy, MessageText.Get(MessageKey.TranslationBusy));

@@ -25,7 +25,7 @@ internal sealed class TranslationProviderRouter : ITranslationProvider
 
 	public Task<TranslationModelStatus> DownloadModelAsync(
 		TranslationSettings settings,
-		IProgress<float> progress,
+		IProgress<float>? progress,
 		CancellationToken cancellationToken)
 		=> Resolve(settings).DownloadModelAsync(settings, progress, cancellationToken);
 

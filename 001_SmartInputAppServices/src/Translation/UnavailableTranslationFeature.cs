@@ -63,7 +63,7 @@ internal sealed class UnavailableTranslationFeature : ITranslationFeature
 	/// Nothing is ever translated, so there is never anything to undo.
 	/// </summary>
 	public TranslationActionResult UndoLastTranslation()
-		=> new(TranslationActionState.NothingToUndo, MessageText.Get(MessageKey.NothingToUndo));
+		=> new(TranslationActionState.NothingToUndo, MessageText.Get(MessageKey.NoTranslationToUndo));
 
 	public void Dispose()
 	{

@@ -320,4 +320,5 @@ public enum MessageKey
     FontStatusFontNotInstalledUse,
     FontCheckTitle,
     FontCheckIntro,
+    TranslationUnavailable,
 }

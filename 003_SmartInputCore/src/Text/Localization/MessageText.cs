@@ -329,6 +329,7 @@ public static class MessageText
             "This page sets no font of its own, so {0} shows it in its default font. "
             + "If the two lines below appear in {1}, {0} uses {1} for pages without their own font. "
             + "Websites that choose their own font keep it.",
+        [MessageKey.TranslationUnavailable] = "Translation is not available",
     };
 
     /// <summary>The same messages in Persian.</summary>
@@ -656,6 +657,7 @@ public static class MessageText
             "این صفحه قلم اختصاصی ندارد، پس {0} آن را با قلم پیش‌فرض خودش نشان می‌دهد. "
             + "اگر دو سطر زیر با قلم {1} دیده می‌شوند، {0} برای صفحه‌های بدون قلم اختصاصی از {1} استفاده می‌کند. "
             + "وب‌سایت‌هایی که قلم خودشان را تعیین می‌کنند همان قلم را نگه می‌دارند.",
+        [MessageKey.TranslationUnavailable] = "ترجمه در دسترس نیست",
     };
 
     /// <summary>The shipped language's message for a key.</summary>
