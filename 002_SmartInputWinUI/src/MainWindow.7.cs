@@ -165,6 +165,7 @@ internal sealed partial class MainWindow : Window
         Microsoft.UI.Xaml.Controls.Button cancel = Ui.Button(UiText.Get(UiKey.CancelDownload), CancelModelDownloadAsync);
         // Starts hidden, so cancelling is offered only after a download has started.
         cancel.Visibility = Visibility.Collapsed;
+        _modelDownloadCancel = cancel;
         ToolTipService.SetToolTip(cancel, Ui.Tip(UiText.Get(UiKey.CancelDownloadTip)));
         ToggleSwitch warmUp = Ui.Toggle(UiText.Get(UiKey.WarmUpLocalModel), Session.Settings.Translation.WarmUpLocalModel, value => _ = WarmUpLocalModelAsync(value), UiText.Get(UiKey.WarmUpLocalModelTip));
         return Ui.Section(UiText.Get(UiKey.OnDeviceTranslation),
