@@ -285,7 +285,7 @@ internal sealed partial class MainWindow : Window
         // follow for every mode.
         switch (current)
         {
-            case TypingMode.Automatic or TypingMode.Both:
+            case TypingMode.Automatic or TypingMode.Manual:
                 options.Add(CorrectionModeCard(settings, current));
                 break;
             case TypingMode.CapsLockSwitch:

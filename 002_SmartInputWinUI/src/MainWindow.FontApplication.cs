@@ -11,6 +11,54 @@ namespace SmartInput.WinUI;
 
 internal partial class MainWindow
 {
+    /// <summary>The application rows of the Fonts tab and their check boxes, in list order.</summary>
+    private readonly List<(ApplicationFontTargetInfo Data, CheckBox Check)> _fontChecks = [];
+    /// <summary>The typing font the tab applies: the saved one, then the one chosen.</summary>
+    private string _selectedFont = "";
+    /// <summary>True while an inspection runs; a second one meanwhile does nothing.</summary>
+    private bool _busy;
+    private StackPanel _fontApps = null!;
+    private TextBlock _fontStatus = null!;
+
+    /// <summary>
+    /// The Fonts tab: the typing font with a Persian preview, and the applications it can be
+    /// applied to, inspected when the tab opens.
+    /// </summary>
+    private UIElement FontsPage()
+    {
+        // The installed families, and the two the installer adds, even before they are installed.
+        string[] fontNames;
+        using (var installed = new System.Drawing.Text.InstalledFontCollection())
+            fontNames = installed.Families.Select(family => family.Name)
+                .Concat(["Shabnam", "Shabnam FD"]).Distinct(StringComparer.OrdinalIgnoreCase).Order().ToArray();
+        _selectedFont = Session.Settings.General.TypingFontFamily;
+        var preview = Ui.Text(UiText.FontPreviewSample);
+        preview.FontSize = 22;
+        preview.FlowDirection = FlowDirection.RightToLeft;
+        preview.FontFamily = _selectedFont.StartsWith("Shabnam", StringComparison.OrdinalIgnoreCase) ? Ui.PersianFont : new FontFamily(_selectedFont);
+        // FindIndex gives -1 when the saved family is not in the list, so nothing is selected.
+        var font = Ui.Choice(UiText.Get(UiKey.TypingFont), fontNames, Array.FindIndex(fontNames, name => IsSelectedFont(name, _selectedFont)),
+            index => _selectedFont = ChangeTypingFont(fontNames, index, preview));
+        _fontApps = new StackPanel { Spacing = 8 };
+        _fontStatus = Ui.Text(string.Empty, true);
+        _fontChecks.Clear();
+        var page = Ui.Page(
+            Ui.Section(UiText.Get(UiKey.TypingFont), font, preview),
+            Ui.Section(UiText.Get(UiKey.ApplicationDefaults), HelpButton(HelpTopic.Fonts),
+                Ui.Actions(Ui.Icon(UiText.Get(UiKey.RefreshApplications), Symbol.Refresh, RescanFontApplicationsAsync),
+                    Ui.Button(UiText.Get(UiKey.SelectSupported), () => SelectAllInstalledAsync(_fontChecks))),
+                _fontApps,
+                _fontStatus,
+                Ui.Actions(Ui.Button(UiText.Get(UiKey.ApplyFont), ApplySelectedFontsAsync, true, Symbol.Font),
+                    Ui.Button(UiText.Get(UiKey.RestorePrevious), RestoreSelectedFontsAsync, false, Symbol.Undo))));
+        page.Loaded += RefreshFontApplications;
+        return page;
+    }
+
+    /// <summary>Shows inspected targets in the Fonts tab's list.</summary>
+    private void ShowFontTargets(IReadOnlyList<ApplicationFontTargetInfo> all) =>
+        ShowFontTargets(_fontApps, _fontChecks, _selectedFont, _fontStatus, all);
+
     private void ShowFontTargets(
         StackPanel apps,
         List<(ApplicationFontTargetInfo Info, CheckBox Box)> choices,
@@ -123,7 +171,7 @@ internal partial class MainWindow
 
     private Task RescanFontApplicationsAsync()
     {
-        return RefreshFontApplicationAsync(true, true);
+        return InspectFontsAsync(thorough: true, announce: true);
     }
 
     private Task SelectAllInstalledAsync(
@@ -139,12 +187,12 @@ internal partial class MainWindow
 
     private Task ApplySelectedFontsAsync()
     {
-        return ChangeApplicationFontsAsync(false);
+        return DeployFontsAsync(restore: false);
     }
 
     private Task RestoreSelectedFontsAsync()
     {
-        return ChangeApplicationFontsAsync(true);
+        return DeployFontsAsync(restore: true);
     }
 
     /// <summary>
@@ -157,7 +205,7 @@ internal partial class MainWindow
     {
         try
         {
-            await RefreshFontApplicationAsync(false, true);
+            await InspectFontsAsync(thorough: false, announce: true);
         }
         catch (Exception ex)
         {

@@ -49,7 +49,7 @@ internal static class ShortcutRecorderAsync
             if (MainWindow.IsKeyDown(VirtualKey.LeftWindows) || MainWindow.IsKeyDown(VirtualKey.RightWindows))
                 modifiers |= Input.ModifierKeys.Windows;
             // A lone modifier, or a key without one, leaves the value and Save as they were.
-            if (!HotkeyGesture.TryFormat(Input.KeyInterop.KeyFromVirtualKey((int)e.Key), modifiers, out var gesture, out _))
+            if (!HotkeyGesture.TryFormat(Input.KeyInterop.KeyFromVirtualKey((int)e.Key), modifiers, out var gesture, out var _))
                 return;
             var dialog = owner.ActiveDialog;
             // The Windows key stays with Windows' own shortcuts.

@@ -730,7 +730,7 @@ internal static class Verification
             // Takes the English template's words up to the first '(' with the {0} placeholder
             // removed. For example, "A {0} B (C)" gives "A  B". A Persian reason must have Persian
             // letters and lack this lead; an English reason must be the reverse.
-            var englishLead = MessageText.Get(MessageKey.FileUnreadable, UiLanguage.English).Split('(')[0].Replace("{0}", "", StringComparison.Ordinal).Trim();
+            var englishLead = MessageText.Get(MessageKey.UnreadableFileBlocked, UiLanguage.English).Split('(')[0].Replace("{0}", "", StringComparison.Ordinal).Trim();
             if (persian != reason.Any(TextCatalog.IsPersianLetter) || persian == reason.Contains(englishLead, StringComparison.Ordinal))
                 throw new InvalidOperationException(prefix + ": the blocked notice is not in the interface language: " + reason);
             results.Add("PASS: " + prefix + "-dictionary-blocked: the unreadable-file notice from Services is in the interface language (ADR-057).");
@@ -1051,7 +1051,7 @@ internal static class Verification
         if (window.Root.FlowDirection != direction)
             throw new InvalidOperationException($"{language} interface: the window is {window.Root.FlowDirection}.");
         // The button name follows the Enabled setting: Pause while enabled, Resume while paused.
-        var expected = UiText.Get(window.Session.Settings.General.Enabled ? UiKey.Pause : UiKey.Resume, language);
+        var expected = UiText.Get(window.Session.Settings.General.Enabled ? UiKey.PauseTypingAssistant : UiKey.ResumeTypingAssistant, language);
         var actual = AutomationProperties.GetName(window.PowerButton);
         if (actual != expected)
             throw new InvalidOperationException($"{language} interface: the Pause button is named \"{actual}\", not \"{expected}\".");
@@ -1105,7 +1105,7 @@ internal static class Verification
 
     private static async Task SaveUpdateDialogAsync(MainWindow window, string output, string name, List<string> results)
     {
-        var update = window.ShowUpdateAvailableAsync(MessageText.Format(MessageKey.UpdateAvailable, "9.9.9-beta.12"), "9.9.9-beta.12", new Uri("https://www.product.example/"), true);
+        var update = window.ShowUpdateAvailableAsync(MessageText.Format(MessageKey.UpdateAvailable, "9.9.9-beta.12"), new Uri("https://www.product.example/"), true);
         await Task.Delay(600);
         var dialog = window.ActiveDialog;
         if (dialog == null || dialog.CloseButtonText != UiText.Get(UiKey.Close) || dialog.PrimaryButtonText != UiText.Get(UiKey.DownloadAndInstall))

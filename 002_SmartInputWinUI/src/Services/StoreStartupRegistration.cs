@@ -19,7 +19,7 @@ internal sealed class StoreStartupRegistration
 
     public StartupRegistrationResult GetStatus() =>
         Run(async () => Describe((await StartupTask.GetAsync(Edition.StartupTaskId)).State),
-            MessageKey.StatusStartupRegistrationFailed);
+            MessageKey.StartupStatusUnreadable);
 
     public StartupRegistrationResult SetEnabled(bool enabled) => Run(async () =>
     {
@@ -39,19 +39,19 @@ internal sealed class StoreStartupRegistration
         // A state that does not match the request, such as one set by the user or
         // by policy, is reported as it is but not as a success.
         return result.IsEnabled == enabled ? result : result with { Succeeded = false };
-    }, enabled ? MessageKey.StatusStartupRegistrationEnabled : MessageKey.StatusStartupRegistrationDisabled);
+    }, enabled ? MessageKey.StartupEnableFailed : MessageKey.StartupEntryStillActive);
 
     /// <summary>
     /// Policy states still count as a successful read; an unknown state is a failure.
     /// </summary>
     internal static StartupRegistrationResult Describe(StartupTaskState state) => state switch
     {
-        StartupTaskState.Enabled => new(true, true, MessageText.Get(MessageKey.StartupStateEnabled)),
-        StartupTaskState.Disabled => new(false, true, MessageText.Get(MessageKey.StartupStateDisabled)),
-        StartupTaskState.DisabledByUser => new(false, true, MessageText.Get(MessageKey.StartupStateDisabledByUser)),
-        StartupTaskState.EnabledByPolicy => new(true, true, MessageText.Get(MessageKey.StartupStateManagedByPolicy)),
-        StartupTaskState.DisabledByPolicy => new(false, true, MessageText.Get(MessageKey.StartupStateManagedByPolicy)),
-        _ => new(false, false, MessageText.Get(MessageKey.StatusStartupRegistrationFailed)),
+        StartupTaskState.Enabled => new(true, true, MessageText.Get(MessageKey.StartupStartsHidden)),
+        StartupTaskState.Disabled => new(false, true, MessageText.Get(MessageKey.StartupOff)),
+        StartupTaskState.DisabledByUser => new(false, true, MessageText.Get(MessageKey.StartupOff)),
+        StartupTaskState.EnabledByPolicy => new(true, true, MessageText.Get(MessageKey.StartupStartsHidden)),
+        StartupTaskState.DisabledByPolicy => new(false, true, MessageText.Get(MessageKey.StartupOff)),
+        _ => new(false, false, MessageText.Get(MessageKey.StartupStatusUnreadable)),
     };
 
     // Off the caller's thread and bounded: the query returns at once, but

@@ -556,7 +556,7 @@ internal sealed partial class TypingSession : IDisposable
 
     public InputMarker CaptureInputMarker() => _controller?.CaptureInputMarker() ?? default;
 
-    public static string CancelledMessage => MessageText.Get(MessageKey.ShortcutCancelled);
+    public static string CancelledMessage => MessageText.Get(MessageKey.CancelledAfterShortcut);
 
     /// <summary>
     /// Command ids 6 and any unlisted id return null; id 0 only reports a message because the text
@@ -633,7 +633,7 @@ internal sealed partial class TypingSession : IDisposable
                 return MessageText.Get(MessageKey.SelectionReadBusy);
             case ExplicitSelectionAttemptState.TimedOut:
                 LogAddWord(AddWordLog.TimedOut);
-                return MessageText.Get(MessageKey.SelectionReadTimedOut);
+                return MessageText.Get(MessageKey.EditorNoAnswer);
             case ExplicitSelectionAttemptState.Failed:
                 LogAddWord(AddWordLog.Failed);
                 return MessageText.Get(MessageKey.SelectionReadFailed);

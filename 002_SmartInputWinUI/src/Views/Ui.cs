@@ -204,6 +204,9 @@ internal static class Ui
     }
 
 
+    /// <summary>The run <see cref="AddValue"/> makes of a Latin value in Persian text: the value in a left-to-right isolate.</summary>
+    public static string LatinValueText(string value) => $"{'\u2066'}{value}{'\u2069'}";
+
     // Rough phrases mix script families, so only Latin technical runs use Cocogoose (SPEC §13.17).
     // The entire phrase is wrapped in one right-to-left isolate.
     private static void AddPersianPhrase(TextBlock block, string value)
