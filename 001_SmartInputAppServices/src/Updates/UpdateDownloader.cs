@@ -214,17 +214,17 @@ internal sealed class UpdateDownloader : IUpdateDownloader, IDisposable
                         uri = next;
                         continue;
 
-                    case DownloadResponsePlan.Refetch:
+                    case DownloadResponsePlan.DeletePartialAndRestart:
                         return new Attempt(AttemptKind.RangeRefused, DownloadFailure.SizeMismatch, uri.Host, status);
 
-                    case DownloadResponsePlan.WrongLength:
+                    case DownloadResponsePlan.SizeMismatch:
                         return Attempt.Failed(DownloadFailure.SizeMismatch, uri.Host, status);
 
-                    case DownloadResponsePlan.Fail:
+                    case DownloadResponsePlan.HttpError:
                         return Attempt.Failed(DownloadFailure.HttpStatus, uri.Host, status);
                 }
 
-                return await WriteAsync(run, response, append: plan == DownloadResponsePlan.Resume, uri.Host, cancellationToken);
+                return await WriteAsync(run, response, append: plan == DownloadResponsePlan.Append, uri.Host, cancellationToken);
             }
         }
     }
@@ -243,7 +243,7 @@ internal sealed class UpdateDownloader : IUpdateDownloader, IDisposable
 
         await using (source)
         {
-            // `Resume` appends to the partial file; every other plan that gets here starts it over.
+            // `Append` adds to the partial file; every other plan that gets here starts it over.
             FileStream file;
             try
             {

@@ -64,6 +64,48 @@ internal sealed class UpdateFolder
             DeleteQuietly(file);
     }
 
+    /// <summary>How long an update file of a version not yet installed is kept.</summary>
+    public static readonly TimeSpan StaleAfter = TimeSpan.FromDays(30);
+
+    /// <summary>The prefix and suffix around the version in each update file's name.</summary>
+    private static readonly (string Prefix, string Suffix)[] FileNames =
+        new Func<string, string>[]
+        {
+            UpdateFileNames.SetupFileName, UpdateFileNames.PartialFileName,
+            UpdateFileNames.SetupLogFileName, UpdateFileNames.SetupResultFileName,
+        }
+        .Select(name => name("*").Split('*'))
+        .Select(parts => (parts[0], parts[1]))
+        .ToArray();
+
+    /// <summary>
+    /// Deletes the update files that are no longer of use: those of the installed version and older
+    /// ones, and those left longer than <see cref="StaleAfter"/>. The files of
+    /// <paramref name="protectedVersion"/> stay whatever their age; other files are not touched.
+    /// </summary>
+    public void CleanUp(string installedVersion, DateTimeOffset now, string? protectedVersion)
+    {
+        if (!Directory.Exists(Path))
+            return;
+        SemanticVersion.TryParse(installedVersion, out var installed);
+        foreach (string file in Directory.EnumerateFiles(Path))
+        {
+            string name = System.IO.Path.GetFileName(file);
+            string? version = FileNames
+                .Where(pattern => name.Length > pattern.Prefix.Length + pattern.Suffix.Length
+                    && name.StartsWith(pattern.Prefix, StringComparison.OrdinalIgnoreCase)
+                    && name.EndsWith(pattern.Suffix, StringComparison.OrdinalIgnoreCase))
+                .Select(pattern => name[pattern.Prefix.Length..^pattern.Suffix.Length])
+                .FirstOrDefault();
+            if (version is null || string.Equals(version, protectedVersion, StringComparison.OrdinalIgnoreCase))
+                continue;
+            bool installedOrOlder = installed is not null
+                && SemanticVersion.TryParse(version, out var fileVersion) && fileVersion!.CompareTo(installed) <= 0;
+            if (installedOrOlder || now - File.GetLastWriteTimeUtc(file) > StaleAfter)
+                DeleteQuietly(file);
+        }
+    }
+
     /// <summary>Removes the marker file; a missing one is not an error.</summary>
     public void DeleteMarker() => DeleteQuietly(MarkerPath);
 

@@ -165,7 +165,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             {
                 var result = await _downloader.DownloadAsync(
                     target, partialPath, bytes => Report(bytes), download.Token).ConfigureAwait(false);
-                if (result.Outcome != DownloadOutcome.Verified)
+                if (result.Outcome != DownloadOutcome.Completed)
                 {
                     lock (_gate)
                     {
@@ -266,8 +266,8 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             {
                 var status = _machine.Status;
                 // Launching can be repeated if it failed
-                if (status.State != UpdateRunState.Verified
-                    && !(status is { IsBusy: false, Action: UpdateRunAction.RetryInstall }))
+                if (status.State != UpdateRunState.Ready
+                    && !(status is { IsBusy: false, Action: UpdateRunAction.Install }))
                 {
                     DiagnosticLog.Write("Updates", $"Install ignored: state={status.State}");
                     return;
@@ -332,7 +332,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
         }
         // When the setup reported that this version is already installed, its files are kept
         // during cleanup.
-        var keep = outcome.Kind == UpdateOutcomeKind.AlreadyUpToDate ? outcome.Version : null;
+        var keep = outcome.Kind == UpdateOutcomeKind.NewerInstalled ? outcome.Version : null;
         _folder.CleanUp(_installedVersion, _time.GetUtcNow(), keep);
         return outcome;
     }
@@ -359,7 +359,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             {
                 await Task.Delay(interval, _time, token).ConfigureAwait(false);
                 outcome = ReadOutcome();
-                if (outcome.Kind != UpdateOutcomeKind.NotRunning) return outcome;
+                if (outcome.Kind != UpdateOutcomeKind.InProgress) return outcome;
             }
             while (_time.GetUtcNow() < deadline);
         }
@@ -439,7 +439,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             // Only the failure part of the returned pair is used here; the machine derives its own
             // state from the error code.
             var failure = UpdateRunRules.AfterStartError(exception.NativeErrorCode).Item2;
-            if (failure == UpdateRunFailure.LaunchRefused)
+            if (failure == UpdateRunFailure.BlockedBySecurity)
             {
                 // Dispose before removing the marker: otherwise stale won't get cleaned up
                 lock (_gate)
@@ -494,9 +494,8 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
                 return;
             }
             DiagnosticLog.Write("Updates", $"Install exit code={code} alive=true outcome={SetupExitCodes.Classify(code)}");
-            // When a reboot is needed or the setup is still in progress, the marker is kept so the
-            // next start can read the result.
-            if (SetupExitCodes.Classify(code) is not SetupOutcome.RebootRequired and not SetupOutcome.InProgress)
+            // When a reboot is needed, the marker is kept so the next start can read the result.
+            if (SetupExitCodes.Classify(code) is not SetupOutcome.RestartRequired)
             {
                 _folder.DeleteMarker();
             }
@@ -528,8 +527,9 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             else
             {
                 discard = installer;
+                // A missing or incomplete file is downloaded again; one with the wrong hash is refused.
                 _machine.Rejected(outcome is SealOutcome.Missing or SealOutcome.Mismatch
-                    ? UpdateRunFailure.FileUnavailable : UpdateRunFailure.VerificationFailed);
+                    ? UpdateRunFailure.DownloadFailed : UpdateRunFailure.FileRejected);
             }
         }
         discard?.Dispose();
