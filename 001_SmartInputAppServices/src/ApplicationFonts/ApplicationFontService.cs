@@ -43,7 +43,7 @@ public sealed class ApplicationFontService : IApplicationFontService
             new ManualApplicationFontAdapter(
                 "notepad",
                 "Notepad",
-                Core.Text.Localization.MessageKey.VscodeDescription,
+                Core.Text.Localization.MessageKey.FontScopeEditor,
                 () => File.Exists(Path.Combine(Environment.SystemDirectory, "notepad.exe"))),
             new WordApplicationFontAdapter(backups, word, processRunning),
             CreateChromium("edge", "Microsoft Edge", Path.Combine(localAppData, "Microsoft", "Edge", "User Data"), "msedge"),
@@ -64,7 +64,7 @@ public sealed class ApplicationFontService : IApplicationFontService
                 "firefox",
                 "Mozilla Firefox",
                 "firefox",
-                Core.Text.Localization.MessageKey.BrowserSignOutNote),
+                Core.Text.Localization.MessageKey.FontScopeWebFallback),
             new FirefoxApplicationFontAdapter(
                 Path.Combine(roamingAppData, "Thunderbird", "Profiles"),
                 backups,
@@ -72,26 +72,26 @@ public sealed class ApplicationFontService : IApplicationFontService
                 "thunderbird",
                 "Mozilla Thunderbird",
                 "thunderbird",
-                Core.Text.Localization.MessageKey.AppThunderbird),
-            new JsonSettingsApplicationFontAdapter("vscode", "Visual Studio Code", Core.Text.Localization.MessageKey.VscodeDescription,
+                Core.Text.Localization.MessageKey.FontScopeMessages),
+            new JsonSettingsApplicationFontAdapter("vscode", "Visual Studio Code", Core.Text.Localization.MessageKey.FontScopeEditor,
                 Path.Combine(roamingAppData, "Code", "User", "settings.json"), [["editor.fontFamily"], ["terminal.integrated.fontFamily"]], backups),
-            new JsonSettingsApplicationFontAdapter("vscode-insiders", "Visual Studio Code Insiders", Core.Text.Localization.MessageKey.VscodeDescription,
+            new JsonSettingsApplicationFontAdapter("vscode-insiders", "Visual Studio Code Insiders", Core.Text.Localization.MessageKey.FontScopeEditor,
                 Path.Combine(roamingAppData, "Code - Insiders", "User", "settings.json"), [["editor.fontFamily"], ["terminal.integrated.fontFamily"]], backups),
-            new JsonSettingsApplicationFontAdapter("windows-terminal", "Windows Terminal", Core.Text.Localization.MessageKey.AppTerminalDescription,
+            new JsonSettingsApplicationFontAdapter("windows-terminal", "Windows Terminal", Core.Text.Localization.MessageKey.FontScopeAllProfiles,
                 Path.Combine(localAppData, "Packages", "Microsoft.WindowsTerminal_8wekyb3d8bbwe", "LocalState", "settings.json"),
                 [["profiles", "defaults", "font", "face"]], backups),
-            new JsonSettingsApplicationFontAdapter("windows-terminal-unpackaged", "Windows Terminal (unpackaged)", Core.Text.Localization.MessageKey.AppTerminalDescription,
+            new JsonSettingsApplicationFontAdapter("windows-terminal-unpackaged", "Windows Terminal (unpackaged)", Core.Text.Localization.MessageKey.FontScopeAllProfiles,
                 Path.Combine(localAppData, "Microsoft", "Windows Terminal", "settings.json"),
                 [["profiles", "defaults", "font", "face"]], backups),
             new ManualApplicationFontAdapter(
                 "outlook",
                 "Microsoft Outlook",
-                Core.Text.Localization.MessageKey.ManualInstallOutlook,
+                Core.Text.Localization.MessageKey.FontScopeNewEmail,
                 () => Type.GetTypeFromProgID("Outlook.Application") is not null),
             new ManualApplicationFontAdapter(
                 "libreoffice",
                 "LibreOffice Writer",
-                Core.Text.Localization.MessageKey.ManualInstallLibreOffice,
+                Core.Text.Localization.MessageKey.FontScopeNewDocuments,
                 IsLibreOfficeInstalled),
         ];
         _isFontInstalled = isFontInstalled ?? InstalledFonts.Contains;
@@ -113,7 +113,7 @@ public sealed class ApplicationFontService : IApplicationFontService
             => new(
                 id,
                 displayName,
-                Core.Text.Localization.MessageKey.BrowserSignOutNote,
+                Core.Text.Localization.MessageKey.FontScopeWebFallback,
                 userDataPath,
                 processName,
                 backups,
@@ -226,9 +226,9 @@ public sealed class ApplicationFontService : IApplicationFontService
     {
         // Every piece of text is HTML-encoded, so a font name containing markup characters cannot
         // break the page.
-        var title = System.Net.WebUtility.HtmlEncode(Core.Text.Localization.MessageText.Get(Core.Text.Localization.MessageKey.FontCheckPageTitle));
+        var title = System.Net.WebUtility.HtmlEncode(Core.Text.Localization.MessageText.Get(Core.Text.Localization.MessageKey.FontCheckTitle));
         var heading = System.Net.WebUtility.HtmlEncode(Core.Text.Localization.MessageText.Format(
-            Core.Text.Localization.MessageKey.FontCheckPageHeading, browser, fontFamily));
+            Core.Text.Localization.MessageKey.FontCheckIntro, browser, fontFamily));
         var persian = System.Net.WebUtility.HtmlEncode("سلام! این متن فارسی باید با قلم انتخاب\u200Cشده دیده شود. ۱۲۳۴۵۶۷۸۹۰");
         var latin = System.Net.WebUtility.HtmlEncode("The quick brown fox jumps over the lazy dog. 1234567890");
         // The page direction follows the UI language. Each sample paragraph sets its own direction
@@ -260,13 +260,13 @@ public sealed class ApplicationFontService : IApplicationFontService
 
     /// <summary>
     /// Overrides an adapter's result only when the font is missing and the target is installed.
-    /// Manual, Failed and already FontNotInstalled states pass through unchanged.
+    /// ManualSetup, Failed and already FontNotInstalled states pass through unchanged.
     /// </summary>
     private static ApplicationFontTargetInfo WithFontCheck(ApplicationFontTargetInfo info, FontCheck font)
     {
         if (font.Installed
             || !info.IsInstalled
-            || info.State is ApplicationFontTargetState.Manual
+            || info.State is ApplicationFontTargetState.ManualSetup
                 or ApplicationFontTargetState.FontNotInstalled
                 or ApplicationFontTargetState.Failed)
         {
@@ -276,11 +276,10 @@ public sealed class ApplicationFontService : IApplicationFontService
         // Apply stays enabled only for states where the target can take a font. The message still
         // reports the font as missing.
         var canTarget = info.State is ApplicationFontTargetState.Applied
-            or ApplicationFontTargetState.Restored
             or ApplicationFontTargetState.RestartRequired;
         var status = font.Alternative is { } alternative
-            ? Core.Text.Localization.MessageText.Format(Core.Text.Localization.MessageKey.ApplicationFontMissingAlternative, font.Family, alternative)
-            : Core.Text.Localization.MessageText.Format(Core.Text.Localization.MessageKey.ApplicationFontMissing, font.Family);
+            ? Core.Text.Localization.MessageText.Format(Core.Text.Localization.MessageKey.FontStatusFontNotInstalledUse, font.Family, alternative)
+            : Core.Text.Localization.MessageText.Format(Core.Text.Localization.MessageKey.FontStatusFontNotInstalled, font.Family);
 
         return info with
         {
@@ -342,7 +341,7 @@ public sealed class ApplicationFontService : IApplicationFontService
             IsInstalled: true,
             CanApply: true,
             ApplicationFontTargetState.Failed,
-            Core.Text.Localization.MessageText.Get(Core.Text.Localization.MessageKey.ApplicationFontFailed));
+            Core.Text.Localization.MessageText.Get(Core.Text.Localization.MessageKey.FontStatusFailed));
     }
 
     private static void Log(ref DiagnosticMessageHandler message)

@@ -21,7 +21,7 @@ internal sealed class ManualApplicationFontAdapter(string id, string displayName
         var installed = _isInstalled();
         return new(Id, _displayName, MessageText.Get(_scope), installed, false,
             installed ? ApplicationFontTargetState.ManualSetup : ApplicationFontTargetState.NotInstalled,
-            MessageText.Get(installed ? MessageKey.AppFontManual : MessageKey.AppFontNotInstalled));
+            MessageText.Get(installed ? MessageKey.FontStatusManualSetup : MessageKey.FontStatusNotInstalled));
     }
 
     public ApplicationFontTargetInfo Apply(string fontFamily) => Inspect(fontFamily);
@@ -70,24 +70,24 @@ internal sealed class ChromiumApplicationFontAdapter(
     public ApplicationFontTargetInfo Inspect(string fontFamily, bool thorough = false) // Browser profiles are always checked completely.
     {
         if (!Directory.Exists(userDataPath))
-            return Result(false, false, ApplicationFontTargetState.NotInstalled, MessageText.Get(MessageKey.AppFontNotInstalled));
+            return Result(false, false, ApplicationFontTargetState.NotInstalled, MessageText.Get(MessageKey.FontStatusNotInstalled));
         var files = GetPreferenceFiles();
         if (files.Count == 0)
-            return Result(true, false, ApplicationFontTargetState.ManualSetup, MessageText.Get(MessageKey.AppFontNoProfiles));
+            return Result(true, false, ApplicationFontTargetState.ManualSetup, MessageText.Get(MessageKey.FontStatusOpenAppOnce));
         if (ProfilesUseFont(files, fontFamily))
-            return Result(true, true, ApplicationFontTargetState.Written, MessageText.Format(MessageKey.AppFontWritten, files.Count));
+            return Result(true, true, ApplicationFontTargetState.Written, MessageText.Format(MessageKey.FontStatusWrittenToProfiles, files.Count));
         // The font was recorded as applied but the profiles no longer hold it, so the values were
         // changed after the write.
         if (backups.WasApplied(Id, fontFamily))
         {
             Log($"inspect target={Id} font=\"{fontFamily}\" appliedAt={backups.GetAppliedAt(Id):O} found={{{DescribeProfiles(files)}}} state=Reverted");
-            return Result(true, true, ApplicationFontTargetState.Reverted, MessageText.Format(MessageKey.AppFontRevertDone, _displayName));
+            return Result(true, true, ApplicationFontTargetState.Reverted, MessageText.Format(MessageKey.FontStatusReverted, _displayName));
         }
         if (!isProcessRunning(processName))
-            return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Format(MessageKey.AppFontReady, files.Count));
+            return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Format(MessageKey.FontStatusReadyProfiles, files.Count));
         if (!_hasOpenWindows(processName))
             return Result(true, true, ApplicationFontTargetState.Ready,
-                MessageText.Format(MessageKey.AppFontReadyIdle, files.Count, _displayName));
+                MessageText.Format(MessageKey.FontStatusReadyStopBackground, files.Count, _displayName));
         return CloseWindowsResult();
     }
 
@@ -100,7 +100,7 @@ internal sealed class ChromiumApplicationFontAdapter(
     }
 
     private ApplicationFontTargetInfo CloseWindowsResult() =>
-        Result(true, true, ApplicationFontTargetState.CloseApplication, MessageText.Format(MessageKey.AppFontCloseWindows, _displayName));
+        Result(true, true, ApplicationFontTargetState.CloseApplication, MessageText.Format(MessageKey.FontStatusCloseAllWindows, _displayName));
 
     public ApplicationFontTargetInfo Apply(string fontFamily)
     {
@@ -133,16 +133,16 @@ internal sealed class ChromiumApplicationFontAdapter(
             throw new InvalidOperationException("The browser font preferences could not be verified.");
         backups.SetAppliedFont(Id, fontFamily);
         Log($"apply target={Id} font=\"{fontFamily}\" wrote={paths.Length} profiles=[{string.Join(", ", paths.Select(ProfileName))}] state=Written");
-        return Result(true, true, ApplicationFontTargetState.Written, MessageText.Format(MessageKey.AppFontWritten, paths.Length));
+        return Result(true, true, ApplicationFontTargetState.Written, MessageText.Format(MessageKey.FontStatusWrittenToProfiles, paths.Length));
     }
 
     public ApplicationFontTargetInfo Restore()
     {
         if (!Directory.Exists(userDataPath))
-            return Result(false, false, ApplicationFontTargetState.NotInstalled, MessageText.Get(MessageKey.AppFontNotInstalled));
+            return Result(false, false, ApplicationFontTargetState.NotInstalled, MessageText.Get(MessageKey.FontStatusNotInstalled));
         if (!EnsureNotRunning()) return CloseWindowsResult();
         var original = backups.GetTarget(Id);
-        if (original.Count == 0) return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Get(MessageKey.AppFontNoChange));
+        if (original.Count == 0) return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Get(MessageKey.FontStatusNoBackup));
         var changes = new List<(string Path, string Original, string Updated)>();
         foreach (var (path, values) in original)
         {
@@ -161,7 +161,7 @@ internal sealed class ChromiumApplicationFontAdapter(
         // another attempt.
         backups.ClearTarget(Id);
         Log($"restore target={Id} wrote={changes.Count} state=Ready");
-        return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Get(MessageKey.AppFontRestoreDone));
+        return Result(true, true, ApplicationFontTargetState.Ready, MessageText.Get(MessageKey.FontStatusRestored));
     }
 
     private IReadOnlyList<string> GetPreferenceFiles()

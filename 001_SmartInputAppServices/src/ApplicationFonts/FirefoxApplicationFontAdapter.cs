@@ -54,7 +54,7 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         string id = "firefox",
         string displayName = "Mozilla Firefox",
         string processName = "firefox",
-        SmartInput.Core.Text.Localization.MessageKey scope = SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsFirefoxScope)
+        SmartInput.Core.Text.Localization.MessageKey scope = SmartInput.Core.Text.Localization.MessageKey.FontScopeWebFallback)
     {
         _profilesPath = profilesPath;
         _backups = backups;
@@ -74,14 +74,14 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         if (!Directory.Exists(_profilesPath))
         {
             return Result(false, false, ApplicationFontTargetState.NotInstalled,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNotInstalled));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         var profiles = GetProfiles();
         if (profiles.Count == 0)
         {
             return Result(true, false, ApplicationFontTargetState.ManualSetup,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNoSettingsFile));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusOpenAppOnce));
         }
 
         // Written means every profile's user.js holds the exact block. Applied also requires every
@@ -91,11 +91,11 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
             if (profiles.All(profile => PrefsCarryFont(profile, fontFamily)))
             {
                 return Result(true, true, ApplicationFontTargetState.Applied,
-                    SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRoamingProfilesApplied, profiles.Count));
+                    SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusAppliedToProfiles, profiles.Count));
             }
 
             return Result(true, true, ApplicationFontTargetState.Written,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRoamingProfilesWrittenRestart, profiles.Count, _displayName));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusWrittenRestart, profiles.Count, _displayName));
         }
 
         // A font was recorded as applied, but the block no longer matches in some profile, so the
@@ -104,14 +104,14 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         {
             Log($"inspect target={Id} font=\"{fontFamily}\" appliedAt={_backups.GetAppliedAt(Id):O} profiles={profiles.Count} state=Reverted");
             return Result(true, true, ApplicationFontTargetState.Reverted,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRevertedWithKeepChoiceAvailable, _displayName));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusReverted, _displayName));
         }
 
         return _isProcessRunning(_processName)
             ? Result(true, true, ApplicationFontTargetState.CloseApplication,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsCloseBeforeChanging, _displayName))
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusClose, _displayName))
             : Result(true, true, ApplicationFontTargetState.Ready,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsReadyForProfiles, profiles.Count));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusReadyProfiles, profiles.Count));
     }
 
     public ApplicationFontTargetInfo Apply(string fontFamily)
@@ -129,7 +129,7 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         if (_isProcessRunning(_processName))
         {
             return Result(true, true, ApplicationFontTargetState.CloseApplication,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsCloseBeforeChanging, _displayName));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusClose, _displayName));
         }
 
         var profiles = GetProfiles();
@@ -160,7 +160,7 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         _backups.SetAppliedFont(Id, fontFamily);
         Log($"apply target={Id} font=\"{fontFamily}\" wrote={profiles.Count} state=Written");
         return Result(true, true, ApplicationFontTargetState.Written,
-            SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRoamingProfilesWrittenRestart, profiles.Count, _displayName));
+            SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusWrittenRestart, profiles.Count, _displayName));
     }
 
     public ApplicationFontTargetInfo Restore()
@@ -168,20 +168,20 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         if (!Directory.Exists(_profilesPath))
         {
             return Result(false, false, ApplicationFontTargetState.NotInstalled,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNotInstalled));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         if (_isProcessRunning(_processName))
         {
             return Result(true, true, ApplicationFontTargetState.CloseApplication,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsCloseBeforeChanging, _displayName));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusClose, _displayName));
         }
 
         var target = _backups.GetTarget(Id);
         if (target.Count == 0)
         {
             return Result(true, true, ApplicationFontTargetState.Ready,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNoSettingChangeToRevert));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNoBackup));
         }
 
         var writes = new List<(string Path, string Original, string Content)>();
@@ -218,7 +218,7 @@ internal sealed partial class FirefoxApplicationFontAdapter : IApplicationFontAd
         _backups.ClearTarget(Id);
         Log($"restore target={Id} wrote={writes.Count} state=RestartRequired");
         return Result(true, true, ApplicationFontTargetState.RestartRequired,
-            SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRestoredRestartApplication, _displayName));
+            SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusRestoredRestart, _displayName));
     }
 
     /// <summary>

@@ -59,18 +59,18 @@ internal sealed class JsonSettingsApplicationFontAdapter : IApplicationFontAdapt
             // needs manual setup. Without the folder it counts as not installed.
             var directory = Path.GetDirectoryName(_settingsPath);
             return directory is not null && Directory.Exists(directory)
-                ? Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNoSettingsFile))
-                : Result(false, false, ApplicationFontTargetState.NotInstalled, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNotInstalled));
+                ? Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusOpenAppOnce))
+                : Result(false, false, ApplicationFontTargetState.NotInstalled, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         if (!TryReadRoot(out var root))
         {
-            return Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsCannotReadSettingsFile));
+            return Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusInvalidJson));
         }
 
         if (UsesFont(root, fontFamily))
         {
-            return Result(true, true, ApplicationFontTargetState.Applied, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsMatchesSelectedFont));
+            return Result(true, true, ApplicationFontTargetState.Applied, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusApplied));
         }
 
         if (_backups.WasApplied(Id, fontFamily))
@@ -78,10 +78,10 @@ internal sealed class JsonSettingsApplicationFontAdapter : IApplicationFontAdapt
             // Only the first key path's value is logged.
             Log($"inspect target={Id} font=\"{fontFamily}\" appliedAt={_backups.GetAppliedAt(Id):O} found=\"{SmartInput.Core.Diagnostics.DiagnosticLog.Escaped(GetValue(root, _fontKeys[0]))}\" state=Reverted");
             return Result(true, true, ApplicationFontTargetState.Reverted,
-                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsRevertedWithKeepChoiceAvailable, _displayName));
+                SmartInput.Core.Text.Localization.MessageText.Format(SmartInput.Core.Text.Localization.MessageKey.FontStatusReverted, _displayName));
         }
 
-        return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsReadyForSelectedFont));
+        return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusReady));
     }
 
     public ApplicationFontTargetInfo Apply(string fontFamily)
@@ -96,7 +96,7 @@ internal sealed class JsonSettingsApplicationFontAdapter : IApplicationFontAdapt
         var original = File.ReadAllText(_settingsPath);
         if (!TryReadRoot(out var root))
         {
-            return Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsCannotReadSettingsFile));
+            return Result(true, false, ApplicationFontTargetState.ManualSetup, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusInvalidJson));
         }
 
         // The backup is stored before any key is changed.
@@ -120,26 +120,26 @@ internal sealed class JsonSettingsApplicationFontAdapter : IApplicationFontAdapt
 
         _backups.SetAppliedFont(Id, fontFamily);
         Log($"apply target={Id} font=\"{fontFamily}\" keys={_fontKeys.Count} state=Applied");
-        return Result(true, true, ApplicationFontTargetState.Applied, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsMatchesSelectedFont));
+        return Result(true, true, ApplicationFontTargetState.Applied, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusApplied));
     }
 
     public ApplicationFontTargetInfo Restore()
     {
         if (!File.Exists(_settingsPath))
         {
-            return Result(false, false, ApplicationFontTargetState.NotInstalled, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNotInstalled));
+            return Result(false, false, ApplicationFontTargetState.NotInstalled, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         var target = _backups.GetTarget(Id);
         // A missing backup, or one without the original text, means there is nothing to revert.
         if (!target.TryGetValue(_settingsPath, out var backup) || !backup.TryGetValue(OriginalFileBackupKey, out var original) || original is null)
         {
-            return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsNoSettingChangeToRevert));
+            return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNoBackup));
         }
 
         Write(original);
         _backups.ClearTarget(Id);
-        return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationFontsSettingRestoredExactCopy));
+        return Result(true, true, ApplicationFontTargetState.Ready, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusRestored));
     }
 
     private static void Log(ref SmartInput.Core.Diagnostics.DiagnosticMessageHandler message)

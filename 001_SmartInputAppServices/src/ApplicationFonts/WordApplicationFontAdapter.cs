@@ -25,7 +25,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: false,
                 canApply: false,
                 ApplicationFontTargetState.NotInstalled,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationWordNotFoundStatus));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         if (backups.WasApplied(Id, fontFamily))
@@ -46,7 +46,7 @@ internal sealed class WordApplicationFontAdapter(
                         canApply: true,
                         ApplicationFontTargetState.Reverted,
                         SmartInput.Core.Text.Localization.MessageText.Format(
-                            SmartInput.Core.Text.Localization.MessageKey.ApplicationRevertedStatus,
+                            SmartInput.Core.Text.Localization.MessageKey.FontStatusReverted,
                             DisplayName));
                 }
             }
@@ -55,7 +55,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: true,
                 canApply: true,
                 ApplicationFontTargetState.Applied,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationAppliedStatus));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusAppliedNewDocuments));
         }
 
         if (!isProcessRunning("WINWORD"))
@@ -64,14 +64,14 @@ internal sealed class WordApplicationFontAdapter(
                 installed: true,
                 canApply: true,
                 ApplicationFontTargetState.Ready,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationWordReadyStatus));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusReady));
         }
 
         return Result(
             installed: true,
             canApply: true,
             ApplicationFontTargetState.CloseApplication,
-            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationCloseWordMessage));
+            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusCloseWord));
     }
 
     public ApplicationFontTargetInfo Apply(string fontFamily)
@@ -91,7 +91,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: true,
                 canApply: true,
                 ApplicationFontTargetState.CloseApplication,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationCloseWordMessage));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusCloseWord));
         }
 
         var previous = bridge.Read();
@@ -121,7 +121,7 @@ internal sealed class WordApplicationFontAdapter(
             installed: true,
             canApply: true,
             ApplicationFontTargetState.Applied,
-            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationAppliedStatus));
+            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusAppliedNewDocuments));
     }
 
     public ApplicationFontTargetInfo Restore()
@@ -132,7 +132,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: false,
                 canApply: false,
                 ApplicationFontTargetState.NotInstalled,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationWordNotFoundStatus));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNotInstalled));
         }
 
         if (isProcessRunning("WINWORD"))
@@ -141,7 +141,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: true,
                 canApply: true,
                 ApplicationFontTargetState.CloseApplication,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationCloseWordMessage));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusCloseWord));
         }
 
         var backup = backups.GetTarget(Id);
@@ -152,7 +152,7 @@ internal sealed class WordApplicationFontAdapter(
                 installed: true,
                 canApply: true,
                 ApplicationFontTargetState.Ready,
-                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationNoBackupStatus));
+                SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusNoBackup));
         }
 
         // A backup without NameBi restores Name into both fields; one without Name counts as no
@@ -165,7 +165,7 @@ internal sealed class WordApplicationFontAdapter(
             installed: true,
             canApply: true,
             ApplicationFontTargetState.Ready,
-            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationRestoredStatus));
+            SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontStatusRestored));
     }
 
     /// <summary>
@@ -187,5 +187,5 @@ internal sealed class WordApplicationFontAdapter(
         bool canApply,
         ApplicationFontTargetState state,
         string status) =>
-        new("word", DisplayName, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.ApplicationsWord), installed, canApply, state, status);
+        new("word", DisplayName, SmartInput.Core.Text.Localization.MessageText.Get(SmartInput.Core.Text.Localization.MessageKey.FontScopeNewDocuments), installed, canApply, state, status);
 }
