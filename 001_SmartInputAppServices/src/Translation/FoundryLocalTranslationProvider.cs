@@ -22,8 +22,8 @@ namespace SmartInput.App.Services.Translation;
 /// </summary>
 internal sealed class FoundryLocalTranslationProvider : ITranslationProvider
 {
-    /// <summary>How long a catalog, status or load call may take; translation and download are
-    /// bounded by their caller.</summary>
+    /// <summary>How long a catalog call may take; loading, translation and download are bounded
+    /// by their caller.</summary>
     private static readonly TimeSpan ManagementTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>Execution providers in the order a variant is preferred (the service's own order
@@ -95,10 +95,10 @@ internal sealed class FoundryLocalTranslationProvider : ITranslationProvider
     public async Task WarmUpAsync(TranslationSettings settings, CancellationToken cancellationToken)
     {
         var model = await ReadyModelAsync(settings, cancellationToken);
-        // Loaded to stay: warm-up is the user's choice to keep the model in memory.
-        using var timeout = Bounded(cancellationToken);
+        // Loaded to stay: warm-up is the user's choice to keep the model in memory. A large model
+        // takes as long as it takes; the warm-up's own cancellation ends the wait.
         using var response = await _http.GetAsync(
-            new Uri(model.Service, $"openai/load/{Uri.EscapeDataString(model.Entry.Name)}?unload=false"), timeout.Token);
+            new Uri(model.Service, $"openai/load/{Uri.EscapeDataString(model.Entry.Name)}?unload=false"), cancellationToken);
         response.EnsureSuccessStatusCode();
     }
 
