@@ -51,10 +51,11 @@ private async Task DeployFontsAsync(bool restore)
     // Any of these states means the application did not end up as requested and needs the user's
     // attention.
     ApplicationFontTargetInfo[] attention = [.. results.Where(static x => x.State is ApplicationFontTargetState.Failed
-        or ApplicationFontTargetState.Unavailable or ApplicationFontTargetState.Unverifiable or ApplicationFontTargetState.Modified
-        or ApplicationFontTargetState.Removed or ApplicationFontTargetState.NotInstalled)];
+        or ApplicationFontTargetState.ManualSetup or ApplicationFontTargetState.CloseApplication
+        or ApplicationFontTargetState.Reverted or ApplicationFontTargetState.FontNotInstalled)];
+    // Apply leaves a changed target Applied; Restore leaves it Ready.
     bool changed = results.Any(static x => x.State
-        is ApplicationFontTargetState.Applied or ApplicationFontTargetState.Reverted);
+        is ApplicationFontTargetState.Applied or ApplicationFontTargetState.Ready);
     string text = string.Join("\n", results.Select(static x =>
         TextCatalog.Format("{0}: {1}", [x.DisplayName, x.Status], isolate: Ui.Persian)));
     // When every result needs attention the text says nothing changed; for 5 results with 2
@@ -63,11 +64,11 @@ private async Task DeployFontsAsync(bool restore)
         text = UiText.Get(UiKey.NoApplicationChanged) + "\n" + text;
     else if (attention.Length > 0)
         text = UiText.Format(UiKey.SomeApplicationsChanged, results.Count - attention.Length, results.Count) + "\n" + text;
-    if (!restore && results.Any(static x => x.IsBrowser))
+    if (!restore && results.Any(x => Session.Fonts.CanOpenFontCheck(x.Id)))
         text += "\n" + UiText.Get(UiKey.FontBrowsersNote);
-    if (results.Any(static x => x.State == ApplicationFontTargetState.NotInstalled))
+    if (results.Any(static x => x.State == ApplicationFontTargetState.FontNotInstalled))
         text += "\n" + UiText.Format(UiKey.FontNotInstalledNote, _selectedFont);
-    // Attention outranks everything; otherwise a real Applied or Reverted change is informational,
+    // Attention outranks everything; otherwise a real Applied or restored change is informational,
     // and success is left for results that changed nothing.
     Notice(text, attention.Length > 0 ? InfoBarSeverity.Warning : changed ? InfoBarSeverity.Informational : InfoBarSeverity.Success);
 }
@@ -93,8 +94,8 @@ private async Task InspectFontsAsync(bool thorough, bool announce)
             ? Verification.FontTargets
             : await Session.Fonts.InspectAsync(_selectedFont, thorough);
         ShowFontTargets(results);
-        // Only installed applications whose change is now Removed count as reverted.
-        string[] removed = [.. results.Where(static x => x.IsInstalled && x.State == ApplicationFontTargetState.Removed).Select(static x => x.DisplayName)];
+        // Only installed applications whose change was put back since count as reverted.
+        string[] removed = [.. results.Where(static x => x.IsInstalled && x.State == ApplicationFontTargetState.Reverted).Select(static x => x.DisplayName)];
         if (announce && removed.Length > 0)
             Notice(UiText.Format(UiKey.FontsRevertedNotice, string.Join(UiText.ListSeparator, removed)), InfoBarSeverity.Warning);
     }

@@ -85,11 +85,11 @@ internal partial class MainWindow
                 Ui.Text(target.Scope),
                 Ui.Text(target.Status, true));
             details.Spacing = 4;
-            // The && applies to the whole pattern, so all three states need CanOpenFontCheck
-            // before the browser button appears.
-            if (target.State is ApplicationFontTargetState.FontCheckAvailable or
-                ApplicationFontTargetState.BrowserNeedsSetup or
-                ApplicationFontTargetState.EnterpriseManaged &&
+            // The && applies to the whole pattern, so both states need CanOpenFontCheck before
+            // the browser button appears: a font written to the profiles is checked there, and a
+            // browser that needs setting up by hand shows the font there.
+            if (target.State is ApplicationFontTargetState.Written or
+                ApplicationFontTargetState.ManualSetup &&
                 fonts.CanOpenFontCheck(target.Id))
             {
                 // The click handler keeps this target and the font selected when the list was
@@ -165,7 +165,7 @@ internal partial class MainWindow
     {
         // Both conditions must hold: the browser needs setup, and a font check can be opened for
         // it.
-        return target.State == ApplicationFontTargetState.BrowserNeedsSetup &&
+        return target.State == ApplicationFontTargetState.ManualSetup &&
             Session.Fonts.CanOpenFontCheck(target.Id);
     }
 

@@ -44,10 +44,10 @@ internal static class Verification
     /// effect at that moment. The four targets each take a different state.
     /// </summary>
     internal static IReadOnlyList<ApplicationFontTargetInfo> FontTargets => [
-        new("notepad", "Notepad", MessageText.Get(MessageKey.ApplicationFontTextServices), true, false, ApplicationFontTargetState.DefaultFont, MessageText.Get(MessageKey.ApplicationFontClickWindowsText)),
-        new("word", "Microsoft Word", MessageText.Get(MessageKey.ApplicationFontDocumentEditors), true, true, ApplicationFontTargetState.FennovoTemporarily, MessageText.Get(MessageKey.ApplicationFontShowParagraphMarks)),
-        new("edge", "Microsoft Edge", MessageText.Get(MessageKey.ApplicationFontActiveFields), true, true, ApplicationFontTargetState.FennovoPermanently, MessageText.Format(MessageKey.ApplicationFontCloseTargets, 2)),
-        new("firefox", "Mozilla Firefox", MessageText.Get(MessageKey.ApplicationFontActiveFields), true, false, ApplicationFontTargetState.SetByAnotherApp, MessageText.Format(MessageKey.ApplicationFontFirefoxTextBox, "Shabnam", "Shabnam FD")),
+        new("notepad", "Notepad", MessageText.Get(MessageKey.FontScopeEditor), true, false, ApplicationFontTargetState.ManualSetup, MessageText.Get(MessageKey.FontStatusManualSetup)),
+        new("word", "Microsoft Word", MessageText.Get(MessageKey.FontScopeNewDocuments), true, true, ApplicationFontTargetState.Applied, MessageText.Get(MessageKey.FontStatusAppliedNewDocuments)),
+        new("edge", "Microsoft Edge", MessageText.Get(MessageKey.FontScopeWebFallback), true, true, ApplicationFontTargetState.CloseApplication, MessageText.Format(MessageKey.FontStatusCloseAllWindows, "Microsoft Edge")),
+        new("firefox", "Mozilla Firefox", MessageText.Get(MessageKey.FontScopeWebFallback), true, false, ApplicationFontTargetState.Reverted, MessageText.Format(MessageKey.FontStatusReverted, "Mozilla Firefox")),
     ];
 
     internal static async Task VerifyAsync(MainWindow window, string output)
@@ -1188,7 +1188,7 @@ internal static class Verification
         foreach (var (name, outcome, text, logButton) in new (string, UpdateOutcome, UiKey, bool)[]
         {
             ("updated", new UpdateOutcome(UpdateOutcomeKind.Updated, marker, null), UiKey.UpdatedToText, false),
-            ("did-not-finish", new UpdateOutcome(UpdateOutcomeKind.DidNotFinish, marker, new SetupResultFile(1603, "0x80070643", "9.9.9", false)), UiKey.UpdateDidNotFinishText, true),
+            ("did-not-finish", new UpdateOutcome(UpdateOutcomeKind.Failed, marker, new SetupResultFile(1603, "0x80070643", "9.9.9", false)), UiKey.UpdateDidNotFinishText, true),
         })
         {
             window.Navigate("settings");

@@ -303,7 +303,7 @@ internal sealed partial class TypingSession : IDisposable
 
     internal UpdateOutcome UpdateOutcome { get; }
 
-    public IApplicationFontService Fonts { get; } = new ApplicationFontService(null, null, null, null, null);
+    public IApplicationFontService Fonts { get; } = new ApplicationFontService();
 
     public bool IsVerification { get; }
 

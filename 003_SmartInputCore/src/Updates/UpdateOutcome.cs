@@ -20,6 +20,13 @@ public sealed record UpdateOutcome(UpdateOutcomeKind Kind, PendingUpdateMarker? 
         or UpdateOutcomeKind.UpdatedRestartPending);
 
     /// <summary>
+    /// Whether the setup ran and the update did not finish: permission refused, setup cancelled or
+    /// failed, or no result long after it started (Windows restarted during it).
+    /// </summary>
+    public bool DidNotFinish => Kind is UpdateOutcomeKind.PermissionRefused or UpdateOutcomeKind.Cancelled
+        or UpdateOutcomeKind.Failed or UpdateOutcomeKind.Unknown;
+
+    /// <summary>
     /// The run's end as the update page continues it, for a result the page still has to act on:
     /// a Windows restart to finish, or a failed setup with its exit code and log.
     /// </summary>
