@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using SmartInput.Core.Keyboard;
+using SmartInput.Windows.Input;
 
 namespace SmartInput.App.Services;
 
@@ -62,7 +63,7 @@ internal sealed partial class KeyTokenBuffer
    {
       NothingTypedSinceConversion = false;
       Version++;
-      if (virtualKey == Win32.VirtualKey.Back)
+      if (virtualKey == WindowsVirtualKeys.VkBack)
       {
          // The known character goes first so the word scan below sees the text as it stands after
          // the deletion.
@@ -111,14 +112,14 @@ internal sealed partial class KeyTokenBuffer
          AppendKnown(BoundaryText(virtualKey));
          var hadStrokes = _currentToken.Count > 0;
          CommitCurrentToken();
-         if (virtualKey == Win32.VirtualKey.Return)
+         if (virtualKey == WindowsVirtualKeys.VkReturn)
          {
             _nextTokenStartsSentence = true;
          }
-         _nextTokenHasLeadingSpace = virtualKey == Win32.VirtualKey.Space;
+         _nextTokenHasLeadingSpace = virtualKey == WindowsVirtualKeys.VkSpace;
          // Consecutive spaces accumulate: "ab" then two spaces gives 1, then 2. A space after a
          // tab or return starts again at 1.
-         _nextTokenLeadingSpaceCount = virtualKey == Win32.VirtualKey.Space
+         _nextTokenLeadingSpaceCount = virtualKey == WindowsVirtualKeys.VkSpace
             ? hadStrokes ? 1 : _nextTokenLeadingSpaceCount + 1
             : 0;
          _nextTokenStartKnown = true;
@@ -231,9 +232,9 @@ internal sealed partial class KeyTokenBuffer
    {
       Version++;
       NothingTypedSinceConversion = true;
-      _nextTokenStartsSentence = virtualKey == Win32.VirtualKey.Return;
-      _nextTokenHasLeadingSpace = virtualKey == Win32.VirtualKey.Space;
-      _nextTokenLeadingSpaceCount = virtualKey == Win32.VirtualKey.Space ? 1 : 0;
+      _nextTokenStartsSentence = virtualKey == WindowsVirtualKeys.VkReturn;
+      _nextTokenHasLeadingSpace = virtualKey == WindowsVirtualKeys.VkSpace;
+      _nextTokenLeadingSpaceCount = virtualKey == WindowsVirtualKeys.VkSpace ? 1 : 0;
       _nextTokenStartKnown = true;
       // Only with nothing known does the boundary mark the left edge of the known text. Otherwise
       // the known text is left as it is, and nothing is appended for the boundary.
@@ -247,7 +248,7 @@ internal sealed partial class KeyTokenBuffer
             _nextTokenHasLeadingSpace,
             _nextTokenLeadingSpaceCount,
             _nextTokenPrecedingText);
-         _knownTextStartsParagraph = virtualKey == Win32.VirtualKey.Return;
+         _knownTextStartsParagraph = virtualKey == WindowsVirtualKeys.VkReturn;
       }
    }
 
@@ -433,9 +434,9 @@ internal sealed partial class KeyTokenBuffer
 
    public static bool IsBoundaryKey(int virtualKey)
       => virtualKey
-         is Win32.VirtualKey.Tab
-         or Win32.VirtualKey.Return
-         or Win32.VirtualKey.Space;
+         is WindowsVirtualKeys.VkTab
+         or WindowsVirtualKeys.VkReturn
+         or WindowsVirtualKeys.VkSpace;
 
    /// True when the last known character is a Persian letter.
    public bool KnownTextEndsWithPersianLetter
@@ -574,11 +575,11 @@ internal sealed partial class KeyTokenBuffer
    /// <summary>
    /// Any key other than Tab or Space is treated as Return here.
    /// </summary>
-   private static string BoundaryText(int virtualKey)
+   internal static string BoundaryText(int virtualKey)
       => virtualKey switch
       {
-         Win32.VirtualKey.Tab => "\t",
-         Win32.VirtualKey.Space => " ",
+         WindowsVirtualKeys.VkTab => "\t",
+         WindowsVirtualKeys.VkSpace => " ",
          _ => "\n"
       };
 

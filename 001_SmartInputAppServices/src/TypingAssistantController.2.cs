@@ -1,13 +1,9 @@
 using System.Runtime.InteropServices;
-using SmartInput.App.State;
-using SmartInput.Core.Conversion;
 using SmartInput.Core.Diagnostics;
 using SmartInput.Core.Settings;
-using SmartInput.Core.Typing;
 using SmartInput.Windows.Hooks;
 using SmartInput.Windows.Input;
 using static SmartInput.Windows.Input.WindowsVirtualKeys;
-using SmartInput.Windows.Text;
 
 namespace SmartInput.App.Services;
 
@@ -73,7 +69,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // On press the setting and binding decide. On release, only the exact key that started the
         // hold ends it, even if the feature was turned off in between.
         bool isHoldKey = keyEvent.IsKeyDown
-            ? _settings.General.Enabled && HoldBindings.TryGetHeldKeyLanguage(_settings.General.TypingMode, keyEvent.VirtualKey, ref heldLanguage)
+            ? _settings.General.Enabled && HoldBindings.TryGetHeldKeyLanguage(_settings.General.TypingMode, keyEvent.VirtualKey, out heldLanguage)
             : _englishHoldDown && keyEvent.VirtualKey == _englishHoldVirtualKey;
 
         if (isHoldKey)
@@ -135,7 +131,7 @@ internal sealed partial class TypingAssistantController : IDisposable
       if (IsShiftKey(keyEvent.VirtualKey))
       {
         NoteModifierInWindows(keyEvent);
-        NoteShiftKey(keyEvent.VirtualKey == VkLShift, keyEvent.IsKeyDown);
+        NoteShiftKey(keyEvent.VirtualKey == VkRShift, keyEvent.IsKeyDown);
         return false;
       }
 
@@ -253,14 +249,14 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
       }
 
-      // Under a Latin-only hold or a locked English word, the key is still recorded in the buffer.
+      // Under an English hold or a locked English word, the key is still recorded in the buffer.
       // This keeps later boundary decisions aware of the English word.
-      if (language == HoldLanguage.LatinOnly || _englishWordLocked)
+      if (language == HoldLanguage.English || _englishWordLocked)
       {
         Log($"English pass-through: vk=0x{keyEvent.VirtualKey:X2}; holdDown={_englishHoldDown}; capsLockOn={capsLockOn}; wordLocked={_englishWordLocked}.");
-        _englishWordLocked = ResolveEnglishWordLock(language == HoldLanguage.LatinOnly, KeyTokenBuffer.IsBoundaryKey(keyEvent.VirtualKey));
+        _englishWordLocked = ResolveEnglishWordLock(language == HoldLanguage.English, KeyTokenBuffer.IsBoundaryKey(keyEvent.VirtualKey));
         _englishLockEndsAtNextWord = _settings.Correction.HeldBoundaryEndsEnglishLock &&
-            _englishHoldDown && language == HoldLanguage.LatinOnly &&
+            _englishHoldDown && language == HoldLanguage.English &&
             KeyTokenBuffer.IsBoundaryKey(keyEvent.VirtualKey);
         _continuePersianEditAfterBackspace = false;
         _lastConversion = null;
@@ -290,7 +286,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // stays open until a key it does not type (Backspace excepted).
         if (!_settings.General.ShiftSwitchKeepsEmbeddingOpen)
         {
-          ResetTypingContext(resetEmbedding: true, reason: "Shift language switch");
+          ResetTypingContext(closeRightToLeftEmbedding: true, reason: "Shift language switch");
           return TryInjectShiftLanguageSwitchCharacter(keyEvent.VirtualKey);
         }
 
@@ -302,15 +298,15 @@ internal sealed partial class TypingAssistantController : IDisposable
         if (keyEvent.VirtualKey != VkBack)
         {
           ResetTypingContext(
-              resetEmbedding: _rightToLeftEmbeddingOpen && !IsTargetRestricted(),
+              closeRightToLeftEmbedding: _rightToLeftEmbeddingOpen && !IsTargetRestricted(),
               reason: "Shift language switch: a key it does not type");
         }
 
         return false;
       }
 
-      // In Typing mode keys pass through after the hold and Shift-switch handling above.
-      if (_settings.General.TypingMode == TypingMode.Typing)
+      // In ShiftSwitch mode keys pass through after the hold and Shift-switch handling above.
+      if (_settings.General.TypingMode == TypingMode.ShiftSwitch)
       {
         // In this mode the keys go to the application as typed.
         return false;
@@ -379,7 +375,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         {
           // A Backspace after select-all deletes everything, so the whole context is reset and the
           // key still reaches the application.
-          ResetTypingContextAfterCaretMove(resetEmbedding: true, reason: "select-all-then-backspace", reevaluateParagraphDirection: true);
+          ResetTypingContextAfterCaretMove(true, "select-all-then-backspace", true);
           return false;
         }
 
@@ -392,7 +388,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
         if (_leftToRightMarkedPunctuationBehindCaret is not null)
         {
-          IntPtr targetWindow = _inputInjector.GetForegroundWindowIdentity();
+          long targetWindow = _inputInjector.GetForegroundWindowIdentity();
           // The punctuation and its appended left-to-right mark are deleted as one unit, so a
           // single Backspace does not remove only the invisible mark.
           QueueExactTextDeletion(_leftToRightMarkedPunctuationBehindCaret, targetWindow);
@@ -460,7 +456,7 @@ internal sealed partial class TypingAssistantController : IDisposable
       {
         if (InvalidatesBufferedTypingContext(keyEvent.VirtualKey))
         {
-          ResetTypingContextAfterCaretMove(keyEvent.VirtualKey == VkHome, InvalidationReason(keyEvent.VirtualKey, controlWasDown: true), reevaluateParagraphDirection: keyEvent.VirtualKey == VkHome);
+          ResetTypingContextAfterCaretMove(keyEvent.VirtualKey == VkHome, InvalidationReason(keyEvent.VirtualKey, controlWasDown: true), keyEvent.VirtualKey == VkHome);
           _selectAllPending = keyEvent.VirtualKey == VkA;
         }
         else
@@ -474,7 +470,7 @@ internal sealed partial class TypingAssistantController : IDisposable
       {
         // Delete right after select-all clears the text like Backspace does, so the paragraph
         // direction is judged again.
-        ResetTypingContextAfterCaretMove(keyEvent.VirtualKey == VkHome || (_selectAllPending && keyEvent.VirtualKey == VkDelete), InvalidationReason(keyEvent.VirtualKey, controlWasDown: false), reevaluateParagraphDirection: _selectAllPending && keyEvent.VirtualKey == VkDelete);
+        ResetTypingContextAfterCaretMove(keyEvent.VirtualKey == VkHome || (_selectAllPending && keyEvent.VirtualKey == VkDelete), InvalidationReason(keyEvent.VirtualKey, controlWasDown: false), _selectAllPending && keyEvent.VirtualKey == VkDelete);
         return false;
       }
 
@@ -483,7 +479,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         _selectAllPending = false;
         if (keyEvent.VirtualKey != VkBack)
         {
-          ResetTypingContextAfterCaretMove(resetEmbedding: true, reason: "select-all-then-typing", reevaluateParagraphDirection: true);
+          ResetTypingContextAfterCaretMove(true, "select-all-then-typing", true);
         }
       }
 

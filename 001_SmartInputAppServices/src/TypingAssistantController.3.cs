@@ -1,15 +1,11 @@
 using System.Windows;
 using System.Windows.Forms;
 using Keys = System.Windows.Forms.Keys;
-using SmartInput.Core.Composition;
-using SmartInput.Core.Conversion;
 using SmartInput.Core.Detection;
 using SmartInput.Core.Diagnostics;
 using SmartInput.Core.Keyboard;
-using SmartInput.Core.Localization;
 using SmartInput.Core.Text;
 using SmartInput.Core.Settings;
-using SmartInput.App.Services.Editors;
 using SmartInput.App.Services.Engines;
 using SmartInput.Windows.Input;
 
@@ -25,7 +21,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         // Shift is dropped first, so the conversion works on the word's base keys.
         token = LowercaseTokenStrokes(token);
-        if (!TryPrepareConversion(token, silentMessage: true, out var source, out var target, out var displayText, out var amount))
+        if (!TryPrepareConversion(token, forcePersian: true, out var source, out var target, out var displayText, out var amount))
         {
             Log($"TryConvertToken: TryPrepareConversion failed for token with {token.Count} stroke(s).");
             return false;
@@ -40,7 +36,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // the target as it was when the conversion began.
         var foregroundTargetIdentity = _inputInjector.GetForegroundTargetIdentity();
         var focusedTargetIdentity = _inputInjector.GetFocusedElementIdentity();
-        var replaced = ReplacePreviousToken(source + trailingText, target + trailingText, convertedToken: true, record: true, allowDigitTokens: true, requireEditorConfirmation: requireEditorConfirmation);
+        var replaced = ReplacePreviousToken(source + trailingText, target + trailingText, setRightToLeft: true, releaseActiveModifiers: true, isManual: true, requireEditorConfirmation: requireEditorConfirmation);
         if (replaced)
         {
             _lastManualConversion = new ManualConversionResult(displayText, amount, DateTimeOffset.UtcNow, foregroundTargetIdentity, focusedTargetIdentity);
@@ -104,11 +100,11 @@ internal sealed partial class TypingAssistantController : IDisposable
             setRightToLeft,
             trailingText,
             paragraphIsRightToLeft,
-            preferLeftToRightEmbedding: ShouldStartRightToLeftEmbedding(),
-            rightToLeftEmbeddingAlreadyOpen: _rightToLeftEmbeddingOpen,
-            sentToHardwareKeyboard: false,
-            useUniformMarkedProgram: false,
-            treatMarkedTextAsAmbient: false,
+            startRightToLeftEmbedding: ShouldStartRightToLeftEmbedding(),
+            paragraphHasRightToLeftEmbedding: _rightToLeftEmbeddingOpen,
+            removeRightToLeftEmbedding: false,
+            releaseActiveModifiers: false,
+            requireExactSourceMatch: false,
             _buffer.GetCurrentToken().PrecedingText,
             _replaceUsingKeyBuffer);
         // The key-buffer request is one-shot: it is cleared after every attempt, whether or not
@@ -125,15 +121,15 @@ internal sealed partial class TypingAssistantController : IDisposable
         var usedSource = _inputInjector.LastReplacementSource;
         var usedTarget = _inputInjector.LastReplacementTarget;
         var boundaryText = trailingText
-            ?? (trailingVirtualKey is { } boundaryKey ? GetBoundaryText(boundaryKey) : string.Empty);
+            ?? (trailingVirtualKey is { } boundaryKey ? KeyTokenBuffer.BoundaryText(boundaryKey) : string.Empty);
         // Sentence tracking is skipped when the replacement opened a right-to-left embedding or
         // when Return ended the paragraph. In both cases no old Latin length is passed and no
         // committed token is recorded.
         var shouldTrackSentence = !_inputInjector.LastReplacementStartedRightToLeftEmbedding && trailingVirtualKey != (int)Keys.Return;
         _buffer.MarkConverted(
             endsSentence: endsSentence,
-            fullText: usedTarget + boundaryText,
-            oldLatinLength: shouldTrackSentence ? usedSource.Length : null);
+            displayedText: usedTarget + boundaryText,
+            replacedLength: shouldTrackSentence ? usedSource.Length : null);
         _visibleFirstTokenRecoveryPending = endsSentence;
         if (trailingVirtualKey is { } boundary)
         {
@@ -183,7 +179,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         var sourceToken = _buffer.GetCurrentToken();
         var host = _inputInjector.FocusedParagraphDirectionHost();
-        var hostDecidesDirection = host.HasFlag(ParagraphDirectionHost.PerParagraphControl);
+        var hostDecidesDirection = host.HasFlag(ParagraphDirectionHost.OwnsParagraphDirection);
         var plan = PlanParagraphDirection(source, host);
         _lastParagraphDirectionPlan = plan;
         // Example: with a start of "ok " and a word of "sghl", the source is "ok sghl", so 7
@@ -209,11 +205,11 @@ internal sealed partial class TypingAssistantController : IDisposable
             setRightToLeft && hostDecidesDirection,
             trailingText,
             paragraphIsRightToLeft,
-            preferLeftToRightEmbedding: false,
-            rightToLeftEmbeddingAlreadyOpen: false,
-            sentToHardwareKeyboard: false,
-            useUniformMarkedProgram: false,
-            treatMarkedTextAsAmbient: false,
+            startRightToLeftEmbedding: false,
+            paragraphHasRightToLeftEmbedding: false,
+            removeRightToLeftEmbedding: false,
+            releaseActiveModifiers: false,
+            requireExactSourceMatch: false,
             plan.RewrittenStart.Length > 0 ? string.Empty : sourceToken.PrecedingText,
             _replaceUsingKeyBuffer);
         _replaceUsingKeyBuffer = false;
@@ -224,13 +220,13 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
 
         var boundaryText = trailingText
-            ?? (trailingVirtualKey is { } boundaryKey ? GetBoundaryText(boundaryKey) : string.Empty);
+            ?? (trailingVirtualKey is { } boundaryKey ? KeyTokenBuffer.BoundaryText(boundaryKey) : string.Empty);
         // Only Return stops tracking here, because no embedding is requested on this path.
         var shouldTrackSentence = trailingVirtualKey != (int)Keys.Return;
         _buffer.MarkConverted(
             endsSentence: endsSentence,
-            fullText: targetPreview + boundaryText,
-            oldLatinLength: shouldTrackSentence ? sourcePreview.Length : null);
+            displayedText: targetPreview + boundaryText,
+            replacedLength: shouldTrackSentence ? sourcePreview.Length : null);
         _visibleFirstTokenRecoveryPending = endsSentence;
         if (trailingVirtualKey is { } boundary)
         {
@@ -347,11 +343,11 @@ internal sealed partial class TypingAssistantController : IDisposable
         {
             return Blocked("this editor loses characters sent together (KL-048)", allowRewrite: true);
         }
-        if (host.HasFlag(ParagraphDirectionHost.PerParagraphControl))
+        if (host.HasFlag(ParagraphDirectionHost.OwnsParagraphDirection))
         {
             return Blocked("this editor keeps a direction per paragraph; Ctrl+Right Shift sets it", allowRewrite: true);
         }
-        if (host.HasFlag(ParagraphDirectionHost.HostDependent))
+        if (host.HasFlag(ParagraphDirectionHost.RefusesPrefixRewrite))
         {
             return Blocked("Office, Notepad or a console: typed text may be changed by the editor", allowRewrite: true);
         }
@@ -472,11 +468,11 @@ internal sealed partial class TypingAssistantController : IDisposable
             false,
             null,
             _rightToLeftParagraph,
-            preferLeftToRightEmbedding: false,
-            rightToLeftEmbeddingAlreadyOpen: false,
-            sentToHardwareKeyboard: false,
-            useUniformMarkedProgram: false,
-            treatMarkedTextAsAmbient: !useKeyBuffer,
+            startRightToLeftEmbedding: false,
+            paragraphHasRightToLeftEmbedding: false,
+            removeRightToLeftEmbedding: false,
+            releaseActiveModifiers: false,
+            requireExactSourceMatch: !useKeyBuffer,
             string.Empty,
             useKeyBuffer);
         Log($"TokenReopen id={token.Id} '{token.DisplayText}' -> '{token.RawText}': reopened={reopened} usedKeyBuffer={useKeyBuffer}.");
@@ -536,19 +532,19 @@ internal sealed partial class TypingAssistantController : IDisposable
         return $"prevLang={_previousStrongLanguage} persianWords={_paragraphPersianWords} englishWords={_paragraphEnglishWords} englishProse={_paragraphEnglishProseWords}";
     }
 
-    // True when Caps Lock is bound as the Persian hold key in Persian typing mode.
+    // True when Caps Lock is bound as the Persian hold key in Automatic typing mode.
     private bool CapsLockIsThePersianHoldKey()
     {
-        return _settings.General.TypingMode == TypingMode.Persian
+        return _settings.General.TypingMode == TypingMode.Automatic
             && _settings.Correction.PersianHoldIsPersianContext
-            && HoldBindings.CapsLockLanguage(_settings.General.TypingMode, shiftHeld: true) == HoldLanguage.Persian;
+            && HoldBindings.CapsLockLanguage(_settings.General.TypingMode, capsLockOn: true) == HoldLanguage.Persian;
     }
 
     // While Persian-hold is the Persian context, a run of typed Persian keys counts as one Persian word; a boundary key closes the run, and Enter also
     // clears the paragraph's language context.
     private void NotePersianHoldKey(int virtualKey, bool typedPersian)
     {
-        if (_settings.General.TypingMode != TypingMode.Persian || !_settings.Correction.PersianHoldIsPersianContext)
+        if (_settings.General.TypingMode != TypingMode.Automatic || !_settings.Correction.PersianHoldIsPersianContext)
         {
             return;
         }

@@ -61,8 +61,8 @@ internal sealed partial class TypingAssistantController : IDisposable
     // keep-English priority, and when the previous strong word was not English.
     private bool KeptBilingualWordIsNeutral() =>
         _settings.Correction.BilingualKeptWordIsNeutralContext
-        && EffectiveCorrectionMode == CorrectionMode.Contextual
-        && _settings.Correction.AmbiguousInputPriority == AmbiguousInputPriority.PreferKeepEnglish
+        && EffectiveCorrectionMode == CorrectionMode.Automatic
+        && _settings.Correction.AmbiguousInputPriority == AmbiguousInputPriority.Contextual
         && _previousStrongLanguage != StrongTypingLanguage.English;
 
     // The known text before the kept word; false when the word is not found
@@ -101,7 +101,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     private bool RestoresContextAfterRetype =>
         _settings.Correction.RestoreContextAfterRetype
-        && EffectiveCorrectionMode == CorrectionMode.Contextual;
+        && EffectiveCorrectionMode == CorrectionMode.Automatic;
 
     // When the backspaces reach the kept word itself and the text before it
     // still matches, the context observed at the word's first letter is
@@ -163,8 +163,8 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     private bool PersianDigitsMayBeTypedHere() =>
         _settings.Correction.PersianDigitsInPersianText
-        && EffectiveCorrectionMode == CorrectionMode.Contextual
-        && _settings.Correction.AmbiguousInputPriority != AmbiguousInputPriority.PreferEnglish;
+        && EffectiveCorrectionMode == CorrectionMode.Automatic
+        && _settings.Correction.AmbiguousInputPriority != AmbiguousInputPriority.English;
 
     private bool PersianDigitEditAllowed()
     {
@@ -194,7 +194,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
         // The key is converted on its own as a forced single stroke, with Persian digits allowed
         // only right after a Persian digit.
-        var token = new BufferedToken([stroke]);
+        var token = new BufferedToken([stroke], StartsSentence: false);
         if (!_conversionEngine.TryConvert(
                 token,
                 layout,
@@ -202,7 +202,7 @@ internal sealed partial class TypingAssistantController : IDisposable
                 _settings.Correction,
                 PersianConversionTrigger.Forced,
                 PersianContextScore,
-                allowSinglePersianCharacter: true,
+                allowSingleCharacterTarget: true,
                 out var conversion,
                 allowPersianDigits: PersianDigitEditAllowed())
             || !conversion.Target.Any(character =>
@@ -325,14 +325,14 @@ internal sealed partial class TypingAssistantController : IDisposable
             Log($"TryPrepareConversion: active layout is {layout.Language}, not English; aborting.");
             _bufferResetCause = "TryPrepareConversion: the active layout was not English, the buffer was reset";
             // The reset keeps the physical composition.
-            _buffer.Reset(clearPhysicalComposition: false);
+            _buffer.Reset(caretMoved: false);
             return false;
         }
         if (IsTargetRestricted())
         {
             Log("TryPrepareConversion: protected technical field; aborting.");
             _bufferResetCause = "TryPrepareConversion: protected technical field, the buffer was reset";
-            _buffer.Reset(clearPhysicalComposition: false);
+            _buffer.Reset(caretMoved: false);
             return false;
         }
         if (!TryResolveConversionTrigger(EffectiveCorrectionMode, forcePersian, out var trigger))
@@ -356,14 +356,14 @@ internal sealed partial class TypingAssistantController : IDisposable
                     _rightToLeftParagraph,
                     _previousStrongLanguage == StrongTypingLanguage.English
                     || _previousWordIsNeutralLatin),
-                previousLanguageIsPersian: _previousStrongLanguage == StrongTypingLanguage.Persian,
-                paragraphPersianWords: _paragraphPersianWords,
-                paragraphEnglishWords: _paragraphEnglishWords,
+                previousWordIsPersian: _previousStrongLanguage == StrongTypingLanguage.Persian,
+                persianWordsInParagraph: _paragraphPersianWords,
+                englishWordsInParagraph: _paragraphEnglishWords,
                 wordBeforePreviousIsPersian: _wordBeforePreviousStrongLanguage == StrongTypingLanguage.Persian,
-                previousPersianWordText: _previousPersianWordText,
+                previousWordText: _previousPersianWordText,
                 allowPersianDigits: trigger == PersianConversionTrigger.Automatic
                                     && AllowsPersianDigits(token),
-                paragraphEnglishProseWords: _settings.Correction.ContextualIgnoresCapitalizedTerms
+                englishProseWordsInParagraph: _settings.Correction.ContextualIgnoresCapitalizedTerms
                     ? _paragraphEnglishProseWords
                     : null))
         {
@@ -405,8 +405,8 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
         if (!PersianDigitPolicy.Allows(
                 _settings.Correction.AmbiguousInputPriority,
-                previousLanguageIsPersian: _previousStrongLanguage == StrongTypingLanguage.Persian,
-                previousLanguageIsEnglish: _previousStrongLanguage == StrongTypingLanguage.English))
+                previousWordIsPersian: _previousStrongLanguage == StrongTypingLanguage.Persian,
+                previousWordIsEnglish: _previousStrongLanguage == StrongTypingLanguage.English))
         {
             Log($"Persian digits: '{DiagnosticLog.Tail(typed, 40)}' kept as typed (digits:previous-word-not-persian; priority={_settings.Correction.AmbiguousInputPriority} previous={_previousStrongLanguage}).");
             return false;
@@ -466,9 +466,9 @@ internal sealed partial class TypingAssistantController : IDisposable
             trigger = PersianConversionTrigger.Forced;
             return true;
         }
-        // forcePersian overrides the mode. ForcedOnly yields Forced and every other mode yields
+        // forcePersian overrides the mode. Manual yields Forced and every other mode yields
         // Automatic.
-        trigger = mode == CorrectionMode.ForcedOnly
+        trigger = mode == CorrectionMode.Manual
             ? PersianConversionTrigger.Forced
             : PersianConversionTrigger.Automatic;
         return true;

@@ -123,9 +123,9 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     private void ApplyCapsLockLayoutTransition(bool capsLockEnabled)
     {
-        // Outside Classic mode, or with the assistant disabled, Caps Lock never switches layouts
+        // Outside CapsLockSwitch mode, or with the assistant disabled, Caps Lock never switches layouts
         // and never records a layout to return to.
-        if (!_settings.General.Enabled || _settings.General.TypingMode != TypingMode.Classic)
+        if (!_settings.General.Enabled || _settings.General.TypingMode != TypingMode.CapsLockSwitch)
         {
             return;
         }
@@ -142,7 +142,7 @@ internal sealed partial class TypingAssistantController : IDisposable
             _layoutBeforeCapsLock = _layoutService.GetActiveLayout();
             _capsLockLayoutEngaged = true;
         }
-        else if (target == CapsLockLayoutTarget.PreviousForegroundLayout)
+        else if (target == CapsLockLayoutTarget.Previous)
         {
             RestoreLayoutBeforeCapsLock();
             return;
@@ -157,7 +157,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         ActiveLanguage? language = target switch
         {
             CapsLockLayoutTarget.Persian => ActiveLanguage.Persian,
-            CapsLockLayoutTarget.EnglishUs => ActiveLanguage.EnglishUs,
+            CapsLockLayoutTarget.English => ActiveLanguage.English,
             _ => null
         };
         // Targets other than Persian and English (US) make no layout request at all.
@@ -204,7 +204,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // Classic and any other mode never pend a capital.
         return _settings.General.TypingMode switch
         {
-            TypingMode.Normal => _englishCapitalPending,
+            TypingMode.Automatic => _englishCapitalPending,
             TypingMode.Manual => _manualMode.CapitalPending,
             _ => false
         };
@@ -221,8 +221,8 @@ internal sealed partial class TypingAssistantController : IDisposable
         // All three conditions are required. Any other mode, or the setting off, never refuses the
         // capital here.
         if (!_settings.Correction.KeepEnglishInEnglishOnlyApps ||
-            _settings.General.TypingMode != TypingMode.Normal ||
-            EffectiveCorrectionMode != CorrectionMode.LastWord)
+            _settings.General.TypingMode != TypingMode.Automatic ||
+            EffectiveCorrectionMode != CorrectionMode.Automatic)
         {
             return null;
         }
@@ -247,8 +247,8 @@ internal sealed partial class TypingAssistantController : IDisposable
     private string? NonTextTargetHolding()
     {
         if (!_settings.Correction.KeepNonTextTargetsUntouched ||
-            _settings.General.TypingMode != TypingMode.Normal ||
-            EffectiveCorrectionMode != CorrectionMode.LastWord)
+            _settings.General.TypingMode != TypingMode.Automatic ||
+            EffectiveCorrectionMode != CorrectionMode.Automatic)
         {
             return null;
         }
@@ -315,7 +315,7 @@ internal sealed partial class TypingAssistantController : IDisposable
                 true,
                 virtualKey, _shiftDown, _controlDown, _altDown, _windowsDown,
                 capsLockEnabled, capsLockIsHoldKey) ||
-            !EnglishCapitalPolicy.TryGetCapital(virtualKey, ref capital))
+            !EnglishCapitalPolicy.TryGetCapital(virtualKey, out capital))
         {
             capital = '\0';
             return false;
@@ -349,8 +349,8 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         // Modifiers and Caps Lock leave the state alone, so pressing Shift for the held letter
         // never clears a pending capital. Key-ups and modes other than Normal are ignored too.
-        if (!keyEvent.IsKeyDown || _settings.General.TypingMode != TypingMode.Normal || OnlyAPersianHoldKey ||
-            IsModifierKey(keyEvent.VirtualKey) || keyEvent.VirtualKey == (ushort)VirtualKeyCode.Capital)
+        if (!keyEvent.IsKeyDown || _settings.General.TypingMode != TypingMode.Automatic || OnlyAPersianHoldKey ||
+            IsModifierKey(keyEvent.VirtualKey) || keyEvent.VirtualKey == (ushort)WindowsVirtualKeys.VkCapital)
         {
             return;
         }
@@ -365,8 +365,8 @@ internal sealed partial class TypingAssistantController : IDisposable
         // and the previous strong language is Persian. Tab and Return never count as ending one.
         bool persianEnded = _paragraphPersianWords > persianWordsBeforeKey &&
             _previousStrongLanguage == StrongTypingLanguage.Persian &&
-            keyEvent.VirtualKey is not ((ushort)VirtualKeyCode.Tab or (ushort)VirtualKeyCode.Return);
-        if (keyEvent.VirtualKey == (ushort)VirtualKeyCode.Space)
+            keyEvent.VirtualKey is not ((ushort)WindowsVirtualKeys.VkTab or (ushort)WindowsVirtualKeys.VkReturn);
+        if (keyEvent.VirtualKey == (ushort)WindowsVirtualKeys.VkSpace)
         {
             // Space arms the capital when this key ended a Persian word, or when an earlier
             // non-Space key did. For example, a Persian word followed by ',' sets
@@ -397,7 +397,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // with no Control, Alt or Windows key.
         if (!_controlDown && !_altDown && !_windowsDown &&
             CapsLockBehaviorPolicy.TryGetNormalCaseCharacter((ushort)virtualKey, _shiftDown, out normalCase) &&
-            _layoutService.GetActiveLayout().Language == ActiveLanguage.EnglishUs &&
+            _layoutService.GetActiveLayout().Language == ActiveLanguage.English &&
             !IsTargetRestricted())
         {
             return _inputInjector.SendUnicodeText(normalCase.ToString());
@@ -433,7 +433,7 @@ internal sealed partial class TypingAssistantController : IDisposable
                 // A stale embedding-open marker would make the first secondary-language character
                 // claim an embedding that no longer exists and would never inject it. Whether an
                 // embedding may be opened at all is decided later - see ShouldStartShiftSwitchEmbedding.
-                ResetTypingContext(closeRightToLeftEmbedding: false, "Shift language switch engaged");
+                ResetTypingContext(closeRightToLeftEmbedding: false, reason: "Shift language switch engaged");
             }
             Log(_shiftLanguageSwitchActive
                 ? $"Shift hold requested the installed {target} layout for the foreground editor."
@@ -481,7 +481,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         // Non-letters, and every key when the secondary language is not English, follow the held
         // modifier unchanged.
-        if (secondaryLanguage != DetectedLanguage.EnglishUs || !isLetter)
+        if (secondaryLanguage != DetectedLanguage.English || !isLetter)
         {
             return modifierKeyDown;
         }
@@ -506,7 +506,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // Layouts are tried in registry order. A null or multi-character mapping is skipped, and
         // the first single character wins.
         IReadOnlyList<KeyboardLayoutDefinition> layouts = KeyboardLayoutRegistry.GetPersianTargets(MappingLayout);
-        KeyboardLayoutKey key = new((ushort)VirtualKeyCode.Space, wantShifted ? KeyModifiers.Shift : KeyModifiers.None);
+        KeyboardLayoutKey key = new((ushort)WindowsVirtualKeys.VkSpace, wantShifted ? KeyModifiers.Shift : KeyModifiers.None);
         foreach (KeyboardLayoutDefinition layout in layouts)
         {
             string? mapped = layout.MapKey(key);
@@ -541,12 +541,12 @@ internal sealed partial class TypingAssistantController : IDisposable
         bool wantShifted = ResolveWantsShiftedForm(_settings.General.ShiftLanguageSwitchTriggerKey == ShiftSwitchTriggerKey.LeftShift ? _leftShiftPhysicallyDown : _rightShiftPhysicallyDown, isLetter, _shiftLanguageSwitchFirstCharPending, secondary, CapsLockIsOn());
         // Space has its own Persian mapping path. With an English secondary it goes through the
         // stroke renderer.
-        if (virtualKey == (ushort)VirtualKeyCode.Space && secondary == DetectedLanguage.Persian)
+        if (virtualKey == (ushort)WindowsVirtualKeys.VkSpace && secondary == DetectedLanguage.Persian)
         {
             return TryInjectShiftSwitchSpace(wantShifted);
         }
         string persianText;
-        if (secondary == DetectedLanguage.EnglishUs)
+        if (secondary == DetectedLanguage.English)
         {
             if (!EnglishUsKeyRenderer.TryCreateStroke(virtualKey, wantShifted, out BufferedKeyStroke shiftedStroke))
             {
@@ -617,7 +617,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         return language switch
         {
             DetectedLanguage.Persian => ActiveLanguage.Persian,
-            DetectedLanguage.EnglishUs => ActiveLanguage.EnglishUs,
+            DetectedLanguage.English => ActiveLanguage.English,
             _ => ActiveLanguage.Unknown
         };
     }
@@ -698,7 +698,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         get
         {
-            return _settings.Correction.PunctuationFollowsWordBeforeCaret && EffectiveCorrectionMode == CorrectionMode.LastWord;
+            return _settings.Correction.PunctuationFollowsWordBeforeCaret && EffectiveCorrectionMode == CorrectionMode.Automatic;
         }
     }
 
@@ -729,7 +729,7 @@ internal sealed partial class TypingAssistantController : IDisposable
             return true;
         }
         PunctuationContextLanguage language = PunctuationContextPolicy.WordBeforeCaretLanguage(textBeforeCaret, faithful);
-        bool englishWord = language == PunctuationContextLanguage.EnglishLetters;
+        bool englishWord = language == PunctuationContextLanguage.English;
         Log($"Punctuation '{typed}' after prevLang=Persian ({path}): " +
             $"wordBeforeCaret='{DiagnosticLog.Tail(PunctuationContextPolicy.LastWord(textBeforeCaret), 24)}' " +
             $"({language}) rule={(language == PunctuationContextLanguage.Unknown ? "previousWord" : "wordBeforeCaret")} switch=on -> " +
@@ -770,11 +770,11 @@ internal sealed partial class TypingAssistantController : IDisposable
             return false;
         }
         // Only a plain Return resets the host's paragraph direction. Shift+Return does not.
-        if (trailingVirtualKey == (ushort)VirtualKeyCode.Return && useParagraphStyle && !_shiftDown)
+        if (trailingVirtualKey == (ushort)WindowsVirtualKeys.VkReturn && useParagraphStyle && !_shiftDown)
         {
             _inputInjector.SendKeyAndResetParagraphDirection(null);
         }
-        string boundary = GetBoundaryText(trailingVirtualKey);
+        string boundary = KeyTokenBuffer.BoundaryText(trailingVirtualKey);
         // A trailing '?', '!' or '.' is what marks the token as exposed only by its boundary.
         bool exposedOnlyByBoundary = typed.EndsWith('?') || typed.EndsWith('!') || typed.EndsWith('.');
         _buffer.MarkConverted(
@@ -783,12 +783,12 @@ internal sealed partial class TypingAssistantController : IDisposable
             null);
         // After such a token or a Return, the next word may again be recovered from the visible
         // text.
-        _visibleFirstTokenRecoveryPending = exposedOnlyByBoundary || trailingVirtualKey == (ushort)VirtualKeyCode.Return;
+        _visibleFirstTokenRecoveryPending = exposedOnlyByBoundary || trailingVirtualKey == (ushort)WindowsVirtualKeys.VkReturn;
         _buffer.RememberInjectedBoundary(trailingVirtualKey);
         _lastConversion = new LastConversion(typed + boundary, persian + boundary, DateTime.UtcNow, false, false, null, false, null, 0);
         // Return ends the paragraph, so its direction marks and language history are dropped, as
         // at a line boundary.
-        if (trailingVirtualKey == (ushort)VirtualKeyCode.Return)
+        if (trailingVirtualKey == (ushort)WindowsVirtualKeys.VkReturn)
         {
             _rightToLeftParagraph = false;
             _rightToLeftEmbeddingOpen = false;

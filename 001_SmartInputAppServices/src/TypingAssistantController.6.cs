@@ -250,8 +250,8 @@ internal sealed partial class TypingAssistantController : IDisposable
         {
             // Settings are read under _sync, the lock the key path takes.
             key = _settings.General.Enabled && _settings.General.TypingMode == TypingMode.Automatic
-                ? MessageKey.PreviousWordShortcutNotTaken
-                : MessageKey.PreviousWordShortcutNeedsAutomatic;
+                ? MessageKey.PreviousWordTypeFirst
+                : MessageKey.PreviousWordNeedsAutomatic;
         }
         return MessageText.Get(key);
     }
@@ -589,13 +589,13 @@ internal sealed partial class TypingAssistantController : IDisposable
         if (!enabled || IsTargetRestricted())
         {
             return new ExplicitSelectionRead(
-                string.Empty, MessageText.Get(MessageKey.CommandEditUnavailableProtected));
+                string.Empty, MessageText.Get(MessageKey.FieldProtected));
         }
 
         if (!_inputInjector.TryGetSelectedText(out var text))
         {
             return new ExplicitSelectionRead(
-                string.Empty, MessageText.Get(MessageKey.CommandNoReadableSelection));
+                string.Empty, MessageText.Get(MessageKey.SelectionReadFailed));
         }
 
         return new ExplicitSelectionRead(text, string.Empty);
@@ -608,7 +608,7 @@ internal sealed partial class TypingAssistantController : IDisposable
             return _settings.Correction.TrackTextServiceCorrections
                 && _settings.General.Enabled
                 && _settings.General.TypingMode == TypingMode.Automatic
-                && EffectiveCorrectionMode == CorrectionMode.PreserveSimpleWords;
+                && EffectiveCorrectionMode == CorrectionMode.Manual;
         }
     }
 

@@ -59,7 +59,7 @@ internal sealed partial class TypingAssistantController
             }
         }
 
-        if (_settings.General.TypingMode == TypingMode.Transparent && UsesParagraphPrefix
+        if (_settings.General.TypingMode == TypingMode.Automatic && UsesParagraphPrefix
                 && _settings.Correction.RewriteParagraphStartForDirection)
         {
             _gate.Inner.RefreshHardwareKeyboardAutocorrect();
@@ -73,9 +73,9 @@ internal sealed partial class TypingAssistantController
         var readTargetAtEnd = -1L;
         var readKeyAtEnd = -1L;
         var paragraphReadSucceeded = false;
-        // Conversion and Off never read the paragraph here. readKeyAtStart then stays -1, which
+        // Manual and ShiftSwitch never read the paragraph here. readKeyAtStart then stays -1, which
         // also skips the read tallies further down.
-        var conversionManagesItsOwnContext = _settings.General.TypingMode is TypingMode.Conversion or TypingMode.Off;
+        var conversionManagesItsOwnContext = _settings.General.TypingMode is TypingMode.Manual or TypingMode.ShiftSwitch;
         if (!conversionManagesItsOwnContext)
         {
             // The key sequence is sampled on both sides of the read. Any key counted in between
@@ -86,7 +86,7 @@ internal sealed partial class TypingAssistantController
             if (journal is not null && Volatile.Read(ref _workerWatch) > 0)
             {
                 // Traced end to end only while the diagnostic watches the work.
-                paragraphReadSucceeded = _gate.Inner.TryReadParagraphPrefixWithTrace(ref prefix, ref readTrace);
+                paragraphReadSucceeded = _gate.Inner.TryReadParagraphPrefixWithTrace(out prefix, out readTrace);
             }
             else
             {
@@ -226,14 +226,14 @@ internal sealed partial class TypingAssistantController
             // The conversion's result and output are discarded. Only building the stack and
             // running it once matter here.
             var converted = warmup.Conversion.TryConvert(
-                new BufferedToken(strokes, explicitConversionRequested: false, hasUncertainKeyMovement: false),
-                new Windows.Layouts.KeyboardLayoutSnapshot(
-                    Windows.Layouts.ActiveLanguage.English, new IntPtr(0x04090409)),
+                new BufferedToken(strokes, StartsSentence: false, HasLeadingSpace: false),
+                new global::SmartInput.Windows.Layouts.KeyboardLayoutSnapshot(
+                    global::SmartInput.Windows.Layouts.ActiveLanguage.English, new IntPtr(0x04090409)),
                 MappingLayout,
                 _settings.Correction,
                 PersianConversionTrigger.Automatic,
-                nestedLayerCount: 0,
-                persianCapitalLettersRequested: false,
+                persianContextScore: 0,
+                allowSingleCharacterTarget: false,
                 out _);
             // Counted only when the warm-up ran to the end without throwing.
             Interlocked.Increment(ref _engineWarmUps);
@@ -552,12 +552,12 @@ internal sealed partial class TypingAssistantController
         // The change is still journaled and logged above when the reset is off, since comparison
         // also runs for diagnostics.
         if (!_settings.Correction.ResetWordOnLayoutChange || requestedByUs || changedByTheEditorAfterAnEdit
-            || _settings.General.TypingMode == TypingMode.Conversion)
+            || _settings.General.TypingMode == TypingMode.Manual)
         {
             return;
         }
 
-        ResetTypingContextAfterCaretMove(moveToTheEnd: false, "layout-change-between-keys", refreshHardware: false);
+        ResetTypingContextAfterCaretMove(false, "layout-change-between-keys", false);
         Log("The keys typed before the layout change are dropped from the word in progress; the next word starts after the switch.");
     }
 
@@ -572,7 +572,7 @@ internal sealed partial class TypingAssistantController
     {
         var layout = _layoutService.GetActiveLayout();
         Volatile.Write(ref _layoutWatch,
-            _settings.General.TypingMode is TypingMode.Transparent or TypingMode.Conversion && layout.IsKnown
+            _settings.General.TypingMode is TypingMode.Automatic or TypingMode.Manual && layout.IsKnown
                 ? new LayoutWatch(_gate.GetForegroundTargetIdentity(), layout)
                 : null);
     }
@@ -637,7 +637,7 @@ internal sealed partial class TypingAssistantController
     /// Requests a foreground keyboard layout by language, records a successful request as our own,
     /// and journals it.
     /// </summary>
-    private bool RequestForegroundLayout(ActiveLanguage language, PersianKeyboardLayout preferredPersianLayout = PersianKeyboardLayout.Farsi,
+    private bool RequestForegroundLayout(ActiveLanguage language, PersianKeyboardLayout preferredPersianLayout = PersianKeyboardLayout.PersianStandard,
         [System.Runtime.CompilerServices.CallerMemberName] string reason = "")
     {
         // The toggle debounce is respected only off the hook thread.
@@ -653,7 +653,7 @@ internal sealed partial class TypingAssistantController
 
     /// <summary>Requests an exact foreground keyboard layout, records a successful request as our
     /// own, and journals it.</summary>
-    private bool RequestForegroundLayout(Windows.Layouts.KeyboardLayoutSnapshot layout, [System.Runtime.CompilerServices.CallerMemberName] string reason = "")
+    private bool RequestForegroundLayout(global::SmartInput.Windows.Layouts.KeyboardLayoutSnapshot layout, [System.Runtime.CompilerServices.CallerMemberName] string reason = "")
     {
         var requested = _layoutService.TryRequestForegroundLayout(layout, respectToggleDebounce: !OnHookThread);
         if (requested)

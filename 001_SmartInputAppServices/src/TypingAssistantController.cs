@@ -3,12 +3,8 @@ using System.Globalization;
 using System.IO;
 using System.Windows;
 using SmartInput.App.Services.Engines;
-using SmartInput.App.Services.Platforms;
-using SmartInput.Core.Conversion;
 using SmartInput.Core.Diagnostics;
 using SmartInput.Core.Dictionaries;
-using SmartInput.Core.Normalization;
-using SmartInput.Core.Parsing;
 using SmartInput.Core.Settings;
 using SmartInput.Windows.Hooks;
 using SmartInput.Windows.Input;
@@ -135,7 +131,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // afterwards.
         _gate = CreateGate(_engine.Injector);
         _inputInjector.ShouldAbandonReplacement = ShouldAbandonReplacement;
-        _buffer.Reset(retainWordScript: true);
+        _buffer.Reset(caretMoved: false);
         _lastConversion = null;
         // A manual conversion from the old engine can no longer be looked up once the engine is
         // switched.
@@ -282,14 +278,14 @@ internal sealed partial class TypingAssistantController : IDisposable
         if (!sourceMatches)
         {
             Log("ConvertNonDictionaryWords: Source text changed before replacement");
-            _inputInjector.CollapseOpenSelection(leftArrow: false);
+            _inputInjector.CollapseOpenSelection(preferKeyboard: false);
             return false;
         }
 
         if (!_selectedTextConversionService.ReplaceCurrentSelection(conversion.Text))
         {
             Log("ConvertNonDictionaryWords: Failed to replace selected text");
-            _inputInjector.CollapseOpenSelection(leftArrow: false);
+            _inputInjector.CollapseOpenSelection(preferKeyboard: false);
             return false;
         }
 
@@ -361,10 +357,10 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
 
         // Hooks go before the held keys are released, so no new key can be queued after the
-        // release.
-        _keyboardHook.Dispose();
-        _mouseHook.Dispose();
-        _focusMonitor.Dispose();
+        // release. They exist once Start has run.
+        _keyboardHook?.Dispose();
+        _mouseHook?.Dispose();
+        _focusMonitor?.Dispose();
 
         // Anything still held gets its life back - nothing else will deliver it: the editor work
         // ends with the window, and a key must never end a session still swallowed (idea 63).
@@ -425,10 +421,10 @@ internal sealed partial class TypingAssistantController : IDisposable
         switchOn && lockedAfterHeldBoundary && !anyHoldEngaged && isPlainTextKey;
 
     /// <summary>
-    /// Only the CapsLockEnglish typing mode honours the configured switch.
+    /// Only the ShiftSwitch typing mode honours the configured switch.
     /// </summary>
     internal static bool ResolveEffectiveShiftLanguageSwitchEnabled(TypingMode typingMode, bool configuredEnabled) =>
-        typingMode is TypingMode.CapsLockEnglish && configuredEnabled;
+        typingMode is TypingMode.ShiftSwitch && configuredEnabled;
 
     internal bool HandleKeyForTest(KeyboardEvent keyEvent) => HandleKeyboardEvent(keyEvent);
 
@@ -608,7 +604,7 @@ internal sealed partial class TypingAssistantController : IDisposable
             // selected.
             if (_gate!.Inner.HasOpenSelection)
             {
-                _gate.Inner.CollapseOpenSelection(leftArrow: true);
+                _gate.Inner.CollapseOpenSelection(preferKeyboard: true);
                 Log("A key was typed while a command had text selected: the selection is closed with the editor's own key, and the key goes on behind it.");
             }
 

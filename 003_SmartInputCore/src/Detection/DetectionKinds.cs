@@ -7,6 +7,9 @@ public interface IDetectionEngine
     TypingEngine Engine { get; }
 
     DetectionResult Evaluate(DetectionRequest request);
+
+    /// <summary>Whether the lower-case word is English by the dictionaries (the user's included).</summary>
+    bool IsEnglishWord(string source);
 }
 
 public enum LearnedPreference

@@ -8,7 +8,7 @@ namespace SmartInput.Windows.Environments;
 /// Raises a focus hint on every foreground-window and focus WinEvent of the desktop. The hooks
 /// live on a thread of their own, which pumps their messages and removes them when disposed.
 /// </summary>
-internal sealed class WindowsForegroundSignalSource : IForegroundSignalSource, IDisposable
+public sealed class WindowsForegroundSignalSource : IForegroundSignalSource, IDisposable
 {
     // Kept in a field so the collector does not free the delegate Windows calls back.
     private readonly WinEventProc _callback;

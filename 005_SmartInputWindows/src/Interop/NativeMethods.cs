@@ -14,6 +14,15 @@ internal static class NativeMethods
     public const uint KeyeventfUnicode = 0x0004;
     public const uint KeyeventfScancode = 0x0008;
     public const uint WmInputlangchangerequest = 0x0050;
+    public const int WhKeyboardLl = 13;
+    public const int WhMouseLl = 14;
+    public const uint WmKeydown = 0x0100;
+    public const uint WmSyskeydown = 0x0104;
+    public const uint WmLbuttondown = 0x0201;
+    public const uint WmRbuttondown = 0x0204;
+    public const uint WmMbuttondown = 0x0207;
+    public const uint WmXbuttondown = 0x020B;
+    public const uint LlkhfInjected = 0x0010;
 
     /// <summary>
     /// Written to <c>dwExtraInfo</c> of every event the program injects; the keyboard hook
@@ -82,6 +91,32 @@ internal static class NativeMethods
         public nint hwndCaret;
         public RECT rcCaret;
     }
+
+    /// <summary>What a low-level keyboard hook receives for each key event.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct KBDLLHOOKSTRUCT
+    {
+        public uint vkCode;
+        public uint scanCode;
+        public uint flags;
+        public uint time;
+        public nint dwExtraInfo;
+    }
+
+    public delegate nint LowLevelHookProc(int code, nint wParam, nint lParam);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern nint SetWindowsHookEx(int idHook, LowLevelHookProc lpfn, nint hmod, uint dwThreadId);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool UnhookWindowsHookEx(nint hhk);
+
+    [DllImport("user32.dll")]
+    public static extern nint CallNextHookEx(nint hhk, int nCode, nint wParam, nint lParam);
+
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+    public static extern nint GetModuleHandle(string? lpModuleName);
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);

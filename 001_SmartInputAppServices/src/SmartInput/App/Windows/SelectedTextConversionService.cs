@@ -4,7 +4,6 @@ using System.Windows.Threading;
 using SmartInput.App.Services.Engines;
 using SmartInput.Core.Settings;
 using SmartInput.Windows.Input;
-using SmartInput.Windows.Native;
 
 namespace SmartInput.App.Windows;
 
