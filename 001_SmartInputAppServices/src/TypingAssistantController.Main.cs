@@ -202,6 +202,8 @@ internal sealed partial class TypingAssistantController
         TranslationSelectionEditor = new TranslationSelectionEditor(
             _inputInjector, SelectionWorker, CaptureInputMarker, IsInputCurrent, IsTargetRestricted,
             () => ControlEditor, () => TranslationClipboard);
+        // The worker runs from here, idle until asked; the hooks wait for Start.
+        _editorWork.Start(DrainHeldKeys, ReleaseOverdueHeldKeys, () => EditorWorkPending);
     }
 
     /// <summary>Converted words the user asked for (selection, previous-word command), to learn from.</summary>
@@ -232,8 +234,8 @@ internal sealed partial class TypingAssistantController
     /// <summary>The convert-previous-word gesture as parsed; the parse needs Windows' key tables.</summary>
     internal HotkeyGesture? PreviousWordGestureForTest { set => _convertPreviousWordGesture = value; }
 
-    /// <summary>Installs the keyboard and mouse hooks and the focus monitor, and starts the editor
-    /// worker with the engine and UI Automation warm-ups and a first read of the field.</summary>
+    /// <summary>Installs the keyboard and mouse hooks and the focus monitor, and asks the editor
+    /// worker for the engine and UI Automation warm-ups and a first read of the field.</summary>
     public void Start()
     {
         lock (_sync)
@@ -241,7 +243,6 @@ internal sealed partial class TypingAssistantController
             UpdatePreviousWordGesture(_settings.Hotkeys);
         }
 
-        _editorWork.Start(DrainHeldKeys, ReleaseOverdueHeldKeys, () => EditorWorkPending);
         _keyboardHook = new KeyboardHook(HandleKeyboardEvent, NoteForeignInjectedKeyDown);
         _mouseHook = new MouseHook(HandleMouseButtonDown);
         _focusMonitor = new WindowsForegroundSignalSource();
@@ -607,12 +608,11 @@ internal sealed partial class TypingAssistantController
     }
 
     /// <summary>
-    /// Whether Control, Alt or Windows is down as Windows sees it, a hold key that is one of them
-    /// included; on the hook thread the physical state is asked as well.
+    /// Whether Control, Alt or Windows is down as Windows sees it (a hold key, which Windows never
+    /// saw, is not); on the hook thread the physical state is asked as well.
     /// </summary>
     private bool ShortcutModifierDown(bool onHookThread) =>
         _windowsDown || _leftControlDown || _rightControlDown || _altDown
-        || (_englishHoldDown && (IsControlKey(_englishHoldVirtualKey) || IsAltKey(_englishHoldVirtualKey) || IsWindowsKey(_englishHoldVirtualKey)))
         || (onHookThread && (KeyIsPhysicallyDown(VkControl) || KeyIsPhysicallyDown(VkMenu) || KeyIsPhysicallyDown(VkLWin) || KeyIsPhysicallyDown(VkRWin)));
 
     /// <summary>
