@@ -57,8 +57,8 @@ internal sealed partial class TypingAssistantController : IDisposable
         _keptWordContext = keptContext;
     }
 
-    // A kept bilingual word counts as neutral only in Contextual mode, under the
-    // keep-English priority, and when the previous strong word was not English.
+    // A kept bilingual word counts as neutral only in Automatic correction, under the
+    // Contextual priority, and when the previous strong word was not English.
     private bool KeptBilingualWordIsNeutral() =>
         _settings.Correction.BilingualKeptWordIsNeutralContext
         && EffectiveCorrectionMode == CorrectionMode.Automatic

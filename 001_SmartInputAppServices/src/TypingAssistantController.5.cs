@@ -133,7 +133,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         CapsLockBehavior behavior = _settings.General.CapsLockBehavior;
         CapsLockLayoutTarget target = CapsLockBehaviorPolicy.ResolveLayoutTarget(behavior, capsLockEnabled);
         // The layout is captured before the request below replaces it. Caps Lock on while disabled
-        // or outside Classic returns earlier, so no capture happens then.
+        // or outside CapsLockSwitch returns earlier, so no capture happens then.
         if (capsLockEnabled)
         {
             // What was active BEFORE the uppercase layout replaces it, so Caps Lock off can bring
@@ -184,7 +184,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         _capsLockLayoutEngaged = false;
         _layoutBeforeCapsLock = default;
         // A zero handle means nothing was captured: Caps Lock went on while the assistant was off
-        // or not in Classic mode, or an earlier restore already consumed the capture.
+        // or not in CapsLockSwitch mode, or an earlier restore already consumed the capture.
         if (previous.Handle == IntPtr.Zero || _layoutService.GetActiveLayout().Handle == previous.Handle)
         {
             return;
@@ -201,7 +201,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     /// </summary>
     private bool EnglishCapitalIsPending()
     {
-        // Classic and any other mode never pend a capital.
+        // Every other mode never pends a capital.
         return _settings.General.TypingMode switch
         {
             TypingMode.Automatic => _englishCapitalPending,
@@ -212,7 +212,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     /// <summary>
     /// The readable description of the English-only GUI application that owns the foreground
-    /// editor while "english_places" is on with last-word choosing, or null. An English run
+    /// editor while "english_places" is on in Automatic correction, or null. An English run
     /// physically typed there must never be lifted: a capital would reach it as a character the
     /// user never asked for.
     /// </summary>
@@ -238,7 +238,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     /// <summary>
     /// The control type of the NONTEXT ELEMENT that owns the focused field while
-    /// Correction.KeepNonTextTargetsUntouched is on with last-word choosing, or null. A swatch,
+    /// Correction.KeepNonTextTargetsUntouched is on in Automatic correction, or null. A swatch,
     /// radio, combo row, menu item or link is not a text run: a capital or a letter changed
     /// there goes to an element that mostly does nothing with it, or reads its letters as a
     /// shortcut. The prepared identity is used first; the live read is skipped on the hook
@@ -348,7 +348,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     private void NoteKeyForEnglishCapital(KeyboardEvent keyEvent, int persianWordsBeforeKey)
     {
         // Modifiers and Caps Lock leave the state alone, so pressing Shift for the held letter
-        // never clears a pending capital. Key-ups and modes other than Normal are ignored too.
+        // never clears a pending capital. Key-ups and modes other than Automatic are ignored too.
         if (!keyEvent.IsKeyDown || _settings.General.TypingMode != TypingMode.Automatic || OnlyAPersianHoldKey ||
             IsModifierKey(keyEvent.VirtualKey) || keyEvent.VirtualKey == (ushort)WindowsVirtualKeys.VkCapital)
         {
@@ -692,7 +692,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     /// <summary>
     /// Whether punctuation follows the word before the caret: the setting is on and the
-    /// effective correction mode is last-word choosing.
+    /// effective correction mode is Automatic.
     /// </summary>
     private bool PunctuationFollowsWordBeforeCaret
     {
