@@ -244,11 +244,29 @@ internal sealed partial class MainWindow : Window
         }, null, UiText.Get(UiKey.Close));
     }
 
+    /// <summary>
+    /// Shift switching is on only in ShiftSwitch mode, which the controller requires; Automatic
+    /// sets automatic correction and Manual manual correction, any other mode leaves it. Caps Lock
+    /// mode starts as the language switch its card shows, where Caps Lock was left as a plain toggle.
+    /// </summary>
     private void SaveTypingMode(TypingMode newMode)
     {
         Session.Save(settings => settings with
         {
-            General = settings.General with { TypingMode = newMode }
+            General = settings.General with
+            {
+                TypingMode = newMode,
+                ShiftLanguageSwitchEnabled = newMode == TypingMode.ShiftSwitch,
+                CapsLockBehavior = newMode == TypingMode.CapsLockSwitch && settings.General.CapsLockBehavior == CapsLockBehavior.Toggle
+                    ? CapsLockBehavior.SwitchToEnglish
+                    : settings.General.CapsLockBehavior,
+            },
+            Correction = newMode switch
+            {
+                TypingMode.Automatic => settings.Correction with { Mode = CorrectionMode.Automatic },
+                TypingMode.Manual => settings.Correction with { Mode = CorrectionMode.Manual },
+                _ => settings.Correction,
+            },
         });
         // The whole settings view is rebuilt after a mode change, because the option card below
         // the choices depends on the mode.

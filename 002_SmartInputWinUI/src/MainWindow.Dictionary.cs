@@ -267,7 +267,8 @@ internal sealed partial class MainWindow
             }
             rows.Clear();
             rows.AddRange(page);
-            DictionaryList.ItemsSource = rows;
+            // A new array each time: the same list set again would not make the view read it anew.
+            DictionaryList.ItemsSource = page;
             // Only ids that still appear on the new page are selected again. Selections on other
             // pages or on removed entries are lost.
             foreach (DictionaryRow row in rows.Where(row => selected.Contains(row.Id)))

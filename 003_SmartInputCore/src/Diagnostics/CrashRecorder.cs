@@ -12,16 +12,17 @@ namespace SmartInput.Core.Diagnostics;
 public static class CrashRecorder
 {
     private const int MaximumBreadcrumbs = 64;
+
+    /// <summary>%LOCALAPPDATA%\SmartInput\Crashes, beside the debug log's folder.</summary>
+    public static string DefaultDirectory { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartInput", "Crashes");
+
     private static readonly object Gate = new();
     private static readonly Queue<(DateTime At, string Name, string? Value)> Breadcrumbs = new();
     private static string _directory = DefaultDirectory;
     private static CrashContext? _context;
     private static string _typingMode = "";
     private static bool _typingEnabled;
-
-    /// <summary>%LOCALAPPDATA%\SmartInput\Crashes, beside the debug log's folder.</summary>
-    public static string DefaultDirectory { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmartInput", "Crashes");
 
     public static void Configure(string directory, CrashContext context)
     {
