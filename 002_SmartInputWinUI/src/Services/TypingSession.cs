@@ -86,7 +86,7 @@ internal sealed partial class TypingSession : IDisposable
 
     public (SessionOutcome, SessionMarker)? UnexpectedPreviousSession { get; private set; }
 
-    public (SessionOutcome, DateTimeOffset)? LastSessionOutcome { get; private set; }
+    public (SessionOutcome Outcome, DateTimeOffset At)? LastSessionOutcome { get; private set; }
 
     private void ConfigureCrashRecording(string verificationDirectory)
     {
@@ -172,6 +172,18 @@ internal sealed partial class TypingSession : IDisposable
         {
             // Writes Noticed so the same unexpected ending is not offered again on the next start.
             SessionMarkerStore.Save(CrashDirectory, previous.Item2 with { Noticed = true });
+        }
+    }
+
+    /// <summary>Notes in this run's marker who ended the session through Windows.</summary>
+    internal void NoteSessionEnd(string endedBy)
+    {
+        lock (_markerGate)
+        {
+            if (_marker == null)
+                return;
+            _marker = _marker with { EndedBy = endedBy };
+            SessionMarkerStore.Save(CrashDirectory, _marker);
         }
     }
 
@@ -544,7 +556,7 @@ internal sealed partial class TypingSession : IDisposable
 
     public InputMarker CaptureInputMarker() => _controller?.CaptureInputMarker() ?? default;
 
-    public static string CancelledMessage => MessageText.Get(MessageKey.ShortcutCancelled);
+    public static string CancelledMessage => MessageText.Get(MessageKey.CancelledAfterShortcut);
 
     /// <summary>
     /// Command ids 6 and any unlisted id return null; id 0 only reports a message because the text
@@ -621,7 +633,7 @@ internal sealed partial class TypingSession : IDisposable
                 return MessageText.Get(MessageKey.SelectionReadBusy);
             case ExplicitSelectionAttemptState.TimedOut:
                 LogAddWord(AddWordLog.TimedOut);
-                return MessageText.Get(MessageKey.SelectionReadTimedOut);
+                return MessageText.Get(MessageKey.EditorNoAnswer);
             case ExplicitSelectionAttemptState.Failed:
                 LogAddWord(AddWordLog.Failed);
                 return MessageText.Get(MessageKey.SelectionReadFailed);
