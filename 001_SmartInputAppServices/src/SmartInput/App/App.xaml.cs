@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows;
 using SmartInput.App.Services;
@@ -10,6 +11,7 @@ using SmartInput.App.Services.Updates;
 using SmartInput.App.Tray;
 using SmartInput.Core.Dictionaries;
 using SmartInput.Core.Settings;
+using SmartInput.Core.Text.Localization;
 
 namespace SmartInput.App;
 
@@ -22,6 +24,7 @@ public partial class App : System.Windows.Application
     private TrayIconController? _trayIconController;
     private TypingAssistantController? _typingAssistantController;
     private AppSettingsStore? _settingsStore;
+    private AppSettings _settings = new();
     private UserDictionaryService? _userDictionaryService;
     private ManualConversionReviewService? _manualConversionReviewService;
     private ForcedConversionLearningService? _forcedConversionLearningService;
@@ -69,7 +72,7 @@ public partial class App : System.Windows.Application
         try
         {
             _settingsStore = new AppSettingsStore();
-            var settings = _settingsStore.Load();
+            var settings = _settings = _settingsStore.Load();
             // Environment.ProcessPath can be null; in that case the path is built from the
             // application's base directory.
             var executablePath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "SmartInput.App.exe");
@@ -81,7 +84,9 @@ public partial class App : System.Windows.Application
                 DictionaryPaths.BuiltinEnglish,
                 DictionaryPaths.BuiltinPersian,
                 DictionaryPaths.UserDictionary,
-                DictionaryPaths.Metadata);
+                DictionaryPaths.Metadata,
+                DictionaryPaths.PersianFrequency,
+                DictionaryPaths.PersianCommonAdditions);
             _userDictionaryService = new UserDictionaryService(lexiconStore);
             _manualConversionReviewService = new ManualConversionReviewService();
             _forcedConversionLearningService = new ForcedConversionLearningService(_userDictionaryService, _manualConversionReviewService);
@@ -96,13 +101,19 @@ public partial class App : System.Windows.Application
                     () => new FoundryLocalTranslationProvider(),
                     () => new AzureTranslationProvider(new WindowsTranslationCredentialStore())),
                 _typingAssistantController.TranslationSelectionEditor,
-                () => _typingAssistantController.GetSettingsSnapshot().Translation,
+                () => _settings.Translation,
                 translation => SaveSettings(current => current with { Translation = translation }));
-            _updateService = new ManifestUpdateService(settings.General.UpdateFeedUrl);
+            _updateService = ManifestUpdateService.CreateForApplication(
+                typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0] ?? "0.5.0-alpha.1",
+                settings.General.UpdateFeedUrl,
+                null,
+                new UpdateCheckStateStore(Path.Combine(_settingsStore.DirectoryPath, "update-state.json")),
+                settings.General.RequireSignedUpdateManifest,
+                null);
 
             var mainWindow = new MainWindow(
-                onConvert: ConvertPreviousWord,
-                onUndo: () =>
+                onConvertPreviousWord: ConvertPreviousWord,
+                onUndoLastConversion: () =>
                 {
                     // A pending translation undo takes priority; only when there is nothing to
                     // undo there does the shortcut fall back to undoing the last conversion.
@@ -111,39 +122,39 @@ public partial class App : System.Windows.Application
                         ? translationResult.Succeeded
                         : _typingAssistantController.UndoLastConversion();
                 },
-                onToggleSelection: () => _typingAssistantController.ToggleSelectedText(),
-                onAddSelection: AddSelectedToDictionary,
-                onConvertWord: ConvertSelectedOrPreviousToPersian,
-                getCorrectionMode: _typingAssistantController.GetCorrectionMode,
-                onSaveCorrectionMode: mode => SaveSettings(s => s with { Correction = s.Correction with { Mode = mode } }),
-                getStabilizeMixedDirectionEnabled: () => _typingAssistantController.GetSettingsSnapshot().Correction.StabilizeMixedDirectionText,
-                onToggleStabilizeMixedDirection: enabled => SaveSettings(s => s with { Correction = s.Correction with { StabilizeMixedDirectionText = enabled } }),
-                getFormatPersianAmountsEnabled: () => _typingAssistantController.GetSettingsSnapshot().Correction.FormatPersianAmounts,
-                onToggleFormatPersianAmounts: enabled => SaveSettings(s => s with { Correction = s.Correction with { FormatPersianAmounts = enabled } }),
-                getAutoAddEnabled: () => _typingAssistantController.GetSettingsSnapshot().Dictionary.AutoAddForcedConversions,
-                onToggleAutoAdd: enabled => SaveSettings(s => s with { Dictionary = s.Dictionary with { AutoAddForcedConversions = enabled } }),
-                getEnabled: () => _typingAssistantController.GetEnabled(),
-                onToggleEnabled: enabled => SaveSettings(s => s with { General = s.General with { Enabled = enabled } }),
-                getCapsLockBehavior: () => _typingAssistantController.GetSettingsSnapshot().General.CapsLockBehavior,
-                onSaveCapsLockBehavior: behavior => SaveSettings(s => s with { General = s.General with { CapsLockBehavior = behavior } }),
-                getCapsLockEnglishTypingStyle: () => _typingAssistantController.GetSettingsSnapshot().General.CapsLockEnglishTypingStyle,
-                onSaveCapsLockEnglishTypingStyle: style => SaveSettings(s => s with { General = s.General with { CapsLockEnglishTypingStyle = style } }),
-                getPersianKeyboardLayout: () => _typingAssistantController.GetSettingsSnapshot().General.PersianKeyboardLayout,
-                onSavePersianKeyboardLayout: layout => SaveSettings(s => s with { General = s.General with { PersianKeyboardLayout = layout } }),
-                getTypingFontFamily: () => _typingAssistantController.GetSettingsSnapshot().General.TypingFontFamily,
-                onSaveTypingFontFamily: fontFamily => SaveSettings(s => s with { General = s.General with { TypingFontFamily = fontFamily } }),
-                getHotkeys: () => _typingAssistantController.GetSettingsSnapshot().Hotkeys,
-                onSaveHotkeys: hotkeys => SaveSettings(s => s with { Hotkeys = hotkeys }),
+                onToggleSelectedText: () => _typingAssistantController.ToggleSelectedText(),
+                onAddSelectedToDictionary: AddSelectedToDictionary,
+                onConvertNonDictionaryWords: ConvertSelectedOrPreviousToPersian,
+                getMode: () => _settings.Correction.Mode,
+                onModeChanged: mode => SaveSettings(s => s with { Correction = s.Correction with { Mode = mode } }),
+                getMixedDirectionStabilization: () => _settings.Correction.StabilizeMixedDirectionText,
+                onMixedDirectionStabilizationChanged: enabled => SaveSettings(s => s with { Correction = s.Correction with { StabilizeMixedDirectionText = enabled } }),
+                getPersianAmountFormatting: () => _settings.Correction.FormatPersianAmounts,
+                onPersianAmountFormattingChanged: enabled => SaveSettings(s => s with { Correction = s.Correction with { FormatPersianAmounts = enabled } }),
+                getAutoAddForcedConversions: () => _settings.Dictionary.AutoAddForcedConversions,
+                onAutoAddForcedConversionsChanged: enabled => SaveSettings(s => s with { Dictionary = s.Dictionary with { AutoAddForcedConversions = enabled } }),
+                getEnabled: () => _settings.General.Enabled,
+                onEnabledChanged: enabled => SaveSettings(s => s with { General = s.General with { Enabled = enabled } }),
+                getCapsLockBehavior: () => _settings.General.CapsLockBehavior,
+                onCapsLockBehaviorChanged: behavior => SaveSettings(s => s with { General = s.General with { CapsLockBehavior = behavior } }),
+                getCapsLockEnglishTypingStyle: () => _settings.General.CapsLockEnglishTypingStyle,
+                onCapsLockEnglishTypingStyleChanged: style => SaveSettings(s => s with { General = s.General with { CapsLockEnglishTypingStyle = style } }),
+                getPersianKeyboardLayout: () => _settings.General.PersianKeyboardLayout,
+                onPersianKeyboardLayoutChanged: layout => SaveSettings(s => s with { General = s.General with { PersianKeyboardLayout = layout } }),
+                getTypingFontFamily: () => _settings.General.TypingFontFamily,
+                onTypingFontFamilyChanged: fontFamily => SaveSettings(s => s with { General = s.General with { TypingFontFamily = fontFamily } }),
+                getHotkeys: () => _settings.Hotkeys,
+                onHotkeysChanged: hotkeys => SaveSettings(s => s with { Hotkeys = hotkeys }),
                 userDictionaryService: _userDictionaryService,
                 manualConversionReviewService: _manualConversionReviewService,
-                pendingTranslationProvider: _translationFeature,
+                translationFeature: _translationFeature,
                 updateService: _updateService,
-                getAutomaticUpdateCheckEnabled: () => _typingAssistantController.GetSettingsSnapshot().General.CheckForUpdatesAutomatically,
-                onToggleAutomaticUpdateCheck: enabled => SaveSettings(settings => settings with { General = settings.General with { CheckForUpdatesAutomatically = enabled } }),
-                getIncludePreviewUpdates: () => _typingAssistantController.GetSettingsSnapshot().General.IncludePreviewUpdates,
-                onToggleIncludePreviewUpdates: enabled => SaveSettings(settings => settings with { General = settings.General with { IncludePreviewUpdates = enabled } }),
-                getUpdateFeedUrl: () => _typingAssistantController.GetSettingsSnapshot().General.UpdateFeedUrl,
-                onSaveUpdateFeedUrl: url => SaveSettings(settings => settings with { General = settings.General with { UpdateFeedUrl = url } }),
+                getAutomaticUpdateChecks: () => _settings.General.CheckForUpdatesAutomatically,
+                onAutomaticUpdateChecksChanged: enabled => SaveSettings(settings => settings with { General = settings.General with { CheckForUpdatesAutomatically = enabled } }),
+                getIncludePreviewUpdates: () => _settings.General.IncludePreviewUpdates,
+                onIncludePreviewUpdatesChanged: enabled => SaveSettings(settings => settings with { General = settings.General with { IncludePreviewUpdates = enabled } }),
+                getUpdateFeedUrl: () => _settings.General.UpdateFeedUrl,
+                onUpdateFeedUrlChanged: url => SaveSettings(settings => settings with { General = settings.General with { UpdateFeedUrl = url } }),
                 onUpdateAvailable: result =>
                 {
                     // A result without a release gives no tray notice.
@@ -152,15 +163,19 @@ public partial class App : System.Windows.Application
                         _trayIconController?.ShowUpdateAvailable(result.Release.Version);
                     }
                 },
-                getStartupStatus: () => _startupRegistrationService!.GetStatus(),
-                onSaveStartupRegistration: SetStartupRegistration,
-                runUpdateCheckOnLoaded: true);
+                getStartupRegistration: () => _startupRegistrationService!.GetStatus(),
+                onStartupRegistrationChanged: SetStartupRegistration);
 
             _trayIconController = new TrayIconController(
                 onSettings: () => ShowSettings(mainWindow),
-                onCheckForUpdates: () => mainWindow.CheckForUpdatesAsync(showNoUpdateMessage: true),
-                onExit: ExitApplication
+                onCheckForUpdates: () => _ = mainWindow.CheckForUpdatesAsync(userInitiated: true),
+                onExit: ExitApplication,
+                language: TextCatalog.Language,
+                onUpdateClicked: () => ShowSettings(mainWindow),
+                // The window's own status button: it saves the setting and redraws its status.
+                onTogglePause: () => mainWindow.OnQuickStatusClicked(mainWindow, new RoutedEventArgs())
             );
+            _trayIconController.SetPaused(!settings.General.Enabled);
             mainWindow.Closing += (_, args) =>
             {
                 // Set only by ExitApplication. Otherwise closing the window just hides it, and the
@@ -230,8 +245,8 @@ public partial class App : System.Windows.Application
 
     /// <summary>
     /// Does nothing until startup has created the controller and the store. The update receives the
-    /// controller's current snapshot, so changing one section keeps the others. Every section is
-    /// pushed to the controller before the whole record is written to disk.
+    /// current settings, so changing one section keeps the others. Every section is pushed to the
+    /// controller and kept in memory before the whole record is written to disk.
     /// </summary>
     private void SaveSettings(Func<AppSettings, AppSettings> update)
     {
@@ -240,13 +255,15 @@ public partial class App : System.Windows.Application
             return;
         }
 
-        var current = _typingAssistantController.GetSettingsSnapshot();
+        var current = _settings;
         var updated = update(current);
         _typingAssistantController.UpdateCorrectionSettings(updated.Correction);
         _typingAssistantController.UpdateDictionarySettings(updated.Dictionary);
         _typingAssistantController.UpdateGeneralSettings(updated.General);
         _typingAssistantController.UpdateHotkeys(updated.Hotkeys);
         _typingAssistantController.UpdateTranslationSettings(updated.Translation);
+        _settings = updated;
+        _trayIconController?.SetPaused(!updated.General.Enabled);
         _settingsStore.Save(updated);
     }
 
@@ -304,9 +321,18 @@ public partial class App : System.Windows.Application
         return result;
     }
 
+    /// <summary>
+    /// The controller converts the previous word inside its keyboard hook; the registered shortcut
+    /// only tells the user how that stands, and converts nothing itself.
+    /// </summary>
     private bool ConvertPreviousWord()
     {
-        return _typingAssistantController?.ConvertPreviousWord() ?? false;
+        if (_typingAssistantController?.PreviousWordShortcutMessage() is { } message)
+        {
+            _trayIconController?.ShowShortcutNotice(message);
+        }
+
+        return false;
     }
 
     private void OnManualConversionsCompleted(IReadOnlyList<ManualConversionResult> conversions)
@@ -318,7 +344,7 @@ public partial class App : System.Windows.Application
 
         var result = _forcedConversionLearningService.Process(
             conversions,
-            _typingAssistantController.GetSettingsSnapshot().Dictionary.AutoAddForcedConversions);
+            _settings.Dictionary.AutoAddForcedConversions);
         // Only the most recent auto-added word is remembered; it is the one an undo may take back.
         _lastAutomaticallyAddedWord = result.AutomaticallyAddedWord;
     }

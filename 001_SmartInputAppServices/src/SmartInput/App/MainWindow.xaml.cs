@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     private int _dictionaryPageIndex;
     private bool _dictionaryLoaded;
     private bool _showReviewWords;
-    private IReadOnlyList<AppFontOption> _fontOptions = [];
+    private IReadOnlyList<string> _fontOptions = [];
     private IReadOnlyList<ApplicationFontTargetItem> _applicationFontTargets = [];
     private bool _applicationFontsInitialized;
     private bool _applicationFontsBusy;
@@ -587,9 +587,13 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (!_updateService.TrySetFeedUri(UpdateFeedUrlTextBox.Text, out var error))
+        try
         {
-            ShowUpdateFeedValidation(error);
+            _updateService.ConfigureFeed(UpdateFeedUrlTextBox.Text);
+        }
+        catch (ArgumentException exception)
+        {
+            ShowUpdateFeedValidation(exception.Message);
             UpdateFeedUrlTextBox.Focus();
             UpdateFeedUrlTextBox.SelectAll();
             return;
@@ -679,7 +683,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Check now is disabled during the check and re-enabled in finally, even on exception, which
     /// still propagates. A background check changes the status only for UpdateAvailable or
-    /// UpdateUnavailable; other statuses keep the existing text. The release page button is hidden
+    /// UpToDate; other statuses keep the existing text. The release page button is hidden
     /// at the start of each check and shown again only for an available update.
     /// </summary>
     internal async Task CheckForUpdatesAsync(bool userInitiated)
@@ -698,7 +702,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var result = await _updateService.CheckAsync(_getIncludePreviewUpdates());
+            var result = await _updateService.CheckAsync(_getIncludePreviewUpdates(), CancellationToken.None);
             if (result.Status is UpdateCheckStatus.UpdateAvailable
                 && result.Release is not null)
             {
@@ -707,7 +711,7 @@ public partial class MainWindow : Window
                 OpenUpdatePageButton.Visibility = Visibility.Visible;
                 _onUpdateAvailable(result);
             }
-            else if (userInitiated || result.Status is UpdateCheckStatus.UpdateUnavailable)
+            else if (userInitiated || result.Status is UpdateCheckStatus.UpToDate)
             {
                 UpdateStatusText.Text = result.Message;
             }
@@ -782,12 +786,12 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnTypingFontFamilyChanged(object sender, SelectionChangedEventArgs e)
     {
-        if (!IsLoaded || TypingFontFamilyComboBox.SelectedItem is not AppFontOption option)
+        if (!IsLoaded || TypingFontFamilyComboBox.SelectedItem is not string option)
         {
             return;
         }
 
-        _onTypingFontFamilyChanged(option.Id);
+        _onTypingFontFamilyChanged(option);
         _ = RefreshApplicationFontTargetsAsync();
     }
 
@@ -928,7 +932,7 @@ public partial class MainWindow : Window
         {
             var snapshot = await _applicationFontService.InspectAsync(
                 GetSelectedUiFontId(),
-                allowRepair: false);
+                thorough: false);
             _applicationFontTargets = snapshot.Select(target => new ApplicationFontTargetItem
             {
                 Id = target.Id,
@@ -972,13 +976,13 @@ public partial class MainWindow : Window
     /// Used when no typing font is selected.
     /// </summary>
     private string GetSelectedUiFontId() =>
-        (TypingFontFamilyComboBox.SelectedItem as AppFontOption)?.Id
+        TypingFontFamilyComboBox.SelectedItem as string
             ?? "Shabnam";
 
     /// <summary>
-    /// Any state other than Applied, Restored, AlreadyCorrect or CloseApplication counts as failed.
-    /// Example: Applied, AlreadyCorrect, CloseApplication and two others give "Applied: 2, close
-    /// app: 1, failed: 2". Parts with a zero count are left out, and an empty list gives "Applied:
+    /// Any state other than Applied, Written, RestartRequired, Ready (restored) or CloseApplication
+    /// counts as failed. Example: Applied, Ready, CloseApplication and two others give "Applied: 2,
+    /// close app: 1, failed: 2". Parts with a zero count are left out, and an empty list gives "Applied:
     /// 0".
     /// </summary>
     private static string SummarizeApplicationFontResults(
@@ -987,8 +991,9 @@ public partial class MainWindow : Window
     {
         var succeeded = results.Count(result => result.State is
             ApplicationFontTargetState.Applied or
-            ApplicationFontTargetState.Restored or
-            ApplicationFontTargetState.AlreadyCorrect);
+            ApplicationFontTargetState.Written or
+            ApplicationFontTargetState.RestartRequired or
+            ApplicationFontTargetState.Ready);
         var closeApplication = results.Count(result =>
             result.State == ApplicationFontTargetState.CloseApplication);
         var failed = results.Count - succeeded - closeApplication;
@@ -1054,7 +1059,7 @@ public partial class MainWindow : Window
     /// Toggles from the stored state, not the checkbox, so the quick button and the checkbox cannot
     /// drift apart.
     /// </summary>
-    private void OnQuickStatusClicked(object sender, RoutedEventArgs e)
+    internal void OnQuickStatusClicked(object sender, RoutedEventArgs e)
     {
         var enabled = !_getEnabled();
         _onEnabledChanged(enabled);
@@ -1106,7 +1111,8 @@ public partial class MainWindow : Window
 
     private void OnSaveShortcutsClicked(object sender, RoutedEventArgs e)
     {
-        var newSettings = new HotkeySettings
+        // The three shortcuts this window doesn't show keep their values.
+        var newSettings = _activeHotkeys with
         {
             ConvertPreviousWord = ConvertPreviousWordShortcut.Text.Trim(),
             UndoLastConversion = UndoShortcut.Text.Trim(),
@@ -2663,13 +2669,6 @@ public partial class MainWindow : Window
 
     private void SelectMode(CorrectionMode mode)
     {
-        // Settings may contain the AlwaysAZ value, which the GUI shows as
-        // AlwaysAj so it can show a concrete language choice.
-        if (mode == CorrectionMode.AlwaysAZ)
-        {
-            mode = CorrectionMode.AlwaysAj;
-        }
-
         // Tags are matched ignoring case. If no item matches, the current selection is left
         // unchanged.
         foreach (var item in CorrectionModeComboBox.Items.OfType<ComboBoxItem>())
@@ -2711,7 +2710,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateCapsLockEnglishTypingStyleAvailability(CapsLockBehavior behavior)
     {
-        CapsLockEnglishTypingStyleComboBox.IsEnabled = behavior == CapsLockBehavior.AlwaysEnglish;
+        CapsLockEnglishTypingStyleComboBox.IsEnabled = behavior == CapsLockBehavior.SwitchToEnglish;
     }
 
     private void SelectPersianKeyboardLayout(PersianKeyboardLayout layout)
@@ -2727,17 +2726,17 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Options are resolved against the root pack URI of this application. Resolve picks the option
-    /// matching the saved id.
+    /// The installed families, and the two the installer adds, even before they are installed.
+    /// The saved family is selected, ignoring case; one not in the list leaves nothing selected.
     /// </summary>
     private void LoadFontOptions(string selectedFontId)
     {
-        var packUri = new Uri("pack://application:,,,/");
-        _fontOptions = AppFontCatalog.GetOptions(packUri);
+        _fontOptions = Fonts.SystemFontFamilies.Select(family => family.Source)
+            .Concat(["Shabnam", "Shabnam FD"]).Distinct(StringComparer.OrdinalIgnoreCase).Order().ToArray();
         TypingFontFamilyComboBox.ItemsSource = _fontOptions;
 
-        var selectedOption = AppFontCatalog.Resolve(selectedFontId, _fontOptions);
-        TypingFontFamilyComboBox.SelectedItem = selectedOption;
+        TypingFontFamilyComboBox.SelectedItem = _fontOptions.FirstOrDefault(name =>
+            string.Equals(name, selectedFontId, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
