@@ -102,7 +102,8 @@ public partial class App : System.Windows.Application
                     () => new AzureTranslationProvider(new WindowsTranslationCredentialStore())),
                 _typingAssistantController.TranslationSelectionEditor,
                 () => _settings.Translation,
-                translation => SaveSettings(current => current with { Translation = translation }));
+                translation => SaveSettings(current => current with { Translation = translation }),
+                _typingAssistantController.TranslationClipboard);
             _updateService = ManifestUpdateService.CreateForApplication(
                 typeof(App).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion?.Split('+')[0] ?? "0.5.0-alpha.1",
                 settings.General.UpdateFeedUrl,
