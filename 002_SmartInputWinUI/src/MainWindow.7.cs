@@ -17,7 +17,7 @@ namespace SmartInput.WinUI;
 internal sealed partial class MainWindow : Window
 {
     private static readonly UiKey[] CategoryNames =
-    [UiKey.CategoryGeneral, UiKey.CategoryTechnical, UiKey.CategoryCurrency];
+    [UiKey.CategoryGeneral, UiKey.CategoryTechnical, UiKey.CategoryName, UiKey.CategoryAcronym, UiKey.CategoryCommand, UiKey.CategoryCurrency];
 
     /// <summary>
     /// These tab ids and SettingsTabNames are matched by position, so both arrays must keep the

@@ -53,6 +53,19 @@ public sealed class ServiceTests : IDisposable
     }
 
     [Fact]
+    public void An_Acronym_entry_keeps_its_category_through_export_and_import()
+    {
+        var dictionary = Dictionary(out _);
+        File.WriteAllText(PathOf("import.csv"), "term,language,category\nsghl,English,Acronym\n");
+        Assert.Equal(1, new DictionaryImportService().Import(PathOf("import.csv"), dictionary).AddedCount);
+
+        new DictionaryExportService().Export(PathOf("export.json"), dictionary.GetAll());
+        var fresh = new UserDictionaryService(ConversionTests.Shipped(), _ => { });
+        Assert.Equal(1, new DictionaryImportService().Import(PathOf("export.json"), fresh).AddedCount);
+        Assert.Equal(DictionaryCategory.Acronym, fresh.GetAll().Single().Category);
+    }
+
+    [Fact]
     public void A_file_without_an_entries_list_imports_nothing_and_says_why()
     {
         File.WriteAllText(PathOf("bad.json"), "{\"words\":[]}");

@@ -15,6 +15,9 @@ public enum DictionaryCategory
 {
     General,
     Technical,
+    Name,
+    Acronym,
+    Command,
     Currency
 }
 
