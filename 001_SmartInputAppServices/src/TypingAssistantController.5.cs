@@ -536,9 +536,9 @@ internal sealed partial class TypingAssistantController : IDisposable
         }
         DetectedLanguage secondary = _settings.General.ShiftLanguageSwitchSecondaryLanguage;
         bool isLetter = virtualKey is >= 'A' and <= 'Z';
-        // Only the physical Shift named by the trigger setting counts as the held modifier. The
-        // other Shift does not.
-        bool wantShifted = ResolveWantsShiftedForm(_settings.General.ShiftLanguageSwitchTriggerKey == ShiftSwitchTriggerKey.LeftShift ? _leftShiftPhysicallyDown : _rightShiftPhysicallyDown, isLetter, _shiftLanguageSwitchFirstCharPending, secondary, CapsLockIsOn());
+        // The trigger Shift is always down while the switch is active: the other physical Shift
+        // is the held modifier.
+        bool wantShifted = ResolveWantsShiftedForm(_settings.General.ShiftLanguageSwitchTriggerKey == ShiftSwitchTriggerKey.LeftShift ? _rightShiftPhysicallyDown : _leftShiftPhysicallyDown, isLetter, _shiftLanguageSwitchFirstCharPending, secondary, CapsLockIsOn());
         // Space has its own Persian mapping path. With an English secondary it goes through the
         // stroke renderer.
         if (virtualKey == (ushort)WindowsVirtualKeys.VkSpace && secondary == DetectedLanguage.Persian)

@@ -980,8 +980,9 @@ internal sealed partial class TypingAssistantController
         if (_controlDown || _altDown || _windowsDown
             || !EnglishUsKeyRenderer.TryCreateStroke(virtualKey, shiftDown, out var stroke)
             || stroke.SourceCharacter is not ('.' or ',' or ';' or ':' or '?' or '!')
-            || !_translator.TryConvertVisibleText(stroke.SourceCharacter.ToString(), MappingLayout, out var persian)
-            || persian.Length == 0
+            || KeyboardLayoutRegistry.GetPersianTargets(MappingLayout)
+                .Select(layout => layout.MapKey(virtualKey, shiftDown ? KeyModifiers.Shift : KeyModifiers.None))
+                .FirstOrDefault(mapped => mapped is { Length: 1 }) is not string persian
             || persian.Any(char.IsLetter))
         {
             return null;

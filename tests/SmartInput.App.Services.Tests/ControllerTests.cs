@@ -277,7 +277,7 @@ public sealed class ControllerTests : IDisposable
     [Fact]
     public void The_English_hold_key_keeps_the_word_English()
     {
-        Controller();
+        Controller(settings => settings with { Correction = settings.Correction with { EnglishHoldKey = EnglishHoldKey.LeftCtrl } });
         Assert.True(Key(VkLControl, true));
         Type("sghl");
         Assert.False(Press(VkSpace));
@@ -286,9 +286,20 @@ public sealed class ControllerTests : IDisposable
     }
 
     [Fact]
-    public void A_shortcut_with_another_modifier_under_a_bare_hold_press_is_handed_over()
+    public void With_the_default_settings_Left_Ctrl_reaches_the_editor_with_its_shortcut()
     {
         Controller();
+        Assert.False(Key(VkLControl, true));
+        Assert.False(Press('C'));
+        Key(VkLControl, false);
+        Assert.Empty(_injector.Replayed);
+        Assert.Empty(_injector.Sent);
+    }
+
+    [Fact]
+    public void A_shortcut_with_another_modifier_under_a_bare_hold_press_is_handed_over()
+    {
+        Controller(settings => settings with { Correction = settings.Correction with { EnglishHoldKey = EnglishHoldKey.LeftCtrl } });
         Assert.True(Key(VkLControl, true));
         Assert.False(Key(VkLWin, true));
         Assert.True(Key('E', true));
@@ -329,6 +340,39 @@ public sealed class ControllerTests : IDisposable
         Key(VkRShift, false);
         Key(VkLShift, true);
         Assert.Equal([PersianStandard.Handle], _layouts.Requested);
+    }
+
+    [Fact]
+    public void The_Shift_language_switch_types_Persian_under_its_trigger_and_shifted_forms_under_the_other_Shift()
+    {
+        Controller(settings => settings with
+        {
+            General = settings.General with { TypingMode = TypingMode.ShiftSwitch, ShiftLanguageSwitchEnabled = true },
+        });
+        Key(VkLShift, true);
+        Assert.All("SGHL", letter => Assert.True(Press(letter)));
+        Key(VkRShift, true);
+        Press('H');
+        Assert.Equal("سلامآ", Plain(string.Concat(_injector.Sent)));
+    }
+
+    [Fact]
+    public void A_sentence_sign_is_judged_as_it_is_pressed()
+    {
+        Controller();
+        // Shift and the slash key type '?'.
+        Type("sghl");
+        Key(VkLShift, true);
+        Assert.True(Press(0xBF));
+        Key(VkLShift, false);
+        var replacement = Assert.Single(_injector.Replacements);
+        Assert.Equal(("sghl", "سلام؟"), (replacement.Source, Plain(replacement.Target + replacement.TrailingText)));
+
+        Press(VkSpace);
+        Key(VkLShift, true);
+        Assert.True(Press(0xBF));
+        Key(VkLShift, false);
+        Assert.Equal("؟", Plain(_injector.Sent[^1]));
     }
 
     [Fact]
@@ -442,7 +486,7 @@ public sealed class ControllerTests : IDisposable
     /// <summary>The editor in front, as the injector reaches it: it records what it is asked to send.</summary>
     private sealed class Injector : IInputInjector
     {
-        public readonly List<(string Source, string Target, ushort? TrailingKey)> Replacements = [];
+        public readonly List<(string Source, string Target, ushort? TrailingKey, string? TrailingText)> Replacements = [];
         public readonly List<string> Sent = [];
         public readonly List<KeyboardEvent> Replayed = [];
         public bool Protected;
@@ -468,7 +512,7 @@ public sealed class ControllerTests : IDisposable
             bool paragraphHasRightToLeftEmbedding = false, bool removeRightToLeftEmbedding = false, bool releaseActiveModifiers = false,
             bool requireExactSourceMatch = false, string precedingText = "", bool useKeyBuffer = false)
         {
-            Replacements.Add((source, replacement, trailingVirtualKey));
+            Replacements.Add((source, replacement, trailingVirtualKey, trailingText));
             (LastReplacementSource, LastReplacementTarget) = (source, replacement);
             return true;
         }

@@ -62,17 +62,6 @@ public class SettingsTests
         Assert.False(settings.SavesLastWordCorrections);
     }
 
-    [Fact]
-    public void Default_settings_engage_the_default_hold_key()
-    {
-        var settings = new AppSettings();
-        var bindings = HoldKeyBindings.From(settings.Correction);
-
-        Assert.True(bindings.TryGetHeldKeyLanguage(settings.General.TypingMode, 0xA2, out var language));
-        Assert.Equal(HoldLanguage.English, language);
-        Assert.False(bindings.TryGetHeldKeyLanguage(settings.General.TypingMode, 0xA3, out _));
-    }
-
     [Theory]
     [InlineData(TypingMode.Automatic, EnglishHoldKey.LeftCtrl, true)]
     [InlineData(TypingMode.Manual, EnglishHoldKey.LeftCtrl, true)]

@@ -89,7 +89,7 @@ public sealed record CorrectionSettings
     // as the matching English-only switch. A Persian key only means something once
     // the user flips HoldLanguage to lock the other language to it, which is how a
     // Persian login keeps its keyboard Persian while Ctrl lets Latin words through.
-    public EnglishHoldKey EnglishHoldKey { get; init; } = EnglishHoldKey.LeftCtrl;
+    public EnglishHoldKey EnglishHoldKey { get; init; } = EnglishHoldKey.None;
     /// <summary>
     /// Which language the held key's other layout stands for: English/Persian locks it to Persian,
     /// Persian/English locks it to English. The default keeps the historic behaviour (held key is
