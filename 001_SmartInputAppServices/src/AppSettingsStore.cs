@@ -82,9 +82,9 @@ internal sealed class AppSettingsStore
     }
 
     /// <summary>
-    /// Set when the settings file exists but could not be read back — the last <c>Load()</c> fell
-    /// back to defaults rather than reporting "empty". Null when the file simply does not exist
-    /// (first run) or when it loaded cleanly.
+    /// Set when the settings file could not be read or written back — the last <c>Load()</c> fell
+    /// back to defaults rather than reporting "empty". Null when the file simply does not exist and
+    /// was created (first run) or when it loaded cleanly.
     /// </summary>
     public string? LoadProblem { get; private set; }
 
@@ -110,8 +110,8 @@ internal sealed class AppSettingsStore
                     LastWord = new LastWordSettings { Enabled = true, SaveToPersonalDictionary = true },
                     SelectedWord = new SelectedWordSettings { SaveToPersonalDictionary = true },
                 };
-                // If this write throws, the bare catch below returns a plain AppSettings instead
-                // of these first-run defaults.
+                // If this write throws, the general catch below returns a plain AppSettings instead
+                // of these first-run defaults and sets LoadProblem.
                 Save(defaults);
                 return defaults;
             }
@@ -217,8 +217,8 @@ internal sealed class AppSettingsStore
                 LastWord = lastWord,
                 SelectedWord = settings.SelectedWord ?? new SelectedWordSettings(),
             };
-            // A failing write here lands in the bare catch, which returns defaults even though the
-            // file parsed.
+            // A failing write here lands in the general catch, which returns defaults and sets
+            // LoadProblem even though the file parsed.
             if (migrated) Save(settings2);
             return settings2;
         }
@@ -231,8 +231,9 @@ internal sealed class AppSettingsStore
             LoadProblem = SetAsideUnreadableSettings(exception);
             return new AppSettings();
         }
-        catch
+        catch (Exception exception)
         {
+            LoadProblem = MessageText.Format(MessageKey.SettingsFileUnreadable, exception.Message.TrimEnd('.'));
             return new AppSettings();
         }
     }

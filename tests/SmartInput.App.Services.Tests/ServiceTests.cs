@@ -161,6 +161,11 @@ public sealed class ServiceTests : IDisposable
         Assert.Equal(new CorrectionSettings().Mode, broken.Load().Correction.Mode);
         Assert.Contains("It was kept as settings.json.corrupt-", broken.LoadProblem);
         Assert.Single(Directory.GetFiles(_folder, "settings.json.corrupt-*"));
+
+        store.Save(settings);
+        using (new FileStream(PathOf("settings.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            broken.Load();
+        Assert.Contains("The settings file could not be read", broken.LoadProblem);
     }
 
     [Fact]
