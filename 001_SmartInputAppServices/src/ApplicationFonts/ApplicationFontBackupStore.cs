@@ -131,8 +131,8 @@ internal sealed class ApplicationFontBackupStore
 
         try
         {
-            // A missing, unreadable or invalid file, or a JSON null, yields an empty document, and
-            // the next Save writes that over the file.
+            // A missing file, or a JSON null, yields an empty document, and the next Save writes
+            // that over the file. An unreadable or invalid file throws and is left on disk.
             _document = File.Exists(_filePath)
                 ? JsonSerializer.Deserialize<ApplicationFontBackupDocument>(
                     File.ReadAllText(_filePath),
@@ -142,6 +142,7 @@ internal sealed class ApplicationFontBackupStore
         catch
         {
             _document = null;
+            throw;
         }
 
         return _document ??= new ApplicationFontBackupDocument();
