@@ -156,10 +156,14 @@ internal sealed class DedicatedEditorWorker : IEditorWorkScheduler, IDisposable
         _stop.Cancel();
         // Each join waits at most two seconds. Both threads are background threads, so neither
         // keeps the process alive.
-        _thread?.Join(TimeSpan.FromSeconds(2));
-        _watchdogThread?.Join(TimeSpan.FromSeconds(2));
-        _signal.Dispose();
-        _watchdogArmed.Dispose();
-        _stop.Dispose();
+        var workStopped = _thread?.Join(TimeSpan.FromSeconds(2)) ?? true;
+        var watchdogStopped = _watchdogThread?.Join(TimeSpan.FromSeconds(2)) ?? true;
+        // A thread still running may yet wait on these handles, so they are left to it then.
+        if (workStopped && watchdogStopped)
+        {
+            _signal.Dispose();
+            _watchdogArmed.Dispose();
+            _stop.Dispose();
+        }
     }
 }
