@@ -140,8 +140,8 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
 
         try
         {
-            // KeyConverter throws NotSupportedException for unknown names, which is treated as
-            // "not a key". Key.None is also refused.
+            // KeyConverter throws NotSupportedException or ArgumentException for unknown names,
+            // which is treated as "not a key". Key.None is also refused.
             if (new KeyConverter().ConvertFromInvariantString(value) is Key parsed && parsed != Key.None)
             {
                 key = parsed;
@@ -149,6 +149,7 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
             }
         }
         catch (NotSupportedException) { }
+        catch (ArgumentException) { }
 
         key = Key.None;
         return false;
