@@ -18,6 +18,9 @@ internal sealed class SelectedTextConversionService
     private readonly IInputInjector _inputInjector;
     private readonly IPersianConversionEngine _conversionEngine;
 
+    /// <summary>Non-text clipboard contents captured by the latest snapshot, restored in place of text.</summary>
+    private static System.Windows.DataObject? _nonTextSnapshot;
+
     public SelectedTextConversionService(IInputInjector inputInjector, IPersianConversionEngine conversionEngine)
     {
         _inputInjector = inputInjector;
@@ -112,14 +115,36 @@ internal sealed class SelectedTextConversionService
         try
         {
             // A failed read counts as no text, so the later restore clears the clipboard.
-            return System.Windows.Clipboard.ContainsText()
-                ? (true, System.Windows.Clipboard.GetText())
-                : (false, string.Empty);
+            _nonTextSnapshot = null;
+            if (System.Windows.Clipboard.ContainsText())
+                return (true, System.Windows.Clipboard.GetText());
+            _nonTextSnapshot = CopyClipboardData();
+            return (false, string.Empty);
         }
         catch
         {
             return (false, string.Empty);
         }
+    }
+
+    private static System.Windows.DataObject? CopyClipboardData()
+    {
+        var source = System.Windows.Clipboard.GetDataObject();
+        if (source == null) return null;
+        var copy = new System.Windows.DataObject();
+        foreach (var format in source.GetFormats(false))
+        {
+            try
+            {
+                var data = source.GetData(format, false);
+                if (data != null) copy.SetData(format, data, false);
+            }
+            catch
+            {
+                // Formats that cannot be read are left out.
+            }
+        }
+        return copy.GetFormats(false).Length > 0 ? copy : null;
     }
 
     private static void RestoreClipboardText((bool HadText, string Text) snapshot)
@@ -128,6 +153,8 @@ internal sealed class SelectedTextConversionService
         {
             if (snapshot.HadText)
                 System.Windows.Clipboard.SetText(snapshot.Text);
+            else if (_nonTextSnapshot != null)
+                System.Windows.Clipboard.SetDataObject(_nonTextSnapshot, true);
             else
                 System.Windows.Clipboard.Clear();
         }
