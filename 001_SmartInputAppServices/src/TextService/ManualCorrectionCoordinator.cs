@@ -372,7 +372,7 @@ internal sealed class ManualCorrectionCoordinator
         var learned = new Learned { OperationId = operationId, Plan = plan };
         lock (_gate)
         {
-            if (_learned.Count >= MaxTrackedOperations) _learned.Remove(_learned.Keys.First());
+            if (_learned.Count >= MaxTrackedOperations) _learned.Remove(_learned.MinBy(entry => entry.Value.OperationId).Key);
             _learned[key] = learned;
         }
 
