@@ -59,7 +59,8 @@ internal sealed partial class MainWindow : Window
             // The live hotkeys get a fresh Commands array before the change, so the array still
             // held by original is untouched and can be restored if saving fails. Any failure sets
             // Cancel, which keeps the dialog open with the message shown.
-            try { var deferral = args.GetDeferral(); Session.Settings.Hotkeys = Session.Settings.Hotkeys with { Commands = [.. Session.Settings.Hotkeys.Commands] }; Session.Settings.Hotkeys.Commands[command] = value; Session.Settings.Hotkeys.Validate(); try { SaveNow(SettingsGroup.Hotkeys); } catch (Exception saveException) { Session.Settings.Hotkeys = original; throw new InvalidOperationException(UiText.Format(UiKey.SettingsSaveFailed, ErrorText.Message(saveException)), saveException); } deferral.Complete(); } catch (Exception exception) { error.Message = ErrorText.Message(exception); error.IsOpen = true; args.Cancel = true; }
+            var deferral = args.GetDeferral();
+            try { Session.Settings.Hotkeys = Session.Settings.Hotkeys with { Commands = [.. Session.Settings.Hotkeys.Commands] }; Session.Settings.Hotkeys.Commands[command] = value; Session.Settings.Hotkeys.Validate(); try { SaveNow(SettingsGroup.Hotkeys); } catch (Exception saveException) { Session.Settings.Hotkeys = original; throw new InvalidOperationException(UiText.Format(UiKey.SettingsSaveFailed, ErrorText.Message(saveException)), saveException); } } catch (Exception exception) { error.Message = ErrorText.Message(exception); error.IsOpen = true; args.Cancel = true; } finally { deferral.Complete(); }
         };
         // Cleanup runs even if showing fails, so the handler is detached and shortcuts always
         // resume.
