@@ -190,7 +190,9 @@ internal sealed partial class MainWindow : Window
         {
             if (_reviewMode)
             {
-                var candidates = Session.Review.GetAll(search.Text);
+                var candidates = Session.Review.GetAll(search.Text)
+                    .Where(x => language == null || x.Language == language)
+                    .ToList();
                 total = candidates.Count;
                 // At least one page even when empty, so the label reads "1 / 1". Example: 250
                 // matches give 3 pages, and the last page starts at row 200.
