@@ -155,6 +155,7 @@ public class DetectionTests
     [InlineData("192.168.1.10:8080", ProtectedTokenKind.IpAddress)]
     [InlineData("256.1.1.1", ProtectedTokenKind.None)]
     [InlineData(@"C:\Windows\System32", ProtectedTokenKind.FilePath)]
+    [InlineData(@"C:\Users\someone\Documents\reports\draft?", ProtectedTokenKind.None)]
     [InlineData("src/app", ProtectedTokenKind.FilePath)]
     [InlineData(".gitignore", ProtectedTokenKind.FilePath)]
     [InlineData("example.ir", ProtectedTokenKind.Domain)]

@@ -136,7 +136,7 @@ public sealed partial class TechnicalPatternDetector
     [GeneratedRegex(@"^(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\.)+[a-z]{2,}$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex DomainPattern();
 
-    [GeneratedRegex(@"^[a-zA-Z]:\\(?:[^<>:""|?*\r\n]+\\?)*$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[a-zA-Z]:\\[^<>:""|?*\r\n]*$", RegexOptions.CultureInvariant)]
     private static partial Regex WindowsPathPattern();
 
     /// <summary>

@@ -9,7 +9,7 @@ public static partial class Validator
     [GeneratedRegex(@"^(?:[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?\.)+[a-z]{2,}$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex HostnameRegex();
 
-    [GeneratedRegex(@"^[a-zA-Z]:\\(?:[^<>:""|?*\r\n]+\\?)*$", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"^[a-zA-Z]:\\[^<>:""|?*\r\n]*$", RegexOptions.CultureInvariant)]
     private static partial Regex WindowsPathRegex();
 
     [GeneratedRegex(@"^(?:~|/)?(?:[^/\0]+/)+[^/\0]*$", RegexOptions.CultureInvariant)]
