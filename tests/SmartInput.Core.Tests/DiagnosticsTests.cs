@@ -269,6 +269,9 @@ public class DiagnosticsTests
         Assert.Equal(("(withheld)", 9), (exception.GetProperty("message").GetString(), exception.GetProperty("messageLength").GetInt32()));
         Assert.NotEqual("", exception.GetProperty("stack").GetString());
         Assert.Equal("nre", exception.GetProperty("inner")[0].GetProperty("message").GetString());
+        var com = Json(CrashRecordWriter.ToJson(Context(start), "crash", "test", new System.Runtime.InteropServices.COMException(@"C:\Users\me\report.docx"), false,
+            start, 1, "t", "m", true, [], [], false)).GetProperty("exception");
+        Assert.Equal("(withheld)", com.GetProperty("message").GetString());
         Assert.False(root.GetProperty("breadcrumbs")[0].TryGetProperty("value", out _));
         var fault = root.GetProperty("faults")[0];
         Assert.Equal(("WorkerDrain", "0x80070002"), (fault.GetProperty("site").GetString(), fault.GetProperty("hresult").GetString()));

@@ -14,7 +14,6 @@ public static class ExceptionMessagePolicy
     private static readonly HashSet<string> Allowed = new(StringComparer.Ordinal)
     {
         "System.ComponentModel.Win32Exception",
-        "System.Runtime.InteropServices.COMException",
         "System.OutOfMemoryException",
         "System.InsufficientExecutionStackException",
         "System.NullReferenceException",
