@@ -539,6 +539,7 @@ public sealed class ProbeProcessHost : IAsyncDisposable
             // Tear it down so the relaunch restores the channel instead of
             // leaving readiness pinned on a broken stream.
             await HandleFatalChildConditionAsync(generation, "SendFailed").ConfigureAwait(false);
+            ReleaseWatchdog(watchdogCts);
             return;
         }
 
@@ -551,6 +552,7 @@ public sealed class ProbeProcessHost : IAsyncDisposable
         {
             // A canceled wait means the request completed or its generation ended, and neither
             // case needs the watchdog.
+            ReleaseWatchdog(watchdogCts);
             return; // completed normally, or the generation ended
         }
 
@@ -564,6 +566,21 @@ public sealed class ProbeProcessHost : IAsyncDisposable
         {
             await HandleFatalChildConditionAsync(generation, "Watchdog").ConfigureAwait(false);
         }
+        ReleaseWatchdog(watchdogCts);
+    }
+
+    /// Detaches the request's watchdog source under `_gate` and disposes it,
+    /// removing its registration on the generation lifetime token.
+    private void ReleaseWatchdog(CancellationTokenSource watchdogCts)
+    {
+        lock (_gate)
+        {
+            if (ReferenceEquals(_pendingWatchdogCts, watchdogCts))
+            {
+                _pendingWatchdogCts = null;
+            }
+        }
+        watchdogCts.Dispose();
     }
 
     /// Raised (fire-and-forget, on the thread pool) when the helper
