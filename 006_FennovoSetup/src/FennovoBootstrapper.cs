@@ -337,7 +337,7 @@ namespace Fennovo.Setup
                 {
                     // A close while the page is up (the title-bar button, Alt+F4) is the user declining:
                     // the refused-elevation exit code, not a program error.
-                    if (_exitCode == 0 && !_applying
+                    if (_exitCode == 0 && !_applying && _windowShown
                         && _planned == PlannedAction.None)
                     {
                         _exitCode = ErrorInstallUserExit;
