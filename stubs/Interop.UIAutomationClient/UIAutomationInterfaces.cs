@@ -1,5 +1,5 @@
 // Stands in for Windows UI Automation's COM interop (Interop.UIAutomationClient): the interfaces
-// and enums the probe (004) calls, with only the members it uses. The desktop behind them is in
+// and enums the probe (SmartInput.EnvironmentProbe) calls, with only the members it uses. The desktop behind them is in
 // StandInDesktop.cs.
 namespace Interop.UIAutomationClient;
 

@@ -1,6 +1,6 @@
 // Stand-in for WixToolset.BootstrapperApplicationApi, the WiX Burn engine's managed bootstrapper
 // application API. Burn is a host program that is not here; this assembly carries only the members
-// the setup (006) calls, with the values it uses.
+// the setup (Fennovo.Setup) calls, with the values it uses.
 namespace WixToolset.BootstrapperApplicationApi;
 
 /// <summary>How much UI the engine was asked to show (/quiet, /passive or none).</summary>

@@ -1,5 +1,5 @@
 // Stand-in for WixToolset.BootstrapperApplicationApi, the WiX Burn engine's managed bootstrapper
-// application API (a host program); only the event-args members the setup (006) reads or sets.
+// application API (a host program); only the event-args members the setup (Fennovo.Setup) reads or sets.
 namespace WixToolset.BootstrapperApplicationApi;
 
 /// <summary>Hands the application its engine and command when the engine creates it.</summary>

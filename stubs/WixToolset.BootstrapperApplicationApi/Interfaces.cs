@@ -1,5 +1,5 @@
 // Stand-in for WixToolset.BootstrapperApplicationApi, the WiX Burn engine's managed bootstrapper
-// application API (a host program); only the members the setup (006) calls.
+// application API (a host program); only the members the setup (Fennovo.Setup) calls.
 namespace WixToolset.BootstrapperApplicationApi;
 
 /// <summary>A bootstrapper application the engine can run.</summary>

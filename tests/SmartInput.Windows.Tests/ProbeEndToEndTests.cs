@@ -6,7 +6,7 @@ using SmartInput.Windows.Environments;
 namespace SmartInput.Windows.Tests;
 
 /// <summary>
-/// The real probe (004, over the UI Automation stand-in) behind the real host and observer.
+/// The real probe (over the UI Automation stand-in) behind the real host and observer.
 /// The stand-in's focused text is the file named by SMARTINPUT_UIA_STANDIN_TEXT_FILE.
 /// </summary>
 [Collection("Probe process")]
@@ -29,7 +29,7 @@ public sealed class ProbeEndToEndTests : IDisposable
         var configuration = output.Parent!.Name;
         var root = output;
         while (!File.Exists(Path.Combine(root.FullName, "SmartInput.slnx"))) root = root.Parent!;
-        return Path.Combine(root.FullName, "004_SmartInputEnvironmentProbe", "bin", configuration, "net10.0", "SmartInput.EnvironmentProbe.exe");
+        return Path.Combine(root.FullName, "SmartInput.EnvironmentProbe", "bin", configuration, "net10.0", "SmartInput.EnvironmentProbe.exe");
     }
 
     [Fact]
