@@ -3,8 +3,7 @@ using System.Threading;
 namespace SmartInput.App.Services;
 
 /// <summary>
-/// What one explicit selection read amounted to (the state machine of
-/// design/uia-powershell-fallback.md).
+/// What one explicit selection read amounted to.
 /// </summary>
 internal enum ExplicitSelectionAttemptState
 {
@@ -16,7 +15,7 @@ internal enum ExplicitSelectionAttemptState
 
     /// <summary>
     /// A previous read is still running, too many timed-out reads are outstanding, or the worker is
-    /// disposed; this read was declined without being started (design/uia-powershell-backpressure.md).
+    /// disposed; this read was declined without being started.
     /// </summary>
     Busy,
 
@@ -40,7 +39,7 @@ internal sealed record WorkerAttempt<T>(ExplicitSelectionAttemptState State, T? 
     where T : class;
 
 /// <summary>
-/// Dedicated worker slot for the selection read (design/uia-powershell-backpressure.md).
+/// Dedicated worker slot for the selection read.
 /// </summary>
 /// <remarks>
 /// <para>

@@ -39,7 +39,7 @@ internal enum ExplicitAdditionOutcome
 
 /// <summary>
 /// What an Add word command amounted to, with the text to report and whether affected text can be
-/// fetched now (design/cleanup-review.md item 7).
+/// fetched now.
 /// </summary>
 internal sealed record ExplicitAdditionResult(
     ExplicitAdditionOutcome Outcome,
@@ -164,8 +164,7 @@ internal static class ExplicitWordAddition
 
         var added = new ExplicitAdditionResult(outcome, message, word, language);
 
-        // An added or already known word makes text left waiting as unresolved fetchable again
-        // (design/manual-single-word-add.md).
+        // An added or already known word makes text left waiting as unresolved fetchable again.
         if (added.WordIsAvailable)
         {
             review.RemoveWords(new[] { word }, language);

@@ -7,22 +7,22 @@ using SmartInput.Windows.Input;
 
 namespace SmartInput.App.Services;
 
-/// <summary>The Last-Word Repair "execution route" decision (ADR-028): what the chord may do next.</summary>
+/// <summary>The Last-Word Repair "execution route" decision: what the chord may do next.</summary>
 /// <param name="Available">Whether the route is available on this machine.</param>
 /// <param name="Description">The available route; for the unavailable route, why it is unavailable.</param>
 /// <param name="Blocker">The blocker blocking the route, empty when the route is available.</param>
 /// <param name="SmallestViableIntegration">The smallest integration that would make the route available.</param>
 internal sealed record LastWordExecutionRoute(bool Available, string Description, string Blocker, string SmallestViableIntegration)
 {
-    /// <summary>The route the application takes: a TSF text service replaces the word in the editor's own edit session
-    /// (ADR-042), the SendInput → UIA → clipboard chain being the fallback for the windows a text service cannot reach.</summary>
+    /// <summary>The route the application takes: a TSF text service replaces the word in the editor's own edit session,
+    /// the SendInput → UIA → clipboard chain being the fallback for the windows a text service cannot reach.</summary>
     public static LastWordExecutionRoute Current { get; } = new(
         Available: true,
         Description: "TSF text service (ADR-042): read and replace inside the editor's edit session; one operation in flight; no hook editing",
         Blocker: "None while the text service is installed. Without it the chord stays with the application. ADR-029 (hook messages to a classic Edit control) is not used.",
         SmallestViableIntegration: "Implemented: TSF edit session, word before an empty selection, revalidated at write time, caret restored.");
 
-    /// <summary>The chord listens only when the user has switched Last-Word Repair on and this machine can act on it (ADR-028).</summary>
+    /// <summary>The chord listens only when the user has switched Last-Word Repair on and this machine can act on it.</summary>
     public static bool HotkeyIsActive(LastWordSettings settings, LastWordExecutionRoute route) => settings.Enabled && route.Available;
 
 }
@@ -36,7 +36,7 @@ internal sealed record LastWordExecutionRoute(bool Available, string Description
 /// <param name="LastSeenUtc">When it was last recorded; drives the "most recent" ordering.</param>
 public sealed record ManualConversionCandidate
 {
-    /// <summary>Generated directly; the string-opaque SmartInput.UserId is private to SmartInput.Core (ADR-025, ADR-037).</summary>
+    /// <summary>Generated directly; the string-opaque SmartInput.UserId is private to SmartInput.Core.</summary>
     public Guid Id { get; init; } = Guid.NewGuid();
 
     public required string TypedText { get; init; }
@@ -60,11 +60,11 @@ public sealed record ManualConversionCandidate
 
 /// <summary>
 /// The review store for words typed by hand. It does NOT learn: a hand conversion is a cycle-5 candidate and is
-/// promoted into learned.json only when UserDictionaryService.CommitWordAsync merges it as a committed word (ADR-021);
+/// promoted into learned.json only when UserDictionaryService.CommitWordAsync merges it as a committed word;
 /// this store is user-owned in the same sense as learning-ledger.json, the application writes it only on the user's path.
 /// It reads and mutates a single in-memory copy: every mutation happens under one lock, every read serves it, and the
 /// file is written atomically under the same lock.
-/// TrySave failure → UnsavedReason is set and the next Record retries (the ADR-027 policy); if a writethrough's save failed,
+/// TrySave failure → UnsavedReason is set and the next Record retries; if a writethrough's save failed,
 /// Changed still fires and the UI is told explicitly that this change was not saved — the file still holds the pre-change state.
 /// </summary>
 public sealed class ManualConversionReviewService
@@ -188,9 +188,9 @@ public sealed class ManualConversionReviewService
     }
 
     /// <summary>
-    /// Removes one recorded conversion (ADR-050): a *recorded* use count reaching 0 is the withdrawal needed when
+    /// Removes one recorded conversion: a *recorded* use count reaching 0 is the withdrawal needed when
     /// the user adds the word as static instead. Records of a conversion whose word the user later listed themself
-    /// count on both sides: the two word lists are one effective silence (ADR-057). Returns whether a candidate existed.
+    /// count on both sides: the two word lists are one effective silence. Returns whether a candidate existed.
     /// </summary>
     public bool Retract(string persianWord, EntryLanguage language = EntryLanguage.Persian)
     {
@@ -224,14 +224,14 @@ public sealed class ManualConversionReviewService
     }
 
     /// <summary>
-    /// Removes candidates by id (cycle 9 ADR-067): one atomic save and one Changed event for the change, whatever the
-    /// number of items — the bulk silence (ADR-051) drains the queue by id range, never one construction per item.
+    /// Removes candidates by id: one atomic save and one Changed event for the change, whatever the
+    /// number of items — the bulk silence drains the queue by id range, never one construction per item.
     /// Keeps the changed-only behavior the single removals had: Changed fires (and the file is written) only when at
     /// least one candidate was removed. Returns the number removed.
     /// </summary>
     public int RemoveMany(IEnumerable<Guid> ids)
     {
-        // A preserved-but-unconfirmed file blocks removal (ADR-071): writing the rest of this replaces the preserved
+        // A preserved-but-unconfirmed file blocks removal: writing the rest of this replaces the preserved
         // bytes without putting them anywhere the report names.
         UnreadableFileBackup.ThrowIfBlocked(_path);
         HashSet<Guid> removeIds = ids.ToHashSet();
@@ -264,7 +264,7 @@ public sealed class ManualConversionReviewService
     }
 
     /// <summary>
-    /// Removes the candidate whose Persian word is one of <paramref name="words"/> (cycle 5, ADR-041): a learned
+    /// Removes the candidate whose Persian word is one of <paramref name="words"/>: a learned
     /// word is committed once, and removing the stale cross-language conversion is what keeps the two lists from
     /// double-suppressing it. The language also matches when given; without it the purge goes by word alone.
     /// Changed fires only when at least one candidate was removed. Returns how many were removed.
@@ -299,7 +299,7 @@ public sealed class ManualConversionReviewService
         return removed;
     }
 
-    /// <summary>Removes every candidate. The save happens first, and the memory changes only if the write succeeded (ADR-027), with both behind one lock. Returns the number removed.</summary>
+    /// <summary>Removes every candidate. The save happens first, and the memory changes only if the write succeeded, with both behind one lock. Returns the number removed.</summary>
     public int Clear()
     {
         UnreadableFileBackup.ThrowIfBlocked(_path);
@@ -369,13 +369,13 @@ public sealed class ManualConversionReviewService
         }
     }
 
-    /// <summary>Why review-file writes are blocked and what retries (ADR-071); empty when they are not.</summary>
+    /// <summary>Why review-file writes are blocked and what retries; empty when they are not.</summary>
     public string WriteBlockedReason => UnreadableFileBackup.BlockedReason(_path);
 
     /// <summary>Retries preservation of a blocked review file; the gate lifts only on a confirmed copy.</summary>
     public bool TryRetryPreservation() => UnreadableFileBackup.Retry(_path);
 
-    /// <summary>The persistence problem that stops the manual review from being saved right now, or null when everything is saved. The next Record retries the write, so this is transient state, never converted into an exception (ADR-027).</summary>
+    /// <summary>The persistence problem that stops the manual review from being saved right now, or null when everything is saved. The next Record retries the write, so this is transient state, never converted into an exception.</summary>
     public string? UnsavedReason
     {
         get
@@ -435,7 +435,7 @@ public sealed class ManualConversionReviewService
         }
         catch (StoreWriteBlockedException)
         {
-            // The destructive-overwrite gate's hint is the actionable answer (ADR-071); it must reach the UI as typed,
+            // The destructive-overwrite gate's hint is the actionable answer; it must reach the UI as typed,
             // not rewritten into a plain save-failed message.
             throw;
         }
@@ -448,7 +448,7 @@ public sealed class ManualConversionReviewService
         }
     }
 
-    /// <summary>Saves, and records any persistence problem instead of converting it into an exception (ADR-027).</summary>
+    /// <summary>Saves, and records any persistence problem instead of converting it into an exception.</summary>
     private void TrySave()
     {
         try

@@ -64,7 +64,7 @@ internal sealed partial class TypingAssistantController : IDisposable
             // The version moves before anything else changes, under the same lock as the change.
             Interlocked.Increment(ref _settingsVersion);
 
-            // Before the new choice is in, so the dying stack still owns its pending edit (idea 49).
+            // Before the new choice is in, so the dying stack still owns its pending edit.
             WithdrawEditorOwnedCorrection("settings changed");
 
             // A hold key removed while down would otherwise leave its phantom alive on the hook
@@ -81,7 +81,7 @@ internal sealed partial class TypingAssistantController : IDisposable
                 _layoutAtLastKeyDown = default; // a stale signature would answer the new option
             }
 
-            // The payment fields are the surface ProtectPaymentFields removes (idea 72); the one
+            // The payment fields are the surface ProtectPaymentFields removes; the one
             // English-only entry it carries also switches a converting surface off, so its toggle
             // owes the same drain the payment toggle does.
             var paymentFieldsChanged = correction.ProtectPaymentFields != _settings.Correction.ProtectPaymentFields
@@ -116,7 +116,7 @@ internal sealed partial class TypingAssistantController : IDisposable
     private void RebuildEngineIfItChanged()
     {
         // One choice, one implementation: the settings window's mode and engine selectors both
-        // end here, in the same lock section as the settings save (idea 44).
+        // end here, in the same lock section as the settings save.
         var wanted = EngineToRun();
         // An unchanged engine keeps the gate, the buffer and the last conversions.
         if (wanted == _engine!.Engine)
@@ -363,7 +363,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         _focusMonitor?.Dispose();
 
         // Anything still held gets its life back - nothing else will deliver it: the editor work
-        // ends with the window, and a key must never end a session still swallowed (idea 63).
+        // ends with the window, and a key must never end a session still swallowed.
         lock (_inputGate)
         {
             if (_editorWorkPending && !_heldKeysReleased)
@@ -383,14 +383,14 @@ internal sealed partial class TypingAssistantController : IDisposable
     {
         injector.ProtectPaymentFields = correction.ProtectPaymentFields;
 
-        // Idea 72: the catalogue's exact keys; a built-in switched off is absent from the
+        // The catalogue's exact keys; a built-in switched off is absent from the
         // algorithm's view of the setting.
         injector.ProtectAddressBars = EnglishOnlyPlaces.KeepsEnglish(correction, "field:browser-address-bar");
         injector.ProtectWebAddressFields = EnglishOnlyPlaces.KeepsEnglish(correction, "field:web-address");
     }
 
     // The one construction point of the stack's input surface. The engine's own Inner is always
-    // passed (idea 45): EngineFor(Mode) would resolve the last keystroke's settings field instead.
+    // passed: EngineFor(Mode) would resolve the last keystroke's settings field instead.
     private GatedInputInjector CreateGate(IInputInjector engineInjector)
     {
         // Protection flags are set on the engine's injector before the gate wraps it.
@@ -432,12 +432,12 @@ internal sealed partial class TypingAssistantController : IDisposable
 
     internal void HandleFocusChangeForTest() => TargetMayHaveChanged();
 
-    // The word-replacement primitive the hold-applied commands (idea 27) and the worker's
-    // undo (idea 46) ride on.
+    // The word-replacement primitive the hold-applied commands and the worker's
+    // undo ride on.
     internal bool TryCommandEditForTest(string source, string replacement) =>
         _inputInjector.ReplacePreviousToken(source, replacement);
 
-    // The T4 field operation, its prefix gate included (input idea 32, the reason): the one
+    // The whole-field operation, its prefix gate included: the one
     // whole-surface write that goes onto the committed record.
     internal bool TryCommandSelectFieldForTest(string expectedText) =>
         _inputInjector.TrySelectCurrentEditableText(expectedText);

@@ -31,7 +31,7 @@ public static class ProbeFailureMapper {
         };
     }
 
-    /// <summary>Maps the internal failure status to the contract-bounded reason code (§11.7.1), or empty for none.</summary>
+    /// <summary>Maps the internal failure status to the contract-bounded reason code, or empty for none.</summary>
     public static string ReasonCodeFor(ObservationStatus status) => status switch {
         ObservationStatus.ProviderTimeout => "ProviderTimeout",
         ObservationStatus.AccessDenied => "AccessDenied",

@@ -8,7 +8,7 @@ using SmartInput.Core.Environments.Protocol;
 /// Per-arrival composition of the probe pipeline: metadata -> stable identity -> safety gate ->
 /// bounded composition state -> bounded context -> evidence-based assessment. Stateless beyond the
 /// held <see cref="ContextChangeTracker"/>: the focused element and its pattern interfaces are
-/// released when the probe returns (§11.4), and disposal is engine-side and try-wrapped (§11.2).
+/// released when the probe returns, and disposal is engine-side and try-wrapped.
 /// </summary>
 public sealed class ProbeOrchestrator {
     private readonly IProbeFocusSource _focus;
@@ -42,15 +42,15 @@ public sealed class ProbeOrchestrator {
         _onContextChanged = onContextChanged;
     }
 
-    /// <summary>Exposed for the probe app's decision-boundary retention ordering (§11.14: remove evidence after the decision completes).</summary>
+    /// <summary>Exposed for the probe app's decision-boundary retention ordering: evidence is removed once the decision completes.</summary>
     public ContextChangeTracker Tracker => _tracker;
 
     /// <summary>
-    /// Process-local monotonically incremented serial of CONFIRMED surface replacement (§11.8):
+    /// Process-local monotonically incremented serial of CONFIRMED surface replacement:
     /// whenever the probe could not carry over a stable surface key — no arrival, foreign or
     /// resolution-free identity strength — that probe's snapshot is serialized as a distinct
     /// surface, and the serial advances with it so the observer can reset its
-    /// previous-representation memory (§20.5) rather than diff an occluded surface's content
+    /// previous-representation memory rather than diff an occluded surface's content
     /// against the prior surface's last representation.
     /// </summary>
     public int SurfaceSerial => Volatile.Read(ref _surfaceSerial);
@@ -146,7 +146,7 @@ public sealed class ProbeOrchestrator {
         // Composition is read only after the surface is confirmed ordinary; a source that is
         // missing or throws yields Unknown, which proceeds to the context read like NotComposing.
         var composition = ReadComposition(focused);
-        // Protected content MUST NOT be read or retained under Composing (§11.9.1), and a
+        // Protected content MUST NOT be read or retained under Composing, and a
         // SUBSEQUENT non-Composing on the same identity must not justify content carried across
         // it: reset the tracker on the composition transition itself.
         if (composition == CompositionState.Composing) {
@@ -189,7 +189,7 @@ public sealed class ProbeOrchestrator {
         return SnapshotBuilder.FromObservation(observation, tokens, context, composition, nativeSelection, _subscription, DeliveryCounts());
     }
 
-    /// <summary>Terminal unresolved shape (§5.4): ownerless evidence-free Observation, no metadata.</summary>
+    /// <summary>Terminal unresolved shape: ownerless evidence-free Observation, no metadata.</summary>
     /// <param name="reasonOverride">Finer code bounded by the contract vocabulary (e.g. FocusChanged).</param>
     public static TypingEnvironmentSnapshot Unresolved(EnvironmentTokens tokens, ObservationStatus failure, string? reasonOverride = null) {
         (AssessmentKind kind, string reason) terminal = failure switch {
@@ -421,7 +421,7 @@ public sealed class ProbeOrchestrator {
 
     private void ReleaseSurface() {
         // Evidence bound to a changed identity is REMOVED before any later snapshot creation,
-        // and the subscription is released with it (§11.4).
+        // and the subscription is released with it.
         _tracker.Reset();
         // Cleared before Unsubscribe so that even if disposal throws, the next probe resubscribes.
         _subscribedKey = string.Empty;
@@ -429,7 +429,7 @@ public sealed class ProbeOrchestrator {
         try {
             _subscriber?.Unsubscribe();
         } catch (Exception) {
-            // Disposal is engine-side and try-wrapped (§11.2) — never blocks the probe loop.
+            // Disposal is engine-side and try-wrapped — never blocks the probe loop.
         }
     }
 

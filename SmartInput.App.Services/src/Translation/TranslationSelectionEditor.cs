@@ -8,7 +8,7 @@ namespace SmartInput.App.Services.Translation;
 /// The plugin's view of the editor, end to end: read the explicit selection, hand it to
 /// the shared <see cref="ExplicitSelectionWorker"/> so the many-second UI Automation work
 /// never runs on the Win32 input thread and can never pile up, then write the answer back
-/// down route A, route B or route C (§7.1).
+/// down route A, route B or route C.
 ///
 /// <para>
 /// This class is the only place a translation is allowed to touch the user's document, and
@@ -163,7 +163,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
             // The host shows a selection no text pattern can name, and said so in its
             // diagnostic ring -- at which point nothing here may be written at all. A control
             // is read through WM_GETTEXT instead; everywhere else the copy has to come from
-            // the environment (§7.1, spec slice "Data only").
+            // the environment.
             if (!allowClipboardFallback)
                 return TranslationCapture.Refused(
                     TranslationActionState.NoSelection, UnreadableSelectionMessage);
@@ -221,7 +221,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     }
 
     /// <summary>Route A, then route B, then route C -- and a refusal that names why nothing
-    /// was offered instead (spec slices "Data only" and "One route").</summary>
+    /// was offered instead.</summary>
     private TranslationWriteRoute ChooseRoute(
         long control, string published, bool allowClipboardFallback, out TranslationCapture? refusal)
     {
@@ -234,7 +234,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
         // A host console only accepts Unicode units one batch at a time. Typing the whole
         // unfitted translation re-canonicalises whatever precedes it and produces the same
-        // interleaved tail D3/v0.6 fixed (§7.1 step 3) -- it is never offered here. The one
+        // interleaved tail an earlier version had -- it is never offered here. The one
         // thing still offered is clipboard: the console replays the clipboard itself, so
         // Get-History is never polluted.
         if (_injector.FocusedEditorLosesUnicodeBatches())
@@ -246,7 +246,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
         }
 
         // Enter inside a line is LINE FEED everywhere, so a translation with one in it would
-        // split the paragraph on the way in (§7.1 step 3) -- and the read-back check would
+        // split the paragraph on the way in -- and the read-back check would
         // not even notice, because it only ever looks at the end of the paragraph.
         bool multiLine = IsMultiLine(TranslationTextContract.PrepareSource(published));
 
@@ -323,7 +323,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
                 if (wrote.Outcome == TranslationWriteOutcome.Refused)
                 {
                     // Route A was tried and it said no. Only now is B tried -- the whole
-                    // point of one route run to completion (§7.1 step 3) -- and only where
+                    // point of one route run to completion -- and only where
                     // the environment offered the clipboard too.
                     DiagnosticLog.Write("Translation",
                         $"route A refused ({wrote.Detail}); trying route " +
@@ -350,7 +350,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
         if (!wrote.IsConfirmed)
             return wrote;
 
-        // Direction last, so the new paragraph's own direction is what lands (C9) -- and only
+        // Direction last, so the new paragraph's own direction is what lands -- and only
         // after the text is provably in the document. An unproven edit followed by a
         // direction command is how the first live run peeled "a " off "asser". A paragraph
         // the translation does not split any other way.
@@ -368,7 +368,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
     /// <summary>Route A: replace through the editing interface of the control the capture
     /// named. Never the keyboard -- the about:blank run proved the shortcut runs on the
-    /// browser UI thread and is ignored by the page (§7.1 step 3).</summary>
+    /// browser UI thread and is ignored by the page.</summary>
     private TranslationWrite WriteThroughControl(TranslationSelection selection, string written)
     {
         IFocusedControlEditor editor = _controlEditor();
@@ -392,7 +392,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
                     SelectionStart = start,
                 },
             // The control said no -- read-only, or the value changed between read and write.
-            // Route B and C are tried by the caller, after the refusal is decided (§7.1).
+            // Route B and C are tried by the caller, after the refusal is decided.
             EditReplacementOutcome.Refused => RefuseByControl(result.Detail),
             // Applied but unreadable: one read-back, never two more write attempts.
             _ => new TranslationWrite(TranslationWriteOutcome.Unconfirmed, UnconfirmedMessage)
@@ -416,7 +416,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     private TranslationWrite WriteByTyping(TranslationSelection selection, string written, InputMarker marker)
     {
         // Checked again at the write itself, not only at the capture: typing over a host console
-        // delivers nothing past its first non-ASCII character (§7.1 step 3), and the D3/v0.6
+        // delivers nothing past its first non-ASCII character, and the earlier version's
         // blank-run bug came down a path that only checked up here.
         if (_injector.FocusedEditorLosesUnicodeBatches())
             return TranslationWrite.Refuse(UnsupportedEditorMessage);
@@ -440,14 +440,14 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
             return TranslationWrite.RefuseCancelled(CancelledMessage);
 
         // Atomic, strictly 1:1: nothing here can interleave a keystroke, so the read-back
-        // is too straight a comparison to time out (§7.1 step 3).
+        // is too straight a comparison to time out.
         bool sent = _injector.SendUnicodeText(written);
         // The send is never repeated, whatever the outcome.
         if (!sent)
         {
             // The batch failed, so the host may hold a prefix of it: still one read-back,
             // and no keys -- a second attempt on a half-typed batch is the duplicate
-            // SendInput is capped at one for (C10).
+            // that capping SendInput at one prevents.
             return new TranslationWrite(TranslationWriteOutcome.Unconfirmed, UnconfirmedMessage)
             {
                 Route = TranslationWriteRoute.TypeOver,
@@ -459,7 +459,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
             TranslationWriteRoute.TypeOver, UnconfirmedMessage);
     }
 
-    /// <summary>Route C: paste. The unicode writer owns the whole Ctrl chord (§7.1 step 3):
+    /// <summary>Route C: paste. The unicode writer owns the whole Ctrl chord:
     /// hardware modifiers are removed, the clipboard is written through the documented API,
     /// and the escape -- a VK_SHIFT tap inside the chord neither layout translates -- is
     /// re-checked immediately before the chord is sent.</summary>
@@ -475,7 +475,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
         // separate call and the user may have edited, clicked or typed since the capture.
         // Identity plus read-back are not enough for C, because an identical retype after an
         // edit still reproduces the same final text -- and then the paste replaces a
-        // selection the user did not choose (§7.1 step 3). A LIVE capture needs none, because
+        // selection the user did not choose. A LIVE capture needs none, because
         // its only reader ran inside this call.
         if (!selection.ReadThroughClipboard)
         {
@@ -548,7 +548,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     public async Task<TranslationWrite> RestoreAsync(
         TranslationUndo translation, bool allowClipboardFallback, CancellationToken cancellationToken)
     {
-        // No capture (C10): undo carries exactly the baseline the one write was allowed,
+        // No capture: undo carries exactly the baseline the one write was allowed,
         // refuses to become a contradicting write, and may want the clipboard even if the
         // selection never offered it -- so the detected environment decides
         // TranslationUndo.ClipboardFallbackAllowed, not a fresh look.
@@ -604,7 +604,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
                 // Route A's undo is the editing interface from the other side: the range
                 // between the two recorded offsets is replaced back, and refused, with the
                 // same checks, if the value changed under it since -- no keys, clipboard or
-                // console cleanup to fall back to, because nothing was ever typed (§7.1).
+                // console cleanup to fall back to, because nothing was ever typed.
                 EditReplacementResult editResult = _controlEditor().RestoreSelection(
                     translation.Selection.FocusedControl,
                     translation.SelectionStart, writtenText, sourceText);
@@ -619,8 +619,8 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
                 break;
             case TranslationWriteRoute.TypeOver:
                 // Typed characters replace the selection, so undoing one is making the source
-                // the selection again, which voids the paragraph direction (§7.1 step 3). A
-                // voided write is never reverted (§7.1 step 6).
+                // the selection again, which voids the paragraph direction. A
+                // voided write is never reverted.
                 if (_injector.FocusedEditorLosesUnicodeBatches())
                     return TranslationWrite.Refuse(UnsupportedEditorMessage);
                 // A false result from the exact-text check is reported as a contradiction, never
@@ -651,7 +651,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
                 // The removal rides the paste by colliding with it, so the removal is
                 // proved by reading the paste back rather than taken on faith -- and a
-                // refused removal actively puts the copy away (§7.1 step 6).
+                // refused removal actively puts the copy away.
                 bool removed = _injector.TryReplaceExactTextBeforeCaret(
                     writtenText, sourceText,
                     () => _injector.SendControlShortcutWithoutActiveModifiers(VkV));
@@ -679,7 +679,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
         // Direction is the written paragraph's setting, so undo puts back the source
         // paragraph's own -- and only once the text is provably back, for the same reason as
-        // the write (§7.1 step 6).
+        // the write.
         if (restored.IsConfirmed && translation.DirectionSent)
         {
             // The source paragraph's own direction is applied, not the inverse of the written one.
@@ -693,10 +693,10 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     }
 
     /// <summary>Up to N reads of the paragraph-end text against what must now be there;
-    /// returns Unconfirmed (detail), never a verdict in anyone's favour (C7/C10).
+    /// returns Unconfirmed (detail), never a verdict in anyone's favour.
     /// A route C write reads nothing unless the host <i>says</i> the paste is done:
     /// Chrome's clipboard plus would take it for the source. Windows Terminal's holds it
-    /// still -- and, measured on D3/v0.7, then reports the paste as an ordinary empty
+    /// still -- and then reports the paste as an ordinary empty
     /// char range, so the Text read-back makes the same answer where the pattern makes
     /// no claim at all.</summary>
     private TranslationWrite ReadBack(
@@ -727,7 +727,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
             bool confirmed = coversParagraph
                 ? string.Equals(actual, expected, StringComparison.Ordinal)
                 // Split mid segment, the untouched head is whatever sat before the word, so
-                // only the tail is comparable -- and it still is the sentence's end (§7.1).
+                // only the tail is comparable -- and it still is the sentence's end.
                 : actual.EndsWith(expected, StringComparison.Ordinal);
 
             if (confirmed)
@@ -752,7 +752,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     /// clear the clipboard so a placed copy is provably not the previous one, press the
     /// documented copy shortcut (the injector owns the chord and its released escapes --
     /// never a typed "c", which means soft stop on the flagship), wait for the copy to
-    /// land, read it, and hand the old clipboard back (§6.3.3's route-B discipline
+    /// land, read it, and hand the old clipboard back (route B's discipline
     /// applied to reading). Null when the clipboard cannot even be cleared: reading then
     /// isn't offered at all.</summary>
     private string? ReadSelectionThroughClipboard()
@@ -789,7 +789,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     }
 
     /// <summary>Puts the old content back unless the user's own copy replaced what this
-    /// write placed (§6.3.3).</summary>
+    /// write placed.</summary>
     private static void RestoreClipboard(
         ITranslationClipboard clipboard, bool hadText, string previous, uint placedSequence)
     {
@@ -807,7 +807,7 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
     }
 
     /// <summary>The selection still points where the capture saw it: the same focused
-    /// target and the same window, rechecked immediately before the write (§7.1 step 6).</summary>
+    /// target and the same window, rechecked immediately before the write.</summary>
     private bool IdentitiesMatch(TranslationSelection selection)
         => IdentitiesMatch(selection.TargetIdentity, selection.WindowIdentity);
 
@@ -819,8 +819,8 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
            && window == _injector.GetForegroundWindowIdentity();
 
     /// <summary>A paragraph in a multi-line element is split by SmartInput's own read at the
-    /// LINE FEED (C7), which would leave the handling one line at a time: refused, never
-    /// arbitrarily split (spec slice "Honestly mapped"). In a single-line edit there is no
+    /// LINE FEED, which would leave the handling one line at a time: refused, never
+    /// arbitrarily split. In a single-line edit there is no
     /// line break to speak of, and pressing Enter would submit the form rather than type a
     /// newline, so those routes never see one.</summary>
     private static bool IsMultiLine(string text)
@@ -828,11 +828,11 @@ internal sealed class TranslationSelectionEditor : ITranslationSelectionEditor
 
     /// <summary>The shape the published text actually takes after the host's read, so what
     /// SmartInput typed can be compared with what the host now shows: zero-width characters
-    /// are not part of the value, and trailing newlines are never reported (§7.1). No-break
+    /// are not part of the value, and trailing newlines are never reported. No-break
     /// spaces are folded BOTH ways: the host replaces a typed no-break space with a
     /// zero-width one and writes it back as a plain space (Chromium's documented
-    /// normalization, measured on D3/v0.7), and a target may do either on its own at any
-    /// moment -- so a contract opinion must never judge an expectation made of one (§7.1).</summary>
+    /// normalization), and a target may do either on its own at any
+    /// moment -- so a contract opinion must never judge an expectation made of one.</summary>
     private static string Comparable(string text)
         => BidiControlCharacters.Remove(text)
             .Replace('\u00A0', ' ')

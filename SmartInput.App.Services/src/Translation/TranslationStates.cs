@@ -35,7 +35,7 @@ public enum TranslationActionState
     Unsupported,
 }
 
-/// <summary>How a translation is written over its selection (§7.1): none chosen, typed over
+/// <summary>How a translation is written over its selection: none chosen, typed over
 /// the selection (route B), through the classic edit control (route A), or pasted (route C).</summary>
 internal enum TranslationWriteRoute
 {

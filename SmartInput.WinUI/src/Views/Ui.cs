@@ -54,7 +54,7 @@ internal static class Ui
     public static FontFamily PersianStrongFont => (FontFamily)Application.Current.Resources["CocoPersianStrongFont"];
 
     /// <summary>
-    /// Installs the two live typography policies (SPEC §13.17): Latin chrome follows
+    /// Installs the two live typography policies: Latin chrome follows
     /// Cocogoose Pro, while Persian prose uses the size-tuned, Persian-only Shabnam.
     /// </summary>
     public static void ApplyLanguageResources(UiLanguage language)
@@ -118,11 +118,11 @@ internal static class Ui
         return element;
     }
 
-    // Tooltips follow the window's mirrored layout, even when attached to legacy LTR controls (SPEC §13.17).
+    // Tooltips follow the window's mirrored layout, even when attached to legacy LTR controls.
     public static ToolTip Tip(string text)
         => Localize(new ToolTip { Content = text, FlowDirection = Direction });
 
-    // ── Widgets shared by every screen (see SPEC §13.2 for what each represents) ──
+    // ── Widgets shared by every screen ──
     public static TextBlock Text(string value, bool secondary = false) => Localize(new TextBlock
     {
         Text = value,
@@ -152,7 +152,7 @@ internal static class Ui
         return text;
     }
 
-    // A fact row: a gray label followed by the value (SPEC §4.1). The value keeps its own direction.
+    // A fact row: a gray label followed by the value. The value keeps its own direction.
     public static TextBlock Fact(UiKey label, string value, bool secondary = false)
     {
         var text = Text(string.Empty, secondary);
@@ -207,7 +207,7 @@ internal static class Ui
     /// <summary>The run <see cref="AddValue"/> makes of a Latin value in Persian text: the value in a left-to-right isolate.</summary>
     public static string LatinValueText(string value) => $"{'\u2066'}{value}{'\u2069'}";
 
-    // Rough phrases mix script families, so only Latin technical runs use Cocogoose (SPEC §13.17).
+    // Rough phrases mix script families, so only Latin technical runs use Cocogoose.
     // The entire phrase is wrapped in one right-to-left isolate.
     private static void AddPersianPhrase(TextBlock block, string value)
     {
@@ -240,7 +240,7 @@ internal static class Ui
         return panel;
     }
 
-    // A horizontal row of buttons with the standard gap (SPEC §13.7.1 buttons).
+    // A horizontal row of buttons with the standard gap.
     public static StackPanel Actions(params UIElement[] children)
     {
         var panel = Stack(children);
@@ -298,7 +298,7 @@ internal static class Ui
         return button;
     }
 
-    // Latin values stay LTR in Persian mode (SPEC §13.17.1).
+    // Latin values stay LTR in Persian mode.
     public static TextBox Input(string label, string value = "", bool latin = false)
     {
         var box = Localize(Named(new TextBox { Header = label, Text = value, Style = Style("CocoInput") }, label));
@@ -344,7 +344,7 @@ internal static class Ui
         => ChoiceOf(label, items, selected, changed);
 
     // UI-language choices render in their OWN language and direction, so users can recognise
-    // their language whichever language the window is in (SPEC §13.17).
+    // their language whichever language the window is in.
     public static ComboBoxItem LanguageItem(string name, UiLanguage language)
     {
         var item = new ComboBoxItem { Content = name, FlowDirection = Direction };
@@ -383,7 +383,7 @@ internal static class Ui
         return box;
     }
 
-    // Latin marketing names stay LTR in Persian (SPEC §13.17.1).
+    // Latin marketing names stay LTR in Persian.
     public static ToggleSwitch Toggle(string label, bool value, Action<bool> changed, string? tooltip = null,
         bool latin = false)
     {
@@ -427,7 +427,7 @@ internal static class Ui
         // side and stacked as the window is resized.
         grid.SizeChanged += (_, e) =>
         {
-            // Side-by-side groups (SPEC §13.7.4) stack paired controls only when they cannot
+            // Side-by-side groups stack paired controls only when they cannot
             // share the line: below 660 DIP the row spacing opens the gap back up.
             var stack = e.NewSize.Width < 660;
             grid.RowSpacing = stack ? 12 : 0;
@@ -441,12 +441,12 @@ internal static class Ui
         return grid;
     }
 
-    // A group of labeled rows — window chrome now lives in native title-bar buttons (SPEC §13.7.1).
+    // A group of labeled rows — window chrome now lives in native title-bar buttons.
     public static Border Section(string title, params UIElement[] content) => Card(title, content);
     public static Border Section(string title, FrameworkElement headerAction, UIElement[] content) =>
         Card(title, headerAction, content);
 
-    // Same card, with an action rendered on the title row's trailing edge (SPEC §13.7.7's
+    // Same card, with an action rendered on the title row's trailing edge (the
     // header-action pattern) — the note card's Edit button, for one.
     public static Border Card(string? title, FrameworkElement headerAction, UIElement[] content)
     {
@@ -459,7 +459,7 @@ internal static class Ui
 
     // A headed section WITHOUT the card chrome: rows, separators and controls separate on the
     // plain window background; one card may remain where content truly boxes (the easy-to-miss
-    // note). Header-action pattern (SPEC §13.7.2) for Security/General groups and the Mods review.
+    // note). Header-action pattern for Security/General groups and the Mods review.
     public static StackPanel Group(string title, FrameworkElement? headerAction,
         params UIElement[] content)
     {
@@ -505,7 +505,7 @@ internal static class Ui
         return header;
     }
 
-    // Surfaces use the theme's card resources, so they follow the active theme (SPEC §15).
+    // Surfaces use the theme's card resources, so they follow the active theme.
     public static Border Card(string? title, params UIElement[] content)
     {
         var panel = Stack();
@@ -529,7 +529,7 @@ internal static class Ui
         };
     }
 
-    // Progressive disclosure for advanced options (SPEC §13.6.7).
+    // Progressive disclosure for advanced options.
     public static Expander Expander(string title, bool expanded, params UIElement[] content)
     {
         var panel = new StackPanel { Spacing = Space.Inside };
@@ -540,7 +540,7 @@ internal static class Ui
             HorizontalContentAlignment = HorizontalAlignment.Stretch }, title), false);
     }
 
-    // A rule between groups (SPEC §13.7.4) — subtle, so the groups read as sets.
+    // A rule between groups — subtle, so the groups read as sets.
     public static Rectangle Divider() => new()
     {
         Height = 1,
@@ -549,8 +549,8 @@ internal static class Ui
         HorizontalAlignment = HorizontalAlignment.Stretch
     };
 
-    // A page sized to its content (SPEC §13.7.3): the page scrolls vertically, and the bottom
-    // padding is the SPEC line height so the last child keeps its gap.
+    // A page sized to its content: the page scrolls vertically, and the bottom
+    // padding is the line height so the last child keeps its gap.
     public static ScrollViewer Page(params UIElement[] content)
     {
         var body = new Border
@@ -574,8 +574,8 @@ internal static class Ui
         return scroll;
     }
 
-    // Panel-body link button (SPEC §13.7.2). Latin marketing names are
-    // spelled verbatim (SPEC §13.17.1) even in Persian mode, so they ride the LTR chrome font.
+    // Panel-body link button. Latin marketing names are
+    // spelled verbatim even in Persian mode, so they ride the LTR chrome font.
     public static HyperlinkButton Link(string label, string url, bool value = false)
     {
         var link = Named(new HyperlinkButton { Content = label,
@@ -592,7 +592,7 @@ internal static class Ui
         return link;
     }
 
-    // Inline status and download progress (SPEC §13.7.10).
+    // Inline status and download progress.
     public static InfoBar Warning(string message, string name) => Localize(Named(new InfoBar
     {
         Severity = InfoBarSeverity.Warning, Message = message, IsOpen = true, IsClosable = false

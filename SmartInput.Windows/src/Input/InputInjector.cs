@@ -207,7 +207,7 @@ public sealed partial class InputInjector : IInputInjector
                 if (precede == PreviousTextSelection.Mismatch)
                 {
                     // Deleting here would keep whatever character preceded the
-                    // source: the exact failure in KL-017's second episode.
+                    // source: the exact failure this refusal prevents.
                     return RefuseReplacement(source, "the editor does not hold the source text");
                 }
                 beganSelected = precede == PreviousTextSelection.Selected;
@@ -502,7 +502,7 @@ public sealed partial class InputInjector : IInputInjector
 
     /// <summary>
     /// The focused editor as a place, identified by both the window that owns the
-    /// text and its enclosing top-level window (KL-024).
+    /// text and its enclosing top-level window.
     /// </summary>
     public TypingTargetFacts? DescribeTargetForJournal()
     {
@@ -514,7 +514,7 @@ public sealed partial class InputInjector : IInputInjector
 
     /// <summary>
     /// Whether the text previously read from the current editor is known to have
-    /// gone stale (KL-038).
+    /// gone stale.
     /// </summary>
     public bool EditorTextIsKnownStale => EditorCapabilityStore.For(CurrentEditorKey()).StaleText;
 
@@ -728,7 +728,7 @@ public sealed partial class InputInjector : IInputInjector
     /// <c>false</c> when the text preceding the caret is not exactly
     /// <paramref name="text"/> — nothing is touched in that case, because a
     /// blind backspace here is how the old delete-the-reading-cursor mistake
-    /// (KL-034) happens — and also when the focused window is not an edit
+    /// happens — and also when the focused window is not an edit
     /// control that takes the replacement message.
     /// </returns>
     public bool TryDeletePreviousTextExact(string text)
@@ -1404,8 +1404,7 @@ public sealed partial class InputInjector : IInputInjector
 
     /// <summary>
     /// Selects the characters directly before the caret, with the outcome
-    /// separated into kinds because they need opposite treatment (KL-017,
-    /// second episode).
+    /// separated into kinds because they need opposite treatment.
     ///
     /// <paramref name="precedingText"/> is the rest of the typed text, and is
     /// what decides whether a short answer is a reordering at all or a read that
@@ -1519,7 +1518,7 @@ public sealed partial class InputInjector : IInputInjector
                 actualTail = caret.GetText(-1);
             }
             if (!MatchesPhysicalSourceText(actualTail, source) && EndsWithSource(actual, source))
-                // AI-009 / KL-017 record this answer as permanent on some hosts:
+                // Some hosts give this answer permanently:
                 // the TextPattern exists, answers with complete text, accepts the
                 // offset arithmetic, and then refuses the final select. Treating
                 // it as an ordinary mismatch taught later words that this host
@@ -1630,7 +1629,7 @@ public sealed partial class InputInjector : IInputInjector
 
     /// <remarks>
     /// The read is already contradicting the source, so resending a "lagging"
-    /// count is the same exact-selection-to-replacement misfire (KL-027) its
+    /// count is the same exact-selection-to-replacement misfire its
     /// refusal prevents elsewhere.
     /// </remarks>
     internal static PreviousTextSelection ResolveInPaintedOrderEditor(
@@ -1677,19 +1676,19 @@ public sealed partial class InputInjector : IInputInjector
     /// <summary>
     /// Decides what becomes of a read when closing the selection it made
     /// (<see cref="SelectionGuard"/>) moved the caret away from where the word
-    /// was placed — the refusal KL-037 added so this cannot backspace from the
+    /// was placed — the refusal that makes sure this cannot backspace from the
     /// wrong place.
     /// </summary>
     /// <returns>
     /// <c>null</c> to read again; the refusal when the editor must confirm the
     /// text, since deleting from wherever the close left the caret removes the
-    /// wrong characters (AI-062, KL-038).
+    /// wrong characters.
     /// </returns>
     internal static PreviousTextSelection? ResolveAfterClosingSelection(bool caretMoved, bool editorMustConfirm)
         => caretMoved && editorMustConfirm ? PreviousTextSelection.Mismatch : null;
 
     /// <remarks>
-    /// The case KL-027 describes: the editor has the source in its text but
+    /// The case where the editor has the source in its text but
     /// reports it out of reading order — the text before the caret comes back as
     /// the corrected word, then what was actually typed. No number of retries
     /// produces a matching read.
@@ -1765,7 +1764,7 @@ public sealed partial class InputInjector : IInputInjector
             return false;
         }
 
-        // The caret's own paragraph, never the document containing it (KL-012).
+        // The caret's own paragraph, never the document containing it.
         var candidate = selections[0].Clone();
         candidate.ExpandToEnclosingUnit(TextUnit.Paragraph);
         var candidateText = candidate.GetText(-1);
@@ -1935,7 +1934,7 @@ public sealed partial class InputInjector : IInputInjector
             // then fails inside the word's window, and this is otherwise the
             // only record of why.
             DiagnosticLog.Write("Replace", $"The editor's text could not be read: COM error 0x{x.HResult:X8} ({DescribeCallContext()}).");
-            // Kept in the journal too (KL-026).
+            // Kept in the journal too.
             DiagnosticLog.Journal?.Incident(
                 $"com:0x{x.HResult:X8}",
                 "UI Automation call failed: reading the editor text",
@@ -1980,7 +1979,7 @@ public sealed partial class InputInjector : IInputInjector
         // Only after an exact selection was made: this collapse is what turns
         // "the source is selected" into "the caret is somewhere unknown", and
         // claiming knowledge it does not carry is how the reading cursor was
-        // once deleted instead of the source (KL-034).
+        // once deleted instead of the source.
         if (!Selection.IsOpen) return false;
         // True means the keyboard fallback was used, so the caret position is no longer certain.
         bool collapsed = Selection.Close(preferKeyboard);
@@ -2171,7 +2170,7 @@ public sealed partial class InputInjector : IInputInjector
     /// answers truthfully but refuses the last step of the select is an answer
     /// no retry revises (<see cref="ConfirmedNotSelectable"/>).
     /// <see cref="Mismatch"/> means not now, where <see cref="ConfirmedNotSelectable"/>
-    /// means not on this host at all (AI-001).
+    /// means not on this host at all.
     /// </summary>
     internal enum PreviousTextSelection
     {

@@ -6,7 +6,7 @@ namespace SmartInput.Windows.Input;
 
 /// <summary>
 /// The window keyboard input goes to, and whether it is an editor that loses characters sent
-/// together (KL-048): a host console takes Unicode input one batch at a time and drops what
+/// together: a host console takes Unicode input one batch at a time and drops what
 /// follows the first non-ASCII character.
 /// </summary>
 public static class UnicodeBatchLossRoute
