@@ -207,7 +207,7 @@ internal sealed class AppSettingsStore
                 general = general with { UiLanguage = UiLanguage.English };
             }
 
-            var settings2 = settings with {
+            var normalized = settings with {
                 SchemaVersion = schemaVersion,
                 General = general,
                 Hotkeys = hotkeys,
@@ -219,8 +219,8 @@ internal sealed class AppSettingsStore
             };
             // A failing write here lands in the general catch, which returns defaults and sets
             // LoadProblem even though the file parsed.
-            if (migrated) Save(settings2);
-            return settings2;
+            if (migrated) Save(normalized);
+            return normalized;
         }
         catch (JsonException exception)
         {

@@ -60,10 +60,10 @@ internal readonly record struct HotkeyGesture(uint Modifiers, uint VirtualKey)
         value = string.Join('+', parts);
         // Formats only what TryParse accepts back. On failure, value is cleared and TryParse's
         // error is kept.
-        return TryParse(value, out _, out error) || ClearError(out value);
+        return TryParse(value, out _, out error) || ClearValue(out value);
     }
 
-    private static bool ClearError(out string value)
+    private static bool ClearValue(out string value)
     {
         value = string.Empty;
         return false;

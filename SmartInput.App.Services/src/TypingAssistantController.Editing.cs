@@ -67,8 +67,8 @@ internal sealed partial class TypingAssistantController
 
         var paragraphOutcome = "not-read(mode)";
         ParagraphReadTrace? readTrace = null;
-        var readT0 = 0L;
-        var readT1 = 0L;
+        var readStartedAt = 0L;
+        var readEndedAt = 0L;
         var readKeyAtStart = -1L;
         var readTargetAtEnd = -1L;
         var readKeyAtEnd = -1L;
@@ -81,7 +81,7 @@ internal sealed partial class TypingAssistantController
             // The key sequence is sampled on both sides of the read. Any key counted in between
             // means the prefix may no longer match the editor.
             readKeyAtStart = Volatile.Read(ref _keySequence);
-            readT0 = _editorWork.NowMilliseconds;
+            readStartedAt = _editorWork.NowMilliseconds;
             string? prefix = null;
             if (journal is not null && Volatile.Read(ref _workerWatch) > 0)
             {
@@ -93,7 +93,7 @@ internal sealed partial class TypingAssistantController
                 paragraphReadSucceeded = _gate.Inner.TryGetCurrentParagraphPrefixText(string.Empty, out prefix);
             }
 
-            readT1 = _editorWork.NowMilliseconds;
+            readEndedAt = _editorWork.NowMilliseconds;
             readKeyAtEnd = Volatile.Read(ref _keySequence);
             readTargetAtEnd = Volatile.Read(ref _targetEpoch);
             // Both must hold. For example, a read that starts at key 41 and ends at key 42 is
@@ -164,7 +164,7 @@ internal sealed partial class TypingAssistantController
                     "requestedAtSeq", readKeyAtStart,
                     "completedAtSeq", readKeyAtEnd,
                     "completedAtEpoch", readTargetAtEnd,
-                    "paragraphReadMs", readT1 - readT0,
+                    "paragraphReadMs", readEndedAt - readStartedAt,
                     "foreground", _gate.GetForegroundWindowIdentity().ToString("X", CultureInfo.InvariantCulture));
             }
 
@@ -178,7 +178,7 @@ internal sealed partial class TypingAssistantController
 
             if (readKeyAtStart >= 0)
             {
-                journal.TallyLatency("read.ms", readT1 - readT0);
+                journal.TallyLatency("read.ms", readEndedAt - readStartedAt);
                 journal.Tally(paragraphReadSucceeded ? "read.ok" : "read.unreadable");
             }
 

@@ -1149,10 +1149,10 @@ internal sealed partial class TypingAssistantController
 
     // ---- Paragraph direction ----
 
-    /// <summary>A plan that writes no mark; <paramref name="allowRewrite"/> says the start's rewrite
+    /// <summary>A plan that writes no mark; <paramref name="rewriteConsidered"/> says the start's rewrite
     /// was weighed and refused.</summary>
-    private static ParagraphDirectionPlan Blocked(string reason, bool allowRewrite = false) =>
-        new(false, string.Empty, reason, allowRewrite);
+    private static ParagraphDirectionPlan Blocked(string reason, bool rewriteConsidered = false) =>
+        new(false, string.Empty, reason, rewriteConsidered);
 
     /// <summary>A Persian word may open a right-to-left embedding: mixed text is stabilized, none is
     /// open, and the editor keeps what is sent together.</summary>

@@ -698,7 +698,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
             // The tracked text no longer matches the editor: it is not trusted for
             // any conversion.
-            string forgotten = reason ?? "known-text-does-not-end-with-the-word";
+            string forgetReason = reason ?? "known-text-does-not-end-with-the-word";
             // The language of the previous word is still updated from the edit's result, even
             // though the text is forgotten.
             _buffer.ForgetKnownText();
@@ -709,12 +709,12 @@ internal sealed partial class TypingAssistantController : IDisposable
             Log(
                 $"Text service {edit.Command} '{DiagnosticLog.Tail(edit.Before, 40)}' -> " +
                 $"'{DiagnosticLog.Tail(edit.After, 40)}' verified by the editor, not " +
-                $"recorded: {forgotten}; the known text before the caret was forgotten.");
+                $"recorded: {forgetReason}; the known text before the caret was forgotten.");
             Journal?.Event(
                 "textservice.edit",
                 "command", edit.Command,
                 "recorded", false,
-                "why", forgotten,
+                "why", forgetReason,
                 "forgotten", true,
                 "planKeySeq", edit.Marker is { } planMarker ? planMarker.KeySequence : -1L,
                 "keySeq", Volatile.Read(in _keySequence));

@@ -298,7 +298,7 @@ internal sealed partial class TypingAssistantController : IDisposable
 
         if (Volatile.Read(ref _foreignInputSeen))
         {
-            return Blocked("another program sent input since the last key (a text expander or macro tool may have changed the start)", allowRewrite: true);
+            return Blocked("another program sent input since the last key (a text expander or macro tool may have changed the start)", rewriteConsidered: true);
         }
 
         var fact = Volatile.Read(ref _paragraphFact);
@@ -306,7 +306,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // the keys just typed.
         if (fact is null || fact.Sequence != Volatile.Read(ref _keySequence))
         {
-            return Blocked("the editor was not read since the last key, so the start is not confirmed", allowRewrite: true);
+            return Blocked("the editor was not read since the last key, so the start is not confirmed", rewriteConsidered: true);
         }
         if (fact.Read)
         {
@@ -323,47 +323,47 @@ internal sealed partial class TypingAssistantController : IDisposable
                 // passes (4 ≥ 3 and a start of the known text), while "ok" fails (2 < 3).
                 if (seenStart.Length < prefix.Length || !knownStart.StartsWith(seenStart, StringComparison.Ordinal))
                 {
-                    return Blocked("the editor shows a different paragraph start (its own autocorrect, or text the keys did not type)", allowRewrite: true);
+                    return Blocked("the editor shows a different paragraph start (its own autocorrect, or text the keys did not type)", rewriteConsidered: true);
                 }
             }
         }
         if (!_settings.Correction.RewriteParagraphStartForDirection)
         {
-            return Blocked("rewriteParagraphStartForDirection is off", allowRewrite: true);
+            return Blocked("rewriteParagraphStartForDirection is off", rewriteConsidered: true);
         }
         if (EffectiveCorrectionMode != CorrectionMode.Automatic)
         {
-            return Blocked("not Automatic correction", allowRewrite: true);
+            return Blocked("not Automatic correction", rewriteConsidered: true);
         }
         if (IsTargetRestricted())
         {
-            return Blocked("protected or English-only field, or its protection is not known yet", allowRewrite: true);
+            return Blocked("protected or English-only field, or its protection is not known yet", rewriteConsidered: true);
         }
         if (_gate.Inner.FocusedEditorLosesUnicodeBatches())
         {
-            return Blocked("this editor loses characters sent together (KL-048)", allowRewrite: true);
+            return Blocked("this editor loses characters sent together (KL-048)", rewriteConsidered: true);
         }
         if (host.HasFlag(ParagraphDirectionHost.OwnsParagraphDirection))
         {
-            return Blocked("this editor keeps a direction per paragraph; Ctrl+Right Shift sets it", allowRewrite: true);
+            return Blocked("this editor keeps a direction per paragraph; Ctrl+Right Shift sets it", rewriteConsidered: true);
         }
         if (host.HasFlag(ParagraphDirectionHost.RefusesPrefixRewrite))
         {
-            return Blocked("Office, Notepad or a console: typed text may be changed by the editor", allowRewrite: true);
+            return Blocked("Office, Notepad or a console: typed text may be changed by the editor", rewriteConsidered: true);
         }
         if (CapsLockIsOn())
         {
-            return Blocked("Caps Lock is on, so the editor's letters may not be the keys' case", allowRewrite: true);
+            return Blocked("Caps Lock is on, so the editor's letters may not be the keys' case", rewriteConsidered: true);
         }
         if (_inputInjector.HardwareKeyboardAutocorrectIsOn())
         {
-            return Blocked("Windows hardware-keyboard autocorrect is on", allowRewrite: true);
+            return Blocked("Windows hardware-keyboard autocorrect is on", rewriteConsidered: true);
         }
 
         var evaluation = ParagraphDirectionPolicy.EvaluateRewrite(prefix);
         return evaluation.Allowed
             ? new ParagraphDirectionPlan(true, prefix, "short plain English start typed since a known paragraph start", true)
-            : Blocked($"the English start is not plain short text ({evaluation.Reason}, {prefix.Length} character(s))", allowRewrite: true);
+            : Blocked($"the English start is not plain short text ({evaluation.Reason}, {prefix.Length} character(s))", rewriteConsidered: true);
     }
 
     /// <summary>

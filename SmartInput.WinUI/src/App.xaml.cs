@@ -149,22 +149,22 @@ public partial class App : Application
         System.Windows.Forms.Application.ThreadException += OnWinFormsException;
         try
         {
-        var start = Environment.GetCommandLineArgs();
+        var arguments = Environment.GetCommandLineArgs();
         // Seeding is handled before the mutex, so it runs and exits even while a normal copy is
         // running.
-        var seedIndex = Array.IndexOf(start, "--seed-profile");
-        if (seedIndex >= 0 && seedIndex + 1 < start.Length)
+        var seedIndex = Array.IndexOf(arguments, "--seed-profile");
+        if (seedIndex >= 0 && seedIndex + 1 < arguments.Length)
         {
-            SeedProfile(start[seedIndex + 1], start);
+            SeedProfile(arguments[seedIndex + 1], arguments);
             Exit();
             return;
         }
-        var verificationIndex = Array.IndexOf(start, "--verify");
-        var guideIndex = Array.IndexOf(start, "--guide");
-        var guideFolder = guideIndex >= 0 && guideIndex + 1 < start.Length
-            ? Path.GetFullPath(start[guideIndex + 1]) : null;
-        string? verificationFolder = _verification = verificationIndex >= 0 && verificationIndex + 1 < start.Length
-            ? Path.GetFullPath(start[verificationIndex + 1])
+        var verificationIndex = Array.IndexOf(arguments, "--verify");
+        var guideIndex = Array.IndexOf(arguments, "--guide");
+        var guideFolder = guideIndex >= 0 && guideIndex + 1 < arguments.Length
+            ? Path.GetFullPath(arguments[guideIndex + 1]) : null;
+        string? verificationFolder = _verification = verificationIndex >= 0 && verificationIndex + 1 < arguments.Length
+            ? Path.GetFullPath(arguments[verificationIndex + 1])
             // A guide run is a verification run as well; --verify outranks --guide.
             : guideFolder;
         // Verification and guide runs skip the mutex, so they can run beside a normal copy.
@@ -209,8 +209,8 @@ public partial class App : Application
         {
             _window.Activate();
             // Only an exact "en" selects English. A missing or other value gives Persian.
-            var guideLanguage = Array.IndexOf(start, "--guide-language") is var i && i >= 0 && i + 1 < start.Length &&
-                start[i + 1] == "en" ? UiLanguage.English : UiLanguage.Persian;
+            var guideLanguage = Array.IndexOf(arguments, "--guide-language") is var i && i >= 0 && i + 1 < arguments.Length &&
+                arguments[i + 1] == "en" ? UiLanguage.English : UiLanguage.Persian;
             if (guideFolder is null)
                 Verification.VerifyAsync(_window, verificationFolder);
             else
@@ -286,14 +286,14 @@ public partial class App : Application
             var outcome = _session.UpdateOutcome;
             // Either a --startup argument or the startup task counts as a sign-in start. Such a
             // start stays hidden unless the update outcome asks for the window.
-            var started = start.Contains("--startup") || Services.Edition.StartedByStartupTask();
+            var started = arguments.Contains("--startup") || Services.Edition.StartedByStartupTask();
             if (!started || outcome.ShowsWindow(DateTimeOffset.UtcNow))
                 _window.Activate();
             else
                 // Started at sign-in: alive and reachable from the tray, without a window.
                 _window.AppWindow.Hide();
             // Logged after visibility is decided, so the log records the real state.
-            _session.LogLaunch(start, _window.AppWindow.IsVisible);
+            _session.LogLaunch(arguments, _window.AppWindow.IsVisible);
             // Judged when a relaunch is due rather than when one is requested.
             _session.UpdateInstall.WindowVisible = () => _window.AppWindow.IsVisible;
             if (_session.UnexpectedPreviousSession is var unexpectedPreviousSession && unexpectedPreviousSession is not null)

@@ -163,18 +163,18 @@ internal sealed partial class MainWindow
         int total = 0;
         AppBarButton? edit = null;
         AppBarButton? delete = null;
-        AppBarButton? addReview = null;
+        AppBarButton? acceptSelected = null;
         if (!_builtInMode)
         {
             if (!_reviewMode)
             {
                 Command(UiKey.AddWords, Symbol.Add, AddWordsAsync);
                 Command(UiKey.Import, Symbol.OpenFile, ImportDictionaryAsync);
-                Command(UiKey.Export, Symbol.Save, ExportVisibleAsync);
+                Command(UiKey.Export, Symbol.Save, ExportSelectedOrAllAsync);
             }
             else
             {
-                addReview = Command(UiKey.AcceptSelected, Symbol.Accept, () => AcceptReviewAsync(SelectedEntries().Where(row => row.Id.HasValue).Select(row => row.Id!.Value).ToArray()));
+                acceptSelected = Command(UiKey.AcceptSelected, Symbol.Accept, () => AcceptReviewAsync(SelectedEntries().Where(row => row.Id.HasValue).Select(row => row.Id!.Value).ToArray()));
                 Command(UiKey.AcceptAll, Symbol.Accept, ConfirmAcceptAllAsync, true);
             }
         }
@@ -213,7 +213,7 @@ internal sealed partial class MainWindow
             var selected = SelectedEntries();
             if (edit != null) edit.IsEnabled = selected.Length == 1 && selected[0].Id.HasValue;
             if (delete != null) delete.IsEnabled = selected.Any(row => row.Id.HasValue);
-            if (addReview != null) addReview.IsEnabled = selected.Length != 0;
+            if (acceptSelected != null) acceptSelected.IsEnabled = selected.Length != 0;
             count.Text = selected.Length == 0
                 ? UiText.Format(UiKey.WordCount, UiText.Count(total))
                 : UiText.Format(UiKey.SelectedOnPage, UiText.Count(selected.Length), UiText.Count(total));

@@ -83,7 +83,7 @@ internal partial class MainWindow
         if (_reviewMode) _refreshDictionary?.Invoke();
     }
 
-    private async Task ExportVisibleAsync()
+    private async Task ExportSelectedOrAllAsync()
     {
         // The set can contain null when selected rows have no Id.
         var ids = SelectedEntries().Select(x => x.Id).ToHashSet();

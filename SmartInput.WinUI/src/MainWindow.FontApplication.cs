@@ -46,7 +46,7 @@ internal partial class MainWindow
             Ui.Section(UiText.Get(UiKey.TypingFont), font, preview),
             Ui.Section(UiText.Get(UiKey.ApplicationDefaults), HelpButton(HelpTopic.Fonts),
                 Ui.Actions(Ui.Icon(UiText.Get(UiKey.RefreshApplications), Symbol.Refresh, RescanFontApplicationsAsync),
-                    Ui.Button(UiText.Get(UiKey.SelectSupported), () => SelectAllInstalledAsync(_fontChecks))),
+                    Ui.Button(UiText.Get(UiKey.SelectSupported), () => SelectSupportedAsync(_fontChecks))),
                 _fontApps,
                 _fontStatus,
                 Ui.Actions(Ui.Button(UiText.Get(UiKey.ApplyFont), ApplySelectedFontsAsync, true, Symbol.Font),
@@ -174,7 +174,7 @@ internal partial class MainWindow
         return InspectFontsAsync(thorough: true, announce: true);
     }
 
-    private Task SelectAllInstalledAsync(
+    private Task SelectSupportedAsync(
         List<(
             ApplicationFontTargetInfo Info,
             CheckBox Box)> choices)

@@ -48,7 +48,7 @@ internal sealed partial class MainWindow : Window
         {
             // Numbered lists use Persian digits in Persian text, so item 12 shows as ۱۲ followed
             // by a dot.
-            string marker = text.MatchesText
+            string marker = text.Numbered
                 ? (persian ? ToPersianDigits(i + 1) : (i + 1).ToString()) + "."
                 : "•";
             var row = new Grid { ColumnSpacing = 10 };
@@ -155,14 +155,14 @@ internal sealed partial class MainWindow : Window
     internal async Task ShowHelpTopicAsync(HelpTopic topic, bool? persian = null)
     {
         var entry = HelpContent.Get(topic);
-        bool help = persian ?? Ui.Persian;
+        bool showPersian = persian ?? Ui.Persian;
         ContentControl content = new() { HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        SelectorBar languages = HelpLanguageSwitch(help);
+        SelectorBar languages = HelpLanguageSwitch(showPersian);
         // The whole topic panel is rebuilt for the chosen language because direction, font and
         // digit style are set on every element when it is created, not bound to a setting.
         void RenderTopic()
         {
-            content.Content = HelpTopicPanel(entry, help);
+            content.Content = HelpTopicPanel(entry, showPersian);
         }
         languages.SelectionChanged += (_, _) =>
         {
@@ -171,9 +171,9 @@ internal sealed partial class MainWindow : Window
             bool selectedPersian = languages.SelectedItem == languages.Items[1];
             // SelectionChanged can fire for the item that is already shown; re-rendering only on a
             // real change keeps the scroll position and avoids rebuilding the panel.
-            if (selectedPersian != help)
+            if (selectedPersian != showPersian)
             {
-                help = selectedPersian;
+                showPersian = selectedPersian;
                 RenderTopic();
             }
         };
@@ -187,7 +187,7 @@ internal sealed partial class MainWindow : Window
             // Navigate runs first and the page content is replaced afterwards, so the full help
             // page opens in the language picked in the dialog at the chosen topic rather than a
             // default help page.
-            _page.Content = HelpPage(help, topic);
+            _page.Content = HelpPage(showPersian, topic);
         }
     }
 
@@ -278,7 +278,7 @@ internal sealed partial class MainWindow : Window
         var settings = Session.Settings;
         var current = settings.General.TypingMode;
         int primaryIndex = Array.FindIndex(PrimaryModes, option => option.Mode == current);
-        int other = Array.FindIndex(OtherModes, option => option.Mode == current);
+        int otherIndex = Array.FindIndex(OtherModes, option => option.Mode == current);
         var primaryChoice = Ui.Choice(UiText.Get(UiKey.TypingMode),
             PrimaryModes.Select(option => UiText.Get(option.Title)), primaryIndex,
             index => SaveTypingMode(PrimaryModes[index].Mode));
@@ -287,17 +287,17 @@ internal sealed partial class MainWindow : Window
         if (primaryIndex < 0)
             primaryChoice.PlaceholderText = UiText.Get(UiKey.AnotherModeSelected);
         var otherChoice = Ui.Choice(UiText.Get(UiKey.OtherMode),
-            OtherModes.Select(option => UiText.Get(option.Title)), other,
+            OtherModes.Select(option => UiText.Get(option.Title)), otherIndex,
             index => SaveTypingMode(OtherModes[index].Mode));
-        if (other < 0)
+        if (otherIndex < 0)
             otherChoice.PlaceholderText = UiText.Get(UiKey.NotInUse);
         // If the saved mode is in neither list, the first primary mode's detail is shown so the
         // page always has a description under the choice.
-        var description = primaryIndex >= 0 ? PrimaryModes[primaryIndex].Description : other >= 0 ? OtherModes[other].Description : PrimaryModes[0].Description;
+        var description = primaryIndex >= 0 ? PrimaryModes[primaryIndex].Description : otherIndex >= 0 ? OtherModes[otherIndex].Description : PrimaryModes[0].Description;
         var options = new List<UIElement>
         {
             Ui.Section(UiText.Get(UiKey.TypingMode), HelpButton(HelpTopic.TypingModes), primaryChoice, Ui.Text(description, true), Ui.Text(UiKey.OnlyOneModeActive, true),
-                Ui.Expander(UiText.Get(UiKey.OtherModes), other >= 0, otherChoice, Ui.Text(UiKey.OtherModesExplanation, true)))
+                Ui.Expander(UiText.Get(UiKey.OtherModes), otherIndex >= 0, otherChoice, Ui.Text(UiKey.OtherModesExplanation, true)))
         };
         // Modes without their own card add nothing here; the English-only and keyboard sections
         // follow for every mode.
@@ -347,9 +347,9 @@ internal sealed partial class MainWindow : Window
             // Counts the applications in this group that the user has switched back to normal
             // typing; the group opens expanded only when at least one exists, so changed groups
             // are visible at once.
-            int all = places.Count(place => !EnglishOnlyPlaces.KeepsEnglish(correction, place.Id));
+            int switchedBackCount = places.Count(place => !EnglishOnlyPlaces.KeepsEnglish(correction, place.Id));
             // Applications with no group in ApplicationGroups never get a toggle here.
-            applications.Add(Ui.Expander(UiText.Get(heading), all > 0, [.. places.Select(place =>
+            applications.Add(Ui.Expander(UiText.Get(heading), switchedBackCount > 0, [.. places.Select(place =>
                 PlaceToggle(correction, place.Id, place.ProductName, null, latin: true))]));
         }
         content.Add(Ui.Group(UiText.Get(UiKey.EnglishOnlyApplications), null, applications.ToArray()));

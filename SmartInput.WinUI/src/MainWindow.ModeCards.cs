@@ -148,28 +148,28 @@ internal sealed partial class MainWindow
             });
         });
 
-        List<UIElement> mode = [actionChoice, description];
+        List<UIElement> elements = [actionChoice, description];
         // Language-switch behaviours show only a note under the direction heading, no direction or
         // amount toggles; Direct with direct typing gets direction without amounts, and every
         // other behaviour gets both.
         if (CapsLockBehaviorPolicy.IsLanguageSwitch(behavior))
         {
-            mode.Add(Ui.Group(UiText.Get(UiKey.LanguageGroup), null,
+            elements.Add(Ui.Group(UiText.Get(UiKey.LanguageGroup), null,
                 behavior == CapsLockBehavior.SwitchToEnglish
                     ? Ui.Pair(languages, letters)
                     : languages));
-            mode.Add(Ui.Group(UiText.Get(UiKey.TextDirectionAndAmounts), HelpButton(HelpTopic.TextDirection),
+            elements.Add(Ui.Group(UiText.Get(UiKey.TextDirectionAndAmounts), HelpButton(HelpTopic.TextDirection),
                 Ui.Text(UiKey.CapsLockSwitchNoDirection, true)));
         }
         else if (behavior == CapsLockBehavior.ManualCorrectionWhileOn && settings.Correction.CapsLockManualTypesDirectly)
         {
-            mode.Add(TextDirectionGroup(settings, amounts: false, noAmountsNote: UiKey.DirectTypingAmountNote));
+            elements.Add(TextDirectionGroup(settings, amounts: false, noAmountsNote: UiKey.DirectTypingAmountNote));
         }
         else
         {
-            mode.Add(TextDirectionGroup(settings, amounts: true));
+            elements.Add(TextDirectionGroup(settings, amounts: true));
         }
-        return Ui.Card(UiText.Get(UiKey.ModeCapsLockSwitch), HelpButton(HelpTopic.CapsLock), [.. mode]);
+        return Ui.Card(UiText.Get(UiKey.ModeCapsLockSwitch), HelpButton(HelpTopic.CapsLock), [.. elements]);
     }
 
     private UIElement ShiftSwitchModeCard(AppSettings settings)
@@ -286,7 +286,7 @@ internal sealed partial class MainWindow
     {
         var field = ShortcutHost.Commands[command];
         var labels = ShortcutHost.Values(Session.Settings.Hotkeys);
-        if (await ShortcutRecorderAsync.ShowAsync(this, Root.ActualTheme, UiText.Get(field), labels[command]) is not { } value)
+        if (await ShortcutRecorder.ShowAsync(this, Root.ActualTheme, UiText.Get(field), labels[command]) is not { } value)
             return;
         try
         {

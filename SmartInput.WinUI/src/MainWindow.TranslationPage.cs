@@ -44,8 +44,8 @@ internal sealed partial class MainWindow : Window
         (EnglishOnlyPlaceGroup.PasswordManager, UiKey.EnglishOnlyPasswordManagers)
     ];
     /// <summary>
-    /// PriorityValues and PriorityOptions_ are paired by index, and the same holds for
-    /// WordFormValues and WordFormOptions_. An entry added to one array needs a matching entry at
+    /// PriorityValues and PriorityLabels are paired by index, and the same holds for
+    /// WordFormValues and WordFormLabels. An entry added to one array needs a matching entry at
     /// the same place in the other.
     /// </summary>
     private static readonly AmbiguousInputPriority[] PriorityValues =
@@ -55,7 +55,7 @@ internal sealed partial class MainWindow : Window
         AmbiguousInputPriority.Persian,
         AmbiguousInputPriority.English
     ];
-    private static readonly (UiKey Title, UiKey Description)[] PriorityOptions_ =
+    private static readonly (UiKey Title, UiKey Description)[] PriorityLabels =
     [
         (UiKey.PriorityNormal, UiKey.PriorityNormalDescription),
         (UiKey.PriorityContextual, UiKey.PriorityContextualDescription),
@@ -68,7 +68,7 @@ internal sealed partial class MainWindow : Window
         WordFormRecognition.Essential,
         WordFormRecognition.Off
     ];
-    private static readonly (UiKey Title, UiKey Description)[] WordFormOptions_ =
+    private static readonly (UiKey Title, UiKey Description)[] WordFormLabels =
     [
         (UiKey.WordFormsFull, UiKey.WordFormsFullDescription),
         (UiKey.WordFormsEnclitics, UiKey.WordFormsEncliticsDescription),

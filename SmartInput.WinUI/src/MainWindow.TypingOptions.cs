@@ -159,21 +159,21 @@ internal sealed partial class MainWindow : Window
         // instead of an out-of-range index.
         var selected = Math.Max(0, Array.IndexOf(PriorityValues, settings.Correction.AmbiguousInputPriority));
         // The note follows the selected option and is rewritten in the callback, so both places
-        // must use the same index into PriorityOptions_.
-        var note = Rich(PriorityOptions_[selected].Description, true, PersianCommaChord);
+        // must use the same index into PriorityLabels.
+        var note = Rich(PriorityLabels[selected].Description, true, PersianCommaChord);
         note.TextWrapping = TextWrapping.Wrap;
         var choice = Named<ComboBox>(
-            Choice(string.Empty, PriorityOptions_.Select(option => UiText.Get(option.Title)), selected, index =>
+            Choice(string.Empty, PriorityLabels.Select(option => UiText.Get(option.Title)), selected, index =>
             {
                 var priority = PriorityValues[index];
                 Session.Save(current => current with
                 {
                     Correction = current.Correction with { AmbiguousInputPriority = priority }
                 });
-                SetRich(note, PriorityOptions_[index].Description, PersianCommaChord);
+                SetRich(note, PriorityLabels[index].Description, PersianCommaChord);
             }), UiText.Get(UiKey.PriorityForAmbiguousInput));
-        var group = Ui.Text(UiKey.PriorityScope);
-        return [Group(UiText.Get(UiKey.PriorityForAmbiguousInput), null, choice, note, group)];
+        var scopeNote = Ui.Text(UiKey.PriorityScope);
+        return [Group(UiText.Get(UiKey.PriorityForAmbiguousInput), null, choice, note, scopeNote)];
     }
 
     private Microsoft.UI.Xaml.UIElement[] WordFormOptions(AppSettings settings)
@@ -181,17 +181,17 @@ internal sealed partial class MainWindow : Window
         // The same fallback to the first option applies here when the saved value is not in
         // WordFormValues.
         var selected = Math.Max(0, Array.IndexOf(WordFormValues, settings.Correction.WordFormRecognition));
-        var note = Ui.Text(WordFormOptions_[selected].Description);
+        var note = Ui.Text(WordFormLabels[selected].Description);
         note.TextWrapping = TextWrapping.Wrap;
         var choice = Named<ComboBox>(
-            Choice(string.Empty, WordFormOptions_.Select(option => UiText.Get(option.Title)), selected, index =>
+            Choice(string.Empty, WordFormLabels.Select(option => UiText.Get(option.Title)), selected, index =>
             {
                 var wordForms = WordFormValues[index];
                 Session.Save(current => current with
                 {
                     Correction = current.Correction with { WordFormRecognition = wordForms }
                 });
-                note.Text = UiText.Get(WordFormOptions_[index].Description);
+                note.Text = UiText.Get(WordFormLabels[index].Description);
             }), UiText.Get(UiKey.WordFormsChoice));
         ToolTipService.SetToolTip(choice, Tip(UiText.Get(UiKey.WordFormsTip)));
         return [Group(UiText.Get(UiKey.WordForms), HelpButton(HelpTopic.AutomaticCorrection), choice, note)];
@@ -324,7 +324,7 @@ internal sealed partial class MainWindow : Window
         {
             // The setting is applied before the controls change, so the note and warning describe
             // what has already taken effect.
-            await ApplyCapsLockSettings(english: EnglishHoldKey.CapsLock);
+            await ApplyEnglishHoldKey(english: EnglishHoldKey.CapsLock);
             keyChoice!.SelectedIndex = (int)EnglishHoldKey.CapsLock;
             ShowHoldNote(note, DirectHoldNote(EnglishHoldKey.CapsLock), EnglishHoldKey.CapsLock);
             ShowHoldNotice(warning, DirectHoldNote(EnglishHoldKey.CapsLock));
@@ -344,7 +344,7 @@ internal sealed partial class MainWindow : Window
         {
             // The apply throws a refused key before anything changes, so the choice snaps back and
             // the note, warning and toggles never move ahead of the setting they describe.
-            ApplyCapsLockSettings(english: (EnglishHoldKey)index);
+            ApplyEnglishHoldKey(english: (EnglishHoldKey)index);
             english = (EnglishHoldKey)index;
 
             ShowHoldNote(note, DirectHoldNote(english), english);
@@ -391,7 +391,7 @@ internal sealed partial class MainWindow : Window
     /// over, since this mode types Persian without it; any other clash refuses the choice with
     /// <see cref="UiKey.HoldKeysConflict"/> before anything is stored.
     /// </summary>
-    private Task ApplyCapsLockSettings(EnglishHoldKey english)
+    private Task ApplyEnglishHoldKey(EnglishHoldKey english)
     {
         var persian = HoldKeyBindings.From(Session.Settings.Correction).Persian;
         if (persian == english)

@@ -23,7 +23,7 @@ public class TextAndHelpTests
             var persian = entry.In(UiLanguage.Persian);
             Assert.All(new[] { english.Title, english.Body, persian.Title, persian.Body }, text => Assert.False(string.IsNullOrWhiteSpace(text)));
             Assert.Equal(english.Bullets.Count, persian.Bullets.Count);
-            Assert.Equal(english.MatchesText, persian.MatchesText);
+            Assert.Equal(english.Numbered, persian.Numbered);
             Assert.Contains(persian.Title, TextCatalog.IsPersianLetter);
         }
     }

@@ -201,10 +201,10 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
                 $"Download skipped version={target.Version}: the setup file is already in the folder; verifying it");
             // Verification runs on the thread pool, so the caller's thread is not blocked while
             // the file is checked.
-            var (sealed_, outcome) = await Task.Run(() => reuse
+            var (sealedInstaller, outcome) = await Task.Run(() => reuse
                 ? SealedInstaller.Open(setupPath, target)
                 : SealedInstaller.Seal(partialPath, setupPath, target)).ConfigureAwait(false);
-            Sealed(sealed_, outcome);
+            Sealed(sealedInstaller, outcome);
         }
         catch (Exception exception)
         {
@@ -259,7 +259,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
 
         try
         {
-            SealedInstaller? sealed_;
+            SealedInstaller? sealedInstaller;
             UpdateTarget target;
             bool resealed;
             lock (_gate)
@@ -273,11 +273,11 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
                     return;
                 }
                 target = status.Target!;
-                sealed_ = _sealed;
+                sealedInstaller = _sealed;
 
                 // Verification is repeated only if there is no seal for the current target
                 resealed =
-                    sealed_ is null || !sealed_.IsSealed || sealed_.Target != target;
+                    sealedInstaller is null || !sealedInstaller.IsSealed || sealedInstaller.Target != target;
                 if (resealed && !_machine.BeginVerify())
                 {
                     return;
@@ -412,7 +412,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
     private async Task LaunchAsync(UpdateTarget target, bool windowVisible)
     {
         var log = _folder.LogPath(target.Version);
-        SealedInstaller sealed_;
+        SealedInstaller sealedInstaller;
         lock (_gate)
         {
             // Checked again under the gate because ReleaseInstaller or a new Offer may have
@@ -421,18 +421,18 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             {
                 return;
             }
-            sealed_ = current;
+            sealedInstaller = current;
         }
         Publish();
 
         // Record run in marker before the app is closed
-        WriteMarker(target, sealed_.Path, log, windowVisible);
+        WriteMarker(target, sealedInstaller.Path, log, windowVisible);
         DiagnosticLog.Write("Updates", $"Install start version={target.Version} arguments=/passive /norestart /log");
 
         ISetupProcess process;
         try
         {
-            process = _launcher.Start(SetupLauncher.CreateStartInfo(sealed_.Path, log));
+            process = _launcher.Start(SetupLauncher.CreateStartInfo(sealedInstaller.Path, log));
         }
         catch (Win32Exception exception)
         {
@@ -444,10 +444,10 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
                 // Dispose before removing the marker: otherwise stale won't get cleaned up
                 lock (_gate)
                 {
-                    if (ReferenceEquals(_sealed, sealed_))
+                    if (ReferenceEquals(_sealed, sealedInstaller))
                         _sealed = null;
                 }
-                sealed_.Dispose();
+                sealedInstaller.Dispose();
             }
             DiagnosticLog.Write("Updates", $"Install start failed version={target.Version} error={exception.NativeErrorCode} failure={failure}");
             // Any start failure deletes the marker, because no setup is running that could report
@@ -466,7 +466,7 @@ internal sealed partial class UpdateInstallCoordinator : IDisposable
             var path = process.ImagePath();
             // A null path means the image could not be read; the launch then goes ahead. Only a
             // readable, different path is refused.
-            if (path is not null && !SamePath(path, sealed_.Path))
+            if (path is not null && !SamePath(path, sealedInstaller.Path))
             {
                 DiagnosticLog.Write("Updates", $"Install pid={process.Id} launchPathMismatch=true");
                 // The running process is not the sealed file, so it is not waited on and no

@@ -194,7 +194,7 @@ internal static class HelpContent
                 "Correction runs on this PC, and what you type is never sent anywhere. Only text you select and translate with Azure Translator leaves this PC.",
                 "If a word stays in English letters, type it with Caps Lock: under Settings › Typing › Caps Lock and hold key, choose Caps Lock as the Key for Persian. Then turn Caps Lock on, type the word (each key types its Persian letter), and turn Caps Lock off to continue.",
             ],
-            MatchesText: true),
+            Numbered: true),
         [HelpTopic.TypingModes] = new(
             Title: "Choosing a typing mode",
             Body: "Exactly one typing mode is active at a time. Selecting a mode turns the others off, and Settings › Typing shows only the options of the selected mode. There are two main modes; the two others are under Other modes.",
@@ -205,7 +205,7 @@ internal static class HelpContent
                 "Other modes: Caps Lock switch lets Caps Lock change the Windows language, or type Persian directly only while it is on.",
                 "Other modes: Shift key switch types in your second Windows language for as long as you hold the Shift key you chose as the switch key.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.AutomaticCorrection] = new(
             Title: "Automatic correction",
             Body: "A word becomes Persian when the evidence shows it was typed for the Persian layout: it is a known Persian word, or one of its keys is a Persian letter but only punctuation in English, such as , or ; inside the word. English words, words missing from both dictionaries, capitalized words, technical terms, web and email addresses, file paths, numbers and shortcuts stay as you typed them.",
@@ -230,7 +230,7 @@ internal static class HelpContent
                 "Persian digits in Persian text (off by default, under Settings › Typing › Automatic correction › Numbers): when it is on, a number of up to six digits that you finish with Space, Enter or Tab becomes the digits of your Persian layout if the word before it is Persian, so 3.5 becomes ۳٫۵. A comma counts as a separator only before exactly three digits (1,000). Numbers with a leading zero, times, dates, addresses, versions and anything in a spreadsheet, code editor or terminal stay as typed. Backspace reopens a converted number like a word, and a digit typed right after a Persian digit is a Persian digit; the Windows Persian layout types ASCII digits, so nothing changes there.",
                 "English-only places, under Settings › Typing: Fennovo leaves your keys as typed in a browser's address bar, in a field that holds a web address, in payment card and password fields and, in Automatic correction, in terminals, launchers, database tools, remote desktop and password managers. Switch any of them off to type there with your typing mode, as everywhere else. Password fields are always protected. A shell inside Windows Terminal, such as PowerShell, follows Windows Terminal's switch.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.ManualTyping] = new(
             Title: "Persian typing (direct)",
             Body: "Each key types its Persian letter the moment you press it, as on a Persian keyboard. Fennovo never reads, replaces or deletes what you typed in this mode.",
@@ -245,7 +245,7 @@ internal static class HelpContent
                 "Caps Lock does not pause this mode unless it is the hold key: the keys still type Persian letters while it is on.",
                 "Every letter key types Persian in every application except protected fields, including single-key shortcuts in games and editors; pause Fennovo there.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.CapsLock] = new(
             Title: "Caps Lock switch",
             Body: "Under When Caps Lock is on, choose what Caps Lock does.",
@@ -257,7 +257,7 @@ internal static class HelpContent
                 "Auto correction while on is no longer offered. A profile that already uses it keeps it, shown as (legacy): it works like Automatic correction while Caps Lock is on, with letters in normal case.",
                 "Both languages must already be installed in Windows: switching never installs one. Add a missing language under Keyboard with Install.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.ShiftSwitch] = new(
             Title: "Shift key switch",
             Body: "Hold the switch key to type in your second Windows language, and release it to return to the first. Nothing is corrected while this mode is selected.",
@@ -267,7 +267,7 @@ internal static class HelpContent
                 "When the second language is English, the first letter is capitalized for you and Caps Lock works normally.",
                 "Both languages must already be installed in Windows.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.KeyboardLayout] = new(
             Title: "Persian keyboard layout",
             Body: "Select the Persian layout you learned to type on, so each key produces the letter you expect.",
@@ -279,7 +279,7 @@ internal static class HelpContent
                 "When more than one English or Persian layout is installed, choose the one Fennovo switches to under Default English layout and Default Persian layout.",
                 "If English or Persian is not installed in Windows, choose one under Layout to install and press Install; Fennovo adds it for your account without administrator rights.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Correcting] = new(
             Title: "Correcting and undoing",
             Body: "Every conversion can be corrected or undone from the keyboard.",
@@ -292,7 +292,7 @@ internal static class HelpContent
                 "These three work inside the application you type in through the Fennovo text service (installed by the setup program). Password, read-only and composing fields are refused, and nothing is changed when the text moved or changed in between.",
                 "Convert non-dictionary words (Ctrl+Alt+N) is not available and is not registered in this build.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Dictionary] = new(
             Title: "Dictionaries and learning",
             Body: "Fennovo reads three separate things: the built-in dictionary, your personal dictionary, and the word review queue.",
@@ -303,7 +303,7 @@ internal static class HelpContent
                 "Word review queue: words proposed after a confirmed correction, waiting for you. A proposal does not affect recognition until you accept it. Accepting adds it to the personal dictionary; rejecting removes it. Turn on Add confirmed corrections to my personal dictionary automatically to skip the queue.",
                 "Add your own words with Add words, or press Ctrl+Alt+D to add the selected text. Import merges a JSON, CSV or TXT file into the personal dictionary and reports how many words were added, already there, already built in or rejected. Export writes personal words only, with each word's language.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.TextDirection] = new(
             Title: "Mixed text, direction and amounts",
             Body: "Fennovo keeps Persian and English in the right order.",
@@ -314,7 +314,7 @@ internal static class HelpContent
                 "In Automatic correction, when a paragraph starts with short plain English text you just typed, such as github, that start is typed again behind the mark so the line reads right to left, unless the editor shows it differently from the keys you typed. It is never typed again in an editor that corrects text by itself, in Word, Notepad or a console, or while Windows autocorrect for hardware keyboards is on: the mark then goes before the Persian word, and the paragraph may stay left to right.",
                 "Format Persian currency amounts works when Automatic correction converts تومان or ریال typed with English keys (j,lhk, vdhg) at Space, Enter, Tab or punctuation, and in the Caps Lock actions that convert finished words. The number typed just before it, separated only by spaces, is rewritten with Persian digits and thousands grouping, as in ۱٬۰۰۰ تومان. A number joined to other characters (a date, a time, code-1000) is left as it is, and so is a number that was already on screen before you clicked into the text. Units typed on the Persian keyboard and other words such as هزار تومان, میلیون or ت are never formatted, and nothing is formatted in Persian typing (direct) or by Toggle last typed word. Where Backspace reopens a converted word, after an amount it reopens only the unit; the number stays formatted.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Translation] = new(
             Title: "Translation and privacy",
             Body: "Translate selected text without leaving the app you are working in.",
@@ -332,7 +332,7 @@ internal static class HelpContent
                 "When Azure Translator answers that the quota or rate limit was reached, or that it is temporarily unavailable, Fennovo waits as long as Azure asks, up to a few seconds, and tries again, at most three times, before it tells you.",
                 "Load the model when Fennovo starts (on-device translation only, off by default) loads the downloaded model in the background once after start-up or after you turn it on, so the first translation does not wait for it; the model then stays in memory while Fennovo runs. Cancel download stops the model download.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Fonts] = new(
             Title: "Typing font and application fonts",
             Body: "Set your preferred Persian font as the default font of supported applications.",
@@ -346,7 +346,7 @@ internal static class HelpContent
                 "Restore previous puts back each application's earlier setting exactly.",
                 "Messaging apps such as WhatsApp and Telegram have no font setting that another program can change.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Shortcuts] = new(
             Title: "Keyboard shortcuts",
             Body: "Every shortcut can be changed under Settings › Shortcuts; where each one works is described in its topic.",
@@ -357,7 +357,7 @@ internal static class HelpContent
                 "Modifier-only combinations such as Alt+Shift are reserved by Windows for switching the keyboard.",
                 "Pause or resume typing (Ctrl+Alt+P by default) works in every application, also while Fennovo is paused. It does the same as the Pause button in the main window and the Pause typing item in the notification-area menu. While Fennovo is paused it touches no key: the keyboard works as plain Windows, and the notification-area icon is dimmed and reads Fennovo · Paused. Paused stays paused until you resume, even after a restart.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.StartupAndUpdates] = new(
             Title: "Startup and updates",
             Body: "Fennovo runs quietly in the notification area.",
@@ -371,7 +371,7 @@ internal static class HelpContent
                 "Test builds are never offered as updates.",
                 "Fennovo's publisher signs the release information. Once this copy of Fennovo holds the publisher's key, it checks that signature and the information's date before it shows any version: if the check fails, Settings › General › Updates says the update information could not be verified, is not signed, or is out of date, and offers nothing. An update source you enter must serve the publisher's own file, unchanged.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Troubleshooting] = new(
             Title: "Troubleshooting",
             Body: "Most problems have a quick fix.",
@@ -384,7 +384,7 @@ internal static class HelpContent
                 "Words appear in the wrong order: keep Stabilize mixed Persian and English text on, or use the editor's right-to-left command.",
                 "Reporting a problem: turn on Debug mode in Settings › General › Diagnostics, repeat what went wrong, then send the log from Open log folder or a saved report. The log records the words you type with what was decided and done, samples of the text your editor showed before the cursor, the application, window title and field you typed into, the settings in force, keyboard-layout changes and the records around anything that went wrong (every word is written to the file, with a per-application summary every 10 minutes; up to a full day is kept, eight files of 8 MiB). Sending it shares that text, so do not type passwords or private text while it is on. Use Report recent typing problem right after it happens, before anything else: turning Debug mode off afterwards clears the temporary log and the recent history, and only saved reports are kept.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.InterfaceLanguage] = new(
             Title: "Interface language",
             Body: "Interface language under Settings › General switches Fennovo's window, tray menu and messages between English and فارسی at once; typing works the same in either. Help has its own English/فارسی switch.",
@@ -394,12 +394,12 @@ internal static class HelpContent
                 "In Persian, the names of products, applications and fonts, keys such as Caps Lock, and paths stay in Latin letters. Windows' own dialogs, such as the file pickers, follow the Windows display language.",
                 "Help opens in the interface language. To read the English names, for example when you report a problem, switch Help to English or read the Glossary topic, which lists each setting in both languages.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Glossary] = new(
             Title: "Glossary",
             Body: "The names of the settings and commands in English and in Persian, so you can follow help or an answer written in the other language.",
             Bullets: [],
-            MatchesText: false),
+            Numbered: false),
     };
 
     /// <summary>
@@ -420,7 +420,7 @@ internal static class HelpContent
                 "اصلاح روی همین رایانه انجام می\u200cشود و آنچه تایپ می\u200cکنید به هیچ جا فرستاده نمی\u200cشود. فقط متنی که خودتان انتخاب کنید و با `Azure Translator` ترجمه کنید از این رایانه بیرون می\u200cرود.",
                 "اگر واژه\u200cای با حروف انگلیسی ماند، آن را با `Caps Lock` تایپ کنید. در «تنظیمات › تایپ › `Caps Lock` و کلید نگه\u200cداشتن»، `Caps Lock` را به\u200cعنوان «کلید برای فارسی» انتخاب کنید. سپس `Caps Lock` را روشن کنید و واژه را بنویسید؛ هر کلید حرف فارسی خودش را تایپ می\u200cکند. برای ادامه، `Caps Lock` را خاموش کنید.",
             ],
-            MatchesText: true),
+            Numbered: true),
         [HelpTopic.TypingModes] = new(
             Title: "انتخاب حالت تایپ",
             Body: "در هر لحظه فقط یک حالت تایپ فعال است. با انتخاب یک حالت، حالت\u200cهای دیگر خاموش می\u200cشوند و «تنظیمات › تایپ» فقط گزینه\u200cهای همان حالت را نشان می\u200cدهد. دو حالت اصلی هست و دو حالت دیگر زیر «حالت\u200cهای دیگر» آمده\u200cاند.",
@@ -431,7 +431,7 @@ internal static class HelpContent
                 "«حالت\u200cهای دیگر»: در «تعویض زبان با `Caps Lock`»، کلید `Caps Lock` زبان ویندوز را عوض می\u200cکند، یا فقط تا وقتی روشن است فارسی را مستقیم تایپ می\u200cکند.",
                 "«حالت\u200cهای دیگر»: در «تعویض زبان با `Shift`»، تا وقتی `Shift`ی را که به\u200cعنوان «کلید تعویض» انتخاب کرده\u200cاید نگه داشته\u200cاید، با زبان دوم ویندوز تایپ می\u200cکنید.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.AutomaticCorrection] = new(
             Title: "اصلاح خودکار",
             Body: "واژه\u200cای فارسی می\u200cشود که شواهد نشان دهد برای چیدمان فارسی تایپ شده است: یا واژهٔ فارسی شناخته\u200cشده\u200cای است، یا یکی از کلیدهایش در فارسی حرف است و در انگلیسی فقط نشانهٔ نگارشی، مثل `,` یا `;` در میان واژه. واژه\u200cهای انگلیسی، واژه\u200cهایی که در هیچ\u200cکدام از دو واژه\u200cنامه نیستند، واژه\u200cهایی که با حرف بزرگ شروع می\u200cشوند، اصطلاحات فنی، نشانی وب و ایمیل، مسیر فایل، عدد و میان\u200cبر همان\u200cطور که تایپ کرده\u200cاید می\u200cمانند.",
@@ -456,7 +456,7 @@ internal static class HelpContent
                 "«رقم\u200cهای فارسی در متن فارسی» (به\u200cطور پیش\u200cفرض خاموش است): وقتی روشن باشد، عددی تا شش رقم که با فاصله، `Enter` یا `Tab` تمام می\u200cکنید و واژهٔ پیش از آن فارسی است، به رقم\u200cهای صفحه\u200cکلید فارسی شما تبدیل می\u200cشود، مثلاً `3.5` به ۳٫۵. ویرگول فقط پیش از سه رقم دقیقاً جداکننده به حساب می\u200cآید (`1,000`). عددی که با صفر شروع شود، ساعت، تاریخ، نشانی، نسخه و هر چه در صفحه\u200cگسترده، ویرایشگر کد و ترمینال تایپ شود همان\u200cطور که تایپ شده می\u200cماند. `Backspace` عدد تبدیل\u200cشده را مثل واژه باز می\u200cکند و رقمی که درست پس از رقم فارسی تایپ شود فارسی است؛ صفحه\u200cکلید فارسی ویندوز رقم لاتین تایپ می\u200cکند و در آن چیزی تغییر نمی\u200cکند.",
                 "«جاهای فقط انگلیسی» در زبانهٔ تایپ: `Fennovo` در نوار نشانی مرورگر، کادری که یک نشانی وب در آن است، کادرهای کارت بانکی و رمز عبور و در اصلاح خودکار در ترمینال\u200cها، اجراکننده\u200cها، ابزارهای پایگاه داده، دسترسی از راه دور و برنامه\u200cهای مدیریت رمز عبور، کلیدها را همان\u200cطور که زده\u200cاید می\u200cگذارد. هر کدام را خاموش کنید تا آن\u200cجا هم مثل بقیهٔ جاها با حالت تایپ شما تایپ شود. کادر رمز عبور همیشه محافظت می\u200cشود. خط فرمانی که داخل `Windows Terminal` باز است، مثل `PowerShell`، از تنظیم `Windows Terminal` پیروی می\u200cکند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.ManualTyping] = new(
             Title: "تایپ مستقیم فارسی",
             Body: "هر کلید همان لحظه\u200cای که آن را می\u200cزنید حرف فارسی\u200cاش را می\u200cنویسد، درست مثل صفحه\u200cکلید فارسی. در این حالت `Fennovo` آنچه را نوشته\u200cاید هرگز نمی\u200cخواند، جایگزین نمی\u200cکند و پاک نمی\u200cکند.",
@@ -471,7 +471,7 @@ internal static class HelpContent
                 "`Caps Lock` این حالت را متوقف نمی\u200cکند، مگر اینکه کلید نگه\u200cداشتن باشد؛ تا وقتی روشن است هم کلیدها حرف فارسی می\u200cنویسند.",
                 "هر کلید حرفی در همهٔ برنامه\u200cها، جز کادرهای محافظت\u200cشده، فارسی می\u200cنویسد؛ میان\u200cبرهای تک\u200cکلیدی بازی\u200cها و ویرایشگرها هم از این قاعده بیرون نیستند. در چنین جاهایی `Fennovo` را موقتاً متوقف کنید.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.CapsLock] = new(
             Title: "تعویض زبان با `Caps Lock`",
             Body: "در «وقتی `Caps Lock` روشن است» تعیین کنید `Caps Lock` چه کاری بکند.",
@@ -483,7 +483,7 @@ internal static class HelpContent
                 "«اصلاح خودکار تا وقتی روشن است» دیگر در فهرست گزینه\u200cها نیست. نمایه\u200cای که از قبل آن را دارد، همان را با پسوند (قدیمی) نگه می\u200cدارد: تا وقتی `Caps Lock` روشن است، مثل «اصلاح خودکار» کار می\u200cکند و حروف عادی تایپ می\u200cشوند.",
                 "هر دو زبان باید از پیش در ویندوز نصب باشند؛ تعویض زبان هیچ زبانی را نصب نمی\u200cکند. زبانی را که نصب نیست، در بخش «صفحه\u200cکلید» با «نصب» اضافه کنید.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.ShiftSwitch] = new(
             Title: "تعویض زبان با `Shift`",
             Body: "تا وقتی «کلید تعویض» را نگه داشته\u200cاید، با زبان دوم ویندوز تایپ می\u200cکنید و با رها کردنش به زبان اول برمی\u200cگردید. تا وقتی این حالت انتخاب شده است، چیزی اصلاح نمی\u200cشود.",
@@ -493,7 +493,7 @@ internal static class HelpContent
                 "اگر زبان دوم انگلیسی باشد، نخستین حرف خودبه\u200cخود بزرگ نوشته می\u200cشود و `Caps Lock` مثل همیشه کار می\u200cکند.",
                 "هر دو زبان باید از پیش در ویندوز نصب باشند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.KeyboardLayout] = new(
             Title: "چیدمان صفحه\u200cکلید فارسی",
             Body: "چیدمانی را انتخاب کنید که تایپ فارسی را با آن یاد گرفته\u200cاید تا هر کلید همان حرفی را بنویسد که انتظار دارید.",
@@ -505,7 +505,7 @@ internal static class HelpContent
                 "اگر بیش از یک چیدمان انگلیسی یا فارسی نصب است، در «چیدمان پیش\u200cفرض انگلیسی» و «چیدمان پیش\u200cفرض فارسی» چیدمانی را انتخاب کنید که `Fennovo` به آن می\u200cرود.",
                 "اگر زبان انگلیسی یا فارسی در ویندوز نصب نیست، در «چیدمان برای نصب» یکی را انتخاب کنید و «نصب» را بزنید. `Fennovo` آن را بدون نیاز به دسترسی مدیر، برای حساب شما اضافه می\u200cکند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Correcting] = new(
             Title: "اصلاح و بازگردانی",
             Body: "هر تبدیلی را می\u200cتوان با صفحه\u200cکلید اصلاح کرد یا برگرداند.",
@@ -518,7 +518,7 @@ internal static class HelpContent
                 "این سه فرمان از راه سرویس متن `Fennovo`، که نصب\u200cکننده آن را نصب می\u200cکند، درون همان برنامه\u200cای کار می\u200cکنند که در آن تایپ می\u200cکنید. در کادرهای رمز عبور و فقط\u200cخواندنی، و روی متنی که هنوز در حال ترکیب است، کاری انجام نمی\u200cشود؛ اگر متن در این فاصله جابه\u200cجا یا عوض شده باشد هم چیزی تغییر نمی\u200cکند.",
                 "«تبدیل واژه\u200cهای خارج از واژه\u200cنامه» (`Ctrl+Alt+N`) در این نسخه در دسترس نیست و ثبت نمی\u200cشود.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Dictionary] = new(
             Title: "واژه\u200cنامه\u200cها و یادگیری",
             Body: "`Fennovo` با سه چیز جدا کار می\u200cکند: «واژه\u200cنامهٔ پایه»، «واژه\u200cنامهٔ شخصی» و «صف بازبینی واژه\u200cها».",
@@ -529,7 +529,7 @@ internal static class HelpContent
                 "«صف بازبینی واژه\u200cها»: واژه\u200cهایی که پس از یک اصلاح تأییدشده پیشنهاد شده\u200cاند و منتظر تصمیم شما هستند. پیشنهاد تا وقتی آن را نپذیرید بر تشخیص اثری ندارد. با پذیرفتن، واژه به واژه\u200cنامهٔ شخصی افزوده می\u200cشود و با رد کردن، از صف بیرون می\u200cرود. برای دور زدن صف، «افزودن خودکار اصلاح\u200cهای تأییدشده به واژه\u200cنامهٔ شخصی» را روشن کنید.",
                 "واژه\u200cهای خودتان را با «افزودن واژه\u200cها» اضافه کنید، یا متن انتخاب\u200cشده را با `Ctrl+Alt+D` بیفزایید. «وارد کردن» یک فایل `JSON`، `CSV` یا `TXT` را با واژه\u200cنامهٔ شخصی ادغام می\u200cکند و نشان می\u200cدهد چند واژه افزوده شد، چند واژه از پیش بود، چند واژه در واژه\u200cنامهٔ پایه بود و چند واژه نامعتبر بود. «صادر کردن» فقط واژه\u200cهای شخصی را همراه زبان هر واژه می\u200cنویسد.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.TextDirection] = new(
             Title: "متن ترکیبی، جهت و مبلغ",
             Body: "`Fennovo` فارسی و انگلیسی را به ترتیب درست نگه می\u200cدارد.",
@@ -540,7 +540,7 @@ internal static class HelpContent
                 "در «اصلاح خودکار»، اگر بند با متن کوتاه و سادهٔ انگلیسی\u200cای شروع شود که همین حالا تایپ کرده\u200cاید، مثل `github`، همان آغاز پشت نشانه دوباره تایپ می\u200cشود تا سطر راست\u200cبه\u200cچپ خوانده شود، مگر اینکه ویرایشگر آن را متفاوت با کلیدهایی که زده\u200cاید نشان دهد. این آغاز هرگز دوباره تایپ نمی\u200cشود اگر ویرایشگر خودش متن را اصلاح کند، در `Word`، `Notepad` یا پنجرهٔ خط فرمان، یا وقتی تصحیح خودکار ویندوز برای صفحه\u200cکلید سخت\u200cافزاری روشن است: در این حالت نشانه پیش از واژهٔ فارسی می\u200cآید و ممکن است بند چپ\u200cبه\u200cراست بماند.",
                 "«قالب\u200cبندی مبلغ\u200cهای تومان و ریال» وقتی کار می\u200cکند که «اصلاح خودکار» واژهٔ «`تومان`» یا «`ریال`» را که با کلیدهای انگلیسی (`j,lhk` یا `vdhg`) تایپ شده، هنگام زدن فاصله، `Enter`، `Tab` یا یک نشانهٔ نگارشی تبدیل کند؛ گزینه\u200cهای `Caps Lock` که واژهٔ تمام\u200cشده را تبدیل می\u200cکنند هم همین\u200cطورند. در این صورت عددی که درست پیش از واحد تایپ شده و فقط با فاصله از آن جداست، با رقم فارسی و جداکنندهٔ هزارگان نوشته می\u200cشود، مثل «`۱٬۰۰۰ تومان`». عددی که به نویسهٔ دیگری چسبیده باشد (تاریخ، ساعت یا `code-1000`) دست نمی\u200cخورد؛ عددی هم که پیش از آنکه در متن کلیک کنید در متن بوده همان\u200cطور می\u200cماند. واحدی که با صفحه\u200cکلید فارسی تایپ شود و واژه\u200cهایی مثل «`هزار تومان`»، «`میلیون`» یا «`ت`» هیچ\u200cوقت قالب\u200cبندی نمی\u200cشوند. در «تایپ مستقیم فارسی» و با «تبدیل واژهٔ آخر» هم هیچ مبلغی قالب\u200cبندی نمی\u200cشود. هر جا `Backspace` واژهٔ تبدیل\u200cشده را باز کند، پس از مبلغ فقط واحد را باز می\u200cکند و عدد قالب\u200cبندی\u200cشده می\u200cماند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Translation] = new(
             Title: "ترجمه و حریم خصوصی",
             Body: "متن انتخاب\u200cشده را بدون بیرون رفتن از برنامه\u200cای که در آن کار می\u200cکنید ترجمه کنید.",
@@ -558,7 +558,7 @@ internal static class HelpContent
                 "اگر `Azure Translator` پاسخ دهد که سهمیه یا محدودیت نرخ پر شده یا موقتاً در دسترس نیست، `Fennovo` به اندازه\u200cای که `Azure` می\u200cخواهد، تا چند ثانیه، صبر می\u200cکند و دوباره تلاش می\u200cکند؛ حداکثر سه بار، و سپس به شما خبر می\u200cدهد.",
                 "«بارگذاری مدل هنگام شروع `Fennovo`» (فقط برای ترجمهٔ روی دستگاه؛ به\u200cطور پیش\u200cفرض خاموش) مدل دریافت\u200cشده را یک بار پس از شروع برنامه یا پس از روشن کردن این گزینه در پس\u200cزمینه بارگذاری می\u200cکند تا نخستین ترجمه منتظر آن نماند؛ مدل سپس تا وقتی `Fennovo` اجرا می\u200cشود در حافظه می\u200cماند. «لغو دریافت» دریافت مدل را متوقف می\u200cکند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Fonts] = new(
             Title: "قلم تایپ و قلم برنامه\u200cها",
             Body: "قلم فارسی دلخواهتان را قلم پیش\u200cفرض برنامه\u200cهای پشتیبانی\u200cشده کنید.",
@@ -572,7 +572,7 @@ internal static class HelpContent
                 "«بازگرداندن تنظیم قبلی» تنظیم پیشین هر برنامه را دقیقاً برمی\u200cگرداند.",
                 "پیام\u200cرسان\u200cهایی مثل `WhatsApp` و `Telegram` تنظیم قلمی ندارند که برنامهٔ دیگری بتواند تغییرش دهد.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Shortcuts] = new(
             Title: "میان\u200cبرهای صفحه\u200cکلید",
             Body: "هر میان\u200cبر را می\u200cتوان در «تنظیمات › میان\u200cبرها» تغییر داد؛ اینکه هر کدام کجا کار می\u200cکند در بخش خودش آمده است.",
@@ -583,7 +583,7 @@ internal static class HelpContent
                 "ترکیبی که فقط از کلیدهای کمکی ساخته شده باشد، مثل `Alt+Shift`، در اختیار ویندوز است و زبان صفحه\u200cکلید را عوض می\u200cکند.",
                 "«توقف یا ادامهٔ تایپ» (به\u200cطور پیش\u200cفرض `Ctrl+Alt+P`) در همهٔ برنامه\u200cها، حتی وقتی `Fennovo` متوقف است، کار می\u200cکند. همان کاری را می\u200cکند که دکمهٔ توقف در پنجرهٔ اصلی و گزینهٔ توقف تایپ در منوی ناحیهٔ اعلان می\u200cکنند. تا وقتی `Fennovo` متوقف است به هیچ کلیدی دست نمی\u200cزند: صفحه\u200cکلید مثل خود ویندوز کار می\u200cکند و نشان ناحیهٔ اعلان کم\u200cرنگ می\u200cشود و راهنمای آن نشان می\u200cدهد که `Fennovo` متوقف است. توقف تا ادامه می\u200cماند، حتی پس از راه\u200cاندازی دوباره.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.StartupAndUpdates] = new(
             Title: "اجرا با ویندوز و به\u200cروزرسانی",
             Body: "`Fennovo` بی\u200cسروصدا در ناحیهٔ اعلان ویندوز کار می\u200cکند.",
@@ -597,7 +597,7 @@ internal static class HelpContent
                 "نسخه\u200cهای آزمایشی هرگز به\u200cعنوان به\u200cروزرسانی پیشنهاد نمی\u200cشوند.",
                 "ناشر `Fennovo` اطلاعات انتشار را امضا می\u200cکند. از زمانی که این نسخه از `Fennovo` کلید ناشر را داشته باشد، پیش از نشان دادن هر نسخه، آن امضا و تاریخ اطلاعات را بررسی می\u200cکند: اگر بررسی ناموفق باشد، «تنظیمات › عمومی › به\u200cروزرسانی» می\u200cگوید اطلاعات به\u200cروزرسانی تأیید نشد، امضا ندارد یا قدیمی است، و چیزی پیشنهاد نمی\u200cکند. نشانی به\u200cروزرسانی\u200cای که خودتان وارد می\u200cکنید باید همان فایل ناشر را بی\u200cتغییر ارائه کند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Troubleshooting] = new(
             Title: "رفع اشکال",
             Body: "بیشتر مشکل\u200cها راه\u200cحل ساده\u200cای دارند.",
@@ -610,7 +610,7 @@ internal static class HelpContent
                 "ترتیب واژه\u200cها به هم می\u200cریزد: «پایدار نگه\u200cداشتن متن ترکیبی فارسی و انگلیسی» را روشن نگه دارید یا از فرمان راست\u200cبه\u200cچپ خود ویرایشگر استفاده کنید.",
                 "گزارش مشکل: در «تنظیمات › عمومی › عیب\u200cیابی»، «حالت اشکال\u200cزدایی» را روشن کنید، کاری را که درست انجام نشد تکرار کنید و لاگ را از «باز کردن پوشهٔ لاگ» یا یک گزارش ذخیره\u200cشده را بفرستید. این لاگ واژه\u200cهایی را که تایپ می\u200cکنید همراه با تصمیم و کار برنامه ثبت می\u200cکند، و نیز نمونه\u200cهایی از متنی که ویرایشگر پیش از نشانگر نشان داده، نام برنامه، عنوان پنجره و کادری که در آن تایپ کرده\u200cاید، تنظیمات فعال، تغییرهای چیدمان صفحه\u200cکلید و رکوردهای پیرامون هر خطا (هر واژه در فایل نوشته می\u200cشود و هر 10 دقیقه خلاصه\u200cای برای هر برنامه؛ تا یک روز کامل، هشت فایل 8 مگابایتی، نگه داشته می\u200cشود). فرستادن آن این متن\u200cها را در اختیار گیرنده می\u200cگذارد، پس تا روشن است رمز عبور یا متن خصوصی تایپ نکنید. درست پس از رخ دادن مشکل و پیش از هر کار دیگری، «گزارش مشکل تایپ اخیر» را بزنید. با خاموش کردن حالت اشکال\u200cزدایی، لاگ موقت و سابقهٔ اخیر پاک می\u200cشوند و فقط گزارش\u200cهای ذخیره\u200cشده می\u200cمانند.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.InterfaceLanguage] = new(
             Title: "زبان برنامه",
             Body: "«زبان برنامه» در «تنظیمات › عمومی» زبان پنجره، منوی ناحیهٔ اعلان و پیام\u200cهای `Fennovo` را همان لحظه بین انگلیسی و فارسی عوض می\u200cکند؛ تایپ در هر دو زبان یکسان کار می\u200cکند. «راهنما» کلید انگلیسی/فارسی خودش را دارد.",
@@ -620,11 +620,11 @@ internal static class HelpContent
                 "در فارسی هم نام محصول\u200cها، برنامه\u200cها و قلم\u200cها، کلیدهایی مثل `Caps Lock` و مسیرها با حروف لاتین می\u200cمانند. پنجره\u200cهای خود ویندوز، مثل پنجرهٔ انتخاب فایل، از زبان نمایش ویندوز پیروی می\u200cکنند.",
                 "«راهنما» به زبان برنامه باز می\u200cشود. برای خواندن نام\u200cهای انگلیسی، مثلاً هنگام گزارش مشکل، «راهنما» را به انگلیسی ببرید یا بخش واژه\u200cنامهٔ اصطلاحات را بخوانید که نام هر تنظیم را به هر دو زبان آورده است.",
             ],
-            MatchesText: false),
+            Numbered: false),
         [HelpTopic.Glossary] = new(
             Title: "واژه\u200cنامهٔ اصطلاحات",
             Body: "نام تنظیم\u200cها و فرمان\u200cها به فارسی و انگلیسی. با این فهرست می\u200cتوانید راهنما یا پاسخی را که به زبان دیگر نوشته شده است دنبال کنید.",
             Bullets: [],
-            MatchesText: false),
+            Numbered: false),
     };
 }

@@ -4,10 +4,10 @@ namespace SmartInput.WinUI.Views;
 
 /// <summary>
 /// One help topic in one language: its title, the paragraph under it and its points.
-/// <paramref name="MatchesText"/> is true where the points are steps taken in order, shown
+/// <paramref name="Numbered"/> is true where the points are steps taken in order, shown
 /// numbered; otherwise they are bullets.
 /// </summary>
-internal sealed record HelpText(string Title, string Body, IReadOnlyList<string> Bullets, bool MatchesText);
+internal sealed record HelpText(string Title, string Body, IReadOnlyList<string> Bullets, bool Numbered);
 
 /// <summary>A run of help text; <paramref name="Ltr"/> runs render left to right (see <see cref="HelpContent.Parts"/>).</summary>
 internal sealed record HelpPart(string Text, bool Ltr);

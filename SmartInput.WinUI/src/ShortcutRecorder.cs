@@ -13,7 +13,7 @@ namespace SmartInput.WinUI;
 /// combination pressed and offers Save only once a combination formats as a gesture. The owner's
 /// <see cref="MainWindow.Dialog"/> shows it, so global shortcuts are suspended while it is open.
 /// </summary>
-internal static class ShortcutRecorderAsync
+internal static class ShortcutRecorder
 {
     /// <summary>The recorded gesture, or null when the dialog was cancelled.</summary>
     public static async Task<string?> ShowAsync(MainWindow owner, ElementTheme theme, string title, string current)
