@@ -69,7 +69,7 @@ namespace Fennovo.Setup
             {
                 File.AppendAllText(report, failure + Environment.NewLine + Environment.NewLine);
             }
-            catch (Exception path) when (path is IOException || path is UnauthorizedAccessException)
+            catch (Exception writeFailure) when (writeFailure is IOException || writeFailure is UnauthorizedAccessException)
             {
                 // An empty path marks that the report could not be written, and the message box
                 // then omits the Details line.

@@ -130,8 +130,8 @@ public sealed class ProbeOrchestrator {
 
         // The gate runs before the second stability check so that ineligible surfaces never
         // trigger another focus query.
-        var (kind, _, _) = SnapshotBuilder.Classify(observation);
-        if (!SnapshotBuilder.IsEligibleForBoundedContext(observation, kind)) {
+        var (classification, _, _) = SnapshotBuilder.Classify(observation);
+        if (!SnapshotBuilder.IsEligibleForBoundedContext(observation, classification)) {
             ReleaseSurface();
             return SnapshotBuilder.FromObservation(observation, tokens, contextOutcome: null, CompositionState.Unknown, nativeSelection: null);
         }

@@ -11,20 +11,20 @@ public static class SnapshotBuilder
     /// Derives the structural facts the pure classifier needs and returns the two flags it computed
     /// so callers reuse them instead of re-deriving.
     /// </summary>
-    public static (FieldRoleClassification Classification, bool HasEditableSurface, bool Positional) Classify(FocusedSurfaceObservation observation)
+    public static (FieldRoleClassification Classification, bool HasEditableSurface, bool PositivelyNonText) Classify(FocusedSurfaceObservation observation)
     {
         var hasText = observation.HasValuePattern || observation.HasTextPattern;
         // A surface counts as positively non-text only when no value or text pattern is present; a
         // button exposing a text pattern is still treated as a text surface.
-        var positional = !hasText && NonTextControlTypeIds.Contains(observation.ControlTypeId);
+        var positivelyNonText = !hasText && NonTextControlTypeIds.Contains(observation.ControlTypeId);
         var facts = new TypingSurfaceStructuralFacts
         {
             Protection = observation.Protection,
             Editability = observation.Editability,
             HasEditableEditOrDocumentSurface = hasText,
-            IsPositivelyNonText = positional
+            IsPositivelyNonText = positivelyNonText
         };
-        return (FieldRoleClassifier.Classify(facts), hasText, positional);
+        return (FieldRoleClassifier.Classify(facts), hasText, positivelyNonText);
     }
 
     /// <summary>Whether a healthy bounded context should be requested for this surface.</summary>
@@ -43,7 +43,7 @@ public static class SnapshotBuilder
         ChangeSubscriptionResult? changeSubscription = null,
         ChangeDeliveryCounts? changeDelivery = null)
     {
-        var (classification, hasText, positional) = Classify(observation);
+        var (classification, hasText, positivelyNonText) = Classify(observation);
         // A missing outcome counts as an unhealthy read, not as unknown.
         var contextHealthy = contextOutcome?.ReadSucceeded ?? false;
         // Geometry is usable if either caret or selection is anything other than Unsupported, so
@@ -60,7 +60,7 @@ public static class SnapshotBuilder
             DesktopOrSessionUnavailable = false,
             IdentityStrength = observation.IdentityStrength,
             Editability = observation.Editability,
-            IsPositivelyNonText = positional,
+            IsPositivelyNonText = positivelyNonText,
             IsMetadataOnlySurface = classification.IsMetadataOnlySurface,
             Composition = composition,
             HasLocalReadRoute = geometryHealthy,

@@ -977,12 +977,12 @@ public sealed class DiagnosticJournal : IDisposable
         return text[..limit] + "…[+" + (text.Length - limit).ToString(CultureInfo.InvariantCulture) + "]";
     }
 
-    private string Cut(string json, bool keepTail = true)
+    private string Cut(string json, bool isRecord = true)
     {
         // Records are limited to MaxRecordChars. The final write allows 40 times that. A record
         // over its limit is replaced by a "cut" marker holding its length and its first 80
         // characters, so the output stays valid JSON.
-        var limit = keepTail ? _limits.MaxRecordChars : _limits.MaxRecordChars * 40;
+        var limit = isRecord ? _limits.MaxRecordChars : _limits.MaxRecordChars * 40;
         if (json.Length <= limit)
             return json;
         Interlocked.Increment(ref _truncated);

@@ -111,11 +111,11 @@ public static class DiagnosticLog
             _detail = detail;
             // Only compact full detail keeps the larger rotation set; the
             // other compact levels use the smaller two-file limit.
-            bool maximumDirectory = compact && detail == DiagnosticDetail.Full;
-            Interlocked.Exchange(ref _maximumBytes, maximumDirectory
+            bool fullDetailRotation = compact && detail == DiagnosticDetail.Full;
+            Interlocked.Exchange(ref _maximumBytes, fullDetailRotation
                 ? FullDetailMaximumFileBytes : compact
                 ? CompactMaximumFileBytes : MaximumFileBytes);
-            _retainedFiles = maximumDirectory ? FullDetailRetainedFiles : 2;
+            _retainedFiles = fullDetailRotation ? FullDetailRetainedFiles : 2;
             // The journal captures this queue rather than reading _queue, so its lines stay with
             // their own generation.
             _journal = compact

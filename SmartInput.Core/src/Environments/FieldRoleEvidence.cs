@@ -62,7 +62,7 @@ public static class FieldRoleClassifier
         if (facts.ProfileMatch is { IsValidated: true } validated) return Result(validated.Profile.InferredRole, RoleEvidenceKind.ValidatedProfile, validated.Profile.ProfileId, candidates);
         // An unvalidated profile never decides the role; it is only recorded as a candidate, with
         // its id after "UnvalidatedProfile:".
-        if (facts.ProfileMatch is { IsValidated: false } match2) candidates = candidates.Add("UnvalidatedProfile:" + match2.Profile.ProfileId);
+        if (facts.ProfileMatch is { IsValidated: false } unvalidated) candidates = candidates.Add("UnvalidatedProfile:" + unvalidated.Profile.ProfileId);
 
         // A declared role of Unknown counts as no declaration, so structural rules below still
         // apply.

@@ -25,8 +25,8 @@ public static partial class Validator
     private static partial Regex GitHubRefRegex();
 
     [GeneratedRegex(@"^[A-Z]{2,10}$", RegexOptions.CultureInvariant)]
-    private static partial Regex ConstantRegex();
+    private static partial Regex AcronymRegex();
 
     [GeneratedRegex(@"^[A-Za-z_][A-Za-z0-9_]{1,63}$", RegexOptions.CultureInvariant)]
-    private static partial Regex ErrorCodeRegex();
+    private static partial Regex CodeIdentifierRegex();
 }

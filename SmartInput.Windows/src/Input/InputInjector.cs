@@ -1428,17 +1428,17 @@ public sealed partial class InputInjector : IInputInjector
         {
             // The capabilities are looked up on every attempt, because Classify can record painted
             // order while the loop is running.
-            var steadiness = EditorCapabilityStore.For(CurrentEditorKey());
+            var capabilities = EditorCapabilityStore.For(CurrentEditorKey());
             var result = ResolveInPaintedOrderEditor(
-                SelectPreviousTextOnce(source, precedingText), steadiness.PaintedOrder);
-            DiagnosticLog.Write("Replace", $"Select previous text attempt {attempt}: source='{source}' preceding='{precedingText}' result={result}{(steadiness.PaintedOrder ? " (this editor paints out of order, so a lagging read is not trusted)" : string.Empty)}.");
+                SelectPreviousTextOnce(source, precedingText), capabilities.PaintedOrder);
+            DiagnosticLog.Write("Replace", $"Select previous text attempt {attempt}: source='{source}' preceding='{precedingText}' result={result}{(capabilities.PaintedOrder ? " (this editor paints out of order, so a lagging read is not trusted)" : string.Empty)}.");
             // Only Mismatch and Lagging are read again, within four attempts, and never for an
             // editor whose store says retries do not converge.
-            if (!ShouldReadAgain(result, attempt, steadiness.ShouldRetryOffsetReads)) return result;
+            if (!ShouldReadAgain(result, attempt, capabilities.ShouldRetryOffsetReads)) return result;
             // Closing the selection before a retry lets the next read start from the caret; if
             // that close moved the caret and the editor must confirm, the read stops here.
-            var carry = ResolveAfterClosingSelection(CollapseSelection(), editorMustConfirm);
-            if (carry is { } refused)
+            var refusal = ResolveAfterClosingSelection(CollapseSelection(), editorMustConfirm);
+            if (refusal is { } refused)
             {
                 DiagnosticLog.Write("Replace", $"Stopped reading '{source}': closing the selection moved the caret, so its position is no longer known.");
                 return refused;
@@ -2064,12 +2064,12 @@ public sealed partial class InputInjector : IInputInjector
         var restored = textPattern.GetSelection();
         if (restored.Length == 1)
         {
-            var backward = restored[0].Clone();
+            var collapsedRange = restored[0].Clone();
             // The range is collapsed onto its own end so that a selection which failed to confirm
             // leaves no text selected.
-            backward.MoveEndpointByRange(TextPatternRangeEndpoint.Start, backward,
+            collapsedRange.MoveEndpointByRange(TextPatternRangeEndpoint.Start, collapsedRange,
                 TextPatternRangeEndpoint.End);
-            backward.Select();
+            collapsedRange.Select();
         }
         return false;
     }

@@ -197,7 +197,7 @@ public sealed class ParagraphReadTrace
 
 		// Stamped BEFORE any ask.
 		var began = nowMilliseconds();
-		ElementObservation? element2 = null;
+		ElementObservation? elementObservation = null;
 		DocumentObservation? document = null;
 		// "not-held": there was no ask to refuse.
 		var elementStatus = "not-held";
@@ -215,16 +215,16 @@ public sealed class ParagraphReadTrace
 		var elementSource = ElementSource;
 		if (elementSource != null)
 		{
-			(element2, elementStatus) = Observe(elementSource);
+			(elementObservation, elementStatus) = Observe(elementSource);
 		}
 		else if (element is not null)
 		{
-			(element2, elementStatus) = Observe(() => ObserveElement(element));
+			(elementObservation, elementStatus) = Observe(() => ObserveElement(element));
 		}
 
 		if (!keepGoing())
 		{
-			RecordLater(began, nowMilliseconds(), element2, elementStatus, null, "abandoned:session-ended", "abandoned:session-ended");
+			RecordLater(began, nowMilliseconds(), elementObservation, elementStatus, null, "abandoned:session-ended", "abandoned:session-ended");
 			return;
 		}
 
@@ -243,7 +243,7 @@ public sealed class ParagraphReadTrace
 			caretStatus = caretRange is null ? "not-held" : document is null ? documentStatus : "ok";
 		}
 
-		RecordLater(began, nowMilliseconds(), element2, elementStatus, document, documentStatus, caretStatus);
+		RecordLater(began, nowMilliseconds(), elementObservation, elementStatus, document, documentStatus, caretStatus);
 	}
 
 	private static (T? Value, string Status) Observe<T>(Func<T> ask) where T : class
@@ -375,7 +375,7 @@ public sealed class ParagraphReadTrace
 
 	private static ElementObservation ObserveElement(AutomationElement element)
 	{
-		var id = element.Current;
+		var current = element.Current;
 		// An element without a runtime id is compared as an empty sequence.
 		var runtimeId = element.GetRuntimeId() ?? [];
 		var observed = AutomationElement.FocusedElement;
@@ -392,18 +392,18 @@ public sealed class ParagraphReadTrace
 		}
 
 		return new(
-			id.ProcessId,
-			ProcessName(id.ProcessId),
-			((AutomationIdentifier)id.ControlType).ProgrammaticName.Replace("ControlType.", string.Empty, StringComparison.Ordinal),
-			id.FrameworkId ?? string.Empty,
-			id.ClassName ?? string.Empty,
-			id.AutomationId ?? string.Empty,
-			id.NativeWindowHandle,
-			id.HasKeyboardFocus,
+			current.ProcessId,
+			ProcessName(current.ProcessId),
+			current.ControlType.ProgrammaticName.Replace("ControlType.", string.Empty, StringComparison.Ordinal),
+			current.FrameworkId ?? string.Empty,
+			current.ClassName ?? string.Empty,
+			current.AutomationId ?? string.Empty,
+			current.NativeWindowHandle,
+			current.HasKeyboardFocus,
 			string.Join('.', runtimeId),
 			same,
-			id.Name ?? string.Empty,
-			id.HelpText ?? string.Empty,
+			current.Name ?? string.Empty,
+			current.HelpText ?? string.Empty,
 			value);
 	}
 

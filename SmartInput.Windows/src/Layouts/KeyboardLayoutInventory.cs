@@ -195,17 +195,17 @@ public static class KeyboardLayoutInventory
             using var key = Registry.LocalMachine.OpenSubKey(LayoutsKey + "\\" + klid);
             // An '@' value is an indirect resource string; if it fails to load, the plain Layout
             // Text is used, then the KLID itself.
-            if (key?.GetValue("Layout Display Name") is string s && s.StartsWith('@'))
+            if (key?.GetValue("Layout Display Name") is string displayName && displayName.StartsWith('@'))
             {
                 StringBuilder builder = new StringBuilder(256);
-                if (NativeMethods.SHLoadIndirectString(s, builder, builder.Capacity, IntPtr.Zero) == 0)
+                if (NativeMethods.SHLoadIndirectString(displayName, builder, builder.Capacity, IntPtr.Zero) == 0)
                 {
                     return builder.ToString();
                 }
             }
 
-            return key?.GetValue("Layout Text") is string s2 && s2.Length > 0
-                ? s2
+            return key?.GetValue("Layout Text") is string layoutText && layoutText.Length > 0
+                ? layoutText
                 : klid;
         }
         catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or COMException)

@@ -117,8 +117,8 @@ public sealed class SmartDetectionEngine : IDetectionEngine
 
         // Protection is decided before a single boost fires: a token the user added to the
         // do-not-convert list, or one that is itself a technical expression, is blocked here.
-        var blockedSourceScore = 0;
-        var allowedSourceScore = 0;
+        var sourceScore = 0;
+        var targetScore = 0;
         var isInUserDictionary = _lexiconStore.IsUserExactMatch(normalizedTarget, targetLanguage);
         var isHighFrequencyWord = _lexiconStore.IsHighFrequency(normalizedTarget, targetLanguage);
         var isNormalFrequencyWord = _lexiconStore.IsBuiltinWord(normalizedTarget, targetLanguage);
@@ -133,9 +133,9 @@ public sealed class SmartDetectionEngine : IDetectionEngine
             || _lexiconStore.IsShortcutExpression(protectionSource)
             || _technicalPatternDetector.IsSourceProtectionPattern(protectionSource))
         {
-            // blockedSourceScore is still zero here, so the score reported is the protected-source
+            // sourceScore is still zero here, so the score reported is the protected-source
             // score alone.
-            return Blocked(blockedSourceScore + _policy.ProtectedSourceScore, "Source token is protected by prevent-conversion or technical pattern.");
+            return Blocked(sourceScore + _policy.ProtectedSourceScore, "Source token is protected by prevent-conversion or technical pattern.");
         }
 
         // Derivation and the ambiguous-input priority act only on an automatic trigger in an
@@ -220,72 +220,72 @@ public sealed class SmartDetectionEngine : IDetectionEngine
 
         if (_lexiconStore.IsUserExactMatch(normalized, sourceLanguage))
         {
-            blockedSourceScore += _policy.UserDictionaryScore;
+            sourceScore += _policy.UserDictionaryScore;
         }
 
         if (isInUserDictionary)
         {
-            allowedSourceScore += _policy.UserDictionaryScore;
+            targetScore += _policy.UserDictionaryScore;
         }
 
         if (_lexiconStore.IsTechnicalMatch(normalizedTarget))
         {
-            allowedSourceScore += _policy.TechnicalTargetScore;
+            targetScore += _policy.TechnicalTargetScore;
         }
 
         if (_technicalPatternDetector.IsStrongPattern(normalizedTarget))
         {
-            allowedSourceScore += _policy.StrongPatternTargetScore;
+            targetScore += _policy.StrongPatternTargetScore;
         }
 
-        blockedSourceScore += GetLexicalScore(normalized, sourceLanguage);
-        allowedSourceScore += GetLexicalScore(normalizedTarget, targetLanguage);
+        sourceScore += GetLexicalScore(normalized, sourceLanguage);
+        targetScore += GetLexicalScore(normalizedTarget, targetLanguage);
 
         if (isColloquialObjectForm)
         {
-            allowedSourceScore += _policy.ColloquialObjectFormScore;
+            targetScore += _policy.ColloquialObjectFormScore;
         }
 
         // A derived form that is already a built-in word has its lexical score, so the derivation
         // bonus is not added twice.
         if (derivedForm != PersianFormKind.None && !isNormalFrequencyWord)
         {
-            allowedSourceScore += _policy.DerivedPersianFormScore;
+            targetScore += _policy.DerivedPersianFormScore;
         }
 
         if (targetLanguage == DetectedLanguage.Persian && request.PersianContextScore > 0)
         {
             // Context is capped so that surrounding Persian text alone cannot outweigh dictionary
             // evidence beyond the policy maximum.
-            allowedSourceScore += Math.Min(request.PersianContextScore, _policy.MaximumContextScore);
+            targetScore += Math.Min(request.PersianContextScore, _policy.MaximumContextScore);
         }
 
         if (request.ActiveLanguage == sourceLanguage)
         {
-            blockedSourceScore += _policy.ActiveLanguageScore;
+            sourceScore += _policy.ActiveLanguageScore;
         }
 
         // Cross-language evidence needs both languages known; an unknown active or target language
         // adds nothing.
         if (request.ActiveLanguage != DetectedLanguage.Unknown && targetLanguage != DetectedLanguage.Unknown && request.ActiveLanguage != targetLanguage)
         {
-            allowedSourceScore += _policy.CrossLanguageScore;
+            targetScore += _policy.CrossLanguageScore;
         }
 
         var wrongLayoutSource = LooksLikeWrongLayoutSource(normalized, sourceLanguage, targetLanguage);
         if (wrongLayoutSource)
         {
-            allowedSourceScore += _policy.WrongLayoutShapeScore;
+            targetScore += _policy.WrongLayoutShapeScore;
         }
 
         if (HasImplausibleMixedScripts(normalizedTarget))
         {
-            allowedSourceScore -= _policy.MixedScriptPenalty;
+            targetScore -= _policy.MixedScriptPenalty;
         }
 
         if (ContainsControlCharacters(normalizedTarget))
         {
-            allowedSourceScore -= _policy.ControlCharacterPenalty;
+            targetScore -= _policy.ControlCharacterPenalty;
         }
 
         // Short targets need at least the short-word margin, so a lower user setting cannot relax
@@ -315,11 +315,11 @@ public sealed class SmartDetectionEngine : IDetectionEngine
             && isPersianTarget;
         // Written as a negated less-than so the target threshold itself counts as reached.
         var automaticEvidence = conversionShape
-            && !(allowedSourceScore < request.Settings.AutomaticTargetThreshold);
-        // The margin compares target evidence with source evidence; with allowed 12, blocked 5 and
-        // a required margin of 6, the margin is met, while blocked 7 would fail it.
+            && !(targetScore < request.Settings.AutomaticTargetThreshold);
+        // The margin compares target evidence with source evidence; with target 12, source 5 and
+        // a required margin of 6, the margin is met, while source 7 would fail it.
         var meetsMargin = automaticEvidence
-            && !(allowedSourceScore - blockedSourceScore < requiredMargin);
+            && !(targetScore - sourceScore < requiredMargin);
 
         // The bilingual description is only read under the contextual priority.
         var bilingual = !isAutomaticMode || ambiguousInputPriority != AmbiguousInputPriority.Contextual
@@ -389,7 +389,7 @@ public sealed class SmartDetectionEngine : IDetectionEngine
         // Reports whether the result came from a real conversion decision: false when the target
         // carries control characters, equals the source, or is only digits, punctuation and
         // whitespace, whatever the verdict.
-        var convertDecisionSource = !(ContainsControlCharacters(normalizedTarget)
+        var allowsManualCorrection = !(ContainsControlCharacters(normalizedTarget)
                 || string.Equals(normalized, normalizedTarget, StringComparison.Ordinal)
                 || IsAllDigitsOrPunctuation(normalizedTarget));
 
@@ -404,11 +404,11 @@ public sealed class SmartDetectionEngine : IDetectionEngine
                         : null;
 
         return new DetectionResult(
-            blockedSourceScore,
-            allowedSourceScore,
+            sourceScore,
+            targetScore,
             false,
             convert,
-            convertDecisionSource,
+            allowsManualCorrection,
             null,
             reason)
         { KeyboardEvidence = keyboardEvidenceScore, EnglishTypoEvidence = englishTypoEvidenceScore, EnglishTypoShape = englishTypoEvidenceShape, RequiredMargin = requiredMargin, ShortWordAllowed = shortWordAllowed, DerivedForm = derivedForm };
