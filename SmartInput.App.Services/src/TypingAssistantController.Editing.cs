@@ -594,11 +594,10 @@ internal sealed partial class TypingAssistantController
             return;
         }
 
-        // These are the generic, left and right Shift virtual-key codes.
-        var isShiftKey = virtualKey is 0x10 or 0xA0 or 0xA1;
+        var isShiftKey = IsShiftKey(virtualKey);
         // Backspace is named separately, so it clears the watch even where ProducesText accepts
         // it.
-        if ((!isShiftKey && (!ProducesText(virtualKey) || virtualKey == 0x08))
+        if ((!isShiftKey && (!ProducesText(virtualKey) || virtualKey == WindowsVirtualKeys.VkBack))
             || watch.Target != _gate.GetForegroundTargetIdentity())
         {
             StopWatchingLayout();

@@ -292,7 +292,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         // Bits: Alt 1, Control 2, Shift 4, Windows 8, so Ctrl+Shift held gives 6. The match is
         // exact: with Ctrl+Shift+Alt held (7), a Ctrl+Shift gesture does not fire. Masking with 15
         // keeps only these four bits of the gesture's modifiers.
-        return held == (int)((uint)gesture.Modifiers & 15u);
+        return held == (int)(gesture.Modifiers & 15u);
     }
 
     private bool TryHandlePreviousWordShortcut(KeyboardEvent keyEvent)

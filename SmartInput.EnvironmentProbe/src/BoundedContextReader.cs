@@ -120,7 +120,6 @@ public static class BoundedContextReader
             // here.
             return inner with
             {
-                CaretRangeStatus = inner.CaretRangeStatus,
                 CaretActive = true,
                 SelectionStatus = ObservationStatus.NotAttempted,
                 ReadOnlyAttribute = readOnlyAttribute,

@@ -112,7 +112,7 @@ public static class SnapshotBuilder
     /// UI Automation control type ids; a focused element of these types without text patterns is
     /// classified as non-text.
     /// </summary>
-    private static readonly HashSet<int> NonTextControlTypeIds = [50000 /* Button */, 50002 /* CheckBox */, 50026 /* Group */, 50013 /* RadioButton */];
+    private static readonly HashSet<int> NonTextControlTypeIds = [UIA_ControlTypeIds.UIA_ButtonControlTypeId, UIA_ControlTypeIds.UIA_CheckBoxControlTypeId, 50026 /* Group */, UIA_ControlTypeIds.UIA_RadioButtonControlTypeId];
 
     private static EnvironmentAssessment AppendContextReasons(
         EnvironmentAssessment assessment,
@@ -235,12 +235,11 @@ public static class SnapshotBuilder
         {
             return SurfaceKind.ClassicRichEdit;
         }
-        // 50030 is the Document control type and 50004 the Edit control type in UI Automation.
-        if (observation.ControlTypeId == 50030)
+        if (observation.ControlTypeId == UIA_ControlTypeIds.UIA_DocumentControlTypeId)
         {
             return SurfaceKind.ModernWebOrChromiumApproximateDocument;
         }
-        if (observation.ControlTypeId == 50004)
+        if (observation.ControlTypeId == UIA_ControlTypeIds.UIA_EditControlTypeId)
         {
             return SurfaceKind.UiaElementOnly;
         }
@@ -256,8 +255,7 @@ public static class SnapshotBuilder
     {
         // Every capability starts as NotAttempted and is overwritten only where evidence exists,
         // so the result always lists the full set in its fixed order.
-        var baseCapabilities = CapabilityEvidenceSet.AllNotAttempted();
-        var builder = baseCapabilities.ToBuilder();
+        var builder = CapabilityEvidenceSet.AllNotAttempted().ToBuilder();
         for (var i = 0; i < builder.Count; i++)
         {
             var current = builder[i];

@@ -232,8 +232,7 @@ private void BuildShell()
             // Close is the default. The dialog follows the window's theme and reading direction.
             var dialog = new ContentDialog { XamlRoot = Root.XamlRoot, Title = title, Content = content, PrimaryButtonText = primary ?? "", CloseButtonText = close ?? UiText.Get(Text.UiKey.Cancel), DefaultButton = primary is null ? ContentDialogButton.Close : ContentDialogButton.Primary, RequestedTheme = Root.ActualTheme, FlowDirection = Root.FlowDirection };
             ActiveDialog = Views.Ui.Localize(dialog);
-            var result = await dialog.ShowAsync();
-            return result;
+            return await dialog.ShowAsync();
         }
         finally { if (_page.Content is Control active) active.IsEnabled = true; ActiveDialog = null; _dialogOpen = false; Shortcuts?.Suspend(false); }
     }

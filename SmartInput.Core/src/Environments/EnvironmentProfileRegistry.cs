@@ -29,8 +29,7 @@ public sealed class EnvironmentProfileRegistry(IEnumerable<EnvironmentProfile> p
             if (profile.ExclusionAutomationIds.Contains(query.AutomationId ?? string.Empty, StringComparer.Ordinal))
                 continue;
 
-            var isValidated = IsWithinTestedRange(profile, query.ApplicationVersion);
-            return new EnvironmentProfileMatch { Profile = profile, IsValidated = isValidated };
+            return new EnvironmentProfileMatch { Profile = profile, IsValidated = IsWithinTestedRange(profile, query.ApplicationVersion) };
         }
         return null;
     }

@@ -509,7 +509,7 @@ public sealed class EnvironmentObserverClient :
                 ObserverSessionId = _observerSessionId,
                 HelperGeneration = _probeHost.HelperGeneration,
                 FocusEpoch = epoch,
-                SurfaceEpoch = 0,
+                SurfaceEpoch = SurfaceEpoch,
                 ObservedChangeSequence = 0,
                 RequestId = 0
             },

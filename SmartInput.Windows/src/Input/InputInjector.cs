@@ -1671,7 +1671,7 @@ public sealed partial class InputInjector : IInputInjector
         PreviousTextSelection result, int attempt, bool retriesAreWorthwhile)
         => retriesAreWorthwhile
             && result is PreviousTextSelection.Mismatch or PreviousTextSelection.Lagging
-            && attempt < 4;
+            && attempt < PreviousTextSelectionAttempts;
 
     /// <summary>
     /// Decides what becomes of a read when closing the selection it made

@@ -59,7 +59,7 @@ public sealed class SmartDetectionEngine : IDetectionEngine
         // A token that is one letter repeated is a key held down, not a word.
         if (HeldKeyPolicy.LooksLikeAHeldKey(normalized))
         {
-            return Blocked(0, "The token repeats one letter more than any word does: a held key, not a word.");
+            return Blocked(0, HeldKeyPolicy.BlockingReason);
         }
 
         var sourceLanguage = DetectLanguage(normalized);
@@ -801,7 +801,7 @@ public sealed class SmartDetectionEngine : IDetectionEngine
 
         if (sourceLanguage == DetectedLanguage.Persian && targetLanguage == DetectedLanguage.English)
         {
-            return source.Any(ch => ch is >= '؀' and <= '\u06FF');
+            return source.Any(ch => ch is >= ArabicBlockStart and <= ArabicBlockEnd);
         }
 
         return false;
@@ -810,14 +810,14 @@ public sealed class SmartDetectionEngine : IDetectionEngine
     private static bool HasImplausibleMixedScripts(string text)
     {
         var hasLatin = text.Any(static ch => ch is >= 'a' and <= 'z' or >= 'A' and <= 'Z');
-        var hasPersian = text.Any(static ch => ch is >= '؀' and <= '\u06FF');
+        var hasPersian = text.Any(static ch => ch is >= ArabicBlockStart and <= ArabicBlockEnd);
         return hasLatin && hasPersian;
     }
 
     private static DetectedLanguage DetectLanguage(string text)
     {
         var hasLatin = text.Any(static ch => ch is >= 'a' and <= 'z' or >= 'A' and <= 'Z');
-        var hasPersian = text.Any(static ch => ch is >= '؀' and <= '\u06FF');
+        var hasPersian = text.Any(static ch => ch is >= ArabicBlockStart and <= ArabicBlockEnd);
 
         // Text with both scripts, or with neither, is Unknown.
         return hasPersian && !hasLatin

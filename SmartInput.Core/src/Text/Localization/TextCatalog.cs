@@ -392,14 +392,14 @@ public static class TextCatalog
     /// <summary>The isolate to open a value with - right-to-left for a Persian phrase, first-strong otherwise.</summary>
     public static char OpeningIsolate(string value)
     {
-        return IsPersianPhrase(value) ? '\u2067' : FirstStrongIsolate;
+        return IsPersianPhrase(value) ? RightToLeftIsolate : FirstStrongIsolate;
     }
 
     /// <summary>True when a value carries its own direction marks.</summary>
     public static bool IsIsolated(string value)
     {
         // First and last characters are tested cheaply before the depth walk.
-        if (value.Length < 2 || value[0] is not ('\u2066' or '\u2067' or '\u2068') || value[^1] != PopDirectionalIsolate)
+        if (value.Length < 2 || value[0] is not (LeftToRightIsolate or RightToLeftIsolate or FirstStrongIsolate) || value[^1] != PopDirectionalIsolate)
         {
             return false;
         }
@@ -407,7 +407,7 @@ public static class TextCatalog
         int depth = 0;
         for (int position = 0; position < value.Length; position++)
         {
-            if (value[position] is '\u2066' or '\u2067' or '\u2068')
+            if (value[position] is LeftToRightIsolate or RightToLeftIsolate or FirstStrongIsolate)
             {
                 depth++;
             }
