@@ -630,7 +630,7 @@ internal sealed partial class TypingAssistantController : IDisposable
         if (_boundaryConversionRefusedByGuard && _refusedCandidate is { } refusedCandidate &&
             keyEvent.VirtualKey == VkSpace && !lastBeforeBoundary.StartKnown)
         {
-          RequestEditorOwnedCorrection(refusedCandidate.Item1, refusedCandidate.Item2);
+          RequestEditorOwnedCorrection(refusedCandidate.Source, refusedCandidate.Target);
         }
 
         // The refused candidate is cleared after every boundary, so a later Space cannot offer a

@@ -153,7 +153,7 @@ internal sealed partial class TypingAssistantController
     private ParagraphDirectionPlan? _lastParagraphDirectionPlan;
     private HotkeyGesture? _convertPreviousWordGesture;
     private WordToggle? _wordToggle;
-    private (string, string)? _refusedCandidate;
+    private (string Source, string Target)? _refusedCandidate;
     private (string Source, string Target)? _editorCorrectionRequest;
     private string _decisionReason = string.Empty;
     private string _bufferResetCause = string.Empty;

@@ -2135,13 +2135,13 @@ public partial class MainWindow : Window
         };
 
         var parsedShortcuts = new HashSet<HotkeyGesture>();
-        foreach (var shortcut in shortcuts)
+        foreach (var (id, label, chord) in shortcuts)
         {
             // The parse error is prefixed with the action name, e.g. "Undo last conversion: "
             // followed by the parser's message.
-            if (!HotkeyGesture.TryParse(shortcut.Item3, out var gesture, out var parseError))
+            if (!HotkeyGesture.TryParse(chord, out var gesture, out var parseError))
             {
-                error = $"{shortcut.Item2}: {parseError}";
+                error = $"{label}: {parseError}";
                 return false;
             }
 
@@ -2151,13 +2151,13 @@ public partial class MainWindow : Window
             // RegisterHotKey call fail and roll back the whole save.
             if (!parsedShortcuts.Add(gesture))
             {
-                error = $"Duplicate shortcut: {shortcut.Item3}";
+                error = $"Duplicate shortcut: {chord}";
                 return false;
             }
 
-            if (!_hotkeyRegistrar.Register(shortcut.Item1, gesture.Modifiers, gesture.VirtualKey))
+            if (!_hotkeyRegistrar.Register(id, gesture.Modifiers, gesture.VirtualKey))
             {
-                error = $"Shortcut unavailable: {shortcut.Item3}";
+                error = $"Shortcut unavailable: {chord}";
                 return false;
             }
         }
