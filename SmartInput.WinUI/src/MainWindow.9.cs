@@ -420,6 +420,13 @@ internal sealed partial class MainWindow : Window
             PasswordRevealMode = PasswordRevealMode.Hidden
         };
         Ui.Accessible(key, UiKey.APIKey);
+        // Only a key the user typed is stored; the placeholder stands for the key already saved.
+        key.LostFocus += (_, _) =>
+        {
+            if (key.Password.Length > 0 && key.Password != "saved-key"
+                && !Session.Translation.SaveCloudCredential(key.Password))
+                Notice(UiText.Get(UiKey.KeyCouldNotBeStored), InfoBarSeverity.Error);
+        };
         var removeKey = Button(UiKey.RemoveSavedKey, async () =>
         {
             var result = await Confirm(

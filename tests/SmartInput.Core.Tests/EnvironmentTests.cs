@@ -285,13 +285,22 @@ public class EnvironmentTests
     [InlineData("app.exe", null, "general")]
     [InlineData("app.exe", "Pwd", null)]
     [InlineData("other.exe", "Search", null)]
-    public void Profiles_match_in_order_by_process_automation_id_and_exclusions(string process, string? automationId, string? expected)
+    [InlineData("app.exe", null, "toolbar", "WPF", "Toolbar")]
+    [InlineData("app.exe", "Search", "search", "Win32", "Toolbar")]
+    [InlineData("app.exe", "Search", "search", "WPF", "Sidebar")]
+    public void Profiles_match_in_order_by_process_automation_id_and_exclusions(string process, string? automationId, string? expected,
+        string? framework = null, string? ancestor = null)
     {
         var registry = new EnvironmentProfileRegistry([
+            Profile("toolbar", FieldRole.Url) with { UiaFrameworkId = "WPF", AncestorConditions = [new() { AutomationIdPattern = "Toolbar" }] },
             Profile("search", FieldRole.SearchQuery, automationId: "Search"),
             Profile("general", FieldRole.GeneralText, exclusions: ["Pwd"])]);
 
-        var match = registry.Match(new EnvironmentProfileMatchQuery { ProcessExecutableBaseName = process, AutomationId = automationId });
+        var match = registry.Match(new EnvironmentProfileMatchQuery
+        {
+            ProcessExecutableBaseName = process, AutomationId = automationId, UiaFrameworkId = framework,
+            AncestorAutomationIds = ancestor is null ? [] : [ancestor]
+        });
 
         Assert.Equal(expected, match?.Profile.ProfileId);
     }

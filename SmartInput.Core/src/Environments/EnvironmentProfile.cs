@@ -3,8 +3,8 @@ using System.Collections.Immutable;
 namespace SmartInput.Core.Environments;
 
 /// <summary>
-/// One known input-field profile. A profile with no automation id matches any field of its process,
-/// except the listed exclusions.
+/// One known input-field profile. A profile with no automation id matches any field of its process
+/// that meets its framework and ancestor conditions, except the listed exclusions.
 /// </summary>
 public sealed record EnvironmentProfile
 {

@@ -25,6 +25,14 @@ public sealed class EnvironmentProfileRegistry(IEnumerable<EnvironmentProfile> p
             if (profile.ExactOrPatternConstrainedAutomationId is { Length: > 0 } automationId
                 && !string.Equals(automationId, query.AutomationId, StringComparison.Ordinal))
                 continue;
+            if (profile.UiaFrameworkId is { Length: > 0 } frameworkId
+                && !string.Equals(frameworkId, query.UiaFrameworkId, StringComparison.Ordinal))
+                continue;
+            // The query names the field's ancestors by automation id only, so each ancestor
+            // condition's automation id has to be among them.
+            if (profile.AncestorConditions.Any(condition => condition.AutomationIdPattern is { Length: > 0 } ancestorId
+                && !query.AncestorAutomationIds.Contains(ancestorId, StringComparer.Ordinal)))
+                continue;
             // A null query id is checked as an empty string, so Contains never receives null.
             if (profile.ExclusionAutomationIds.Contains(query.AutomationId ?? string.Empty, StringComparer.Ordinal))
                 continue;
